@@ -1,0 +1,8 @@
+namespace App.Motion
+{
+	internal interface IValueSource
+	{
+		[System.Runtime.CompilerServices.SpecialName]
+		TransformerLink GetValue();
+	}
+}

@@ -1,0 +1,9 @@
+namespace App.Motion
+{
+	internal enum SegmentRole
+	{
+		Primary,
+		Secondary,
+		Tertiary
+	}
+}

@@ -1,0 +1,9 @@
+namespace App.Motion
+{
+	internal enum ToolShape
+	{
+		FormAlpha,
+		FormBeta,
+		FormGamma
+	}
+}

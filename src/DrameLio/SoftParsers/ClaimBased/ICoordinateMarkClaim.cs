@@ -1,0 +1,7 @@
+namespace DrameLio.SoftParsers.ClaimBased
+{
+    public interface ICoordinateMarkClaim : IClaim, IModalFlagClaim
+    {
+        object CoordinateMark { get; }
+    }
+}

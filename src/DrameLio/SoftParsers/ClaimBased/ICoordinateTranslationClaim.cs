@@ -1,0 +1,9 @@
+using Hi.Geom;
+
+namespace DrameLio.SoftParsers.ClaimBased
+{
+    public interface ICoordinateTranslationClaim : ICoordinateTransformationClaim, IClaim
+    {
+        Vec3d PointTranslationXyz { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace DrameLio.SoftParsers.ClaimBased
+{
+    public interface IHeightOffsetClaim : IClaim
+    {
+        double HeightOffset_mm { get; set; }
+    }
+}

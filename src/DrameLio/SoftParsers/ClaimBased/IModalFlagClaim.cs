@@ -1,0 +1,7 @@
+namespace DrameLio.SoftParsers.ClaimBased
+{
+    public interface IModalFlagClaim : IClaim
+    {
+        object[] ModalFlags { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace DrameLio.SoftParsers.ClaimBased
+{
+    public interface IPreparedToolClaim : IClaim
+    {
+        object PreparedT { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace DrameLio.SoftParsers.ClaimBased
+{
+    public interface IToolClaim : IClaim
+    {
+        object T { get; set; }
+    }
+}

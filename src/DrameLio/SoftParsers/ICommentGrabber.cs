@@ -1,0 +1,7 @@
+namespace DrameLio.SoftParsers
+{
+    public interface ICommentGrabber
+    {
+        SoftNcComment GrabComment(ref string ncText);
+    }
+}

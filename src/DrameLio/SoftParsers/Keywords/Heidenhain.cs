@@ -1,0 +1,7 @@
+namespace DrameLio.SoftParsers.Keywords
+{
+	public class Heidenhain
+	{
+		public string? CyclHead { get; set; }
+	}
+}

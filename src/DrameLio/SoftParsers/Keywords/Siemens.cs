@@ -1,0 +1,6 @@
+namespace DrameLio.SoftParsers.Keywords
+{
+	public class Siemens
+	{
+	}
+}

@@ -1,0 +1,17 @@
+namespace DrameLio.Xyzabc
+{
+    using Hi.Geom;
+
+    public interface ICoordinateConverter
+    {
+        bool IsAxisAExisted();
+        bool IsAxisBExisted();
+        bool IsAxisCExisted();
+
+        bool TiltMatToMcAbc(Mat4d tiltMat, out Vec3d mcAbc_rad);
+        Mat4d McAbcToTiltMat(Vec3d mcAbc_rad);
+        DVec3d McToAttacherNp(DVec3d mcXyzabc);
+        Mat4d McToAttacherMat(DVec3d mcXyzabc);
+        bool AttacherNpToMc(DVec3d pn, out DVec3d mcXyzabc_rad);
+    }
+}

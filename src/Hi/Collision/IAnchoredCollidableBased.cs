@@ -1,0 +1,9 @@
+namespace Hi.Collision
+{
+	public interface IAnchoredCollidableBased
+	{
+		string CollidableName { get; }
+
+		IAnchoredCollidableNode GetAnchoredCollidableNode();
+	}
+}

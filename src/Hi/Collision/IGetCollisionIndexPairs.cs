@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Hi.Collision
+{
+	public interface IGetCollisionIndexPairs
+	{
+		IEnumerable<CollisionIndexPair> GetCollisionIndexPairs();
+	}
+}

@@ -1,0 +1,10 @@
+using Hi.Collision;
+using TalvoVan.Topo;
+
+namespace Hi.Collisions
+{
+	public interface IAnchoredCollidabled : IGetCollidable, IGetAnchor, IGetTopoIndex
+	{
+		Anchor GetCollidableAnchor();
+	}
+}

@@ -1,0 +1,7 @@
+namespace Hi.Coloring
+{
+	public interface IColorGuideProperty
+	{
+		IColorGuide ColorGuide { get; set; }
+	}
+}

@@ -1,0 +1,6 @@
+using Hi.Geom;
+
+namespace Hi.CutterLocations.ClStrips
+{
+	public delegate vec3d_t RgbFunc(object src);
+}

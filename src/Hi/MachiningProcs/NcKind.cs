@@ -1,0 +1,10 @@
+namespace Hi.MachiningProcs
+{
+	public enum NcKind
+	{
+		Auto,
+		BrandNc,
+		Cl,
+		Csv
+	}
+}

@@ -1,0 +1,43 @@
+using Hi.CutterLocations.ClStrips;
+using Hi.CutterLocations.CommonCutterTrajectories;
+using Hi.AbstractClasses;
+using Hi.CutterLocations.ClStrips.Tunnel;
+using Hi.Geom;
+using Hi.Geom.Curves;
+using Hi.Geom.GeomSys;
+using Hi.MachiningSteps;
+using Hi.NcParsers;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using Hi.Common.Collections;
+using Hi.Common.FileLines;
+using System.Diagnostics.Contracts;
+using System.Diagnostics.Tracing;
+
+namespace Hi.MachiningProcs
+{
+    public class SessionMessagePack
+    {
+
+
+        SessionProgress host;
+        SessionMessage machiningMessage;
+
+        public SessionProgress Host { get => host; internal set => host = value; }
+        public SessionMessage SessionMessage { get => machiningMessage; internal set => machiningMessage = value; }
+
+        public int Index => SessionMessage.Index;
+        public HashSet<string> Tags => SessionMessage.Tags;
+        public string Message => SessionMessage.Message;
+        public IIndexedFileLine SourceCommand => Host.GetSourceCommand(SessionMessage);
+
+        public SessionMessagePack(SessionProgress host, SessionMessage msg)
+        {
+            Host = host;
+            SessionMessage = msg;
+        }
+
+    }
+
+}

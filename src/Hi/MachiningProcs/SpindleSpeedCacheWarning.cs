@@ -1,0 +1,8 @@
+namespace Hi.MachiningProcs
+{
+	public enum SpindleSpeedCacheWarning
+	{
+		None = 0,
+		ContinuousConditionNotSet
+	}
+}

@@ -1,0 +1,12 @@
+namespace Hi.MachiningProcs
+{
+	public enum StepRefusal
+	{
+		None = 0,
+		CapReached,
+		LeaseExpired,
+		LeaseEnded,
+		LeaseStepsExhausted,
+		QuotaExhausted
+	}
+}

@@ -1,0 +1,5 @@
+namespace Hi.MachiningSteps {
+    public interface IGetSourceCommand {
+        ISourceCommand GetSourceCommand();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Hi.MachiningSteps
+{
+	public interface IMotionStepIndex
+	{
+		int StepIndex { get; }
+	}
+}

@@ -1,0 +1,11 @@
+namespace Hi.MachiningSteps
+{
+	public enum SpindleCapabilityAbsence
+	{
+		None,
+		NotSet,
+		FileUnreadable,
+		NoContinuousCondition,
+		CacheNotBuilt
+	}
+}

@@ -1,0 +1,8 @@
+namespace Hi.MachiningSteps
+{
+	public enum SpindleCapabilityNeed
+	{
+		Capability,
+		SpeedCache
+	}
+}

@@ -1,0 +1,10 @@
+namespace Hi.Milling.Cutters
+{
+	public enum CutterBeamZone : byte
+	{
+		None,
+		Flute,
+		Taper,
+		Cylinder
+	}
+}

@@ -1,0 +1,8 @@
+namespace Hi.Milling.Cutters
+{
+	public enum FluteSectionFamily
+	{
+		Standard,
+		HighStrength
+	}
+}

@@ -1,0 +1,11 @@
+namespace Hi.Milling.Cutters
+{
+	public enum InnerBeamAreaSource
+	{
+		None,
+		InnerBeam,
+		Set,
+		Automatic,
+		Mass
+	}
+}

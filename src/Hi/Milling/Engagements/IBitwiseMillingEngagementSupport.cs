@@ -1,0 +1,7 @@
+namespace Hi.Milling.Engagements
+{
+	public interface IBitwiseMillingEngagementSupport
+	{
+		BitwiseMillingEngagement BitwiseMillingEngagement { get; set; }
+	}
+}

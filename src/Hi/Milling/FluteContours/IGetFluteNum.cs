@@ -1,0 +1,7 @@
+namespace Hi.Milling.FluteContours
+{
+	public interface IGetFluteNum
+	{
+		int GetFluteNum();
+	}
+}

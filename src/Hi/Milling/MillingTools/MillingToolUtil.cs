@@ -1,0 +1,11 @@
+using Hi.Geom;
+using NormeTo;
+using NormeTo.Processes;
+
+namespace Hi.Milling.MillingTools
+{
+	public static class MillingToolUtil
+	{
+		public static double GetFullH(this IMachiningTool millingTool) => GeomUtil.GetBox3d(millingTool).Dim.Z;
+	}
+}

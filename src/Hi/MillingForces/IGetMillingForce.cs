@@ -1,0 +1,7 @@
+namespace Hi.MillingForces
+{
+	public interface IGetMillingForce
+	{
+		MillingForce GetMillingForce();
+	}
+}

@@ -1,0 +1,7 @@
+namespace Hi.MillingForces
+{
+	public interface IMillingForceAccessor : IGetMillingForce
+	{
+		MillingForce MillingForce { get; set; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace Hi.MillingForces.ProfileMillingParas
+{
+	public interface IGetLocalProfileMillingPara
+	{
+		LocalProfileMillingPara GetMillingPara();
+	}
+}

@@ -1,0 +1,12 @@
+namespace Hi.MillingForces.ProfileMillingParas
+{
+	public enum RtaMillingParaKey
+	{
+		Ksr,
+		Kst,
+		Ksa,
+		Kpr,
+		Kpt,
+		Kpa
+	}
+}

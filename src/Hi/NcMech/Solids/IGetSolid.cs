@@ -1,0 +1,7 @@
+namespace Hi.NcMech.Solids
+{
+	public interface IGetSolid
+	{
+		Solid GetSolid();
+	}
+}

@@ -1,0 +1,13 @@
+namespace Hi.NcMech.Topo
+{
+	public interface INcStroke
+	{
+		string GetKeyCode();
+
+		double GetStrokeMin();
+
+		double GetStrokeMax();
+
+		double GetSpeedLimit();
+	}
+}

@@ -1,0 +1,7 @@
+namespace Hi.NcOpt
+{
+	public interface ISingleAdjustmentPack : INcOptPiecePack
+	{
+		StepAdjustment StepAdjustment { get; set; }
+	}
+}

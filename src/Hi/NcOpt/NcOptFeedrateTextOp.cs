@@ -1,0 +1,9 @@
+namespace Hi.NcOpt
+{
+	public enum NcOptFeedrateTextOp
+	{
+		None,
+		Write,
+		Delete
+	}
+}

@@ -1,0 +1,9 @@
+namespace Hi.NcParsers.Dependencys.Generic
+{
+	public enum DecimalPointDwellRule
+	{
+		Seconds,
+		WholeMilliseconds,
+		Alarm
+	}
+}

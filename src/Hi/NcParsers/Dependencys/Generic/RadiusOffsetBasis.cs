@@ -1,0 +1,8 @@
+namespace Hi.NcParsers.Dependencys.Generic
+{
+	public enum RadiusOffsetBasis
+	{
+		CutterRadius,
+		ZeroBased
+	}
+}

@@ -1,0 +1,44 @@
+using Hi.Geom;
+using Hi.Collision;
+using Hi.Collision.VoxelUtils;
+using Hi.Common.Utils;
+using Hi.Common;
+using Hi.Common.XmlUtils;
+using Hi.NcCompensation.ToolOffsetUtils;
+using Hi.NcMech;
+using Hi.NcMech.Machinings;
+using Hi.NcMech.Machines;
+using Hi.NcMech.Ncs;
+using Hi.NcMech.Tools;
+using Hi.NcMech.Workpieces;
+using Hi.NcParsers.Dependencys.Simulators;
+using Hi.NcParsers.EvaluationSyntaxs.Evaluation;
+using Hi.NcParsers.Programs;
+using Hi.NcParsers.Syntaxs;
+using Hi.NcTypes.Geometries;
+using TalvoVan.Kinematics.Io;
+using NormeTo.MachiningEquipmentUtils;
+using Hi.NcMech.Topo;
+using Hi.NcMech.Fixtures;
+using Hi.NcParsers.Initializers;
+using System.Text.Json.Nodes;
+
+namespace Hi.NcParsers.Dependencys
+{
+    /// <summary>
+    /// 块跳过配置接口（可选接口）。
+    /// 依赖项可选择实现此接口以支持 NC 程序中的 /N 块跳过功能。
+    /// </summary>
+    public interface IBlockSkipConfig : INcDependency
+    {
+        /// <summary>
+        /// 判断指定层级的块跳过是否处于启用状态。
+        /// </summary>
+        bool IsLayerEnabled(int layer);
+
+        /// <summary>
+        /// 动态设置指定层级的块跳过状态。
+        /// </summary>
+        void SetLayerEnabled(int layer, bool enabled);
+    }
+}

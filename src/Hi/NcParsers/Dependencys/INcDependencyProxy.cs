@@ -1,0 +1,11 @@
+using Hi.Common.XmlUtils;
+
+namespace Hi.NcParsers.Dependencys
+{
+	public interface INcDependencyProxy : INcDependency, IMakeXmlSource
+	{
+		void InitNcDependencyHost(INcDependencyListHost host);
+
+		INcDependency GetNcDependency();
+	}
+}

@@ -1,0 +1,8 @@
+namespace Hi.NcParsers.Dependencys
+{
+	public enum RotaryAbsoluteWordPath
+	{
+		Shortest,
+		DisplayedDifference
+	}
+}

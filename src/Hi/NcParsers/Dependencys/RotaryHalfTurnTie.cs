@@ -1,0 +1,8 @@
+namespace Hi.NcParsers.Dependencys
+{
+	public enum RotaryHalfTurnTie
+	{
+		Positive,
+		ProgrammedSide
+	}
+}

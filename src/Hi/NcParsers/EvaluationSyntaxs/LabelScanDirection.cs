@@ -1,0 +1,8 @@
+namespace Hi.NcParsers.EvaluationSyntaxs
+{
+	public enum LabelScanDirection
+	{
+		ForwardFromAnchor,
+		BackwardNearestToAnchor
+	}
+}

@@ -1,0 +1,10 @@
+/*
+ * Implementers expose one parameterless method that returns a Sentence.
+ */
+namespace Hi.NcParsers
+{
+    public interface IGetSentence
+    {
+        Sentence GetSentence();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Hi.NcParsers
+{
+	public interface ISessionResettable
+	{
+		void OnSessionReset();
+	}
+}

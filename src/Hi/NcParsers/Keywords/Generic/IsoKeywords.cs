@@ -1,0 +1,155 @@
+/*
+ * Defines ISO G-code and M-code words as string constants grouped by modal group, plus arrays that
+ * test which group a word belongs to. Constants keep two-digit padding, as in G00 and M03. Their
+ * names replace a dot with p, so G53p1 holds "G53.1". Static fields initialize in textual order,
+ * which matters for G54Series: it spreads G59xSeries, declared above it, after the six constants
+ * G54 to G59, giving 6 + 9 = 15 entries. If it were placed above G59xSeries, the spread would read
+ * a null array during type initialization.
+ */
+using App.Localization;
+
+namespace Hi.NcParsers.Keywords.Generic;
+
+
+public static class IsoKeywords
+{
+    // MotionGroup: G00/G01/G02/G03/G28
+    public const string G00 = "G00";
+    public const string G01 = "G01";
+    public const string G02 = "G02";
+    public const string G03 = "G03";
+    public const string G28 = "G28";
+
+    // DwellGroup: G04
+    public const string G04 = "G04";
+    /// <summary>
+    /// Only the dwell group lists both the padded "G04" and the unpadded "G4", so a lookup in this
+    /// array matches either spelling. The other named constants exist only in padded form.
+    /// </summary>
+    public static readonly string[] DwellCodes = [G04, "G4"];
+
+    // MachPosSelectGroup: G53
+    public const string G53 = "G53";
+    public const string G53p1 = "G53.1";
+
+    // ToolLengthGroup: G43/G44/G49
+    public const string G43 = "G43";  // ツール長補正A+
+    public const string G44 = "G44";  // ツール長補正A−
+    public const string G49 = "G49";  // ツール長補正キャンセル
+
+    // ToolDiaGroup: G40/G41/G42
+    public const string G40 = "G40";  // 工具径補正キャンセル
+    public const string G41 = "G41";  // 工具径補正左
+    public const string G42 = "G42";  // 工具径補正右
+
+    // DistModalGroup: G90/G91
+    public const string G90 = "G90";  // 絶対指令
+    public const string G91 = "G91";  // 増分指令
+    public const string G94 = "G94";  // 毎分送り速度
+    public const string G95 = "G95";  // 毎回転送り速度
+
+    // WorkOffsetGroup: G54～G59
+    public const string G54 = "G54";
+    public const string G55 = "G55";
+    public const string G56 = "G56";
+    public const string G57 = "G57";
+    public const string G58 = "G58";
+    public const string G59 = "G59";
+
+    // G52 / 座標回転
+    public const string G52 = "G52";
+    public const string G68 = "G68";    // 座標回転
+    public const string G68p2 = "G68.2"; // 回転割出
+    public const string G69 = "G69";    // 回転解除
+
+    // CannedCycleGroup: G80～G89
+    public const string G80 = "G80";    // 固定サイクルキャンセル
+    public const string G81 = "G81";    // ドリリングサイクル
+    public const string G82 = "G82";    // カウンタボーリング
+    public const string G73 = "G73";    // ハイスピードペッキング
+    public const string G74 = "G74";    // 逆タップ
+    public const string G76 = "G76";    // 精密中ぐり
+    public const string G83 = "G83";    // ペックドリリングサイクル
+    public const string G84 = "G84";    // タッピングサイクル
+    public const string G85 = "G85";    // ボーリングサイクル
+    public const string G86 = "G86";    // ボーリングサイクル
+    public const string G87 = "G87";    // バックボーリング
+    public const string G89 = "G89";    // ボーリングサイクル
+    public const string G98 = "G98";    // 固定サイクル初期点復帰
+    public const string G99 = "G99";    // 固定サイクルR点復帰
+
+    /// <summary>
+    /// The arrays are separate from the constants, so a code is matched through an array only once
+    /// it is also listed there. Adding a constant alone does not change any lookup.
+    /// </summary>
+    public static readonly string[] CannedCycleCodes =
+    {
+        "G92", G80, G81, G82, G83,
+        G73, G74, G76, G84, G85, G86
+    };
+
+    // UnitModeGroup: G20/G21
+    public const string G20 = "G20";
+    public const string G21 = "G21";
+    /// <summary>
+    /// G70 and G71 also appear in SiemensKeywords with the same text, as does G74 in the
+    /// canned-cycle group; the two classes keep independent constants.
+    /// </summary>
+    public const string G70 = "G70";    // インチ寸法
+    public const string G71 = "G71";    // メートル寸法
+
+    // unitMode 判定用配列
+    public static readonly string[] UnitModeCodes = { G20, G21, StringTable.CachedText346(), StringTable.CachedText348() };
+
+    // PlaneSelectGroup: G17～G19
+    public const string G17 = "G17";
+    public const string G18 = "G18";
+    public const string G19 = "G19";
+
+    // plane 判定用 config 配列 (G17/G18/G19)
+    public static readonly string[] PlaneSelectCodes = { G17, G18, G19 };
+
+    // ProgramStopGroup: M00/M01
+    public const string M00 = "M00";
+    public const string M01 = "M01";
+
+    // program_stop 判定用配列 (M00/M01)
+    public static readonly string[] ProgramStopCodes = { M00, M01 };
+
+    // CoolantGroup: M03～M09
+    public const string M03 = "M03";
+    public const string M04 = "M04";
+    public const string M05 = "M05";
+    /// <summary>
+    /// M03 through M06 have constants, but none of this class's arrays includes them.
+    /// </summary>
+    public const string M06 = "M06";
+    public const string M07 = "M07";
+    public const string M08 = "M08";
+    public const string M09 = "M09";
+
+    // coolant 判定用 config 配列 (M07/M08/M09)
+    public static readonly string[] CoolantCodes = { M07, M08, M09 };
+
+    // ProgramEndGroup: M30/M02
+    public const string M30 = "M30";
+    public const string M02 = "M02";
+
+    // programEnd 判定用配列 (M30/M02)
+    public static readonly string[] ProgramEndCodes = { M30, M02 };
+
+    // G59.x シリーズ（1～9）: 拡張ワーク座標系オフセット
+    public static readonly string[] G59xSeries =
+    {
+        StringTable.GetString630(), StringTable.GetString631(), StringTable.GetString632(),
+        StringTable.GetString633(), StringTable.GetString634(), StringTable.GetString635(),
+        StringTable.GetString636(), StringTable.GetString637(), StringTable.GetString638()
+    };
+
+    // G54～G59 に G59.x シリーズを続けた配列
+    public static readonly string[] G54Series =
+    [
+        G54, G55, G56, G57, G58, G59,
+        ..G59xSeries
+    ];
+}

@@ -1,0 +1,9 @@
+namespace Hi.NcParsers.Keywords
+{
+    public interface IFanucHpccDef
+    {
+        string Term { get; set; }
+        bool IsEnabled { get; set; }
+        int? FunctionCode { get; set; }
+    }
+}

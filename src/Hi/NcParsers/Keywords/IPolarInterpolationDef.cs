@@ -1,0 +1,10 @@
+using System.Text.Json.Nodes;
+
+namespace Hi.NcParsers.Keywords;
+
+public interface IPolarInterpolationDef
+{
+    JsonObject PolarInterpolationState { get; set; }
+
+    JsonObject ProgramPolarRxcz { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace Hi.NcParsers.LogicSyntaxs;
+
+public enum BareG28Behavior
+{
+    Alarm,
+    AllAxesHome,
+}

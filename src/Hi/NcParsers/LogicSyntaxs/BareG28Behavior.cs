@@ -1,0 +1,11 @@
+namespace Hi.NcParsers.LogicSyntaxs
+{
+    /// <summary>How a bare G28 (no axis words) is processed.</summary>
+    public enum BareG28Behavior
+    {
+        /// <summary>Direction-model behavior: all bare-capable axes are at home.</summary>
+        All,
+        /// <summary>First unknown axis receives its configured home position; use G28 to restart detection.</summary>
+        FirstUnknownAxisHome
+    }
+}

@@ -1,0 +1,8 @@
+namespace Hi.NcParsers.NcWriteback;
+
+public enum EulerAxis
+{
+    X,
+    Y,
+    Z
+}

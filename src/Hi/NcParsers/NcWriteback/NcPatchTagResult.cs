@@ -1,0 +1,18 @@
+namespace Hi.NcParsers.NcWriteback;
+
+public enum NcPatchTagResult
+{
+    Unchanged,
+
+    Replaced,
+
+    Removed,
+
+    Inserted,
+
+    RefusedVariableValue,
+
+    RefusedKeywordValue,
+
+    RefusedProtectedText
+}

@@ -1,0 +1,10 @@
+namespace Hi.NcParsers.NcWriteback;
+
+public enum NcTagValueKind
+{
+    Absent,
+
+    Number,
+
+    Unpatchable
+}

@@ -1,0 +1,7 @@
+namespace Hi.NcStepUtils
+{
+    public interface IGetNcStep0
+    {
+        INcStep0 GetNcStep();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Hi.Physics
+{
+    public interface IGetThermalLayerList
+    {
+        List<ThermalLayer1D> GetThermalLayerList();
+    }
+}

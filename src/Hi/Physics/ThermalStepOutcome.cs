@@ -1,0 +1,14 @@
+namespace Hi.Physics;
+
+public enum ThermalStepOutcome
+{
+    Served,
+
+    NoThermalChain,
+
+    ThermalConstantsNotGiven,
+
+    PhysicsInputsMissing,
+
+    ModelUnavailable
+}

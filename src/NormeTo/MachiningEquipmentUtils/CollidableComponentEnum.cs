@@ -1,0 +1,11 @@
+namespace NormeTo.MachiningEquipmentUtils
+{
+	public enum CollidableComponentEnum
+	{
+		Workpiece,
+		Fixture,
+		ToolHolder,
+		CutterShank,
+		CutterFlute
+	}
+}

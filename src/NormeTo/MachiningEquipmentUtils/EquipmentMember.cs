@@ -1,0 +1,15 @@
+namespace NormeTo.MachiningEquipmentUtils
+{
+	public enum EquipmentMember
+	{
+		MachiningChain,
+		Fixture,
+		Workpiece,
+		TableToComp,
+		AmbientTemperature,
+		SpindleCapability,
+		CoolantHeatCondition,
+		MachiningChainFile,
+		SpindleCapabilityFile
+	}
+}

@@ -1,0 +1,7 @@
+namespace NormeTo.MachiningEquipmentUtils
+{
+	public interface IGetMachiningEquipment
+	{
+		MachiningEquipment GetMachiningEquipment();
+	}
+}

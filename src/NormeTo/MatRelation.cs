@@ -1,0 +1,9 @@
+namespace NormeTo
+{
+	public enum MatRelation
+	{
+		Identity,
+		Linear,
+		NonLinear
+	}
+}

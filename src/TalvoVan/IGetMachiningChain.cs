@@ -1,0 +1,9 @@
+using Hi.Common;
+
+namespace TalvoVan
+{
+	public interface IGetMachiningChain
+	{
+		IMachiningChain GetMachiningChain();
+	}
+}

@@ -1,0 +1,9 @@
+using Hi.Common;
+
+namespace TalvoVan.Topo
+{
+	public interface IGetAnchor : IGetTopoIndex
+	{
+		Anchor GetAnchor();
+	}
+}

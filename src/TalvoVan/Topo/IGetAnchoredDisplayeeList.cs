@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace TalvoVan.Topo
+{
+	public interface IGetAnchoredDisplayeeList
+	{
+		List<IAnchoredDisplayee> GetAnchoredDisplayeeList();
+	}
+}

@@ -1,0 +1,7 @@
+namespace TalvoVan.Topo
+{
+	public interface IGetAsmb : IGetTopoIndex
+	{
+		Asmb GetAsmb();
+	}
+}

@@ -1,0 +1,7 @@
+namespace TalvoVan.Topo
+{
+	public interface IGetFletchMount
+	{
+		Anchor GetFletchMount();
+	}
+}

@@ -1,0 +1,7 @@
+namespace TalvoVan.Topo
+{
+	public interface ITransformerProperty
+	{
+		ITransformer Transformer { get; set; }
+	}
+}
