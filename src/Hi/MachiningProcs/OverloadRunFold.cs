@@ -10,7 +10,7 @@ namespace Hi.MachiningProcs
     /// 급이송 절삭 구간은 <see cref="RapidCutRangeTable"/>에 따로 기록한다.
     /// </summary>
     public
-    sealed class OverloadRunFold
+    sealed partial class OverloadRunFold
     {
         private OverloadRunTable spindleTorqueRuns = new OverloadRunTable();
         private OverloadRunTable spindlePowerRuns = new OverloadRunTable();

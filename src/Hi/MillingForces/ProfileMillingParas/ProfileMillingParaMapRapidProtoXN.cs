@@ -1,0 +1,8 @@
+namespace Hi.MillingForces.ProfileMillingParas
+{
+    /// <summary>Key and token names; each value is a placeholder naming its member.</summary>
+    public static class ProfileMillingParaMapRapidProtoXN
+    {
+        public const string XName = nameof(XName);
+    }
+}

@@ -1,0 +1,8 @@
+namespace Hi.NcParsers.EvaluationSyntaxs.Fanuc
+{
+    /// <summary>Key and token names; each value is a placeholder naming its member.</summary>
+    public static class IoParametersSettingNames
+    {
+        public const string Planform = nameof(Planform);
+    }
+}

@@ -1,0 +1,24 @@
+namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
+{
+    /// <summary>Key and token names; each value is a placeholder naming its member.</summary>
+    public static class HeiParsingSyntaxsStaticHelper
+    {
+        public const string BlockCallCycl = nameof(BlockCallCycl);
+        public const string CallCad = nameof(CallCad);
+        public const string CyclCallSyntax = nameof(CyclCallSyntax);
+        public const string CycleDefine = nameof(CycleDefine);
+        public const string CycleDefSyntax = nameof(CycleDefSyntax);
+        public const string DynAxis = nameof(DynAxis);
+        public const string DynAxVal = nameof(DynAxVal);
+        public const string FunctionAssignSyntax = nameof(FunctionAssignSyntax);
+        public const string FunctionFeatureSyntax = nameof(FunctionFeatureSyntax);
+        public const string GotoSyntax = nameof(GotoSyntax);
+        public const string GotoSyntaxRegex = nameof(GotoSyntaxRegex);
+        public const string HeidenhainC = nameof(HeidenhainC);
+        public const string LblSet = nameof(LblSet);
+        public const string LbsSyntax = nameof(LbsSyntax);
+        public const string LbsSyntaxRegex = nameof(LbsSyntaxRegex);
+        public const string LocalVar = nameof(LocalVar);
+        public const string UseDynArg = nameof(UseDynArg);
+    }
+}

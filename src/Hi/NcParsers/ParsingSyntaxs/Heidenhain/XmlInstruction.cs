@@ -1,0 +1,12 @@
+namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
+{
+    /// <summary>Key and token names; each value is a placeholder naming its member.</summary>
+    public static class XmlInstruction
+    {
+        public const string Degree = nameof(Degree);
+        public const string DrillingToolName = nameof(DrillingToolName);
+        public const string InputText = nameof(InputText);
+        public const string MillingToolName = nameof(MillingToolName);
+        public const string TurningToolName = nameof(TurningToolName);
+    }
+}

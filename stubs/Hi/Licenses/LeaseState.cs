@@ -1,0 +1,8 @@
+// Stand-in for the licence/lease service (Hi.Licenses): it always refuses (no lease, no steps, no plan features).
+namespace Hi.Licenses
+{
+    public enum LeaseState
+    {
+        Expired,
+    }
+}
