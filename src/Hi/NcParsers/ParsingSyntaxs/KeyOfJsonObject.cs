@@ -4,6 +4,6 @@ namespace Hi.NcParsers.ParsingSyntaxs
     public static class KeyOfJsonObject
     {
         public const string empty = nameof(empty);
-        public const string unparsedText = nameof(unparsedText);
+        public static string unparsedText => App.Localization.StringTable.CachedText307();
     }
 }

@@ -6,7 +6,7 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
         public static class Constants
         {
             public const string TextTag = nameof(TextTag);
-            public const string UnparsedTextConstant = nameof(UnparsedTextConstant);
+            public static string UnparsedTextConstant => App.Localization.StringTable.CachedText307();
         }
     }
 }

@@ -8,7 +8,7 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
         public const string CycloPAT = nameof(CycloPAT);
         public const string CycloPOS = nameof(CycloPOS);
         public const string ParamsAdapter = nameof(ParamsAdapter);
-        public const string UnparsedText = nameof(UnparsedText);
+        public static string UnparsedText => App.Localization.StringTable.CachedText307();
         public const string XInc = nameof(XInc);
         public const string YInc = nameof(YInc);
         public const string ZInc = nameof(ZInc);

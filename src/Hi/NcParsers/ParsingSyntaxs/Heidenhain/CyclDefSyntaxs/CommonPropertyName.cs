@@ -11,6 +11,6 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain.CyclDefSyntaxs
         public const string NumericParams = nameof(NumericParams);
         public const string Title = nameof(Title);
         public const string UnparsedFloatTags = nameof(UnparsedFloatTags);
-        public const string UnparsedText = nameof(UnparsedText);
+        public static string UnparsedText => App.Localization.StringTable.CachedText307();
     }
 }
