@@ -1,6 +1,7 @@
 // Internal interfaces between the motion families of core.dll (not exported).
 #pragma once
 #include "motion_geom.h"
+#include <cstddef>
 #include <vector>
 
 namespace mg {
@@ -36,3 +37,53 @@ double topo_branch__get_step(int64_t branch);
 void xyzabc_solver__mc_to_pn(void* solver, const mg::dvec3d_t* mc, mg::dvec3d_t* pn);
 int32_t xyzabc_solver__pn_to_mc(void* solver, const mg::dvec3d_t* pn, mg::dvec3d_t* mc);
 }
+
+namespace mg {
+
+// App.Motion.CoreInterop.MotionResolution as the resolution classes of
+// DrameLio.MachiningMotionResolutionUtils pack it: AxisCount is the kind (0 fixed, 1 feed per
+// cycle, 2 feed per tooth), StepCount the flute count, LinearStep the linear resolution [mm],
+// Scale the rotary resolution [rad], Offset the spindle speed [rad/s], RotaryStep the feed-per-cycle
+// scale, ResolutionTolerance the minimum linear resolution [mm].
+struct MotionResolution
+{
+    int32_t AxisCount;
+    int32_t StepCount;
+    double LinearStep;
+    double Scale;
+    double Offset;
+    double RotaryStep;
+    double ResolutionTolerance;
+};
+static_assert(sizeof(MotionResolution) == 48, "layout");
+
+// ActUtil.MaxStepNumPerAct and ActUtil.ToStepNum.
+constexpr int kMaxStepNumPerAct = 4000000;
+inline int to_step_num(double q)
+{
+    if (std::isnan(q) || q <= 0) return 0;
+    if (q >= kMaxStepNumPerAct) return kMaxStepNumPerAct;
+    return (int)std::ceil(q);
+}
+double rotary_axis_resolution_rad(const MotionResolution& r);
+// IMachiningMotionResolution.GetStepNumByDuration; false stands for null.
+bool step_num_by_duration(const MotionResolution& r, int64_t duration_ticks, double travel_mm, int& step_num);
+
+} // namespace mg
+
+namespace mg {
+
+// App.Motion.CoreInterop.ExpansionAct: ActId is the ProfileCode, StartOffset the act duration [ticks].
+struct ExpansionAct
+{
+    int32_t ActId, ActKind, ActPriority, ActVersion;
+    int64_t StartOffset, EndOffset;
+    double Feedrate, Tolerance;
+    dvec3d_t Points[5];
+    vec3d_t Normals[6];
+    mat4d_t Frame;
+};
+static_assert(sizeof(ExpansionAct) == 560 && offsetof(ExpansionAct, Points) == 48 && offsetof(ExpansionAct, Normals) == 288 &&
+    offsetof(ExpansionAct, Frame) == 432, "layout");
+
+} // namespace mg
