@@ -2,7 +2,7 @@
 // NormeTo.MachiningVolumeRemovalProc): the tool-tip CL on workpiece geometry and on program
 // coordinates, the (pre, cur) tool-running pose pair from the CL valve, the machine axis values,
 // the program-zero legs and the cutter change.
-// topo_asmb__try_get_mat4d(asmb, a, b) is the pose of anchor b on anchor a's coordinates.
+// topo_asmb__try_get_mat4d(asmb, from, to) maps from-anchor coordinates to to-anchor coordinates.
 #include "core_api.h"
 #include "motion_internal.h"
 #include <cstring>
@@ -118,7 +118,7 @@ CORE_API void machining_step_proc__step(void* proc, const StepInput* in, StepOut
     int64_t asmb = in->TimeA, geom = in->TimeC, prog = in->TimeD, tip = in->TimeE;
 
     mat4d_t legs = idt();
-    bool legs_found = asmb && geom && prog && topo_asmb__try_get_mat4d(asmb, geom, prog, &legs);
+    bool legs_found = asmb && geom && prog && topo_asmb__try_get_mat4d(asmb, prog, geom, &legs);
     out->OutIntD = prog != 0 && !legs_found;
     if (!legs_found) legs = idt();
     if (!p->has_legs || legs_found != p->legs_found || std::memcmp(&legs, &p->legs, sizeof(legs)) != 0)
@@ -135,7 +135,7 @@ CORE_API void machining_step_proc__step(void* proc, const StepInput* in, StepOut
     out->ConfigOut.Mode = p->legs_index;
 
     mat4d_t tip_mat;
-    bool tip_found = asmb && geom && tip && topo_asmb__try_get_mat4d(asmb, geom, tip, &tip_mat);
+    bool tip_found = asmb && geom && tip && topo_asmb__try_get_mat4d(asmb, tip, geom, &tip_mat);
     out->OutIntC = tip != 0 && !tip_found;
     if (tip_found && !finite(pn(tip_mat)))
     {
