@@ -42,7 +42,7 @@ void axis_angle(const mat4d_t& r, vec3d_t& axis, double& angle)
         angle = 0;
         return;
     }
-    if (s > 1e-6)
+    if (s > 1e-6 || c > 0)
     {
         axis = v / (2 * s);
         return;
