@@ -1,0 +1,9 @@
+namespace Hi.Common;
+
+/// <summary>
+/// An object with a short generated description.
+/// </summary>
+public interface IAbstractNote
+{
+    string AbstractNote { get; }
+}
