@@ -39,7 +39,7 @@ public class XFactory
     /// Builds the object of <paramref name="src"/>, following a file reference.
     /// An unregistered name or a failing generator throws, or, with <paramref name="nullIfUnloadable"/>, is reported and gives null.
     /// </summary>
-    public object Generate(XElement src, string baseDirectory, string relFile, IProgress<IMessage> progress, bool nullIfUnloadable, object[] res)
+    internal object Generate(XElement src, string baseDirectory, string relFile, IProgress<IMessage> progress, bool nullIfUnloadable, object[] res)
     {
         if (src == null)
             return null;
@@ -61,11 +61,8 @@ public class XFactory
     public static T Gen<T>(XElement src, string baseDirectory, IProgress<IMessage> progress, bool nullIfUnloadable = false, object[] res = null)
         => Default.Generate(src, baseDirectory, null, progress, nullIfUnloadable, res) is T t ? t : default;
 
-    public static T Gen<T>(XElement src, string baseDirectory, string relFile, IProgress<IMessage> progress, bool nullIfUnloadable = false, object[] res = null)
-        => Default.Generate(src, baseDirectory, relFile, progress, nullIfUnloadable, res) is T t ? t : default;
-
     /// <summary>Builds the object of the first child element of <paramref name="src"/>.</summary>
-    public static T GenByChild<T>(XElement src, string baseDirectory, IProgress<IMessage> progress, bool nullIfUnloadable = false, object[] res = null)
+    public static T GenByChild<T>(XElement src, string baseDirectory, IProgress<IMessage> progress = null, bool nullIfUnloadable = false, object[] res = null)
         => GenByChild<T>(src, baseDirectory, out _, progress, nullIfUnloadable, res);
 
     /// <summary>Builds the object of the first child element of <paramref name="src"/>; <paramref name="relFile"/> gets the file it refers to, or null.</summary>
@@ -76,7 +73,7 @@ public class XFactory
         if (child == null)
             return default;
         child = XmlUtil.LoadFromFileRef(child, baseDirectory, out relFile);
-        return Gen<T>(child, baseDirectory, relFile, progress, nullIfUnloadable, res);
+        return Default.Generate(child, baseDirectory, relFile, progress, nullIfUnloadable, res) is T t ? t : default;
     }
 
     /// <summary>Builds each element; elements that cannot be built, or not as <typeparamref name="T"/>, are skipped; the failures are reported unless <paramref name="exhibitionOnly"/>.</summary>

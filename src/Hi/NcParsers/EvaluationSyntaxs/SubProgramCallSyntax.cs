@@ -332,7 +332,7 @@ namespace Hi.NcParsers.EvaluationSyntaxs
                     probeElm.Elements(),
                     baseDirectory,
                     progress,
-                    isLoadAnctestor: true);
+                    exhibitionOnly: true);
             }
         }
 
