@@ -52,12 +52,13 @@ public static class JsonUtil
     public static double? GetDouble(this JsonNode? node)
     {
         if (node is not JsonValue v) return null;
-        return v.GetValueKind() switch
-        {
-            JsonValueKind.Number => v.GetValue<double>(),
-            JsonValueKind.String => double.TryParse(v.GetValue<string>().Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null,
-            _ => null,
-        };
+        if (v.TryGetValue(out double d)) return d;
+        if (v.TryGetValue(out int i)) return i;
+        if (v.TryGetValue(out long l)) return l;
+        if (v.TryGetValue(out decimal m)) return (double)m;
+        if (v.TryGetValue(out float f)) return f;
+        if (v.TryGetValue(out string? s) && double.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out d)) return d;
+        return null;
     }
 
     /// <summary>The integer of a whole numeric value or numeric string; null otherwise.</summary>
