@@ -1,14 +1,12 @@
-using System.Xml.Linq;
-
 namespace Hi.Common.XmlUtils;
 
 /// <summary>
-/// The XML namespace of older files; a name-derived placeholder.
+/// The XML namespace of older files, as the prefix of an expanded name; a name-derived placeholder.
 /// </summary>
 public static class XmlNos
 {
-    public static XNamespace Xn { get; } = XNamespace.Get(nameof(Xn));
+    public const string Xn = "{" + nameof(Xn) + "}";
 
-    /// <summary>The name <paramref name="localName"/> in <see cref="Xn"/>.</summary>
-    public static XName ToXmlNamespace(this string localName) => Xn + localName;
+    /// <summary>The expanded name of <paramref name="localName"/> in <see cref="Xn"/>.</summary>
+    public static string ToXmlNamespace(this string localName) => Xn + localName;
 }
