@@ -11,3 +11,5 @@ namespace Hi.Common.Extensions { }
 namespace Hi.Common.Utils { }
 namespace Hi.Common.IONamingUtils { }
 namespace Hi.Common.NamedTagValueUtils.MatchDelegatorImpls { }
+namespace Hi.Common.Messages.MessageContainers { }
+namespace Hi.Common.Messages.MessageItemUtil { }
