@@ -1,0 +1,14 @@
+namespace Hi.Geom;
+
+/// <summary>
+/// 円柱座標の点
+/// </summary>
+public struct Polar3d
+{
+	public double R;
+	public double Angle_rad;
+	public double Z;
+
+	public Polar3d(double r, double angle_rad, double z) { R = r; Angle_rad = angle_rad; Z = z; }
+	public Polar3d(vec3d_t p) : this(Math.Sqrt(p.x * p.x + p.y * p.y), Math.Atan2(p.y, p.x), p.z) { }
+}
