@@ -4,7 +4,7 @@ using Hi.Common.FileLines;
 
 namespace Hi.MachiningSteps {
     public interface ISourceCommand : IFileLine, IFileLineIndex, IGetFileLineIndex, IGetIndexedFileLine, IGetSourceCommand {
-        [Present("NC Flag", "NC Flag", UnitUtils.PhysicsUnit.None, "G")]
+        [Present("NC Flag", "NC Flag", Hi.Geom.UnitUtils.PhysicsUnit.None, "G")]
         public string FlagsText {
             get;
         }

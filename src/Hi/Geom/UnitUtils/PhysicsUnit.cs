@@ -52,6 +52,10 @@ namespace Hi.Geom.UnitUtils
 		[StringValue("%")]
 		percent = 22,
 		[StringValue("%")]
-		ratio = 23
+		ratio = 23,
+		[StringValue("%")]
+		multiplyingCoefficientIn1And0t = 24,
+		[StringValue("%")]
+		stressIntensityFactorAdditionalMultiplyingCoefficient = 25
 	}
 }
