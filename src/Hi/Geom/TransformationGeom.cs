@@ -73,8 +73,8 @@ public partial class TransformationGeom : IStlSource, IGetStl, IMakeXmlSource, I
 	public XElement MakeXmlSource(string? baseDirectory, string? relFile, bool exhibitionOnly)
 	{
 		return new XElement(XName, [
-			new XElement(XName_Transformer, (this.Transformer as IMakeXmlSource)?.MakeXmlSource(baseDirectory, exhibitionOnly: exhibitionOnly)),
-			new XElement(XName_Geom, (this.Geom as IMakeXmlSource)?.MakeXmlSource(baseDirectory, exhibitionOnly: exhibitionOnly)) ]);
+			new XElement(XName_Transformer, (this.Transformer as IMakeXmlSource)?.MakeXmlSource(baseDirectory, null, exhibitionOnly)),
+			new XElement(XName_Geom, (this.Geom as IMakeXmlSource)?.MakeXmlSource(baseDirectory, null, exhibitionOnly)) ]);
 	}
 
 	#endregion XML 入出力
