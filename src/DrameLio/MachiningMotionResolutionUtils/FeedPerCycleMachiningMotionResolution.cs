@@ -175,7 +175,7 @@ public class FeedPerCycleMachiningMotionResolution :
 
     double linearResolution_mm = 1.0;
 
-    double rotaryResolution_rad = Geom.MathUtil.ToRad( 15.0 );
+    double rotaryResolution_rad = MathUtil.ToRad( 15.0 );
 
     double minLinearResolution_mm = 0;
 

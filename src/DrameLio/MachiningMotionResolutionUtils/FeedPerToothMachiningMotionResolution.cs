@@ -143,7 +143,7 @@ public class FeedPerToothMachiningMotionResolution :
 
     double linearResolution_mm = 1.0;
 
-    double rotaryResolution_rad = Geom.MathUtil.ToRad( 15.0 );
+    double rotaryResolution_rad = MathUtil.ToRad( 15.0 );
 
     double spindleSpeed_radds = 0.0;
 

@@ -93,7 +93,7 @@ public class FixedMachiningMotionResolution :
     /// <summary>
     /// Defaults to 15 degrees, about 0.2618 rad.
     /// </summary>
-    double rotaryResolution_rad = Geom.MathUtil.ToRad( 15.0 );
+    double rotaryResolution_rad = MathUtil.ToRad( 15.0 );
 
     /// <summary>
     /// Either element may be absent and then keeps its default; the rotary value is read as

@@ -3,7 +3,7 @@ namespace Hi.Geom;
 /// <summary>
 /// 三角形メッシュ
 /// </summary>
-public class Stl
+public class Stl : IExpandToBox3d
 {
 	public List<tri3d_t> Tris { get; }
 
@@ -20,4 +20,8 @@ public class Stl
 	}
 	/// <summary>表面積</summary>
 	public double Area => Tris.Sum(t => t.Area);
+	public void ExpandToBox3d(ref box3d_t dst)
+	{
+		foreach (var t in Tris) dst = dst.Expanded(t.p0).Expanded(t.p1).Expanded(t.p2);
+	}
 }

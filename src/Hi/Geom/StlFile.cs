@@ -38,10 +38,7 @@ public class StlFile : IStlSource, IMakeXmlSource, IExpandToBox3d, IReleaseStlCa
 		cache = null;
 		return r;
 	}
-	public void ExpandToBox3d(ref box3d_t dst)
-	{
-		foreach (var t in GetStl().Tris) dst = dst.Expanded(t.p0).Expanded(t.p1).Expanded(t.p2);
-	}
+	public void ExpandToBox3d(ref box3d_t dst) => GetStl().ExpandToBox3d(ref dst);
 
 	/// <summary>STL ファイルを読む。長さが 84 + 50 × 三角形数に合えばバイナリ、でなければ ASCII。</summary>
 	static Stl Read(string file)
