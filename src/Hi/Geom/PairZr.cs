@@ -5,8 +5,8 @@ namespace Hi.Geom;
 /// </summary>
 public class PairZr
 {
-	public double Z { get; set; }
-	public double R { get; set; }
+	public double Z { get; }
+	public double R { get; }
 
 	public PairZr(double z, double r) { Z = z; R = r; }
 

@@ -10,5 +10,4 @@ public struct Polar3d
 	public double Z;
 
 	public Polar3d(double r, double angle_rad, double z) { R = r; Angle_rad = angle_rad; Z = z; }
-	public Polar3d(vec3d_t p) : this(Math.Sqrt(p.x * p.x + p.y * p.y), Math.Atan2(p.y, p.x), p.z) { }
 }

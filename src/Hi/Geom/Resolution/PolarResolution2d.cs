@@ -8,8 +8,8 @@ namespace Hi.Geom.Resolution;
 /// </summary>
 public class PolarResolution2d : IPolarResolution2d
 {
-	public double LinearResolution_mm { get; set; }
-	public double AngleResolution_rad { get; set; }
+	public double LinearResolution_mm { get; }
+	public double AngleResolution_rad { get; }
 
 	public PolarResolution2d(double linearResolution_mm, double angleResolution_rad)
 	{
