@@ -19,7 +19,11 @@ public class CbtrPickable : IDisposable
 	public vec3d_t Rgb { get; set; }
 	public double AttachmentPriority { get; set; }
 
+	/// <summary>There is no colour table, so a colour lives only in the drawing buffers.</summary>
+	public bool IsColorTableCovered => false;
+
 	public void Highlight(bool isHighlighted) { }
+	public void ShrinkToFitNodeMap() { }
 
 	public virtual void OnMouseDown(Native.mouse_button_event_t e, DispEngine dispEngine) { }
 	public virtual void OnMouseUp(Native.mouse_button_event_t e, DispEngine dispEngine) { }
