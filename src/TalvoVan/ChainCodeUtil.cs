@@ -9,7 +9,7 @@ using TalvoVan.Topo;
 public static class ChainCodeUtil
 {
     public static Regex TokenRegex => TokenPattern;
-    private static readonly Regex TokenPattern = new(@"([A-Za-z_]\w*)|()");
+    private static readonly Regex TokenPattern = new(@"\[(?:([A-Za-z_]\w*)|())\]");
     public static string[] SplitSegments(string chainCode) => [.. (chainCode??"").Split(";")
         .Select(s => s.Trim()).Where(s => s.Length > 0)];
     public static string JoinSegments(IEnumerable<string> segments) => string.Join(";", segments);

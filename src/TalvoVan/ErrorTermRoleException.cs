@@ -36,6 +36,8 @@ namespace TalvoVan
             _roleBranchName = GetBranchName(roleBranch);
         }
 
+        internal ErrorTermRoleException(string role, Branch branch) : this(role, branch, branch, $"{role}: {GetBranchName(branch)}") { }
+
         internal static string GetBranchName(Branch branch) => branch is null ? null :
             (string.IsNullOrEmpty(branch.Name) ? branch.ToLinkString() : branch.Name);
     }

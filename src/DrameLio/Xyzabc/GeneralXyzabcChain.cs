@@ -365,8 +365,8 @@ namespace DrameLio.Xyzabc
         }
 
         public Asmb GetAsmb() => Asmb;
-        public TalvoVan.Topo.IGetAnchor GetTableBuckle() => TableBuckle;
-        public TalvoVan.Topo.IGetAnchor GetToolBuckle() => ToolBuckle;
+        public TalvoVan.Topo.IGetAnchor GetTableMount() => TableBuckle;
+        public TalvoVan.Topo.IGetAnchor GetToolMount() => ToolBuckle;
         public DynamicRotation GetTransformerA() => TransformerA;
         public DynamicRotation GetTransformerB() => TransformerB;
         public DynamicRotation GetTransformerC() => TransformerC;
@@ -391,7 +391,7 @@ namespace DrameLio.Xyzabc
         /// </summary>
         public Anchor GetAnchor() => GeneralMechanism?.GetAnchor();
         public Dictionary<Anchor, Solid> GetAnchorToSolidDictionary() => GeneralMechanism?.GetAnchorToSolidDictionary();
-        public void ExpandToBox3d(Box3d dst) => GeneralMechanism?.ExpandToBox3d(dst);
+        public void ExpandToBox3d(ref box3d_t dst) => GeneralMechanism?.ExpandToBox3d(ref dst);
         public List<IAnchoredDisplayee> GetAnchoredDisplayeeList()
         {
             // Anchors without a solid are skipped. A solid with no colour of its own gets one

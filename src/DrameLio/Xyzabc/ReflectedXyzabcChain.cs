@@ -119,14 +119,14 @@ namespace DrameLio.Xyzabc
             topoReflection = new TopoReflection(SourceChain.GetAsmb());
             // The mirrored assembly is taken from the reflection, so its anchors and transformers
             // are the ones the maps below point to.
-            asmb = TopoReflection.HostAsmbTwins.Clone;
+            asmb = TopoReflection.HostAsmbTwins.B;
 
             // The mirror's root is found by looking up the source chain's own anchor.
             rootAnchor = TopoReflection.AnchorMap[SourceChain.GetAnchor()];
 
             // 提取通用机构的加工链成员，并映射到镜像
-            chainBegin = TopoReflection.AnchorMap[SourceChain.GetTableBuckle().GetAnchor()];
-            chainEnd = TopoReflection.AnchorMap[SourceChain.GetToolBuckle().GetAnchor()];
+            chainBegin = TopoReflection.AnchorMap[SourceChain.GetTableMount().GetAnchor()];
+            chainEnd = TopoReflection.AnchorMap[SourceChain.GetToolMount().GetAnchor()];
             // Each axis is mapped through the source transformer object. A null source axis, a
             // missing map entry, or a mapped transformer of another kind leaves the mirrored axis
             // null.
@@ -180,8 +180,8 @@ namespace DrameLio.Xyzabc
         /// Source 对应的动作组
         /// </summary>
         public IDynamicRegular[] McTransformers { get; }
-        public TalvoVan.Topo.IGetAnchor GetTableBuckle() => ChainBegin;
-        public TalvoVan.Topo.IGetAnchor GetToolBuckle() => ChainEnd;
+        public TalvoVan.Topo.IGetAnchor GetTableMount() => ChainBegin;
+        public TalvoVan.Topo.IGetAnchor GetToolMount() => ChainEnd;
         public DynamicTranslation GetTransformerX() => TransformerX;
         public DynamicTranslation GetTransformerY() => TransformerY;
         public DynamicTranslation GetTransformerZ() => TransformerZ;
@@ -211,11 +211,11 @@ namespace DrameLio.Xyzabc
             // that map is filled.
             return Asmb.GetAnchoredDisplayeeList(GetAnchorToSolidDictionary());
         }
-        public void ExpandToBox3d(Box3d dst)
+        public void ExpandToBox3d(ref box3d_t dst)
         {
             // Does nothing when there is no assembly. Otherwise the box is grown from the root
             // anchor and the current display list.
-            this.GetAsmb()?.ExpandToBox3d(dst, GetAnchor(), GetAnchoredDisplayeeList().ToArray());
+            this.GetAsmb()?.ExpandToBox3d(ref dst, GetAnchor(), GetAnchoredDisplayeeList().ToArray());
         }
     }
 }

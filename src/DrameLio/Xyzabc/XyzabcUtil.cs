@@ -46,7 +46,7 @@ namespace DrameLio.Xyzabc
 				var dvr = dvrs[i];
 				if (dvr == null) continue;
 				var branch = TransformerCodec.GetDirectBranch(dvr);
-				if (branch == null || TransformerLink.LinkOf(dvr)?.NextLinkRef() != null)
+				if (branch == null || TransformerLink.LinkOf(dvr)?.NextLinkRef != null)
 				{
 					dvr.Step = mcValues[i];
 				}
@@ -149,7 +149,7 @@ namespace DrameLio.Xyzabc
 			}
 		}
 
-		public static void RequireEndAnchor(this IXyzabcMachineTool src, IGetAnchor mount, string keyword, string role)
+		public static void RequireEndAnchor(this IMachiningChain src, IGetAnchor mount, string keyword, string role)
 		{
 			if (mount?.GetAnchor() != null)
 				return;
@@ -165,7 +165,7 @@ namespace DrameLio.Xyzabc
 			throw new InvalidOperationException($"{StringTable.CachedText162()}{role}{StringTable.CachedText163()}{keyword}{StringTable.CachedText161()}{hint}");
 		}
 
-		public static void RequireEndAnchors(this IXyzabcMachineTool src)
+		public static void RequireEndAnchors(this IMachiningChain src)
 		{
 			RequireEndAnchor(src, src.GetTableMount(), StringTable.CachedText140(), StringTable.CachedText164());
 			RequireEndAnchor(src, src.GetToolMount(), StringTable.CachedText142(), StringTable.CachedText165());

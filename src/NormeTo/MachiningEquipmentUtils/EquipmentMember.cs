@@ -10,6 +10,11 @@ namespace NormeTo.MachiningEquipmentUtils
 		SpindleCapability,
 		CoolantHeatCondition,
 		MachiningChainFile,
-		SpindleCapabilityFile
+		SpindleCapabilityFile,
+		ToolMount,
+		Tool,
+		ToolCollidable,
+		WorkpieceMount,
+		WorkpieceCollidable
 	}
 }

@@ -1,9 +1,7 @@
 /*
  * Extends the dynamic transformer contract with one settable double Step.
  */
-using Hi.Collision;
 using Hi.Common;
-using Hi.Common.Utils;
 using Hi.Common.XmlUtils;
 using Hi.Geom;
 

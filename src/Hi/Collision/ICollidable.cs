@@ -1,0 +1,7 @@
+namespace Hi.Collision
+{
+	public interface ICollidable
+	{
+		ICollidee GetCollidee();
+	}
+}

@@ -1,0 +1,11 @@
+using Hi.Disp;
+
+namespace TalvoVan.Topo
+{
+	/// <summary>
+	/// Something drawn in the frame of an anchor.
+	/// </summary>
+	public interface IAnchoredDisplayee : IGetAnchor, IDisplayee
+	{
+	}
+}
