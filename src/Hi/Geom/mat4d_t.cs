@@ -74,6 +74,8 @@ public struct mat4d_t : IEquatable<mat4d_t>
 	}
 
 	public static mat4d_t Idt => new();
+	/// <summary>行 row, 列 col の要素 (列優先)</summary>
+	public readonly double At(int row, int col) => m[col * 4 + row];
 	public static mat4d_t Zero => default;
 
 	/// <summary>平行移動成分</summary>
