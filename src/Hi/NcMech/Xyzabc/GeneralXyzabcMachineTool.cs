@@ -974,7 +974,7 @@ public class GeneralXyzabcMachineTool : IXyzabcMachineTool, IMachiningChain, IMe
         var policy = PathPolicy.Current;
         string? dirPhysical = default;
         PathRefusal refusal = default;
-        if (!policy.TryResolve(configDir, filePath, default, ref dirPhysical, ref refusal))
+        if (!policy.TryResolve(configDir, filePath, default, out dirPhysical, out refusal))
         {
             return null;
         }
@@ -989,7 +989,7 @@ public class GeneralXyzabcMachineTool : IXyzabcMachineTool, IMachiningChain, IMe
                 return null;
             }
 
-            policy.TryResolve(probe, filePath, default, ref dirPhysical, ref refusal);
+            policy.TryResolve(probe, filePath, default, out dirPhysical, out refusal);
         }
 
         var anchoredRootDirectory = Path.GetDirectoryName(dirPhysical);

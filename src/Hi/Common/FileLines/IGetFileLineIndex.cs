@@ -1,0 +1,7 @@
+namespace Hi.Common.FileLines
+{
+    public interface IGetFileLineIndex
+    {
+        FileLineIndex GetFileLineIndex();
+    }
+}
