@@ -100,6 +100,9 @@ namespace TalvoVan.Topo
 
 		Anchor IGetAnchor.GetAnchor() => this;
 
+		/// <summary>
+		/// An anchor has no geometry of its own to draw.
+		/// </summary>
 		public void Display(Bind bind) { }
 
 		public override string ToString() => Name;

@@ -41,10 +41,26 @@ namespace Hi.NcMech.Solids
 			=> new(XName, new XElement(nameof(Geom), (Geom as IMakeXmlSource)?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly)),
 				Rgb is vec3d_t rgb ? new XElement(nameof(Rgb), rgb.CsvText) : null);
 
-		public void Display(Bind bind) { }
+		private Drawing drawing;
+
+		/// <summary>
+		/// Draws the faces of <see cref="Geom"/> in <see cref="Rgb"/> when it is set.
+		/// </summary>
+		public void Display(Bind bind)
+		{
+			drawing ??= Geom?.GetStl() is Stl stl ? Tri3dDispUtil.GetFaceDrawing(stl.Tris) : null;
+			if (Rgb is vec3d_t rgb) bind.PushColorByRgb(rgb);
+			drawing?.Display(bind);
+			if (Rgb.HasValue) bind.PopColor();
+		}
 
 		public void ExpandToBox3d(ref box3d_t dst) => (Geom as IExpandToBox3d)?.ExpandToBox3d(ref dst);
 
-		public void Dispose() => (Geom as IReleaseStlCache)?.ReleaseStlCache();
+		public void Dispose()
+		{
+			drawing?.Dispose();
+			drawing = null;
+			(Geom as IReleaseStlCache)?.ReleaseStlCache();
+		}
 	}
 }
