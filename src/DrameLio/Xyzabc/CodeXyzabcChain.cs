@@ -680,12 +680,12 @@ namespace DrameLio.Xyzabc
         /// <summary>
         /// 第一轴固定件，又称链条起始
         /// </summary>
-        public Anchor ChainBegin => this.GetTableMount()?.GetAnchor()!;
+        public Anchor ChainBegin => this.GetTableBuckle()?.GetAnchor()!;
 
         /// <summary>
         /// 最后一轴的固定件， 又称链条末端
         /// </summary>
-        public Anchor ChainEnd => this.GetToolMount()?.GetAnchor()!;
+        public Anchor ChainEnd => this.GetToolBuckle()?.GetAnchor()!;
 
         /// <summary>
         /// Root anchor of this Chain.
