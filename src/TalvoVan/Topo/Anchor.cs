@@ -101,9 +101,9 @@ namespace TalvoVan.Topo
 		Anchor IGetAnchor.GetAnchor() => this;
 
 		/// <summary>
-		/// An anchor has no geometry of its own to draw.
+		/// Draws the anchor frame where the model matrix stands.
 		/// </summary>
-		public void Display(Bind bind) { }
+		public void Display(Bind bind) => DispUtil.Display(this, bind, mat4d_t.Idt);
 
 		public override string ToString() => Name;
 	}
