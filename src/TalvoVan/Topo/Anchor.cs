@@ -100,7 +100,10 @@ namespace TalvoVan.Topo
 
 		Anchor IGetAnchor.GetAnchor() => this;
 
-		public void Display(Bind bind) { }
+		/// <summary>
+		/// Draws the anchor frame where the model matrix stands.
+		/// </summary>
+		public void Display(Bind bind) => DispUtil.Display(this, bind, mat4d_t.Idt);
 
 		public override string ToString() => Name;
 	}
