@@ -7,5 +7,7 @@ namespace Hi.NcParsers.Dependencys
 		void InitNcDependencyHost(INcDependencyListHost host);
 
 		INcDependency GetNcDependency();
+
+		INcDependency INcDependency.OnSuppressed() => GetNcDependency();
 	}
 }
