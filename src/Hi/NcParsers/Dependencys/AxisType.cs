@@ -12,6 +12,9 @@ namespace Hi.NcParsers.Dependencys
         Rotary = 1,
 
         /// <summary>主轴（r/min）</summary>
-        Spindle = 2
+        Spindle = 2,
+
+        /// <summary>模数旋转轴（度，按整圈循环）</summary>
+        ModularRotary = 3
     }
 }

@@ -1,27 +1,3 @@
-using Hi.Geom;
-using Hi.Collision;
-using Hi.Collision.VoxelUtils;
-using Hi.Common.Utils;
-using Hi.Common;
-using Hi.Common.XmlUtils;
-using Hi.NcCompensation.ToolOffsetUtils;
-using Hi.NcMech;
-using Hi.NcMech.Machinings;
-using Hi.NcMech.Machines;
-using Hi.NcMech.Ncs;
-using Hi.NcMech.Tools;
-using Hi.NcMech.Workpieces;
-using Hi.NcParsers.Dependencys.Simulators;
-using Hi.NcParsers.EvaluationSyntaxs.Evaluation;
-using Hi.NcParsers.Programs;
-using Hi.NcParsers.Syntaxs;
-using Hi.NcTypes.Geometries;
-using TalvoVan.Kinematics.Io;
-using NormeTo.MachiningEquipmentUtils;
-using Hi.NcMech.Topo;
-using Hi.NcMech.Fixtures;
-using Hi.NcParsers.Initializers;
-using System.Text.Json.Nodes;
 
 namespace Hi.NcParsers.Dependencys
 {

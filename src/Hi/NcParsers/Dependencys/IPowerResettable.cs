@@ -1,7 +1,6 @@
 using Hi.Geom;
 using Hi.Common;
 using Hi.Common.XmlUtils;
-using Hi.NcParsers.Programs;
 using Hi.NcParsers.Syntaxs;
 
 namespace Hi.NcParsers.Dependencys

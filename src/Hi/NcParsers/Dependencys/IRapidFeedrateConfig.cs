@@ -1,7 +1,5 @@
-using Hi.Collision;
 using Hi.Common;
 using Hi.Common.XmlUtils;
-using Hi.NcMech.Kinematics.Io;
 
 namespace Hi.NcParsers.Dependencys
 {

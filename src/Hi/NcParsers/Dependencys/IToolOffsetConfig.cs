@@ -2,11 +2,6 @@
  * Tool offset lookup keyed by a single offset number, with values in millimetres. Height and
  * radius each come as a plain getter and a Try form that reports presence through its bool return.
  */
-using Hi.Collision;
-using Hi.Common;
-using Hi.Common.XmlUtils;
-using Hi.NcParsers.Dependencys.Simulators;
-using Hi.NcTypes.FeedSpeedCalculations;
 
 namespace Hi.NcParsers.Dependencys
 {

@@ -4,20 +4,10 @@
 using Hi.CutterLocations;
 using Hi.Geom;
 using Hi.Collision;
-using Hi.Collision.VoxelUtils;
 using Hi.Common.Collections;
-using Hi.Common.Utils;
 using Hi.Common;
 using Hi.Common.XmlUtils;
-using Hi.NcCompensation.ToolOffsetUtils;
-using Hi.NcMech;
-using Hi.NcMech.Ncs;
-using Hi.NcMech.Tools;
 using Hi.NcParsers.Syntaxs;
-using Hi.NcTypes.FeedSpeedCalculations;
-using Hi.NcTypes.MachineCodes;
-using Hi.NcTypes.MiscCodes;
-using Hi.NcTypes.Moves;
 using System.Collections.Generic;
 
 namespace Hi.NcParsers.EvaluationSyntaxs.Evaluation
