@@ -2,10 +2,12 @@
 """Rewrites src/Pending.props: builds src/Hi.csproj and leaves out, one round after
 another, every first-commit file that the compiler reports an error in, until the
 rest builds. Run from the project root: python3 tools/pending.py [--keep]
---keep starts from the present list instead of from an empty one."""
+--keep starts from the present list instead of from an empty one. The files named in
+tools/keep-out.txt (other copies of a class built elsewhere) are always left out."""
 import os, re, subprocess, sys
 
 PROPS = "src/Pending.props"
+KEEP_OUT = "tools/keep-out.txt"
 FIRST = "97c12d21e922bd8ff6461bcf1e4a89c506d67f41"
 ERR = re.compile(r"^(.*?)\((\d+),(\d+)\): error (\w+):")
 
@@ -20,6 +22,12 @@ def write(files):
 
 def read():
     return set(re.findall(r'<Compile Remove="([^"]+)"', open(PROPS).read())) if os.path.exists(PROPS) else set()
+
+
+def keep_out():
+    if not os.path.exists(KEEP_OUT):
+        return set()
+    return {l.split("#")[0].strip() for l in open(KEEP_OUT)} - {""}
 
 
 def first_commit_files():
@@ -43,7 +51,7 @@ def build():
 
 def main():
     tracked = first_commit_files()
-    pending = read() if "--keep" in sys.argv else set()
+    pending = (read() if "--keep" in sys.argv else set()) | keep_out()
     rnd = 0
     while True:
         write(pending)

@@ -70,6 +70,8 @@ public class Sentence : IGetSentence
     /// <summary>
     /// Lines are joined with the platform newline.
     /// </summary>
+    public static string ConcatenateSentence(System.Collections.Generic.IEnumerable<Hi.Common.FileLines.IIndexedFileLine> lines) => JoinLines(lines);
+
     internal static string JoinLines(System.Collections.Generic.IEnumerable<Hi.Common.FileLines.IIndexedFileLine> lines) =>
         string.Join(System.Environment.NewLine, lines.Select(l => ((Hi.Common.FileLines.IFileLine)l).Line));
 

@@ -184,6 +184,30 @@ public static class SoftNcUtil {
 	/// </summary>
 	public static string RegexFlagPrefix => "(?<=^|\\s)";
 
+	/// <summary>Ends a flag that may be glued to the next word (G90G54) but not run into a number (G1 in G10).</summary>
+	public static string RegexFlagGluedFollower => "(?![0-9.])";
+
+	/// <summary>Ends a flag that must stand alone: whitespace or the end of the text follows.</summary>
+	public static string RegexFlagUnglued => "(?=\\s|$)";
+
+	// Heidenhain keys and tokens (placeholders naming themselves; the unparsed-text key is the block's).
+	public static string UnparsedTextPath => StringTable.CachedText307();
+	public const string TOrXXX_XTEMPLATE = nameof(TOrXXX_XTEMPLATE);
+	public const string SPath_n = nameof(SPath_n);
+	public const string OPath_ps = nameof(OPath_ps);
+	public const string TPath_l = nameof(TPath_l);
+	public const string TPath_r = nameof(TPath_r);
+	/// <summary>Variable prefix of the TOOL DEF values: the Heidenhain Q prefix.</summary>
+	public static string TPath_DL => StringTable.CachedText332();
+	public const string FlagShort7 = nameof(FlagShort7);
+	public static readonly Regex RegexCyclDef7 = new(Regex.Escape(nameof(RegexCyclDef7)), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+	/// <summary>The datum-number word followed by its number (group 1).</summary>
+	public const string ShortOptN = nameof(ShortOptN) + "\\s*(\\d+)";
+	public const string Datum = nameof(Datum);
+	public const string G247X1 = nameof(G247X1);
+	public const string G247Y1 = nameof(G247Y1);
+	public const string G247Z1 = nameof(G247Z1);
+
 	/// <summary>
 	/// Tries to find and remove the first regex flag match in text.
 	/// If found, removes the match and returns true; otherwise returns false with no modification.

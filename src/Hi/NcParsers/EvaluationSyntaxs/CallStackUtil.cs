@@ -9,6 +9,15 @@ namespace Hi.NcParsers.EvaluationSyntaxs;
 /// </summary>
 public static class CallStackUtil
 {
+    /// <summary>Key of the scope object that holds the call stack.</summary>
+    public static string CallStackKey => StringTable.ScopeKey();
+
+    /// <summary>Key of the frame array inside the scope object.</summary>
+    public static string FramesKey => StringTable.CallStackKey();
+
+    /// <summary>Program token of the entry (main) program.</summary>
+    public const string EntryProgram = nameof(EntryProgram);
+
     /// <summary>
     /// 建立新的呼叫堆疊——以 <paramref name="hostJson"/> 既有堆疊的深拷貝為基礎，
     /// 將 <paramref name="callerFilePath"/>（建立方檔名）append 至尾端。

@@ -3,6 +3,8 @@ namespace Hi.NcParsers.EvaluationSyntaxs
 	public enum LabelScanDirection
 	{
 		ForwardFromAnchor,
-		BackwardNearestToAnchor
+		BackwardNearestToAnchor,
+		Forward = ForwardFromAnchor,
+		BackwardToAnchor = BackwardNearestToAnchor
 	}
 }

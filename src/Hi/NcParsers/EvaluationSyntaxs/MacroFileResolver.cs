@@ -26,6 +26,9 @@ namespace Hi.NcParsers.EvaluationSyntaxs
             StringTable.Gp(),
         ];
 
+        /// <summary>檔名模式的列表文字（訊息用）。</summary>
+        public static string Extension => string.Join(", ", FilenamePatterns);
+
         /// <summary>
         /// 依檔號以 <see cref="FilenamePatterns"/> 定位檔案；找不到時回傳 null。
         /// </summary>

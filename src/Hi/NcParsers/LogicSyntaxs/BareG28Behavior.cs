@@ -6,6 +6,9 @@ namespace Hi.NcParsers.LogicSyntaxs
         /// <summary>Direction-model behavior: all bare-capable axes are at home.</summary>
         All,
         /// <summary>First unknown axis receives its configured home position; use G28 to restart detection.</summary>
-        FirstUnknownAxisHome
+        FirstUnknownAxisHome,
+        /// <summary>A bare G28 raises an alarm.</summary>
+        Alarm,
+        AllAxesHome = All
     }
 }

@@ -25,6 +25,19 @@ namespace Hi.NcParsers.LogicSyntaxs
         /// </summary>
         public const string NotAModuloAxisDiagId = "CodedPosition--NotAModuloAxis";
 
+        // Axis position types: the indexing (coded) ones are the override codes, the plain ones the
+        // overrides a coded position resolves to; incremental is the incremental mark.
+        public static string Incremental => NcCycleKeywords.I;
+        public static string Absolute => StringTable.ResolvedOverrideDefault();
+        public static string ShortestPath => StringTable.ResolvedOverrideReverse();
+        public static string AbsolutePositive => StringTable.ResolvedOverrideForward();
+        public static string AbsoluteNegative => StringTable.ResolvedOverrideBackward();
+        public static string IndexingAbsolute => StringTable.OverrideCodeX();
+        public static string IndexingIncremental => StringTable.OverrideCodeA();
+        public static string IndexingShortestPath => StringTable.OverrideCodeB();
+        public static string IndexingAbsolutePositive => StringTable.OverrideCodeC();
+        public const string Unspecified = nameof(Unspecified);
+
         /// <summary>
         /// 判断给定覆盖值是否为编码位置覆盖值。普通覆盖值返回 false。
         /// </summary>

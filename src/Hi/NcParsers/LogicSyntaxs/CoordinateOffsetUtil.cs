@@ -16,6 +16,11 @@ namespace Hi.NcParsers.LogicSyntaxs
     {
         public const string TransformSource
            = "CoordinateOffset";
+        // Keys of the section WriteSection writes.
+        public static string IdKey => StringTable.Fx();
+        public static string XKey => StringTable.FY();
+        public static string YKey => StringTable.Fy();
+        public static string ZKey => StringTable.FZ();
         public static void WriteSection(
             JsonObject json,
             string coordId,

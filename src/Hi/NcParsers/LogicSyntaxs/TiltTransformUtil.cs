@@ -13,13 +13,23 @@ namespace Hi.NcParsers.LogicSyntaxs
     {
         public const string TransformSource = "TiltTransform";
 
+        /// <summary>CYCLE800 reset: the same mode as the tilt cancel code.</summary>
+        public const string Reset = GCode.G69;
+        /// <summary>Heidenhain tilt switched off (PLANE RESET).</summary>
+        public static string ModeNone => App.Localization.StringTable.TiltModeOffText();
+        // CYCLE800 parameter keys of the tilt section.
+        public const string Mode = nameof(Mode), Setting = nameof(Setting), RotaryMode = nameof(RotaryMode), ReturnMode = nameof(ReturnMode);
+        public const string OffsetX = nameof(OffsetX), OffsetY = nameof(OffsetY), OffsetZ = nameof(OffsetZ);
+        public const string TiltX = nameof(TiltX), TiltY = nameof(TiltY), TiltZ = nameof(TiltZ);
+        public const string ZeroX = nameof(ZeroX), ZeroY = nameof(ZeroY), ZeroZ = nameof(ZeroZ);
+
         private static readonly string TransformKey = AccumulatedState.TiltTransformSyntax;
         private static readonly string[] PlainModes = { GCode.G00, GCode.G01, GCode.G02, GCode.G03, GCode.G05, GCode.G05_2 };
 
         public static bool IsPlainGeometryFrame(string mode) => mode != null && Array.IndexOf(PlainModes, mode) >= 0;
 
         /// <summary>틸트 모드 섹션을 기록한다. additionalParams 항목은 복제되어 함께 기록된다.</summary>
-        public static void WriteSection(JsonObject json, string mode, JsonObject additionalParams = null)
+        public static void WriteSection(this JsonObject json, string mode, JsonObject additionalParams = null)
         {
             var section = new JsonObject { [AccumulatedState.SyntaxMode] = mode };
             if (additionalParams != null)
@@ -33,7 +43,7 @@ namespace Hi.NcParsers.LogicSyntaxs
         }
 
         /// <summary>틸트 행렬로 회전 변환을 추가하거나 교체한다.</summary>
-        public static void ComposeRotation(JsonObject json, Geom.mat4d_t tiltMat)
+        public static void ComposeRotation(this JsonObject json, Geom.mat4d_t tiltMat)
         {
             TransformationUtil.AddOrReplaceTransform(json, TransformKey, AccuToolJsonUtil.TransformRotation, tiltMat);
         }

@@ -7,6 +7,12 @@ namespace Hi.NcParsers.Syntaxs
 {
     public class GenericSyntaxKit
     {
+        // Bundle names, the same as in the other brands' syntax lists.
+        public static string VariableAccessingBundleKey => StringTable.CachedText343();
+        public static string LogicKitBundleKey => StringTable.CachedText344();
+        public static string PostLogicBundleKey => StringTable.CachedText350();
+        public static string InspectionBundleKey => StringTable.CachedText352();
+
         public List<string> DwellCodes { get; set; } = [.. IsoKeywords.DwellCodes];
         public List<string> DwellParamPrefixes { get; set; } = [StringTable.CachedText152(), StringTable.CachedText334(), StringTable.CachedText151()];
         public List<string> DwellMillisecondsPrefixes { get; set; } = [StringTable.CachedText316()];

@@ -164,6 +164,9 @@ namespace Hi.NcParsers.Syntaxs
     /// </summary>
     public static class NcSyntaxUtil
     {
+        /// <summary>Variable prefix that a Heidenhain word value may name (X+Q5): the Q prefix.</summary>
+        public static string CrossTagValueSeperateRegex => StringTable.CachedText332();
+
         /// <summary>
         /// 繰り返しワード用のキー。
         /// </summary>

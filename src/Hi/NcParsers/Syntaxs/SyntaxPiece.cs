@@ -7,7 +7,7 @@ using App.Motion;
 
 namespace Hi.NcParsers.Syntaxs;
 
-public class SyntaxPiece : ISentenceCarrier, IGetSentence, ISentenceIndexed {
+public partial class SyntaxPiece : ISentenceCarrier, IGetSentence, ISentenceIndexed {
     private Sentence _sentence;
 
 

@@ -15,6 +15,13 @@ public static class TransformationUtil
     /// </summary>
     public const string SourceKey = "Source";
 
+    /// <summary>Source of the tilt rotation entry (the one TiltTransformUtil composes).</summary>
+    public const string Transform = Hi.NcParsers.LogicSyntaxs.AccumulatedState.TiltTransformSyntax;
+
+    // Keys of the tool-axis alignment request that a tilt cycle hands to the motion logic.
+    public const string ApplyArguments = nameof(ApplyArguments), ApplyMethod = nameof(ApplyMethod), Drago = nameof(Drago);
+    public const string PrevP1K = nameof(PrevP1K), PrevP2K = nameof(PrevP2K), PrevP3K = nameof(PrevP3K);
+
     /// <summary>
     /// Chain 条目标识键：4D 矩阵。
     /// </summary>

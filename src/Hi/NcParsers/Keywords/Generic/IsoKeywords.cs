@@ -13,6 +13,18 @@ namespace Hi.NcParsers.Keywords.Generic;
 
 public static class IsoKeywords
 {
+    // Brand names (the preset names) and DwellWordConfig XML tags and messages.
+    public const string BrandNameFanuc = Hi.CncBrands.OSpecific.Fanuc;
+    public const string BrandNameSyntec = Hi.CncBrands.OSpecific.Syntec;
+    public const string BrandNameMazak = Hi.CncBrands.OSpecific.Mazak;
+    public const string DwellWordConfigXmlTag = nameof(DwellWordConfigXmlTag);
+    public const string DwellWordConfigG04XmlTag = nameof(DwellWordConfigG04XmlTag);
+    public const string DwellWordConfigCycleXmlTag = nameof(DwellWordConfigCycleXmlTag);
+    public const string DwellWordConfigAlarmXmlTag = nameof(DwellWordConfigAlarmXmlTag);
+    public const string DwellWordConfigAlarmFanucMessage = nameof(DwellWordConfigAlarmFanucMessage);
+    public const string DwellWordConfigAlarmMazakMessage = nameof(DwellWordConfigAlarmMazakMessage);
+    public const string DwellDecimalPointRefusedDefault = nameof(DwellDecimalPointRefusedDefault);
+
     // MotionGroup: G00/G01/G02/G03/G28
     public const string G00 = "G00";
     public const string G01 = "G01";
