@@ -213,6 +213,10 @@ public partial class SoftNcRunner : INcRunner, IMakeXmlSource
         if (PipelineNcDependencyList?.OfType<CncBrandDependency>().Any() == true) return DefaultApiVersion;
         return null;
     }
+    private static bool HasVersion(ProjectApiVersion version) => version.Version is not null;
+    private static bool IsToolOffsetElement(XElement element) => element.Name.LocalName == EvaluationSyntaxs.Fanuc.FanucToolOffsetVariableLookup.XName;
+    /// <summary>An empty runner with the default semantics; the caller sets the other lists.</summary>
+    public SoftNcRunner() { }
     /// <summary>
     /// A <see cref="ProjectApiVersion"/> in '<param name="res"/>' takes precedence over the API version attribute of
     /// the source element, so the individual element need not have the attribute.
@@ -243,7 +247,7 @@ public partial class SoftNcRunner : INcRunner, IMakeXmlSource
                 src.Element(MeasuringIntentXName)!.Elements(), baseDirectory, progress);
         ApplyVersionCompatibility(ResolveApiVersion(src, res));
         EnsureSystemDependencies();
-        GeneralCsvRunner.AddData(NcSemanticList);
+        GeneralCsvRunner.ReorderActDataSemantic(NcSemanticList);
     }
 
     private XElement ExpandTapeBoundaries(XElement src)

@@ -308,6 +308,64 @@ public partial class SoftNcRunner : INcRunner, IMakeXmlSource
 
     private static readonly ProjectApiVersion DefaultApiVersion = new(new Version(0, 0));
 
+    /// <summary>
+    /// Brings a configuration written by an older API version up to the present presets. Each step only adds
+    /// what is missing, so a present configuration stays as it is. Nothing is done without a version (no brand)
+    /// or when the version is not older than <see cref="ApiVersion"/>.
+    /// </summary>
+    private void ApplyVersionCompatibility(ProjectApiVersion? version)
+    {
+        if (version is null || ApiVersion is { } current && version.Version >= current)
+            return;
+        var brand = PipelineNcDependencyList?.OfType<CncBrandDependency>().FirstOrDefault()?.Brand;
+        var isIso = brand is Hi.CncBrands.OSpecific.Fanuc or Hi.CncBrands.OSpecific.Syntec or Hi.CncBrands.OSpecific.Mazak;
+        var syntaxes = (NcSyntaxList ?? []).SelectMany(IEnumerable<INcSyntax> (s) => s is BundleSyntax bundle ? bundle.SyntaxList : [s]).ToList();
+        ModalCarryState carry = default;
+        ParamGatedState gated = default;
+        foreach (var syntax in syntaxes)
+        {
+            switch (syntax)
+            {
+                case ModalCarrySyntax carrySyntax: MarkCarryTracked(carrySyntax, ref carry); break;
+                case UnitModeSyntax unitMode: RegisterUnitCodes(unitMode); break;
+                case VariableEvaluatorSyntax evaluator when isIso: EnsureSystemControlLookup(evaluator); break;
+                case ParameterizedFlagSyntax dwell when HasCodePrefixMatch(dwell):
+                    MoveIntParamToMilliseconds(dwell);
+                    MoveFloatParamToMilliseconds(dwell);
+                    MergeFlagSyntax(dwell, brand == Hi.CncBrands.OSpecific.Siemens);
+                    break;
+                case ParameterizedFlagSyntax flag when !gated.IsPending && HasCodePrefixIgnoreCase(flag)
+                    && !HasCodePrefix(flag, StringTable.CachedText317()):
+                    EnsureParamGatedAlias(flag, ref gated);
+                    break;
+            }
+        }
+        if (isIso && !ContainsSyntax<FanucSystemControlVariableSyntax>())
+            AddSyntaxBefore(typeof(FanucWhileDoSyntax), new FanucSystemControlVariableSyntax());
+        if (carry.IsEnabled && !ContainsSyntax<ProgramXyzBackfillSyntax>())
+            AddSyntaxAfter(typeof(UnconsumedCheckSyntax), new ProgramXyzBackfillSyntax());
+        if (syntaxes.Any(s => IsModalMacroInPhase(s, FanucModalMacroSyntax.SyntaxPhase.Setup))
+            && !syntaxes.Any(s => IsModalMacroInPhase(s, FanucModalMacroSyntax.SyntaxPhase.Expansion)))
+            AddSyntaxAfter(typeof(RadiusCompensationSyntax), FanucModalMacroSyntax.Expansion);
+    }
+
+    /// <summary>Whether a modal carry keeps the machine coordinates.</summary>
+    private struct ModalCarryState { public bool IsEnabled; }
+
+    /// <summary>Whether a flag syntax already took the gated alias.</summary>
+    private struct ParamGatedState { public bool IsPending; }
+
+    /// <summary>Delegates shared by every runner: the XML generator and the gated-alias key test.</summary>
+    private sealed class DelegateCache
+    {
+        public static readonly DelegateCache Shared = new();
+        public SoftNcRunner CreateRunner(System.Xml.Linq.XElement src, string baseDirectory, string relFile,
+            IProgress<Hi.Common.Messages.IMessage> progress,
+            object[] res) => new(src, baseDirectory, relFile, progress, res);
+        public bool EqualsConfiguredKey(string key)
+            => string.Equals(key, StringTable.CachedText317(), StringComparison.OrdinalIgnoreCase);
+    }
+
     private static void MarkCarryTracked(ModalCarrySyntax syntax, ref ModalCarryState state)
     {
         if (!syntax.TrackedKeys.Contains(StringTable.EN()))

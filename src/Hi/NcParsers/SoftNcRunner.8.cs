@@ -24,6 +24,11 @@ namespace Hi.NcParsers;
 public partial class SoftNcRunner : INcRunner, IMakeXmlSource
 {
   /// <inheritdoc/>
+  public IEnumerable<SourcedActEntry> RunNcLines(string relFilePath, IEnumerable<string> lines, MachiningSession machiningSession,
+    StepDiagnosticProgress stepDiagnosticProgress, NcDiagnosticProgress ncDiagnosticProgress, CancellationToken cancellationToken)
+    => RunSoftNcs(relFilePath, lines, machiningSession, ncDiagnosticProgress, cancellationToken);
+
+  /// <inheritdoc/>
   public IEnumerable<SourcedActEntry> RunSoftNcs(
     string ncFileText,
     IEnumerable<string> ncFileTextLines,
@@ -92,7 +97,7 @@ public partial class SoftNcRunner : INcRunner, IMakeXmlSource
       if (syntaxPieceLayers[^1].Last is not null)
       {
         var resumeSentenceIndexCounterDependency = dependencyList?.OfType<SentenceIndexCounterDependency>().FirstOrDefault();
-        var resumePiece = ResumePiece(
+        var resumePiece = BuildLastPreludeSyntaxPiece(
           resume,
           syntaxPieceLayers,
           resumeSentenceIndexCounterDependency != null ? resumeSentenceIndexCounterDependency.Allocate() : syntaxPieceLayers[0].Count,
@@ -123,7 +128,7 @@ public partial class SoftNcRunner : INcRunner, IMakeXmlSource
         var initSentenceIndex = sentenceIndexCounterDependency != null
           ? sentenceIndexCounterDependency.Allocate()
           : sentenceIndex++;
-        initializationSentence = BuildInitialPiece(
+        initializationSentence = GetExecutableStep(
           nrss.EffectiveNcInitializationList,
           ncDiagnosticProgressT,
           initSentenceIndex,
@@ -132,8 +137,8 @@ public partial class SoftNcRunner : INcRunner, IMakeXmlSource
         {
           if (resume.ResetPending && resume.McByAxis is not null)
           {
-            RestoreTurnAxes(initializationSentence.JsonObject, resume, dependencyList);
-            WriteAxisAngles(initializationSentence.JsonObject, resume.McByAxis);
+            SettleWordTurnsToFacts(initializationSentence.JsonObject, resume, dependencyList);
+            WriteMachineState(initializationSentence.JsonObject, resume.McByAxis);
           }
           machiningSession.NoteResumeConsumed();
         }

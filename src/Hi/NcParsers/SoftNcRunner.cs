@@ -129,65 +129,9 @@ public partial class SoftNcRunner : INcRunner, IMakeXmlSource
 
 	/// <summary>XML 中版本号特性的名称。</summary>
 	public const string ApiVersionAttributeName = nameof(ApiVersion);
-	private static Version ApiVersion;
+	private static Version? apiVersion;
 
 	private const string ProgramBoundarySyntaxName = "ProgramBoundarySyntax";
-
-	private IEnumerable<IndexedFileLine> Filter(string path,
-		IEnumerable<string> lines, int baseLineNumber, NcDiagnosticProgress progress)
-	{
-		foreach (var line in lines)
-		{
-			baseLineNumber++;
-			var trimmedLine = line.Trim();
-			if (trimmedLine.Length == 0)
-			{
-				continue;
-			}
-
-			yield return new IndexedFileLine(path, baseLineNumber, trimmedLine);
-			progress.ReportReadingSourceLineStep();
-		}
-	}
-
-
-	internal static IEnumerable<SyntaxPiece> SegmentSyntaxPieces(ISegmenter segmenter,
-		List<INcDependency> ncDependencyList, IEnumerable<IndexedFileLine> indexedFileLines, int lineNumber,
-		NcDiagnosticProgress progress, CancellationToken ct = default)
-	{
-		var @return = segmenter.SegmentText(indexedFileLines);
-		foreach (var syntax in @return)
-		{
-			yield return syntax;
-			lineNumber++;
-			progress.ReportBeginingProcessLineStep();
-			ct.ThrowIfCancellationRequested();
-		}
-	}
-
-	private IEnumerable<SyntaxPiece> ProcessTextSyntax(INcSyntax item,
-		LazyLinkedListNode<SyntaxPiece> currentNode, NcDiagnosticProgress progress
-		, List<INcDependency> ncDependencyList, CancellationToken ct)
-	{
-		IEnumerable<SyntaxPiece> @return = item.Operate(currentNode);
-		foreach (var syntax in @return)
-		{
-			yield return syntax;
-			currentNode = currentNode.List.AddLast(syntax);
-			if (progress != null)
-			{
-				if (syntax.JsonObject["type"].GetValue<string>() == "ProgramBoundarySyntax"
-				    &&
-				    syntax.JsonObject["status"].GetValue<string>() == "ProgramBegin"
-				   )
-				{
-					progress.ReportEndingProcessingLineStep();
-				}
-			}
-
-			ct.ThrowIfCancellationRequested();
-		}
-	}
 
 	private static SyntaxPiece GetExecutableStep(List<INcInitializer> ncInitializationList
 		, NcDiagnosticProgress progress, int lineNumber, List<INcDependency> ncDependencyList)
@@ -201,7 +145,7 @@ public partial class SoftNcRunner : INcRunner, IMakeXmlSource
 			}
 		}
 
-		return new SyntaxPiece(SQ, jsonObject, lineNumber);
+		return new SyntaxPiece(EmptySentence, jsonObject, lineNumber);
 	}
 
 	private static SyntaxPiece BuildLastPreludeSyntaxPiece(ResumeRequest resumeFrom,
@@ -380,7 +324,7 @@ public partial class SoftNcRunner : INcRunner, IMakeXmlSource
 			}
 		}
 
-		return new SyntaxPiece(SQ, startJson, lineNumber);
+		return new SyntaxPiece(EmptySentence, startJson, lineNumber);
 	}
 
 	/// <summary>
