@@ -7,7 +7,6 @@ using Hi.Geom;
 using Hi.Geom.Resolution;
 using Hi.Milling.Cutters.Resources;
 using Hi.Milling.FluteContours;
-using Hi.Milling.FluteContours.ToolpathProfiles.ShaperProfiles;
 using Hi.Milling.FluteContours.WcsFluteContours;
 using System;
 using System.Collections.Generic;

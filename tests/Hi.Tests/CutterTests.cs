@@ -1,0 +1,76 @@
+using Hi.Geom;
+using Hi.Milling.Apts;
+using Hi.Milling.Cutters;
+using Hi.Milling.FluteContours;
+using Xunit;
+
+namespace Hi.Tests;
+
+public class CutterTests
+{
+    static MillingCutter Cutter(double d, double rc, double fluteHeight) => new()
+    {
+        ShaperProfile = new AptProfile
+        {
+            Apt = new GeneralApt(d, rc, d / 2 - rc, GeneralApt.SelfAgreeingRz_mm(d / 2 - rc, rc, 0), 0, 0, fluteHeight),
+        },
+    };
+
+    [Theory]
+    [InlineData(0, 1, 5)]               // flat: full radius from the tip
+    [InlineData(5, 1, 3)]               // ball: sqrt(25 - 16)
+    [InlineData(2, 1, 4.7320508)]       // bull-nose: 3 + sqrt(4 - 1)
+    [InlineData(2, 10, 5)]
+    public void AptSilhouetteRadiusAtHeight(double rc, double z, double r)
+    {
+        var cutter = Cutter(10, rc, 20);
+        var zrs = cutter.ShaperProfile.GetZrList();
+        Assert.False(((AptProfile)cutter.ShaperProfile).RefusesGeometry);
+        Assert.Equal(0, zrs[0].Z, 9);
+        Assert.True(Math.Abs(r - PairZrUtil.GetMaxRByZ(zrs, z)) < 0.01);
+        Assert.Equal(10, cutter.EffectiveCuttingDiameter_mm, 9);
+        Assert.Equal(20, zrs[^1].Z, 9);
+    }
+
+    [Fact]
+    public void SelfAgreeingAptOfATaperedCutter()
+    {
+        double rr = 3, rc = 2, a = MathUtil.ToRad(10), b = MathUtil.ToRad(5);
+        var apt = new GeneralApt(GeneralApt.SelfAgreeingDiameter_mm(rr, rc, a, b), rc, rr, GeneralApt.SelfAgreeingRz_mm(rr, rc, a), a, b, 20);
+        Assert.False(apt.RefusesGeometry);
+        var zrs = apt.GetZrList();
+        // The bottom line leaves the tip at alpha and the side leans out by beta.
+        Assert.Equal(Math.Tan(a), (zrs[1].Z - zrs[0].Z) / (zrs[1].R - zrs[0].R), 6);
+        Assert.Equal(Math.Tan(b), (zrs[^1].R - zrs[^2].R) / (zrs[^1].Z - zrs[^2].Z), 6);
+        apt.Diameter_mm += 0.1;
+        Assert.True(apt.RefusesGeometry);
+    }
+
+    [Fact]
+    public void FluteContoursFollowTheProfileWithTheHelix()
+    {
+        var cutter = Cutter(10, 0, 20);
+        var flutes = cutter.Fluting.GetFluteContourList();
+        Assert.Equal(2, flutes.Count);
+        var side = flutes[1].ShiftedSideContour.GetSpanContourPosList();
+        var bottom = flutes[1].ShiftedBottomContour.GetSpanContourPosList();
+        // Bottom edge: a radial line on the end face from the axis to the rim.
+        Assert.All(bottom, p => Assert.Equal(0, p.Polar.Z, 12));
+        Assert.Equal(5, bottom[^1].Polar.R, 12);
+        // Side edge: a helix of 30 deg on radius 5, the second flute half a turn ahead.
+        Assert.Equal(20, side[^1].Polar.Z, 9);
+        Assert.Equal(Math.PI - 20 * Math.Tan(MathUtil.ToRad(30)) / 5, side[^1].Polar.Angle_rad, 9);
+        Assert.Equal(MathUtil.ToRad(8), cutter.GetMeanSpanAngle(), 12);
+    }
+
+    [Fact]
+    public void BeamComplianceOfACylinderIsTheCantilever()
+    {
+        var cutter = Cutter(10, 0, 20);
+        cutter.InnerBeamProfile = new ConstRatioProfile(1);
+        cutter.ExposedHeight_mm = 30;
+        double e = cutter.BeamMaterial.ElasticModulus_GPa, i = Math.PI * Math.Pow(5, 4) / 4;
+        // Tip deflection per unit tip load of a clamped round beam: L^3 / (3 E I), um/N with E in GPa and mm.
+        Assert.Equal(Math.Pow(30, 3) / (3 * e * i), cutter.GetBeamCompliance().TipBendingPara_umdN, 9);
+    }
+}
