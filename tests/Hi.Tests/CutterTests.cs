@@ -73,4 +73,23 @@ public class CutterTests
         // Tip deflection per unit tip load of a clamped round beam: L^3 / (3 E I), um/N with E in GPa and mm.
         Assert.Equal(Math.Pow(30, 3) / (3 * e * i), cutter.GetBeamCompliance().TipBendingPara_umdN, 9);
     }
+
+    [Fact]
+    public void SweptCylinderCoversTheStrokeBetweenThePoses()
+    {
+        var sweptable = new Sweptable(new Cylindroid([new(0, 5), new(20, 5)]).GetStl(), 0.01);
+        var tris = sweptable.Sweep(new mat4d_t(new vec3d_t(0, 0, 0)), new mat4d_t(new vec3d_t(30, 0, 0)));
+        var box = new box3d_t(tris.SelectMany(t => new[] { t.p0, t.p1, t.p2 }).Select(p => (IExpandToBox3d)p));
+        Assert.Equal(-5, box.Min.x, 9);
+        Assert.Equal(35, box.Max.x, 9);
+        Assert.Equal(20, box.Max.z, 9);
+        // The top face between the two end caps is covered by the strips of the rim.
+        static bool Covers(tri3d_t t, double x, double y)
+        {
+            double Cross(vec3d_t a, vec3d_t b) => (b.x - a.x) * (y - a.y) - (b.y - a.y) * (x - a.x);
+            double c0 = Cross(t.p0, t.p1), c1 = Cross(t.p1, t.p2), c2 = Cross(t.p2, t.p0);
+            return (c0 >= 0 && c1 >= 0 && c2 >= 0) || (c0 <= 0 && c1 <= 0 && c2 <= 0);
+        }
+        Assert.Contains(tris, t => t.p0.z == 20 && t.p1.z == 20 && t.p2.z == 20 && t.DoubleAreaNormal.Length > 0 && Covers(t, 15, 0));
+    }
 }
