@@ -587,7 +587,7 @@ public class MillingForceBrief : IWriteBin
 		{
 			return null;
 		}
-		return MillingForceUtil.A(millingTool, physicsPack, cuttingForceHeightFromToolTip_mm).GetMulEach(maxForceToToolOnTr_N);
+		return MillingForceUtil.GetCutterBeamCompliance_mm_per_N(millingTool, physicsPack, cuttingForceHeightFromToolTip_mm).GetMulEach(maxForceToToolOnTr_N);
 	}
 
 	internal static mat4d_t GetDeflectionMatrix(MillingTool millingTool, vec3d_t tipDeflection)

@@ -430,7 +430,7 @@ public class MillingForceLuggage
         {
             return null;
         }
-        var abcdAndHeight = MillingForceUtil.GetAbcdAndHeight(millingTool, physicsPack, cuttingForceHeightFromToolTip_mm);
+        var abcdAndHeight = MillingForceUtil.GetCutterBeamCompliance_mm_per_N(millingTool, physicsPack, cuttingForceHeightFromToolTip_mm);
         return cuttingForceOnTool.Select(d => abcdAndHeight.GetMulEach(d)).ToList();
     }
 

@@ -162,7 +162,7 @@ public static class MillingForceUtil
                    && para2 == millingPara
                    && tool2 == millingTool
             ? physicsPack
-            : PhysicsPackFactory.Create(millingTool, millingPara);
+            : PhysicsPackFactory.GetOrBuild(millingTool, millingPara);
         if (pack != null)
         {
             if (repairTool)
@@ -238,7 +238,7 @@ public static class MillingForceUtil
         MillingToolPhysicsPack? pack =
             physicsPack is {Para: {} para2, Tool: {} tool2} && para2 == millingPara && tool2 == millingTool
                 ? physicsPack
-                : PhysicsPackFactory.Create(millingTool, millingPara);
+                : PhysicsPackFactory.GetOrBuild(millingTool, millingPara);
         if (pack == null)
         {
             return rotationStartIndex;

@@ -225,7 +225,7 @@ namespace Hi.MillingForces {
 				return null;
 			}
 			var Fti = maxCuttingForce!;
-			return SpecMaxDeflectOfToolOnToolRunningCoordinate_mm = MillingForceUtil.GetTipCompliance(millingTool)
+			return SpecMaxDeflectOfToolOnToolRunningCoordinate_mm = MillingForceUtil.GetCutterBeamCompliance_mm_per_N(millingTool)
 				.GetMulEach(Fti);
 		}
 

@@ -847,7 +847,7 @@ internal const byte MinFormatVersion = 2;
                 : cutter.GetMinimumUncutChipThickness_mm(workpiece!.CuttingPara);
             var physicsPack_ = physicsPack is not null && physicsPack.Tool == machiningTool && physicsPack.Para == workpiece!.CuttingPara
                 ? physicsPack
-                : PhysicsPackFactory.Create(machiningTool, workpiece!.CuttingPara);
+                : PhysicsPackFactory.GetOrBuild(machiningTool, workpiece!.CuttingPara);
 
             bool enableCoTemperatureAndWear = !no_thermal_material
                 && physicsPack_ is not null
