@@ -282,5 +282,22 @@ public class StateActRunner
 			);
 	}
 
+	/// <summary>
+	/// ステップを開始し、そのステップへ実時刻と <see cref="Data"/> を書き込むオブザーバーを返します (<see cref="CreateStepApplier"/>)。
+	/// </summary>
+	internal System.Action<global::Hi.MachiningSteps.MachiningStep> GetStepObserver() => this.CreateStepApplier();
+
+	/// <summary>
+	/// 構築されたステップの終了を確定します。終了時刻をステップの終了時刻へ進め、スピンドル角度をステップの所要時間だけ回します。
+	/// </summary>
+	/// <param name="endMotion">構築されたステップのモーション</param>
+	/// <param name="stepDuration">ステップの所要時間</param>
+	internal void CommitStepEnd(global::Hi.MachiningSteps.MachineMotionStep? endMotion, System.TimeSpan stepDuration)
+	{
+		this.EndTimecode = endMotion?.EndTimecode ?? (this.EndTimecode + stepDuration);
+		this.BeginSpindleAngle_rad = this.SpindleAngle_rad;
+		this.SpindleAngle_rad = global::App.Motion.NativeMotionApi.MotionStepEndSpindleAngleRad(this.BeginSpindleAngle_rad, (int)this.SpindleDirection, this.SpindleSpeed_radds, stepDuration.Ticks);
+	}
+
 	#endregion
 }

@@ -74,10 +74,27 @@ public partial class MachiningActRunner : IDisposable
 
     private sealed record RefusalInfo(string Key, int Level = 0, string? Target = null, long CapValue = 0L, long Used = 0L, DateTime? ResetUtc = null, long Remaining = 0L, string? Source = null);
 
-    internal sealed record ActRecord(long Sequence, string[]? McCodes, double[]? McValues, dvec3d_t? ProgramPoint, ISentenceCarrier? Source, int ToolId, ActKind Kind, object? Owner)
+    internal sealed class ActRecord(long Sequence, string[]? McCodes, double[]? McValues, dvec3d_t? ProgramPoint, ISentenceCarrier? Source, int ToolId, ActKind Kind, object? Owner)
     {
+        public long Sequence { get; } = Sequence;
+        public string[]? McCodes { get; private set; } = McCodes;
+        public double[]? McValues { get; private set; } = McValues;
+        public dvec3d_t? ProgramPoint { get; private set; } = ProgramPoint;
+        public ISentenceCarrier? Source { get; } = Source;
+        public int ToolId { get; } = ToolId;
+        public ActKind Kind { get; } = Kind;
+        public object? Owner { get; private set; } = Owner;
         public bool IsMeaningful => Kind != ActKind.Marker;
         public bool IsFeedKind => Kind is ActKind.Full or ActKind.Partial;
+        public ActRecord Clone() => new(Sequence, McCodes, McValues, ProgramPoint, Source, ToolId, Kind, Owner);
+        public string[]? GetMcCodes() => McCodes;
+        public void SetMcCodes(string[]? value) => McCodes = value;
+        public double[]? GetMcValues() => McValues;
+        public void SetMcValues(double[]? value) => McValues = value;
+        public dvec3d_t? GetProgramPoint() => ProgramPoint;
+        public void SetProgramPoint(dvec3d_t? value) => ProgramPoint = value;
+        public object? GetOwner() => Owner;
+        public void SetOwner(object? value) => Owner = value;
     }
 
     private sealed class QueuedAct
@@ -86,7 +103,14 @@ public partial class MachiningActRunner : IDisposable
         public ActRecordState State;
     }
 
-    internal readonly record struct ActSnapshot(ActRecord? Latest, ISentenceCarrier? Source, bool HasPending, int Count);
+    internal record struct ActSnapshot(ActRecord? Latest, ISentenceCarrier? Source, bool HasPending, int Count)
+    {
+        public readonly ActRecord? GetLatest() => Latest;
+        public void SetLatest(ActRecord? value) => Latest = value;
+        public readonly ISentenceCarrier? GetSource() => Source;
+        public readonly bool GetHasPending() => HasPending;
+        public readonly int GetCount() => Count;
+    }
 
     private const int ClStripCapacity = 1048576;
     private const int MaxScriptRejectionCacheEntries = 256;

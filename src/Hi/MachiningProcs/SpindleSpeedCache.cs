@@ -59,6 +59,8 @@ namespace Hi.MachiningProcs
 
         internal bool NoHeatModel { get; set; }
 
+        internal bool GetNoHeatModel() => NoHeatModel;
+
         private Hi.Milling.SpindleCapability? _spindleCapability;
 
         ModelResult? _spindleHeatModelResult;
@@ -143,7 +145,13 @@ namespace Hi.MachiningProcs
                 double MinTorqueNm,
                 double MinPowerW,
                 double InfTorqueNm,
-                double InfPowerW);
+                double InfPowerW)
+        {
+            public double GetMinTorqueNm() => MinTorqueNm;
+            public double GetMinPowerW() => MinPowerW;
+            public double GetInfTorqueNm() => InfTorqueNm;
+            public double GetInfPowerW() => InfPowerW;
+        }
 
         public SpindleSpeedCache(
                 double spindleSpeed_cycleDs,

@@ -19,6 +19,22 @@ namespace Hi.MachiningProcs
 		SpindleTemperature_K,
 		FluteTemperatureUnderCoating_K,
 		SpindleSpeedMeanRatioUnderLoad,
-		SpindleForceSpeedRatio
+		SpindleForceSpeedRatio,
+		ForceX_N = MaxForceX_N,
+		ForceY_N = MaxForceY_N,
+		ForceZ_N = MaxForceZ_N,
+		DeflectionAheadOnToolCentreX_mm = DeltaTipDeflectionX_mm,
+		UsedStress_GPa = StressRatio,
+		SpindleTorque_N_m = MaxAxialTorque_Nm,
+		SpindlePower_W = AxialPowerTakenByWorkpiece_W,
+		ToolRunningCoordinate_mm = CuttingForceHeightFromToolTip_mm,
+		LossOfUsabilityReferenceProgress_normalizedStartEnd = StressCriticalHeight_mm,
+		LossOfUsabilityFailureProbability_fraction_of_unit = StressCriticalZone,
+		UsabilityLimitReferenceProgress_normalizedStartEnd = StressOnsetHeight_mm,
+		UsabilityLimitFailureProbability_fraction_of_unit = StressOnsetZone,
+		SpindleCharge_K = SpindleTemperature_K,
+		WorkpieceCharge_K = FluteTemperatureUnderCoating_K,
+		SpindleSpeedUnderLoad_rad_s_normalized = SpindleSpeedMeanRatioUnderLoad,
+		EngagementRatio = SpindleForceSpeedRatio
 	}
 }

@@ -6,6 +6,7 @@ namespace Hi.MachiningProcs
 		CapReached,
 		LeaseExpired,
 		LeaseEnded,
+		LeaseStopped = LeaseEnded,
 		LeaseStepsExhausted,
 		QuotaExhausted
 	}

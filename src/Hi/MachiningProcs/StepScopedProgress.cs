@@ -36,8 +36,8 @@ public class StepScopedProgress : IProgress<IMessage>, IProgressMessage, IMotion
                         new StepDiagnostic(StepIndex, SentenceCarrier, m));
     }
 
-    Severity IMessage.GetSeverity() => Severity.Debug;
-    Category IMessage.GetCategory() => Category.Progress;
+    Severity IMessage.GetSeverity() => Severity.None;
+    Category IMessage.GetCategory() => Category.System;
     string? IMessage.GetId() => null;
     string? IMessage.GetNotification() => null;
     object? IMessage.GetDetail() => MessageList;

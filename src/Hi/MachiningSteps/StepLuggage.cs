@@ -95,6 +95,16 @@ namespace Hi.MachiningSteps
 
         private static readonly byte[] emptyContactContoursByteArray = new byte[4];
 
+        /// <summary>The byte-array form of <paramref name="luggage"/>: each present carrier's binary, null where absent.</summary>
+        public static StepLuggageBytes Of(StepLuggage luggage) {
+            return new StepLuggageBytes( luggage.StepIndex
+                , luggage.Substraction == null ? null : Hi.Common.BinIoUtil.GetBytesWithWriter(luggage.Substraction.WriteBin)
+                , luggage.LayerMillingEngagement == null ? null : Hi.Common.BinIoUtil.GetBytesWithWriter(luggage.LayerMillingEngagement.WriteBin)
+                , luggage.MillingForceLuggage == null ? null : Hi.Common.BinIoUtil.GetBytesWithWriter(luggage.MillingForceLuggage.WriteBin)
+                , luggage.ChipTruncation?.ToBytes()
+            );
+        }
+
         /// <summary>Reconstructs the live carriers from these bytes.</summary>
         public StepLuggage Parse() {
             return new StepLuggage( this.StepIndex

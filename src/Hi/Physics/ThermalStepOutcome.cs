@@ -10,5 +10,9 @@ public enum ThermalStepOutcome
 
     PhysicsInputsMissing,
 
-    ModelUnavailable
+    ModelUnavailable,
+
+    NotApplicable = PhysicsInputsMissing,
+
+    NotSolved = ModelUnavailable
 }
