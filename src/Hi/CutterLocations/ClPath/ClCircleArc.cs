@@ -77,6 +77,26 @@ namespace Hi.CutterLocations.ClPath
             return end;
         }
 
+        public dvec3d_t At(double ratio)
+        {
+            if (ratio <= 0) return this.begin;
+            if (ratio >= 1) return this.end;
+            var n = this.circleCenterAxis.Normal.GetNormalized();
+            var fromBegin = this.radiusBegin > 0;
+            var from = fromBegin ? this.begin.Point : this.end.Point;
+            var radial = from - this.circleCenterAxis.Point;
+            radial -= n * n.Dot(radial);
+            var onAxis = from - radial - (fromBegin ? vec3d_t.Zero : this.axialMove);
+            var angle = this.angleOnProj * (fromBegin ? ratio : ratio - 1);
+            var radius = this.radiusBegin + (this.radiusEnd - this.radiusBegin) * ratio;
+            var u = radial.IsZero ? vec3d_t.Zero : radial.GetNormalized().GetMulWithoutTrans(new mat4d_t(n, angle));
+            var p = onAxis + this.axialMove * ratio + u * radius;
+            var q = this.axialTiltAxis.Length > 1e-12 && double.IsFinite(this.angleOnAxialTilt)
+                ? this.begin.Normal.GetMulWithoutTrans(new mat4d_t(this.axialTiltAxis.GetNormalized(), this.angleOnAxialTilt * ratio))
+                : this.begin.Normal;
+            return new dvec3d_t(p, q);
+        }
+
         public double Length => curveLength;
 
         public dvec3d_t Begin => begin;

@@ -1,0 +1,9 @@
+namespace Hi.Collision
+{
+    /// <summary>
+    /// Geometry that a collision check runs on.
+    /// </summary>
+    public interface ICollidee
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Hi.Collision
+{
+    public interface IGetTriTree
+    {
+        TriTree GetTriTree();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Hi.Coloring
+{
+    public interface IGetRangeColorRule
+    {
+        RangeColorRule GetRangeColorRule();
+    }
+}
