@@ -1,5 +1,6 @@
 namespace Hi.Collision
 {
+<<<<<<< HEAD
     /// <summary>
     /// An object that can be checked for collision.
     /// </summary>
@@ -7,4 +8,10 @@ namespace Hi.Collision
     {
         ICollidee GetCollidee();
     }
+=======
+	public interface ICollidable
+	{
+		ICollidee GetCollidee();
+	}
+>>>>>>> disp
 }

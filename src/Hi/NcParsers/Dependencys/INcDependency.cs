@@ -1,3 +1,4 @@
+<<<<<<< HEAD
 using Hi.Common.XmlUtils;
 
 namespace Hi.NcParsers.Dependencys
@@ -11,5 +12,14 @@ namespace Hi.NcParsers.Dependencys
 		/// 在有效依赖列表中代替本项的对象；返回 null 时本项被略去。
 		/// </summary>
 		INcDependency OnSuppressed() => this;
+=======
+namespace Hi.NcParsers.Dependencys
+{
+	/// <summary>
+	/// Marks a dependency (configuration or service) that the NC parsing pipeline reads from its dependency list.
+	/// </summary>
+	public interface INcDependency
+	{
+>>>>>>> disp
 	}
 }
