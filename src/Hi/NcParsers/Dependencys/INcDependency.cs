@@ -1,4 +1,7 @@
 <<<<<<< HEAD
+<<<<<<< HEAD
+=======
+>>>>>>> nc-core
 using Hi.Common.XmlUtils;
 
 namespace Hi.NcParsers.Dependencys
@@ -12,6 +15,7 @@ namespace Hi.NcParsers.Dependencys
 		/// 在有效依赖列表中代替本项的对象；返回 null 时本项被略去。
 		/// </summary>
 		INcDependency OnSuppressed() => this;
+<<<<<<< HEAD
 =======
 namespace Hi.NcParsers.Dependencys
 {
@@ -21,5 +25,7 @@ namespace Hi.NcParsers.Dependencys
 	public interface INcDependency
 	{
 >>>>>>> disp
+=======
+>>>>>>> nc-core
 	}
 }
