@@ -1,7 +1,7 @@
 namespace Hi.Collision
 {
-	public interface IGetCollidable
-	{
-		ICollidable GetCollidable();
-	}
+    public interface IGetCollidable
+    {
+        ICollidable GetCollidable();
+    }
 }
