@@ -1,7 +1,10 @@
 namespace Hi.Collision
 {
-	public interface ICollidable
-	{
-		ICollidee GetCollidee();
-	}
+    /// <summary>
+    /// An object that can be checked for collision.
+    /// </summary>
+    public interface ICollidable
+    {
+        ICollidee GetCollidee();
+    }
 }
