@@ -6,7 +6,7 @@ namespace Hi.Geom;
 /// 2次元ベクトル
 /// </summary>
 [StructLayout(LayoutKind.Sequential)]
-public struct vec2d_t : IEquatable<vec2d_t>
+public struct vec2d_t : IEquatable<vec2d_t>, System.Numerics.IAdditionOperators<vec2d_t, vec2d_t, vec2d_t>, System.Numerics.IMultiplyOperators<vec2d_t, double, vec2d_t>
 {
 	public double x;
 	public double y;
