@@ -1,6 +1,5 @@
 namespace Hi.Collision
 {
-<<<<<<< HEAD
     /// <summary>
     /// Result of a collision check. A lower value is a worse result, so the worst of several flags is their minimum.
     /// </summary>
@@ -17,20 +16,4 @@ namespace Hi.Collision
         /// <summary>Not checked (yet), or nothing to check.</summary>
         NA = 3,
     }
-=======
-	/// <summary>
-	/// Result of a collision check; a lower value is a worse result.
-	/// </summary>
-	public enum CollisionFlag
-	{
-		/// <summary>The two collide (or come nearer than the safe distance).</summary>
-		Collided = 0,
-		/// <summary>The check could not decide.</summary>
-		Unk = 1,
-		/// <summary>Not checked yet.</summary>
-		NA = 2,
-		/// <summary>No collision.</summary>
-		False = 3,
-	}
->>>>>>> disp
 }

@@ -1,6 +1,5 @@
 namespace Hi.Collision
 {
-<<<<<<< HEAD
     /// <summary>
     /// An object that can be checked for collision.
     /// </summary>
@@ -8,10 +7,4 @@ namespace Hi.Collision
     {
         ICollidee GetCollidee();
     }
-=======
-	public interface ICollidable
-	{
-		ICollidee GetCollidee();
-	}
->>>>>>> disp
 }

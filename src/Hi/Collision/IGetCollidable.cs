@@ -1,14 +1,7 @@
 namespace Hi.Collision
 {
-<<<<<<< HEAD
     public interface IGetCollidable
     {
         ICollidable GetCollidable();
     }
-=======
-	public interface IGetCollidable
-	{
-		ICollidable GetCollidable();
-	}
->>>>>>> disp
 }

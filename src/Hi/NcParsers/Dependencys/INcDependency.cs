@@ -1,7 +1,3 @@
-<<<<<<< HEAD
-<<<<<<< HEAD
-=======
->>>>>>> nc-core
 using Hi.Common.XmlUtils;
 
 namespace Hi.NcParsers.Dependencys
@@ -15,17 +11,5 @@ namespace Hi.NcParsers.Dependencys
 		/// 在有效依赖列表中代替本项的对象；返回 null 时本项被略去。
 		/// </summary>
 		INcDependency OnSuppressed() => this;
-<<<<<<< HEAD
-=======
-namespace Hi.NcParsers.Dependencys
-{
-	/// <summary>
-	/// Marks a dependency (configuration or service) that the NC parsing pipeline reads from its dependency list.
-	/// </summary>
-	public interface INcDependency
-	{
->>>>>>> disp
-=======
->>>>>>> nc-core
 	}
 }
