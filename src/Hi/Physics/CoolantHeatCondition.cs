@@ -1,4 +1,5 @@
 using System.Xml.Linq;
+using DrameLio;
 using Hi.Common.XmlUtils;
 
 namespace Hi.Physics;
@@ -28,6 +29,17 @@ public class CoolantHeatCondition : IMakeXmlSource
 
     /// <summary>Convection coefficient with the coolant off, in still air (W/m²K).</summary>
     public double OffConvectionCoefficient_Wdm2K { get; set; } = 15;
+
+    /// <summary>
+    /// Convection coefficient (W/mm²K) under <paramref name="mode"/>: flood when on, the mist share of it for the
+    /// second coolant code (M07-like), the still-air value when off.
+    /// </summary>
+    public double GetEffectiveConvectionCoefficient_Wdmm2K(CoolantMode mode) => 1e-6 * mode switch
+    {
+        CoolantMode.On => CoolantConvectionCoefficient_Wdm2K,
+        CoolantMode.Mode2 => CoolantConvectionCoefficient_Wdm2K * MistFloodConvectionRatio,
+        _ => OffConvectionCoefficient_Wdm2K,
+    };
 
     public CoolantHeatCondition() { }
 
