@@ -1,11 +1,14 @@
-namespace Hi.Physics
+namespace Hi.Physics;
+
+/// <summary>Temperature unit conversions.</summary>
+public static class TemperatureUtil
 {
-    public static class TemperatureUtil
-    {
-        public const double ZeroCelsius_K = 273.15;
+    /// <summary>0 °C in K.</summary>
+    public const double ZeroCelsius_K = 273.15;
 
-        public static double CtoK(double temperature_C) => temperature_C + ZeroCelsius_K;
+    /// <summary>Celsius to Kelvin.</summary>
+    public static double CtoK(double temperature_C) => temperature_C + ZeroCelsius_K;
 
-        public static double KtoC(double temperature_K) => temperature_K - ZeroCelsius_K;
-    }
+    /// <summary>Kelvin to Celsius.</summary>
+    public static double KtoC(double temperature_K) => temperature_K - ZeroCelsius_K;
 }
