@@ -55,6 +55,8 @@ namespace App.Selection
             }
         }
 
+        internal static IEquipmentMemberBinder GetOwner(Asmb child) => owners.TryGetValue(child, out var owner) ? owner : null;
+
         private static readonly ConditionalWeakTable<Asmb, IEquipmentMemberBinder> owners =
             new ConditionalWeakTable<Asmb, IEquipmentMemberBinder>();
     }

@@ -274,7 +274,7 @@ public static class MechCollisionUtil
         var states = new int[n];
         for (int i = 0; i < n; i++)
         {
-            collisionIndexPairs[i].SetResult(in outFlag[i].mat_ab, (CollisionFlag)outFlag[i].flag);
+            collisionIndexPairs[i].UpdateMatrixAndFlag(in outFlag[i].mat_ab, (CollisionFlag)outFlag[i].flag);
             states[i] = outFlag[i].state;
             if (outFlag[i].state >= 2)
             {

@@ -21,8 +21,8 @@ namespace TalvoVan.Topo
 			});
 		}
 
-		private readonly mat4d_t mat;
-		private readonly mat4d_t matInv;
+		private mat4d_t mat;
+		private mat4d_t matInv;
 
 		public mat4d_t Mat => mat;
 
@@ -30,6 +30,16 @@ namespace TalvoVan.Topo
 		{
 			this.mat = mat;
 			this.matInv = matInv;
+		}
+
+		/// <summary>
+		/// Sets the matrix and its inverse; the branch that carries this transformer follows.
+		/// </summary>
+		public void SetMat(mat4d_t mat, mat4d_t matInv)
+		{
+			this.mat = mat;
+			this.matInv = matInv;
+			Changed();
 		}
 
 		public override mat4d_t GetMat() => mat;

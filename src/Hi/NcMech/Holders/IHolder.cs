@@ -14,6 +14,7 @@ namespace Hi.NcMech.Holders
         : ITopo
         , IAbstractNote
         , IAnchoredCollidableBased
+        , IAnchoredCollidableLeaf
         , IDuplicate
         , INameNote
         , IGetSolid
