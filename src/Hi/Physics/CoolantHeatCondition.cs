@@ -1,4 +1,5 @@
 using System.Xml.Linq;
+using DrameLio;
 using Hi.Common.XmlUtils;
 
 namespace Hi.Physics;
@@ -6,7 +7,8 @@ namespace Hi.Physics;
 /// <summary>Heat-transfer condition of the coolant: its temperature and convection coefficients.</summary>
 public class CoolantHeatCondition : IMakeXmlSource
 {
-    public static string XName => nameof(CoolantHeatCondition);
+    /// <summary>The name the set-up writes a coolant file reference under, so that it reads it back.</summary>
+    public static string XName => App.Localization.StringTable.CachedText87();
 
     public static void Reg(XFactory factory = null)
     {
@@ -28,6 +30,17 @@ public class CoolantHeatCondition : IMakeXmlSource
 
     /// <summary>Convection coefficient with the coolant off, in still air (W/m²K).</summary>
     public double OffConvectionCoefficient_Wdm2K { get; set; } = 15;
+
+    /// <summary>
+    /// Convection coefficient (W/mm²K) under <paramref name="mode"/>: flood when on, the mist share of it for the
+    /// second coolant code (M07-like), the still-air value when off.
+    /// </summary>
+    public double GetEffectiveConvectionCoefficient_Wdmm2K(CoolantMode mode) => 1e-6 * mode switch
+    {
+        CoolantMode.On => CoolantConvectionCoefficient_Wdm2K,
+        CoolantMode.Mode2 => CoolantConvectionCoefficient_Wdm2K * MistFloodConvectionRatio,
+        _ => OffConvectionCoefficient_Wdm2K,
+    };
 
     public CoolantHeatCondition() { }
 
