@@ -99,9 +99,9 @@ internal static class ActConverter {
             case ActUnknownSkip:
                 return CreateBlock(ProfileCode.Option23);
             case ActClLinear clLinear:
-                return clLinear.ToNativeMotionBlock();
+                return clLinear.CreateMotionBlock();
             case ActClArc clArc:
-                return clArc.ToNativeMotionBlock();
+                return clArc.ToNativeArc();
             case ActClLinearMcXyzabcContour clLinearContour:
                 return clLinearContour.ToNativeMotionBlock();
             case ActClArcMcXyzabcContour clArcContour:

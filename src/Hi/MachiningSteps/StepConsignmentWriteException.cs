@@ -17,6 +17,9 @@ namespace Hi.MachiningSteps
         public int? FirstPublishedStepIndex { get; }
 
         /// <summary>Builds the exception from the summary of the attempted batch and the original failure.</summary>
+        public StepConsignmentWriteException(System.Collections.Generic.IReadOnlyList<StepConsignment> consignments , System.Exception innerException)
+            : this(BatchDiagnostics(consignments), innerException) { }
+
         private StepConsignmentWriteException(in WriteSummary s , System.Exception innerException)
             : base(ComposeMessage(in s , innerException), innerException) {
             this.FirstStepIndex = s.FirstStepIndex;

@@ -1,0 +1,274 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using App.Selection;
+using Hi.Cbtr;
+using Hi.CutterLocations.ClStrips;
+using Hi.Geom;
+using Hi.MachiningSteps;
+using Hi.Milling.Cutters;
+using Hi.MillingForces;
+using Hi.NcParsers;
+using Hi.Physics;
+using DrameLio;
+using NormeTo;
+
+namespace Hi.MachiningProcs;
+
+#pragma warning disable 1591
+
+/// <summary>
+/// The per-step pipeline behind <see cref="MachiningActRunner"/>'s RunStep: the motion step from the
+/// equipment's current pose, its position on the ClStrip, the step record and its consignment to the
+/// runner's step storage. Steps are built on the calling thread, so each bundle's tasks are complete
+/// when <see cref="BuildStep"/> returns. The removal, force and thermal stages give no result here:
+/// a step is built as for a tool without physics (untouched, no force brief, the thermal state carried on).
+/// </summary>
+public partial class MachiningParallelProc : IDisposable
+{
+    private readonly MachiningActRunner runner;
+    private string? stage;
+    private int builtCount;
+    private int armedCount;
+    private int pauseAbortRequest;
+    private int lastFeedbackStepIndex = -1;
+    private bool disposed;
+
+    public MachiningParallelProc(MachiningActRunner runner)
+    {
+        this.runner = runner;
+    }
+
+    internal void SetStage(string value) => Volatile.Write(ref stage, value);
+
+    internal string? GetStage() => Volatile.Read(ref stage);
+
+    internal bool IsOnWorkerThread() => false;
+
+    internal bool IsOnPumpThread() => false;
+
+    internal bool IsQuiet() => true;
+
+    internal bool IsDead() => disposed;
+
+    internal bool IsInFlight(StepTaskBundle bundle) => bundle.GetStepResultTask() is { IsCompleted: false };
+
+    internal void Arm(int count, int stride, int offset)
+    {
+        Volatile.Write(ref armedCount, Math.Max(count, 0) * Math.Max(stride, 1) + offset);
+        Volatile.Write(ref builtCount, 0);
+    }
+
+    internal int GetCount() => Volatile.Read(ref builtCount);
+
+    internal void Flush() => WaitAll(CancellationToken.None);
+
+    internal void WaitAll(CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        runner.GetStepWriter().Wait();
+    }
+
+    internal void DrainAndStop()
+    {
+        Volatile.Write(ref armedCount, 0);
+        WaitAll(CancellationToken.None);
+    }
+
+    internal bool TakePauseAbortRequest() => Interlocked.Exchange(ref pauseAbortRequest, 0) != 0;
+
+    /// <summary>The deflected tool transform; none without a computed deflection.</summary>
+    internal mat4d_t? TryGetToolTransform(int toolId, StepTaskBundle? bundle, IMachiningService service) => null;
+
+    internal bool WaitForSubstraction(StepTaskBundle bundle, CancellationToken cancellationToken)
+    {
+        var task = bundle.GetSubstractionTask();
+        if (task == null || task.IsCompleted)
+            return false;
+        task.Wait(cancellationToken);
+        return task.IsCompletedSuccessfully;
+    }
+
+    internal void ConsumeFeedbackSteps(StepTaskBundle bundle, CancellationToken cancellationToken)
+    {
+        if (bundle.GetStepResultTask()?.IsCompletedSuccessfully != true || bundle.StepIndex <= lastFeedbackStepIndex)
+            return;
+        lastFeedbackStepIndex = bundle.StepIndex;
+        runner.CountFeedbackStep();
+    }
+
+    /// <summary>The spindle slowdown under the step's load; none without computed forces.</summary>
+    internal SpindleSlowdownEstimate EstimateSpindleSlowdown(int toolId, double feedrate_mmds, double spindleSpeed_radds, SpindleDirection spindleDirection,
+        TimeSpan beginTimecode, StepTaskBundle? bundle, CancellationToken cancellationToken, IMachiningService service)
+        => new SpindleSlowdownEstimate(1d);
+
+    internal readonly record struct SpindleSlowdownEstimate(double Ratio)
+    {
+        public double GetRatio() => Ratio;
+    }
+
+    public static bool UsesClUpd(IMachiningTool? machiningTool) => machiningTool?.Cutter is MillingCutter;
+
+    public static bool HasStepFluteEnvelope(IMachiningTool? machiningTool) => machiningTool?.Cutter is MillingCutter { ShaperProfile: not null };
+
+    /// <summary>
+    /// Builds the step that ends at the equipment's current pose: <paramref name="duration"/> long from
+    /// <paramref name="beginTimecode"/>. Returns null when the play is canceled.
+    /// </summary>
+    internal StepTaskBundle? BuildStep(int toolId, double feedrate_mmds, double spindleSpeed_radds, SpindleDirection spindleDirection, CoolantMode coolantMode,
+        TimeSpan duration, TimeSpan beginTimecode, double resolution_mm, ISentenceCarrier? carrier, Action<MachiningStep>? stepObserver,
+        StepTaskBundle? previous, MachiningStep.CollidedKeyPair[]? collidedKeyPairs, CancellationToken cancellationToken,
+        IMachiningService service, StepDiagnosticProgress? stepDiagnosticProgress, StepScopedProgress? scopedProgress)
+    {
+        if (disposed || cancellationToken.IsCancellationRequested)
+        {
+            Interlocked.Exchange(ref pauseAbortRequest, 1);
+            return null;
+        }
+        SetStage(nameof(BuildStep));
+        var removal = runner.MachiningVolumeRemovalProc;
+        var snapshot = removal.RemoveVolume(runner.EnableSweeping, resolution_mm, null);
+        if (snapshot.ToolTipUnreachable)
+            runner.ReportMissingChain(carrier, stepDiagnosticProgress);
+        if (snapshot.ProgramZeroUnreachable)
+            runner.ReportWorkpieceAnchors(carrier, stepDiagnosticProgress);
+
+        var motion = new MachineMotionStep
+        {
+            ToolId = toolId,
+            BeginTimecode = beginTimecode,
+            EndTimecode = beginTimecode + duration,
+            SpindleSpeed_radds = spindleSpeed_radds,
+            SpindleDirection = spindleDirection,
+            CoolantMode = coolantMode,
+            IsRapid = runner.StateActRunner.IsRapid,
+            Feedrate_mmds = feedrate_mmds,
+            ActualTipFeedrate_mmds = MachineMotionStep.MeasureTipFeedrate_mmds(snapshot.Seq, duration, feedrate_mmds),
+            McValues = snapshot.McValues,
+            SeqOnWorkpieceGeomCoordinate = snapshot.Seq,
+            CdnTransformWorkpieceGeomToToolRunning = snapshot.CdnTransformWorkpieceGeomToToolRunning ?? mat4d_t.Idt,
+            ProgramZeroLegs = snapshot.ProgramZeroLegs,
+        };
+
+        var pos = MachiningVolumeRemovalProc.StepAssignDummyAttach(snapshot.WorkpieceService, runner.ClStrip, snapshot.ProgramCl);
+        var step = new MachiningStep(pos.Index, service, motion, carrier, collidedKeyPairs);
+        stepObserver?.Invoke(step);
+
+        var previousState = previous?.GetThermalSeed() ?? new SeqPhysicsState(snapshot.AmbientTemperature_K, runner.Config!.InitSpindleTemperature_K);
+        var state = new SeqPhysicsState(previousState);
+        var luggage = new StepLuggageBytes(step.StepIndex, null, null, null);
+        var consignment = new StepConsignment(luggage, null, state);
+        step.AttachConsignment(consignment);
+        pos.MachiningStep = step;
+
+        var substraction = new SubstractionResult(null, pos);
+        substraction.SetSegment(motion.ToStepSegment(snapshot.MachiningTool));
+        var bundle = new StepTaskBundle(step.StepIndex, motion, null, null,
+            Task.FromResult(substraction),
+            Task.FromResult(new StepPhysicsResult(null, step.SubstractionBrief, luggage)),
+            Task.FromResult(new StepBuildResult(step, state)));
+        bundle.SetThermalSeed(state);
+        bundle.SetSpindleSeed(previous?.GetSpindleSeed() ?? runner.Config!.InitSpindleTemperature_K);
+
+        runner.GetStepWriter().Enqueue(consignment);
+        runner.PublishStepValues(step.StepIndex, consignment);
+        ObserveMonitors(step, snapshot.MachiningTool, stepDiagnosticProgress);
+        runner.RaiseStepBuilt(previous?.GetStepResultTask()?.Result?.GetStep()!, step);
+        scopedProgress?.FlushTo(stepDiagnosticProgress);
+        Interlocked.Increment(ref builtCount);
+        SetStage(string.Empty);
+        return bundle;
+    }
+
+    private void ObserveMonitors(MachiningStep step, IMachiningTool? tool, StepDiagnosticProgress? progress)
+    {
+        var config = runner.Config!;
+        if (runner.RapidCutMonitor.Observe(RapidCutMonitor.SampleOf(step), config.RapidCutVolumeThreshold_mm3, config.EnableCollisionDetection, out var report))
+        {
+            RapidCutMonitor.Emit(in report, progress);
+            runner.ObserveRapidCut(in report);
+        }
+        runner.ToolSectionTouchMonitor.Observe(ToolSectionTouchMonitor.SampleOf(step), progress);
+        if (tool != null && config.EnablePhysics)
+            runner.PhysicsNoneMonitor.Observe(PhysicsNoneMonitor.SampleOf(step, tool, null));
+    }
+
+    public void Dispose()
+    {
+        disposed = true;
+    }
+
+    /// <summary>The tasks of one step: geometry boolean, removal, physics and the built step, with the thermal and spindle seeds the next step starts from.</summary>
+    public sealed class StepTaskBundle
+    {
+        private readonly Task<GeomBoolCache>? geomBoolTask;
+        private readonly Task<SubstractionResult>? substractionTask;
+        private readonly Task<StepPhysicsResult>? physicsTask;
+        private readonly Task<StepBuildResult>? stepResultTask;
+        private SeqPhysicsState? thermalSeed;
+        private double spindleSeed_K;
+
+        /// <summary>The bundle before the first step: the thermal state at ambient temperature and the initial spindle temperature.</summary>
+        public StepTaskBundle(double ambientTemperature_K, double spindleTemperature_K)
+        {
+            StepIndex = -1;
+            thermalSeed = new SeqPhysicsState(ambientTemperature_K, spindleTemperature_K);
+            spindleSeed_K = spindleTemperature_K;
+        }
+
+        public StepTaskBundle(int stepIndex, MachineMotionStep? machineMotionStep, SpindleSpeedCache? spindleSpeedCache, Task<GeomBoolCache>? geomBoolTask,
+            Task<SubstractionResult>? substractionTask, Task<StepPhysicsResult>? physicsTask, Task<StepBuildResult>? stepResultTask)
+        {
+            StepIndex = stepIndex;
+            MachineMotionStep = machineMotionStep;
+            SpindleSpeedCache = spindleSpeedCache;
+            this.geomBoolTask = geomBoolTask;
+            this.substractionTask = substractionTask;
+            this.physicsTask = physicsTask;
+            this.stepResultTask = stepResultTask;
+        }
+
+        public int StepIndex { get; }
+        public MachineMotionStep? MachineMotionStep { get; }
+        public SpindleSpeedCache? SpindleSpeedCache { get; }
+
+        public Task? GetStepTask() => stepResultTask;
+        public Task<StepBuildResult>? GetStepResultTask() => stepResultTask;
+        public Task<StepPhysicsResult>? GetPhysicsTask() => physicsTask;
+        public Task<SubstractionResult>? GetSubstractionTask() => substractionTask;
+        public Task<GeomBoolCache>? GetGeomBoolTask() => geomBoolTask;
+        public MachineMotionStep? GetEndMotion() => MachineMotionStep;
+
+        public SeqPhysicsState? GetThermalSeed() => thermalSeed;
+        public void SetThermalSeed(SeqPhysicsState? value) => thermalSeed = value;
+        public double GetSpindleSeed() => spindleSeed_K;
+        public void SetSpindleSeed(double value_K) => spindleSeed_K = value_K;
+    }
+
+    public sealed class StepPhysicsResult(MillingForceBrief? forceBrief, SubstractionBrief substractionBrief, StepLuggageBytes? luggage)
+    {
+        private ChipTruncationTable? chipState;
+        public MillingForceBrief? GetForceBrief() => forceBrief;
+        public SubstractionBrief GetSubstractionBrief() => substractionBrief;
+        public StepLuggageBytes? GetLuggage() => luggage;
+        public ChipTruncationTable? GetChipState() => chipState;
+        public void SetChipState(ChipTruncationTable? value) => chipState = value;
+    }
+
+    public sealed class StepBuildResult(MachiningStep? step, SeqPhysicsState seqPhysicsState)
+    {
+        public MachiningStep? GetStep() => step;
+        public SeqPhysicsState GetSeqPhysicsState() => seqPhysicsState;
+    }
+
+    public sealed class SubstractionResult(Substraction? substraction, ClStripPos? clStripPos)
+    {
+        private MachiningNative.StepSegment segment;
+        public Substraction? GetSubstraction() => substraction;
+        public ClStripPos? GetClStripPos() => clStripPos;
+        internal MachiningNative.StepSegment GetSegment() => segment;
+        internal void SetSegment(MachiningNative.StepSegment value) => segment = value;
+    }
+}
+
+#pragma warning restore 1591

@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Threading;
+using Hi.Geom.UnitUtils;
+using Hi.MillingForces;
+using Hi.NcParsers;
+using Hi.Physics;
+
+namespace Hi.MachiningSteps;
+
+/// <summary>
+/// A built machining step: its index on the strip, the kinematic step, the NC sentence it came from,
+/// the collision and material-removal results and, when computed, the physics results.
+/// </summary>
+public class MachiningStep : IMotionStepIndex
+{
+    /// <summary>The keys of two collided parts.</summary>
+    public sealed record CollidedKeyPair(string KeyA, string KeyB);
+
+    /// <summary>A pin of briefs held by <see cref="PinBriefs"/> until <see cref="ReleasePin"/>.</summary>
+    public readonly record struct PinHandle(int StepIndex, long Serial);
+
+    private static readonly ConcurrentDictionary<int, (long Serial, MillingForceBrief? Brief, SeqPhysicsState? State)> Pins = new();
+    private static long pinSerial;
+
+    private StepConsignment? consignment;
+    private Dictionary<string, object>? variables;
+
+    public MachiningStep(int stepIndex, IMachiningService? host, MachineMotionStep machineMotionStep, ISentenceCarrier? sourceCommand, CollidedKeyPair[]? collidedKeyPairs)
+    {
+        StepIndex = stepIndex;
+        Host = host;
+        MachineMotionStep = machineMotionStep ?? throw new ArgumentNullException(nameof(machineMotionStep));
+        SourceCommand = sourceCommand;
+        CollidedKeyPairs = collidedKeyPairs;
+    }
+
+    [Present("Step Index", "Step", PhysicsUnit.None, "G")]
+    public int StepIndex { get; }
+
+    public IMachiningService? Host { get; }
+
+    public MachineMotionStep MachineMotionStep { get; }
+
+    public ISentenceCarrier? SourceCommand { get; }
+
+    public Sentence? GetSentence() => SourceCommand?.GetSentence();
+
+    [Present("Line No", "Line", PhysicsUnit.None, "G")]
+    public int? LineNo => GetSentence()?.FirstIndexedFileLine?.LineNo;
+
+    [Present("Tool ID", "T", PhysicsUnit.None, "G")]
+    public int ToolId => MachineMotionStep.ToolId;
+
+    public TimeSpan EndTimecode => MachineMotionStep.EndTimecode;
+
+    public CollidedKeyPair[]? CollidedKeyPairs { get; }
+
+    public SubstractionBrief SubstractionBrief { get; internal set; } = SubstractionBrief.None;
+
+    [Present("Touched", "Touched", PhysicsUnit.None, "G")]
+    public bool IsTouched => SubstractionBrief.IsTouched;
+
+    public bool HasMillingForceBrief => SubstractionBrief.HasMillingForceBrief;
+
+    [Present("Cutting Depth", "Depth", PhysicsUnit.mm, "F3")]
+    public double CuttingDepth_mm => SubstractionBrief.CuttingDepth_mm;
+
+    [Present("Material Removal Rate", "MRR", PhysicsUnit.CubicMmPerSecond, "F3")]
+    public double Mrr_mm3ds => SubstractionBrief.Mrr_mm3ds;
+
+    [Present("Spindle Cycle Period", "Cycle", PhysicsUnit.sec, "G5")]
+    public double SpindleCyclePeriod_s => MachineMotionStep.CyclePeriod_s;
+
+    /// <summary>The spindle cycle period at the speed the forces are computed at (the speed under load when physics ran).</summary>
+    [Present("Spindle Cycle Period At Force Speed", "Cycle@F", PhysicsUnit.sec, "G5")]
+    public double SpindleCyclePeriodAtForceSpeed_s => SpindleCyclePeriod_s / ForceSpeedRatio;
+
+    [Present("Tooth Arc Duration At Force Speed", "Tooth@F", PhysicsUnit.sec, "G5")]
+    public double ToothArcDurationAtForceSpeed_s
+        => MachineMotionStep.GetToothArcDuration_s(MachineMotionStep.GetMachiningTool(Host?.MachiningToolHouse)) / ForceSpeedRatio;
+
+    private double ForceSpeedRatio => TryGetSeqPhysicsState(out var state) && state!.SpindleForceSpeedRatio > 0 ? state.SpindleForceSpeedRatio : 1d;
+
+    public StepActualTime? ActualTime { get; set; }
+
+    public TimeSpan? ActualTimecode => ActualTime?.Timecode;
+
+    /// <summary>Step variables written by data acts.</summary>
+    public object? this[string key]
+    {
+        get { lock (this) return variables != null && variables.TryGetValue(key, out var v) ? v : null; }
+        set { lock (this) (variables ??= new Dictionary<string, object>())[key] = value!; }
+    }
+
+    /// <summary>Holds the consignment written for this step; null drops it.</summary>
+    public void AttachConsignment(StepConsignment? stepConsignment) => Volatile.Write(ref consignment, stepConsignment);
+
+    public bool TryGetMillingForceBrief(out MillingForceBrief? brief)
+    {
+        if (Pins.TryGetValue(StepIndex, out var pin) && pin.Brief != null)
+            brief = pin.Brief;
+        else if (Volatile.Read(ref consignment) is { } c)
+            brief = c.MillingForceBrief;
+        else if (Host == null || !Host.TryGetMillingForceBrief(StepIndex, out brief))
+            brief = null;
+        return brief != null;
+    }
+
+    public bool TryGetSeqPhysicsState(out SeqPhysicsState? state)
+    {
+        if (Pins.TryGetValue(StepIndex, out var pin) && pin.State != null)
+            state = pin.State;
+        else if (Volatile.Read(ref consignment) is { } c)
+            state = c.SeqPhysicsState;
+        else if (Host == null || !Host.TryGetSeqPhysicsState(StepIndex, out state))
+            state = null;
+        return state != null;
+    }
+
+    /// <summary>Makes the briefs readable on the step of <paramref name="stepIndex"/> until the pin is disposed.</summary>
+    public static StepBriefPin PinBriefs(int stepIndex, MillingForceBrief? brief, SeqPhysicsState? state)
+    {
+        long serial = Interlocked.Increment(ref pinSerial);
+        Pins[stepIndex] = (serial, brief, state);
+        return new StepBriefPin(new PinHandle(stepIndex, serial));
+    }
+
+    public static void ReleasePin(in PinHandle handle)
+    {
+        if (Pins.TryGetValue(handle.StepIndex, out var pin) && pin.Serial == handle.Serial)
+            Pins.TryRemove(new KeyValuePair<int, (long, MillingForceBrief?, SeqPhysicsState?)>(handle.StepIndex, pin));
+    }
+}
