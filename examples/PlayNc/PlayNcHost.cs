@@ -1,5 +1,6 @@
 using System.Xml.Linq;
 using DrameLio;
+using DrameLio.ClsfParsers;
 using DrameLio.CsvParsers;
 using DrameLio.Tracks;
 using DrameLio.Xyzabc;
@@ -83,8 +84,7 @@ public sealed class PlayNcHost : IMachiningService, ISessionShell, IDisposable
     public MachiningActRunner MachiningActRunner { get; }
     public INcRunner ActiveNcRunner { get; }
     public INcRunner CsvRunner { get; } = GeneralCsvRunner.Create();
-    /// <summary>No CLSF runner preset stands in the library yet; the session reports that no runner plays a CL file.</summary>
-    public INcRunner ClRunner => null!;
+    public INcRunner ClRunner { get; } = NxClRunner.Create();
     public StepDiagnosticProgress StepDiagnosticProgress { get; } = new StepDiagnosticProgress();
     public NcDiagnosticProgress NcDiagnosticProgress { get; }
     public NcDiagnosticProgress NcManipulationDiagnosticProgress { get; }

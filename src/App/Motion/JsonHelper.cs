@@ -14,7 +14,7 @@ internal static class JsonHelper
     /// </summary>
     public static JsonObject GetNestedObject(this JsonObject obj)
     {
-        return obj?[nameof(RowInformationSyntax)]?.AsObject();
+        return obj?[App.Localization.StringTable.CachedText208()]?.AsObject();
     }
 
     /// <summary>

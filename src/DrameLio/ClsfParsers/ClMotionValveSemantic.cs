@@ -39,6 +39,8 @@ public partial class ClMotionValveSemantic : INcSemantic
 
     public static string XName => nameof(ClMotionValveSemantic);
 
+    public static string McMotionKey => nameof(McMotionKey);
+
     private readonly List<INcSemantic> clSemanticList;
     private readonly List<INcSemantic> mcSemanticList;
 
@@ -102,7 +104,7 @@ public partial class ClMotionValveSemantic : INcSemantic
         List<INcDependency>? dependencyList,
         NcDiagnosticProgress? ncDiagnosticProgress)
     {
-        (syntaxPieceNode, dependencyList, ncDiagnosticProgress).Deconstruct(out var node, out var deps, out var np);
+        var (node, deps, np) = (syntaxPieceNode, dependencyList, ncDiagnosticProgress);
         // Only a JSON object under McMotionKey selects the machine-frame list; a missing key,
         // null, or a value of another kind falls back to the tool-path list.
         List<INcSemantic> GetActiveSemanticList()

@@ -17,6 +17,7 @@ using Hi.Common.XmlUtils;
 using Hi.NcParsers;
 using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.Syntaxs;
+using App.Localization;
 #nullable enable
 namespace DrameLio.ClsfParsers;
 
@@ -25,17 +26,17 @@ public class ClsfRecordSyntax : ISituNcSyntax
     /// <summary>
     /// SyntaxPiece.JsonObject 内でレコード解析結果が格納されるキー名。
     /// </summary>
-    public const string ClsfRecordKey = "ClsfRecord";
+    public static string ClsfRecordKey => StringTable.CachedText209();
 
     /// <summary>
     /// SyntaxPiece.JsonObject 内でブロック本体文字列が格納されるキー名。
     /// </summary>
-    public const string WordKey = "Word";
+    public static string WordKey => StringTable.CachedText307();
 
     /// <summary>
     /// SyntaxPiece.JsonObject 内で Params 配列のキー名。
     /// </summary>
-    public const string ParamsKey = "Params";
+    public static string ParamsKey => StringTable.CachedText211();
 
     public static void Reg(XFactory? factory = null)
     {
@@ -90,8 +91,8 @@ public class ClsfRecordSyntax : ISituNcSyntax
 
         jsonObject[ClsfRecordKey] = new JsonObject
         {
-            ["Command"] = command,
-            ["Params"] = paramsArr,
+            [StringTable.CachedText210()] = command,
+            [ParamsKey] = paramsArr,
         };
         SoftNcUtil.SetAndTrimUnparsedText(jsonObject, string.Empty);
     }

@@ -55,7 +55,7 @@ public class RowToSpindleSyntax : ISituNcSyntax
         var jsonObject = syntaxPieceNode.Value.JsonObject;
 
         // 取得 RowInformation 標籤
-        var rowInfoJson = jsonObject.GetNestedObject();
+        var rowInfoJson = JsonHelper.GetNestedObject(jsonObject);
         if (rowInfoJson == null) return;
 
         // 取得設定
@@ -90,6 +90,6 @@ public class RowToSpindleSyntax : ISituNcSyntax
                 : SpindleDirection.Stop)).ToString()
         };
 
-        jsonObject[nameof(SpindleInformationSyntax)] = spindleJson;
+        jsonObject[nameof(RowToSpindleSyntax)] = spindleJson;
     }
 }

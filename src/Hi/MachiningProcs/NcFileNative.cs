@@ -21,7 +21,7 @@ namespace Hi.MachiningProcs
                 "cl" => NcKind.Cl,
                 "c"  => NcKind.Cl,
                 "ncl" => NcKind.Cl,
-                _ when ext == StringTable.CachedString1847() => NcKind.Csv,
+                _ when string.Equals(ext, StringTable.CachedString1847(), StringComparison.OrdinalIgnoreCase) => NcKind.Csv,
                 _    => NcKind.BrandNc,
             };
         }

@@ -10,6 +10,10 @@ namespace Hi.NcParsers.Syntaxs;
 
 public interface ISituNcSyntax : INcSyntax, IMakeXmlSource
 {
+  static string UndefinedKey => nameof(UndefinedKey);
+  static string UndefinedKey2 => nameof(UndefinedKey2);
+  static string UndefinedKey3 => nameof(UndefinedKey3);
+
   void Build(
     LazyLinkedListNode<SyntaxPiece> syntaxPieceNode,
     List<INcDependency> ncDependencyList,
