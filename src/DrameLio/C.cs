@@ -36,7 +36,7 @@ namespace DrameLio
             {
                 public const string ClMcArc = nameof(ClMcArc);
                 public const string ClXyzo = nameof(ClXyzo);
-                public const string DefTime = nameof(DefTime);
+                public static string DefTime => App.Localization.StringTable.CachedText201();
                 public const string McCl = nameof(McCl);
                 public const string Tooling = nameof(Tooling);
             }

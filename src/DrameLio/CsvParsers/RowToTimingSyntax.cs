@@ -21,10 +21,10 @@ public class RowToTimingSyntax : ISituNcSyntax
 	public const string SectionName = "CsvTiming";
 
 	/// <summary>所要時間のキー</summary>
-	public const string DurationKey = "Duration";
+	public static string DurationKey => App.Localization.StringTable.CachedText202();
 
 	/// <summary>実時刻のキー</summary>
-	public const string ActualTimeKey = "ActualTime";
+	public static string ActualTimeKey => App.Localization.StringTable.CachedText205();
 
 	/// <summary>実時刻の日数のキー</summary>
 	public const string ActualTimeDayKey = "ActualTimeDay";
