@@ -131,7 +131,7 @@ namespace Hi.NcParsers
         /// <summary>
         /// 使用<see cref="ISegmenter"/>对文件行进行分段，为每个Sentence生成<see cref="SyntaxPiece"/>并分配序号。
         /// </summary>
-        private static IEnumerable<SyntaxPiece> SegmentSyntaxPieces(
+        internal static IEnumerable<SyntaxPiece> SegmentSyntaxPieces(
             ISegmenter segmenter,
             List<INcDependency> dependencies,
             IEnumerable<IndexedFileLine> fileLines,

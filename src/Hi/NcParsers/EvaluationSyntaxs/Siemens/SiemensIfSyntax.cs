@@ -56,6 +56,8 @@ public class SiemensIfSyntax : ISituNcSyntax
 
         var syntaxPiece = syntaxPieceNode.Value;
         var operation = hostJson[DynamicXml.Operation]?.GetValue<string>();
+        if (operation != NcOperations.SiemensIf && operation != NcOperations.SiemensElse && operation != NcOperations.SiemensIfEnd)
+            return; // a conditional GOTO shares the section; SiemensGotoSyntax takes it
 
         // Peel the condition fragment first; the consumed state is stored
         // in a separate object together with the operation.
