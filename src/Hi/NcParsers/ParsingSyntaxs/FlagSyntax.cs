@@ -81,7 +81,7 @@ public class FlagSyntax : ISituNcSyntax, IMakeXmlSource
     {
         var ncJson = syntaxPieceNode.Value.JsonObject;
 
-        if (ncJson[nameof(SentenceJsonElements.UnparsedText)]?.GetValue<string>() is not { } unparsedText)
+        if (ncJson[SoftNcUtil.UnparsedTextPath]?.GetValue<string>() is not { } unparsedText)
             return;
 
         // For flags M08 and M09 this gives "(M08|M09)", and escaping keeps any regex characters in

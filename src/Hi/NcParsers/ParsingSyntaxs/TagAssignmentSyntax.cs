@@ -370,6 +370,9 @@ namespace Hi.NcParsers.ParsingSyntaxs
         /// <summary>XML上の要素名</summary>
         public static new string XName => StringTable.GetString4358();
 
+        /// <summary>A signed decimal number, as a regular expression.</summary>
+        public const string RegexString = @"[+-]?(?:\d+\.?\d*|\.\d+)";
+
         #endregion
 
         #region コンストラクタ

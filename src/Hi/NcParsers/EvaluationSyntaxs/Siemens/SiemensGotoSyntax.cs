@@ -199,15 +199,15 @@ public class SiemensGotoSyntax : ISituNcSyntax
         var segmentedSource = LabelScanUtil.SegmentAndSkipUntilLabel(
             segmenter: segmenter,
             ncDependencyList: ncDependencyList,
-            sourceUri: inlineSourcePath,
-            relativePath: currentFilePath,
+            absPath: inlineSourcePath,
+            labelPath: currentFilePath,
             fileIndex: inlinedFileIndex,
-            sentenceIndexOffset: itemLayers[0].Last.Value.SentenceIndex + 1,
-            syntaxes: LabelProbeSyntaxes,
-            matches: jo => MatchesLabel(jo, label),
-            specificLine: gotoLine,
+            sentenceIndexBegin: itemLayers[0].Last.Value.SentenceIndex + 1,
+            probeSyntaxes: LabelProbeSyntaxes,
+            match: jo => MatchesLabel(jo, label),
+            anchorLineIndex: gotoLine,
             direction: isBackward ? LabelScanDirection.BackwardToAnchor : LabelScanDirection.ForwardFromAnchor,
-            progress: ncDiagnosticProgress);
+            diag: ncDiagnosticProgress);
 
         if (segmentedSource is null)
         {

@@ -162,12 +162,12 @@ public class SiemensIfSyntax : ISituNcSyntax
         var segmentedSource = LabelScanUtil.SegmentAndSkipUntilLabel(
             segmenter: segmenter,
             ncDependencyList: ncDependencyList,
-            sourceUri: currentFilePath,
-            relativePath: sourcePath,
+            absPath: currentFilePath,
+            labelPath: sourcePath,
             fileIndex: inlinedFileIndex,
-            sentenceIndexOffset: itemLayers[0].Last.Value.SentenceIndex + 1,
-            syntaxes: BuildProbeSyntaxes(),
-            matches: jo =>
+            sentenceIndexBegin: itemLayers[0].Last.Value.SentenceIndex + 1,
+            probeSyntaxes: BuildProbeSyntaxes(),
+            match: jo =>
             {
                 if (SoftNcUtil.GetNestedObject(jo)?[nameof(Siemens)] is not JsonObject probeHost)
                     return false;
@@ -186,9 +186,9 @@ public class SiemensIfSyntax : ISituNcSyntax
                 }
                 return probeOperation == NcOperations.SiemensElse && stopAtElse && nestingDepth == 0;
             },
-            specificLine: lineIndex,
+            anchorLineIndex: lineIndex,
             direction: LabelScanDirection.ForwardFromAnchor,
-            progress: ncDiagnosticProgress);
+            diag: ncDiagnosticProgress);
 
         if (segmentedSource is null || segmentedSource.Count == 0)
         {

@@ -93,6 +93,9 @@ public class HeidenhainApprDepSyntax : ISituNcSyntax
     public const string CcaKey = "CCA";
     public const string RKey = "R";
     public const string AxesKey = "Axes";
+    public const string BlockTag = "Block", LineTag = "Line", TimeTag = "Time";
+    public const string LinearValue = @"\s*([+-]?(?:\d+\.?\d*|\.\d+))", AngularValue = LinearValue;
+    static string UnparsedTextTag => SoftNcUtil.UnparsedTextPath;
 
     public static readonly string[] ParameterTags = [ApprKey, DepKey, FormKey];
     public static readonly string[] ForeignTags = [LenKey, CcaKey, RKey];

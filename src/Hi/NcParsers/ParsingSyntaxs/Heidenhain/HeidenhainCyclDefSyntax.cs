@@ -9,10 +9,8 @@ using Hi.Common.Collections;
 using Hi.Common.Messages;
 using Hi.Common.NamedTagValueUtils.MatchDelegatorImpls;
 using Hi.Common.XmlUtils;
-using Hi.NcParsers.ComputerSayeses;
 using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.Syntaxs;
-using Hi.NcParsers.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -45,6 +43,8 @@ public class HeidenhainCyclDefSyntax : ISituNcSyntax
     #region 저장 및 복원
 
     public static string XName { get; } = HeiParsingSyntaxsStaticHelper.CycleDefSyntax;
+    /// <summary>Element name of the tolerance cycle (CYCL DEF 32).</summary>
+    public static string CyclDefSyntax => nameof(CyclDefSyntax);
 
     public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
     {

@@ -8,18 +8,9 @@ using Hi.Common.Collections;
 using Hi.Common.Messages;
 using Hi.Common.Messages.MessageItemUtil;
 using Hi.Common.XmlUtils;
-using Hi.NcParsers.Commands.InvokeDelegatorImpls;
-using Hi.NcParsers.Commands.Syntaxs;
-using Hi.NcParsers.ComputerSayeses;
-using Hi.NcParsers.ComputerSayeses.CalculatorUtil;
 using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.EvaluationSyntaxs;
-using Hi.NcParsers.Localization.ResourceHosts;
-using Hi.NcParsers.Optimization;
 using Hi.NcParsers.Syntaxs;
-using Hi.NcParsers.Syntaxs.ArrayIndexAdApters;
-using Hi.NcParsers.Syntaxs.InterpreterAdapters;
-using Hi.NcParsers.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -65,7 +56,7 @@ public class HeidenhainFnAssignmentSyntax : TagAssignmentSyntax
     {
         // This path sets the dialect itself, after giving the base no source, an empty list and
         // the cross tag-value separator regex.
-        this.RhsDialect = Evaluation.NcExpressionDialect.Heidenhain;
+        this.RhsDialect = EvaluationSyntaxs.Evaluation.NcExpressionDialect.Heidenhain;
     }
 
     #endregion

@@ -25,6 +25,8 @@ public class HeidenhainDatumShiftSyntax
   : ISituNcSyntax, IMakeXmlSource
 {
   private const string DatumShiftText = "DATUM SHIFT";
+  static readonly string NameX = App.Localization.StringTable.CachedText152(), NameY = App.Localization.StringTable.CachedText153(), NameZ = App.Localization.StringTable.CachedText154(),
+    NameA = App.Localization.StringTable.CachedText155(), NameB = App.Localization.StringTable.CachedText156(), NameC = App.Localization.StringTable.CachedText157();
 
   public static void Reg(XFactory? factory = null)
   {
