@@ -10,6 +10,8 @@ namespace Hi.NcParsers.LogicSyntaxs;
 /// <summary>Shared helpers for rotary (ABC) axes and positions in <b>word</b> space (physical axis deg).</summary>
 public static class RotaryAxisUtil
 {
+    /// <summary>Name of the configuration that lists the rotary axes.</summary>
+    public const string RotaryAxesTag = nameof(RotaryAxesTag);
     /// <summary>Last committed absolute word-space A/B/C from the nearest previous <see cref="Nc.Mc"/>.</summary>
     public static double? FindPreviousMcAxisDeg(
         LazyLinkedListNode<SyntaxPiece> node,

@@ -219,7 +219,7 @@ public class SiemensLoopSyntax : ISituNcSyntax
             {
                 var op = SoftNcUtil.GetNestedObject(jo)?[SiemensLoopParsingSyntax.LoopKey]?[DynamicXml.Operation]?.GetValue<string>();
                 if (op is null) return false;
-                if (starts.Contains(op)) { depth++; return false; }
+                if (Array.IndexOf(starts, op) >= 0) { depth++; return false; }
                 if (depth > 0) { depth--; return false; }
                 return op == endOp;
             }, startLine, LabelScanDirection.ForwardFromAnchor, diag);
