@@ -93,7 +93,7 @@ namespace Hi.NcParsers.Segmenters
             return int.Parse(m.Groups[1].Value);
         }
 
-        private static readonly Regex ContinuationRegex = new(@"\N*~\s*$", RegexOptions.Compiled);
+        private static readonly Regex ContinuationRegex = new(@".*~\s*$", RegexOptions.Compiled);
 
         public IEnumerable<Sentence> GetSentences(
             LazyLinkedList<IndexedFileLine> indexedFileLines,

@@ -66,11 +66,11 @@ namespace Hi.NcParsers.Syntaxs
                   new FloatTagValueSyntax(
                       [],
                       NcSyntaxUtil.FloatTagList,
-                      situationFlag: SituationFlagEnum.StandardOption
+                      variableTag: SituationFlagEnum.StandardOption
                   ),
-                  new FloatTagValueSyntax([], [ValueLabels.Vtt, ValueLabels.Vtb, ValueLabels.Vrs, ValueLabels.Vrx, ValueLabels.Vrz], situationFlag: SituationFlagEnum.StandardOption ),
+                  new FloatTagValueSyntax([], [ValueLabels.Vtt, ValueLabels.Vtb, ValueLabels.Vrs, ValueLabels.Vrx, ValueLabels.Vrz], variableTag: SituationFlagEnum.StandardOption ),
                   new IntegerTagValueSyntax([], [ValueLabels.Vm, ValueLabels.Vp, ValueLabels.Vg, ValueLabels.Vl, ValueLabels.Vsk], situationFlag: SituationFlagEnum.StandardOption ),
-                  new NumberedFlagSyntax([StringTable.CachedText306()], [StringTable.CachedText314(), StringTable.CachedText315()], shouldFlagHolding: true ),
+                  new NumberedFlagSyntax([StringTable.CachedText306()], [StringTable.CachedText314(), StringTable.CachedText315()], allowDecimal: true ),
               ]),
               new BundleSyntax(GenericSyntaxKit.VariableAccessingBundleKey, new List<ISituNcSyntax>
               {

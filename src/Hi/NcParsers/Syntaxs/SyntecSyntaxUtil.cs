@@ -38,7 +38,7 @@ public static class SyntecSyntaxUtil {
             new TapeBoundarySyntax(),
             new FanucProgramNumberSyntax(),
             new QuoteCommentSyntax(),
-            new HeadIndexSyntax(),
+            new HeadIndexSyntax(App.Localization.StringTable.CachedText341()),
             new CsScriptSyntax(),
             new BlockSkipSyntax(),
             new FanucIfThenParsingSyntax(),
@@ -57,7 +57,7 @@ public static class SyntecSyntaxUtil {
             new FloatTagValueSyntax([], NcSyntaxUtil.FloatTagList, VarTag),
             new FloatTagValueSyntax([], ["X", "Z", "K", "C", "I"], VarTag),
             new IntegerTagValueSyntax([], ["H", "D", "P", "T", "F"], VarTag),
-            new NumberedFlagSyntax(flagList:["G09"], ["G", "G0"], isGroupFlag:true),
+            new NumberedFlagSyntax([App.Localization.StringTable.CachedText306()], [App.Localization.StringTable.CachedText314(), App.Localization.StringTable.CachedText315()], true),
         ]),
         new BundleSyntax(BundleName.EvaluationPhase,
         [

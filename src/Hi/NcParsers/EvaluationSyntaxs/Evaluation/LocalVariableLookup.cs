@@ -8,6 +8,7 @@ using Hi.NcParsers;
 using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.Keywords;
 using Hi.NcParsers.Syntaxs;
+using static Hi.NcParsers.EvaluationSyntaxs.Fanuc.FanucLocalVariableReadingSyntax;
 
 namespace Hi.NcParsers.EvaluationSyntaxs.Evaluation;
 

@@ -4,7 +4,6 @@ using Hi.NcParsers.EvaluationSyntaxs.Heidenhain;
 using Hi.NcParsers.EvaluationSyntaxs.Siemens;
 using Hi.NcParsers.Syntaxs;
 using static Hi.NcParsers.EvaluationSyntaxs.Evaluation.NcExpressionParser;
-using static Hi.NcParsers.EvaluationSyntaxs.Fanuc.FanucParameterLookup;
 
 namespace Hi.NcParsers.EvaluationSyntaxs.Evaluation;
 

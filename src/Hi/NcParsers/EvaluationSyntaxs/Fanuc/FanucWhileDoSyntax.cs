@@ -19,6 +19,7 @@ using Hi.NcParsers.ParsingSyntaxs.CommentSyntaxs;
 using Hi.NcParsers.ParsingSyntaxs.Fanuc;
 using Hi.NcParsers.Segmenters;
 using Hi.NcParsers.Syntaxs;
+using static Hi.NcParsers.ParsingSyntaxs.Fanuc.FanucWhileDoParsingSyntax;
 
 namespace Hi.NcParsers.EvaluationSyntaxs.Fanuc;
 
@@ -82,7 +83,7 @@ public class FanucWhileDoSyntax : ISituNcSyntax
         var jsonObject = syntaxPieceNode.Value.JsonObject;
         var currentPiece = syntaxPieceNode.Value;
         int labelNo = conditionFrame[WhileLabelKey]!.GetValue<int>();
-        bool? conditionValue = FanucConditionReader.ReadCondition(conditionFrame[ConditionKey]?.DeepClone()).Value;
+        bool? conditionValue = FanucConditionReader.ReadCondition(conditionFrame[ConditionKey]?.DeepClone()).truthy;
 
         SoftNcUtil.GetNestedObject(jsonObject).Remove(Keyword);
         SoftNcUtil.PruneEmptyEntries(jsonObject);
@@ -311,7 +312,7 @@ public class FanucWhileDoSyntax : ISituNcSyntax
         var syntaxs = new List<ISituNcSyntax>
             {
                 new QuoteCommentSyntax(),
-                new HeadIndexSyntax(Fanuc.MacroSystemOptionCode),
+                new HeadIndexSyntax(MacroSystemOptionCode),
                 new FanucWhileDoParsingSyntax(),
             };
 

@@ -14,6 +14,9 @@ namespace Hi.NcParsers.EvaluationSyntaxs.Heidenhain;
 /// </summary>
 public sealed class HeidenhainExpressionParser
 {
+    /// <summary>Regex of a variable reference (Q, QL, QR, QS parameters).</summary>
+    public const string VariableRegexString = @"Q[LRS]?\d+";
+
     private static readonly HashSet<string> FunctionNames = new(StringComparer.Ordinal)
     {
         StringTable.gJ(),

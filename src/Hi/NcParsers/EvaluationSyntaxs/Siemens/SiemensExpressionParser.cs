@@ -22,6 +22,9 @@ namespace Hi.NcParsers.EvaluationSyntaxs.Siemens;
 /// </summary>
 public sealed class SiemensExpressionParser
 {
+  /// <summary>Regex of a variable reference (named identifiers and R parameters).</summary>
+  public const string VariableRegexString = Hi.NcParsers.Syntaxs.SiemensSyntaxUtil.NamedIdentPattern;
+
   #region 靜態入口
 
   /// <summary>
