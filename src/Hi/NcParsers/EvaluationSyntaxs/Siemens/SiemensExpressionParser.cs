@@ -23,7 +23,7 @@ namespace Hi.NcParsers.EvaluationSyntaxs.Siemens;
 public sealed class SiemensExpressionParser
 {
   /// <summary>Regex of a variable reference (named identifiers and R parameters).</summary>
-  public const string VariableRegexString = Hi.NcParsers.Syntaxs.SiemensSyntaxUtil.NamedIdentPattern;
+  public const string VariableRegexString = @"\$\w+(?:\[[^\]=]*\])?|_\w+|[A-Za-z]\w*_\w*|[A-Za-z]\d+";
 
   #region 靜態入口
 
