@@ -65,7 +65,7 @@ public class BlockSkipSyntax : ISituNcSyntax, IMakeXmlSource
         var syntaxPiece = syntaxPieceNode.Value;
         var ncJson = syntaxPiece.JsonObject;
 
-        if (ncJson[nameof(SentenceJsonElements.UnparsedText)]?.GetValue<string>() is not { } unparsedText)
+        if (ncJson[SoftNcUtil.UnparsedTextPath]?.GetValue<string>() is not { } unparsedText)
             return;
 
         var m = s_regexBlockSkip.Match(unparsedText);

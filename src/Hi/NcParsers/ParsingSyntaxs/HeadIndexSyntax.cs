@@ -55,7 +55,7 @@ public class HeadIndexSyntax : ISituNcSyntax, IMakeXmlSource
     {
         var ncJson = syntaxPieceNode.Value.JsonObject;
 
-        if (ncJson[nameof(SentenceJsonElements.UnparsedText)]?.GetValue<string>() is not { } unparsedText)
+        if (ncJson[SoftNcUtil.UnparsedTextPath]?.GetValue<string>() is not { } unparsedText)
             return;
 
         // Escaping makes the symbol literal: with "N" the pattern is ^N(\d+), and it is matched
