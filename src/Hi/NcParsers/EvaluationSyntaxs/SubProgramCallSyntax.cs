@@ -444,8 +444,8 @@ namespace Hi.NcParsers.EvaluationSyntaxs
                 return;
             }
 
-            var parentWalker = walker?.Parent();
-            if (parentWalker is not null && !ReferenceEquals(SyntaxPieceWalker.FindWalker(walker!.Owner()), parentWalker))
+            var parentWalker = walker?.Parent;
+            if (parentWalker is not null && !ReferenceEquals(SyntaxPieceWalker.FindWalker(walker!.Owner), parentWalker))
             {
                 parentWalker = null;
             }

@@ -7,6 +7,7 @@ using Hi.Collision;
 using Hi.Common.Collections;
 using Hi.Common;
 using Hi.Common.XmlUtils;
+using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.Syntaxs;
 using System.Collections.Generic;
 
