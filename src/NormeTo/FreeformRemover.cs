@@ -17,7 +17,7 @@ using System.Xml.Linq;
 namespace NormeTo;
 
 [DisplayName("Freeform Remover")]
-public class FreeformRemover : ICutter
+public class FreeformRemover : ICutter, ITopo, IGetFletchMount, IMakeXmlSource
 {
     public static void Reg(XFactory? factory = null)
     {

@@ -1438,7 +1438,7 @@ internal partial class StringTable
   public static string WorkpieceMountTransformerAltKey() => nameof(WorkpieceMountTransformerAltKey);
   public static string WorkpieceMountTransformerAltKey2() => nameof(WorkpieceMountTransformerAltKey2);
   public static string WorkpieceMountTransformerKey() => nameof(WorkpieceMountTransformerKey);
-  public static string WorkpieceName() => nameof(WorkpieceName);
+  public static string WorkpieceName() => Hi.Common.NcMechResources.Workpiece_v3_6_176_CollidableNameWorkpiece;
   public static string Ws() => nameof(Ws);
   public static string XAttributeId_Temperature() => nameof(XAttributeId_Temperature);
   public static string XElementId_CutterMaterial() => nameof(XElementId_CutterMaterial);

@@ -98,7 +98,7 @@ namespace TalvoVan.Topo
 		public static Anchor GetByIndexXml(XElement src, Dictionary<Guid, Anchor> guidToAnc)
 			=> src?.Attribute(nameof(Guid)) is XAttribute a && guidToAnc.TryGetValue(Guid.Parse(a.Value), out Anchor anchor) ? anchor : null;
 
-		Anchor IGetAnchor.GetAnchor() => this;
+		public Anchor GetAnchor() => this;
 
 		/// <summary>
 		/// An anchor has no geometry of its own to draw.
