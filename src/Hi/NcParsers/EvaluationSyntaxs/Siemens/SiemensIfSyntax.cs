@@ -56,6 +56,8 @@ public class SiemensIfSyntax : ISituNcSyntax
 
         var syntaxPiece = syntaxPieceNode.Value;
         var operation = hostJson[DynamicXml.Operation]?.GetValue<string>();
+        if (operation != NcOperations.SiemensIf && operation != NcOperations.SiemensElse && operation != NcOperations.SiemensIfEnd)
+            return; // a conditional GOTO shares the section; SiemensGotoSyntax takes it
 
         // Peel the condition fragment first; the consumed state is stored
         // in a separate object together with the operation.
@@ -160,12 +162,12 @@ public class SiemensIfSyntax : ISituNcSyntax
         var segmentedSource = LabelScanUtil.SegmentAndSkipUntilLabel(
             segmenter: segmenter,
             ncDependencyList: ncDependencyList,
-            sourceUri: currentFilePath,
-            relativePath: sourcePath,
+            absPath: currentFilePath,
+            labelPath: sourcePath,
             fileIndex: inlinedFileIndex,
-            sentenceIndexOffset: itemLayers[0].Last.Value.SentenceIndex + 1,
-            syntaxes: BuildProbeSyntaxes(),
-            matches: jo =>
+            sentenceIndexBegin: itemLayers[0].Last.Value.SentenceIndex + 1,
+            probeSyntaxes: BuildProbeSyntaxes(),
+            match: jo =>
             {
                 if (SoftNcUtil.GetNestedObject(jo)?[nameof(Siemens)] is not JsonObject probeHost)
                     return false;
@@ -184,9 +186,9 @@ public class SiemensIfSyntax : ISituNcSyntax
                 }
                 return probeOperation == NcOperations.SiemensElse && stopAtElse && nestingDepth == 0;
             },
-            specificLine: lineIndex,
+            anchorLineIndex: lineIndex,
             direction: LabelScanDirection.ForwardFromAnchor,
-            progress: ncDiagnosticProgress);
+            diag: ncDiagnosticProgress);
 
         if (segmentedSource is null || segmentedSource.Count == 0)
         {
