@@ -73,7 +73,7 @@ public class SiemensLoopSyntax : ISituNcSyntax
         }
         else if (op == SiemensKeywords.For)
         {
-            var variable = section[SiemensLoopParsingSyntax.Variable]?.GetValue<string>() ?? "";
+            var variable = section[SiemensLoopParsingSyntax.Variable]?[0]?.GetValue<string>() ?? "";
             var start = section[SiemensLoopParsingSyntax.Start]?.GetDouble();
             var end = section[SiemensLoopParsingSyntax.End]?.GetDouble();
             if (start is null || end is null)

@@ -63,7 +63,7 @@ public class SiemensSubProgramCallSyntax : ISituNcSyntax
         var bare = false;
         if (nested?[SiemensCallStatementSyntax.CallKey] is JsonObject call)
         {
-            name = call[SiemensCallStatementSyntax.CallName]?.GetValue<string>();
+            name = call[SiemensCallStatementSyntax.CallName]?.ToString();
             count = SoftNcUtil.GetParsedInt(call, SiemensCallStatementSyntax.Count, piece, ncDiagnosticProgress!) ?? 1;
             nested.Remove(SiemensCallStatementSyntax.CallKey);
             SoftNcUtil.PruneEmptyEntries(json);

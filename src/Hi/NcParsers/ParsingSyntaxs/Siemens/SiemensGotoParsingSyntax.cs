@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
-using App.Localization;
 using Hi.Common.Collections;
 using Hi.Common.XmlUtils;
 using Hi.NcParsers.Dependencys;
@@ -16,7 +15,7 @@ namespace Hi.NcParsers.ParsingSyntaxs.Siemens;
 /// A jump "[IF condition] GOTOF|GOTOB|GOTOC|GOTO target". Writes the nested Siemens section
 /// (Operation, Et = target label, Condition = condition text) that <see cref="SiemensGotoSyntax"/> reads;
 /// GOTOB searches backward (<see cref="NcOperations.SiemensGoBack"/>), the others forward.
-/// A block-number target ("N100") becomes its number.
+/// A block-number target ("N100") matches the block of that number (<see cref="SiemensLabelSyntax"/>).
 /// </summary>
 public class SiemensGotoParsingSyntax : ISituNcSyntax
 {
@@ -47,9 +46,6 @@ public class SiemensGotoParsingSyntax : ISituNcSyntax
             return;
         var op = m.Groups["op"].Value.ToUpperInvariant();
         var label = m.Groups["label"].Value;
-        var blockSymbol = StringTable.CachedText341();
-        if (label.Length > blockSymbol.Length && label.StartsWith(blockSymbol) && int.TryParse(label.AsSpan(blockSymbol.Length), out var blockNo))
-            label = blockNo.ToString(System.Globalization.CultureInfo.InvariantCulture);
         var section = new JsonObject
         {
             [DynamicXml.Operation] = op == SiemensKeywords.Gotob ? NcOperations.SiemensGoBack : op,

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
-using App.Localization;
 using Hi.Common.Collections;
 using Hi.Common.XmlUtils;
 using Hi.NcParsers.Dependencys;
@@ -12,8 +11,9 @@ using Hi.NcParsers.Syntaxs;
 namespace Hi.NcParsers.ParsingSyntaxs.Siemens;
 
 /// <summary>
-/// A jump label ("LABEL1:") at the head of a block. The name goes to <see cref="LabelKey"/>/Et,
-/// together with the block number (LineIndex) when the block has one; the GOTO syntaxes match both.
+/// A jump label ("LABEL1:") at the head of a block. The name goes to <see cref="LabelKey"/>/Et, which
+/// the GOTO syntaxes match; a numbered block without a label gets its number word ("N100") there,
+/// and the number as LineIndex.
 /// </summary>
 public class SiemensLabelSyntax : ISituNcSyntax
 {
@@ -48,7 +48,11 @@ public class SiemensLabelSyntax : ISituNcSyntax
             SoftNcUtil.SetAndTrimUnparsedText(json, text!.Substring(m.Length));
         }
         if (headIndex is not null)
+        {
             section[LineIndexKey] = headIndex.Value;
+            if (!m.Success)
+                section[DynamicXml.Et] = json[SentenceJsonElements.AppearanceKindInfo]?[AppearanceKindInfoJsonElements.SpecificSymbol]?.ToString() + headIndex.Value;
+        }
         json[LabelKey] = section;
     }
 }

@@ -56,7 +56,7 @@ public class SiemensLoopParsingSyntax : ISituNcSyntax
             if (m.Groups["cond"].Success) section[DynamicXml.Condition] = m.Groups["cond"].Value.Trim();
             if (m.Groups["var"].Success)
             {
-                section[Variable] = m.Groups["var"].Value.ToUpperInvariant();
+                section[Variable] = new JsonArray(m.Groups["var"].Value.ToUpperInvariant()); // kept from the variable evaluator
                 section[Start] = m.Groups["start"].Value.Trim();
                 section[End] = m.Groups["end"].Value.Trim();
             }
