@@ -100,6 +100,8 @@ public struct vec3d_t : IEquatable<vec3d_t>, IExpandToBox3d
 	public static bool operator !=(vec3d_t a, vec3d_t b) => !a.Equals(b);
 
 	public readonly bool Equals(vec3d_t v) => x.Equals(v.x) && y.Equals(v.y) && z.Equals(v.z);
+	/// <summary>Equal within <paramref name="tolerance"/> on each component.</summary>
+	public readonly bool Equals(vec3d_t v, double tolerance) => Math.Abs(x - v.x) <= tolerance && Math.Abs(y - v.y) <= tolerance && Math.Abs(z - v.z) <= tolerance;
 	public override readonly bool Equals(object? obj) => obj is vec3d_t v && Equals(v);
 	public override readonly int GetHashCode() => HashCode.Combine(x, y, z);
 	public override readonly string ToString() => GetCsvText();

@@ -68,7 +68,7 @@ namespace Hi.NcParsers.LogicSyntaxs
 
             if (double.IsNaN(x) || double.IsNaN(y) || double.IsNaN(z1) || double.IsNaN(z2))
             {
-                _ = ncDiagnosticProgress.ValidationWarningFmt(
+                ncDiagnosticProgress.ValidationWarningFmt(
                     carrier, nameof(BackBoringSyntax),
                     $"Address '{address}': vars X/Y/Z1/Z2=[{x}, {y}, {z1}, {z2}] 不可解, Cannot resolve.");
                 return;
@@ -76,14 +76,14 @@ namespace Hi.NcParsers.LogicSyntaxs
 
             if (z1 >= z2)
             {
-                _ = ncDiagnosticProgress.ValidationWarningFmt(
+                ncDiagnosticProgress.ValidationWarningFmt(
                     carrier, nameof(BackBoringSyntax),
                     $"Address '{address}': vars Z1=[{z1}] v.s. Z2=[{z2}] 敬法, Z1 it is excepted to be less than Z2.");
             }
 
             if (shiftX < 0)
             {
-                _ = ncDiagnosticProgress.ValidationWarningFmt(
+                ncDiagnosticProgress.ValidationWarningFmt(
                     carrier, nameof(BackBoringSyntax),
                     $"Address '{address}': vars ShiftX=[{shiftX}] 敬法, ShiftX is excepted to be positive.");
             }
@@ -91,7 +91,7 @@ namespace Hi.NcParsers.LogicSyntaxs
             double feed = CycleFeedProcessor.ApplyDwellDelay(xyJ, jsonObject, carrier, ncDiagnosticProgress);
             if (feed <= 0)
             {
-                _ = ncDiagnosticProgress.ValidationWarningFmt(
+                ncDiagnosticProgress.ValidationWarningFmt(
                     carrier, nameof(BackBoringSyntax),
                     $"Address '{address}': vars Feed=[{feed}] 敬法, Feed is excepted to be positive.");
             }

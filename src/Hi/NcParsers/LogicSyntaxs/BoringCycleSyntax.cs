@@ -66,7 +66,7 @@ namespace Hi.NcParsers.LogicSyntaxs
             double z2 = SoftNcUtil.GetParsedDouble(gwJ, Keyword_Json.Z2, carrier, ncDiagnosticProgress) ?? double.NaN;
             if (double.IsNaN(x) || double.IsNaN(y) || double.IsNaN(z1) || double.IsNaN(z2))
             {
-                _ = ncDiagnosticProgress.ValidationWarningFmt(
+                ncDiagnosticProgress.ValidationWarningFmt(
                     carrier, nameof(BoringCycleSyntax),
                     $"Address '{address}': vars X/Y/Z1/Z2=[{x}, {y}, {z1}, {z2}] 不可解, Cannot resolve.");
                 return;
@@ -74,7 +74,7 @@ namespace Hi.NcParsers.LogicSyntaxs
 
             if (z1 >= z2)
             {
-                _ = ncDiagnosticProgress.ValidationWarningFmt(
+                ncDiagnosticProgress.ValidationWarningFmt(
                     carrier, nameof(BoringCycleSyntax),
                     $"Address '{address}': vars Z1=[{z1}] v.s. Z2=[{z2}] 敬法, Z1 it is excepted to be less than Z2.");
             }
@@ -82,7 +82,7 @@ namespace Hi.NcParsers.LogicSyntaxs
             double dwell = CycleFeedProcessor.GetDwellSeconds(gwJ, carrier, ncDiagnosticProgress);
             if(dwell < 0)
             {
-                _ = ncDiagnosticProgress.ValidationWarningFmt(
+                ncDiagnosticProgress.ValidationWarningFmt(
                     carrier, nameof(BoringCycleSyntax),
                     $"Address '{address}': vars Dwell=[{dwell}] 敬法, Dwell is excepted to be positive or zero.");
             }
@@ -90,7 +90,7 @@ namespace Hi.NcParsers.LogicSyntaxs
             double feed = CycleFeedProcessor.ApplyDwellDelay(gwJ, jsonObject, carrier, ncDiagnosticProgress);
             if (feed <= 0)
             {
-                _ = ncDiagnosticProgress.ValidationWarningFmt(
+                ncDiagnosticProgress.ValidationWarningFmt(
                     carrier, nameof(BoringCycleSyntax),
                     $"Address '{address}': vars Feed=[{feed}] 敬法, Feed is excepted to be positive.");
             }

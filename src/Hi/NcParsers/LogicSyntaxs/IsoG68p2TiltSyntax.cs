@@ -9,9 +9,7 @@ using Hi.Common.Messages;
 using Hi.Common.Serialization;
 using Hi.Common.XmlUtils;
 using Hi.Geom;
-using Hi.Mesh.Utils;
 using Hi.NcParsers.Dependencys;
-using Hi.NcParsers.NamingConventions;
 using Hi.NcParsers.Syntaxs;
 using DrameLio.Xyzabc;
 
@@ -34,7 +32,7 @@ namespace Hi.NcParsers.LogicSyntaxs
             factory ??= XFactory.Default;
             factory.Generators.TryAdd(
                 IsoG68p2TiltSyntax.XName,
-                (xE, p, prg, args) =>
+                (xE, p, rel, prg, args) =>
                     new IsoG68p2TiltSyntax(xE));
         }
 

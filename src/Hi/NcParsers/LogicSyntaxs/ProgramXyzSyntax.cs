@@ -10,8 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
-using static Cmm.Namings.IEnglishNamed;
-using static Cmm.Namings.IJapaneseNamed;
 
 namespace Hi.NcParsers.LogicSyntaxs
 {

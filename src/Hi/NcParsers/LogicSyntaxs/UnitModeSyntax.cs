@@ -95,7 +95,7 @@ public class UnitModeSyntax : ISituNcSyntax
         NcDiagnosticProgress? ncDiagnosticProgress)
     {
         var source = syntaxPieceNode.Value.JsonObject;
-        var situJson = source[nameof(SituParams)]?.AsObject();
+        var situJson = source[App.Localization.StringTable.CachedText293()]?.AsObject();
         var conflictCode = FindMixedCode(situJson);
 
         // Removal and the warning run only when a unit code was found; otherwise Flags is left
@@ -128,10 +128,10 @@ public class UnitModeSyntax : ISituNcSyntax
         // The mode is decided by membership in InchCodes, so an inherited code that is no longer
         // in that list reads as Metric.
         var unitMode = IsInchCode(unitCode) ? "Inch" : "Metric";
-        source[nameof(SituCodeType)] = new JsonObject
+        source["SituCodeType"] = new JsonObject
         {
             ["code"] = unitCode,
-            [nameof(ParamStyleType)] = unitMode
+            ["ParamStyleType"] = unitMode
         };
     }
 
@@ -167,7 +167,7 @@ public class UnitModeSyntax : ISituNcSyntax
 
         // Reads only the immediately previous block, which still holds the carried value because
         // Build always writes SituCodeType.
-        var unitJson = node.Previous.Value.JsonObject[nameof(SituCodeType)]?.AsObject();
+        var unitJson = node.Previous.Value.JsonObject["SituCodeType"]?.AsObject();
         if (unitJson == null)
             return null;
 
