@@ -10,7 +10,7 @@ using System;
 
 namespace NormeTo;
 
-public interface ICutter : IGetSweptable, IVolumeRemover, IAnchoredCollidableStem, IDuplicate, IDisposable, IClearCache, INameNote
+public interface ICutter : IGetSweptable, IVolumeRemover, IAnchoredCollidableStem, IDuplicate, IDisposable, IClearCache, INameNote, ITopo, IGetFletchMount
 {
     private static readonly vec3d_t cutterThemeColor = new(0.4, 0.6, 0.8);
     private static readonly vec3d_t shankThemeColor = new(0.275, 0.431, 0.588);

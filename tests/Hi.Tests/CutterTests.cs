@@ -1,7 +1,11 @@
+using System.Xml.Linq;
 using Hi.Geom;
 using Hi.Milling.Apts;
 using Hi.Milling.Cutters;
 using Hi.Milling.FluteContours;
+using Hi.Milling.MillingTools;
+using Hi.NcMech.Holders;
+using NormeTo;
 using Xunit;
 
 namespace Hi.Tests;
@@ -91,5 +95,39 @@ public class CutterTests
             return (c0 >= 0 && c1 >= 0 && c2 >= 0) || (c0 <= 0 && c1 <= 0 && c2 <= 0);
         }
         Assert.Contains(tris, t => t.p0.z == 20 && t.p1.z == 20 && t.p2.z == 20 && t.DoubleAreaNormal.Length > 0 && Covers(t, 15, 0));
+    }
+
+    [Fact]
+    public void ToolHangsTheCutterBelowTheHolder()
+    {
+        var tool = new MillingTool { Holder = new CylindroidHolder(new Cylindroid([new(0, 20), new(50, 20)])), Cutter = Cutter(10, 5, 20) };
+        tool.ExposedCutterHeight_mm = 35;
+        // Spindle mount to tool tip: the holder's length plus the exposed cutter.
+        Assert.Equal(85, tool.SpindleMountToToolTipLength, 9);
+        // Turned a quarter about X, the cutter's top centre passes through 45 degrees on the way.
+        var swept = tool.Cutter.GetSweptable(0.01).Sweep(mat4d_t.Idt, new mat4d_t(vec3d_t.UnitX, Math.PI / 2));
+        var mid = new vec3d_t(0, -20 * Math.Sqrt(0.5), 20 * Math.Sqrt(0.5));
+        Assert.Contains(swept, t => (t.p0 - mid).Length < 1e-9 || (t.p1 - mid).Length < 1e-9 || (t.p2 - mid).Length < 1e-9);
+    }
+
+    [Fact]
+    public void ToolHouseXmlRoundTrip()
+    {
+        MachiningToolHouse.Reg();
+        MillingTool.Reg();
+        var house = new MachiningToolHouse();
+        var tool = new MillingTool { Holder = new CylindroidHolder(new Cylindroid([new(0, 20), new(50, 20)])), Cutter = Cutter(10, 2, 25), SetupAngle_rad = 0.3 };
+        tool.ExposedCutterHeight_mm = 40;
+        house.SetToolId(7, tool);
+        var dir = Path.Combine(Path.GetTempPath(), nameof(ToolHouseXmlRoundTrip));
+        var xml = XElement.Parse(house.MakeXmlSource(dir, null, false).ToString());
+        var loaded = (MillingTool)new MachiningToolHouse(xml, dir, null, null)[7];
+        var cutter = (MillingCutter)loaded.Cutter;
+        Assert.Equal(90, loaded.SpindleMountToToolTipLength, 9);
+        Assert.Equal(0.3, loaded.SetupAngle_rad);
+        Assert.Equal(((MillingCutter)tool.Cutter).GetZrListUpToHeight(40).Select(p => (p.Z, p.R)), cutter.GetZrListUpToHeight(40).Select(p => (p.Z, p.R)));
+        // The loaded flute edges follow the loaded cutter's profile.
+        Assert.Equal(25, cutter.Fluting.GetFluteContourList()[0].BaseSideContour.GetSpanContourPosList()[^1].Polar.Z, 9);
+        Assert.Equal(((MillingCutter)tool.Cutter).GetBeamCompliance().TipBendingPara_umdN, cutter.GetBeamCompliance().TipBendingPara_umdN, 12);
     }
 }

@@ -14,9 +14,9 @@ namespace App.Motion
             => InterpolateRatio(
                 ratio,
                 FluteRatioForFamily(fluteCount, FluteSectionFamily.Standard),
-                FluteDependentRatioProfile.A(fluteCount, FluteSectionFamily.Standard),
+                FluteDependentAreaEquivalentRatioProfile.GetRadiusRatio(fluteCount, FluteSectionFamily.Standard),
                 FluteRatioForFamily(fluteCount, FluteSectionFamily.HighStrength),
-                FluteDependentRatioProfile.A(fluteCount, FluteSectionFamily.HighStrength));
+                FluteDependentAreaEquivalentRatioProfile.GetRadiusRatio(fluteCount, FluteSectionFamily.HighStrength));
 
         /// <summary>
         /// Piecewise-linear map through (0, 0), (x1, y1), optionally (x2, y2), and (1, 1).
@@ -38,13 +38,13 @@ namespace App.Motion
         internal static List<PairZr> BuildProfilePoints(MillingCutter cutter)
         {
             IShaperProfile inner = cutter?.InnerBeamProfile;
-            if (!(inner is FluteDependentRatioProfile || inner is ConstRatioProfile))
+            if (!(inner is FluteDependentAreaEquivalentRatioProfile || inner is ConstRatioProfile))
                 return inner?.GetZrList();
 
             int fluteCount = cutter.Fluting?.GetFluteNum() ?? 0;
             double scale = inner is ConstRatioProfile constRatio
                 ? BlendedFluteRatio(constRatio.RadiusRatio, fluteCount)
-                : FluteRatioForFamily(fluteCount, ((FluteDependentRatioProfile)inner).Family);
+                : FluteRatioForFamily(fluteCount, ((FluteDependentAreaEquivalentRatioProfile)inner).Family);
 
             List<PairZr> shaperZrs = cutter.ShaperProfile?.GetZrList();
             if (shaperZrs == null)

@@ -239,7 +239,7 @@ namespace Hi.MachiningProcs
             d.MixString(profile?.GetType().FullName);
             WriteZrList(ref d, profile != null ? ((IGetZrList)profile).GetZrList() : null);
             d.MixDouble((profile as ConstRatioProfile)?.RadiusRatio ?? double.NaN);
-            var ffdp = profile as FluteDependentRatioProfile;
+            var ffdp = profile as FluteDependentAreaEquivalentRatioProfile;
             if (ffdp != null) d.MixInt32((int)ffdp.Family); else d.MixNull();
             WriteZrList(ref d, cutter.GetZrListForMode(mode));
             d.MixDouble(cutter.ShankMassAssignmentMode == MillingCutter.ShankMassAssignmentModeEnum.Manual ? cutter.ShankMass_g : double.NaN); // mass is an input only when assigned manually

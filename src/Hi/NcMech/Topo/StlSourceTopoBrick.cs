@@ -12,12 +12,14 @@ namespace Hi.NcMech.Topo
     public class StlSourceTopoBrick : ITopoBrick, IAnchoredCollidableLeaf, IDisposable
     {
         private readonly Anchor anchor;
-        private readonly Solid solid = new();
+        private Solid solid = new();
 
         public StlSourceTopoBrick(Anchor anchor) { this.anchor = anchor; }
 
         public Anchor GetAnchor() => anchor;
         public Solid GetSolid() => solid;
+        /// <summary>Replaces the solid, e.g. by one meshed at another resolution.</summary>
+        public void SetSolid(Solid value) => solid = value;
         public string CollidableName => anchor?.Name;
         public IAnchoredCollidableNode GetAnchoredCollidableNode() => this;
         public Anchor GetCollidableAnchor() => anchor;
