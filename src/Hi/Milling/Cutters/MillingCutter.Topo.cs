@@ -13,7 +13,7 @@ namespace Hi.Milling.Cutters;
 /// The cutter's anchors and bodies: the tip, the mount <see cref="ExposedHeight_mm"/> above it where a holder takes
 /// the cutter, and at the tip the fluted solid and the shank solid.
 /// </summary>
-public partial class MillingCutter : ICutter, IDisplayee
+public partial class MillingCutter : ICutter, ITopo, IGetFletchMount, IDisplayee
 {
     Asmb selfAsmb;
     Anchor fletchMount;

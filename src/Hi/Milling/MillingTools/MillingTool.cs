@@ -14,8 +14,8 @@ namespace Hi.Milling.MillingTools;
 
 /// <summary>
 /// A milling tool: a cutter in an optional holder, hung from the spindle mount. The spindle takes the holder at its
-/// spindle mount, the holder takes the cutter at its cutter mount, and the cutter sticks out of it by
-/// <see cref="ExposedCutterHeight_mm"/>; without a holder the spindle takes the cutter directly.
+/// spindle mount, the holder takes the cutter by its fletch mount at its cutter mount, and the cutter tip stands
+/// <see cref="ExposedCutterHeight_mm"/> below it; without a holder the spindle takes the cutter directly.
 /// </summary>
 public class MillingTool : IMachiningTool, INameNote
 {
@@ -32,7 +32,8 @@ public class MillingTool : IMachiningTool, INameNote
     }
 
     readonly Asmb asmb = new(XName);
-    readonly List<Branch> mounts = [];
+    readonly List<Asmb> parts = [];
+    Branch holderBranch, cutterBranch;
 
     public MillingTool()
     {
@@ -66,17 +67,31 @@ public class MillingTool : IMachiningTool, INameNote
     public Asmb Asmb => asmb;
 
     IHolder holder;
-    public IHolder Holder { get => holder; set { Swap(holder, value); holder = value; Rewire(); } }
+    public IHolder Holder { get => holder; set { holder = value; Rewire(); } }
 
     ICutter cutter;
-    public ICutter Cutter { get => cutter; set { Swap(cutter, value); cutter = value; Rewire(); } }
+    public ICutter Cutter
+    {
+        get => cutter;
+        set
+        {
+            cutter = value;
+            if (value is MillingCutter mc) exposedCutterHeight_mm = mc.ExposedHeight_mm;
+            Rewire();
+        }
+    }
 
-    double exposedCutterHeight_mm = double.NaN;
-    /// <summary>Length of the cutter out of the holder; kept by a <see cref="MillingCutter"/> as its exposed height.</summary>
+    double exposedCutterHeight_mm = 30;
+    /// <summary>Length of the cutter out of the holder, from the holder's cutter mount down to the tip; a <see cref="MillingCutter"/> keeps it as its exposed height.</summary>
     public double ExposedCutterHeight_mm
     {
-        get => Cutter is MillingCutter mc ? mc.ExposedHeight_mm : exposedCutterHeight_mm;
-        set { if (Cutter is MillingCutter mc) mc.ExposedHeight_mm = value; else exposedCutterHeight_mm = value; }
+        get => exposedCutterHeight_mm;
+        set
+        {
+            exposedCutterHeight_mm = value;
+            if (Cutter is MillingCutter mc) mc.ExposedHeight_mm = value;
+            PlaceCutter();
+        }
     }
 
     /// <summary>Turn of the cutter about its axis in the spindle, added to the flute offset angles.</summary>
@@ -94,33 +109,43 @@ public class MillingTool : IMachiningTool, INameNote
 
     public int GetFluteNum() => (Cutter as IGetFluteNum)?.GetFluteNum() ?? 0;
 
-    void Swap(object old, object now)
-    {
-        if (old is IGetAsmb o && !ReferenceEquals(old, now)) asmb.Remove(o.GetAsmb());
-        if (now is IGetAsmb n) asmb.Add(n.GetAsmb());
-    }
-
-    /// <summary>Branches spindle mount → holder → cutter.</summary>
+    /// <summary>Hangs the holder on the spindle mount and the cutter by its fletch mount on the holder's cutter mount.</summary>
     void Rewire()
     {
-        foreach (var b in mounts) b.Detach();
-        mounts.Clear();
-        var cutterMount = SpindleMount;
+        holderBranch?.Detach();
+        cutterBranch?.Detach();
+        holderBranch = cutterBranch = null;
+        foreach (var part in parts) asmb.Remove(part);
+        parts.Clear();
         if (Holder != null)
         {
-            mounts.Add(Branch.Attach(SpindleMount, Holder.SpindleMount));
-            cutterMount = Holder.CutterMount;
+            parts.Add(Holder.GetAsmb());
+            holderBranch = Branch.Attach(SpindleMount, Holder.SpindleMount, new NoTransform());
         }
-        if (Cutter?.GetFletchMount() is { } fm)
-            mounts.Add(Branch.Attach(cutterMount, fm));
+        if (Cutter is IGetAsmb cutterAsmb && Cutter is IGetFletchMount cutterMount)
+        {
+            parts.Add(cutterAsmb.GetAsmb());
+            cutterBranch = Branch.Attach(Holder?.CutterMount ?? SpindleMount, cutterMount.GetFletchMount(), new StaticTranslation());
+        }
+        foreach (var part in parts) asmb.Add(part);
+        PlaceCutter();
+    }
+
+    /// <summary>Sets the cutter branch so that the tip stands <see cref="ExposedCutterHeight_mm"/> below the holder's cutter mount.</summary>
+    void PlaceCutter()
+    {
+        if (cutterBranch?.Transformer is not StaticTranslation t || Cutter is not IGetFletchMount mount || Cutter.CutterTip is not { } tip)
+            return;
+        var tipZ = asmb.TryGetMat4d(mount.GetFletchMount(), tip, out var mat) ? mat.Trans.z : 0;
+        t.Trans = new vec3d_t(0, 0, -tipZ - exposedCutterHeight_mm);
     }
 
     public Asmb GetAsmb() => asmb;
-    public Anchor GetAnchor() => ((IMachiningTool)this).ToolTip ?? SpindleMount;
+    public Anchor GetAnchor() => SpindleMount;
     public Anchor GetFletchMount() => SpindleMount;
 
     public List<IAnchoredDisplayee> GetAnchoredDisplayeeList()
-        => [.. (Holder?.GetAnchoredDisplayeeList() ?? []), .. (Cutter?.GetAnchoredDisplayeeList() ?? [])];
+        => [.. (Holder?.GetAnchoredDisplayeeList() ?? []), .. ((Cutter as IGetAnchoredDisplayeeList)?.GetAnchoredDisplayeeList() ?? [])];
 
     public void Display(Bind bind) => TopoDisplayeeUtil.Display(this, bind);
     public void ExpandToBox3d(ref box3d_t dst) => TopoDisplayeeUtil.ExpandToBox3d(this, ref dst);
@@ -141,6 +166,7 @@ public class MillingTool : IMachiningTool, INameNote
     {
         Cutter?.ClearCache();
         (Holder as IClearCache)?.ClearCache();
+        PlaceCutter();
     }
 
     /// <summary>Whether <paramref name="mat"/> keeps the Z axis, so a revolved body stays revolved about it.</summary>
