@@ -70,26 +70,17 @@ public class MillingTool : IMachiningTool, INameNote
     public IHolder Holder { get => holder; set { holder = value; Rewire(); } }
 
     ICutter cutter;
-    public ICutter Cutter
-    {
-        get => cutter;
-        set
-        {
-            cutter = value;
-            if (value is MillingCutter mc) exposedCutterHeight_mm = mc.ExposedHeight_mm;
-            Rewire();
-        }
-    }
+    public ICutter Cutter { get => cutter; set { cutter = value; Rewire(); } }
 
     double exposedCutterHeight_mm = 30;
     /// <summary>Length of the cutter out of the holder, from the holder's cutter mount down to the tip; a <see cref="MillingCutter"/> keeps it as its exposed height.</summary>
     public double ExposedCutterHeight_mm
     {
-        get => exposedCutterHeight_mm;
+        get => Cutter is MillingCutter mc ? mc.ExposedHeight_mm : exposedCutterHeight_mm;
         set
         {
-            exposedCutterHeight_mm = value;
             if (Cutter is MillingCutter mc) mc.ExposedHeight_mm = value;
+            else exposedCutterHeight_mm = value;
             PlaceCutter();
         }
     }
@@ -137,7 +128,7 @@ public class MillingTool : IMachiningTool, INameNote
         if (cutterBranch?.Transformer is not StaticTranslation t || Cutter is not IGetFletchMount mount || Cutter.CutterTip is not { } tip)
             return;
         var tipZ = asmb.TryGetMat4d(mount.GetFletchMount(), tip, out var mat) ? mat.Trans.z : 0;
-        t.Trans = new vec3d_t(0, 0, -tipZ - exposedCutterHeight_mm);
+        t.Trans = new vec3d_t(0, 0, -tipZ - ExposedCutterHeight_mm);
     }
 
     public Asmb GetAsmb() => asmb;
