@@ -8,7 +8,6 @@ using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using Hi.NcParsers.Dependencys;
-using Hi.NcParsers.SentenceElements;
 using Hi.NcParsers.Keywords;
 using Hi.Geom;
 using Hi.Common;
@@ -17,7 +16,6 @@ using Hi.Common.Collections;
 using Hi.Common.IO;
 using Hi.Common.XmlUtils;
 using Hi.NcParsers;
-using Hi.NcParsers.Miscellaneas;
 using App.Motion;
 using App.Localization;
 namespace DrameLio.ClsfParsers

@@ -13,7 +13,6 @@ using Hi.Common.Collections;
 using Hi.Common.IO;
 using Hi.Common.XmlUtils;
 using Hi.NcParsers;
-using Hi.NcParsers.Miscellaneas;
 using App.Motion;
 using App.Localization;
 namespace DrameLio.ClsfParsers

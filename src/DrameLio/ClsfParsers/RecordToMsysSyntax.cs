@@ -8,7 +8,6 @@ using System.Xml.Linq;
 using System.Xml.Serialization;
 using Hi.NcParsers.Syntaxs;
 using Hi.NcParsers.Dependencys;
-using Hi.NcParsers.SentenceElements;
 using Hi.NcParsers.Keywords;
 using Hi.Geom;
 using Hi.Common;
@@ -16,7 +15,6 @@ using Hi.Common.Messages;
 using Hi.Common.Collections;
 using Hi.Common.XmlUtils;
 using Hi.NcParsers;
-using Hi.NcParsers.Miscellaneas;
 using App.Motion;
 using App.Localization;
 namespace DrameLio.ClsfParsers

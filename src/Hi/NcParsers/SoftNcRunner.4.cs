@@ -1,14 +1,10 @@
 using Hi.Common.XmlUtils;
 using DrameLio;
 using Hi.NcParsers.Dependencys;
-using Hi.NcParsers.Elements;
-using Hi.NcParsers.Exceptions;
 using Hi.NcParsers.Initializers;
-using Hi.NcParsers.Segment;
 using Hi.NcParsers.Segmenters;
 using Hi.NcParsers.Semantics;
 using Hi.NcParsers.Syntaxs;
-using Hi.NcParsers.Tokens;
 using Hi.NcParsers.Tokens.StringTokens;
 using System;
 using System.Linq;

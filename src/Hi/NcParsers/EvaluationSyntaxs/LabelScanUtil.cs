@@ -4,7 +4,6 @@ using Hi.Common.FileLines;
 using Hi.Common.PathUtils;
 using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.Dependencys.SystemWired;
-using Hi.NcParsers.Loggers;
 using Hi.NcParsers.Segmenters;
 using Hi.NcParsers.Syntaxs;
 using System.Collections.Generic;

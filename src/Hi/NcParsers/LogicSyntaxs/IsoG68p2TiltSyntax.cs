@@ -11,7 +11,6 @@ using Hi.Common.XmlUtils;
 using Hi.Geom;
 using Hi.Mesh.Utils;
 using Hi.NcParsers.Dependencys;
-using Hi.NcParsers.NamingConventions;
 using Hi.NcParsers.Syntaxs;
 using DrameLio.Xyzabc;
 

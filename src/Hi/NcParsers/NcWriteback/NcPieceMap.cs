@@ -1,5 +1,4 @@
 using Hi.NcParsers.Dependencys.SystemWired;
-using Hi.NcParsers.Json;
 using Hi.NcParsers.Syntaxs;
 using System.Text.Json.Nodes;
 

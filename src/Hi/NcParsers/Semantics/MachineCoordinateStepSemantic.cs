@@ -8,7 +8,6 @@ using Hi.Common.XmlUtils;
 using Hi.Geom;
 using DrameLio.Acts;
 using Hi.NcParsers.Dependencys;
-using Hi.NcParsers.Ps;
 using Hi.NcParsers.Syntaxs;
 using System;
 using System.Collections.Generic;

@@ -15,7 +15,6 @@ using Hi.Common.XmlUtils;
 using Hi.NcParsers.Dependencys.Generic;
 using Hi.NcParsers.EvaluationSyntaxs.Evaluation;
 using Hi.NcParsers.Syntaxs;
-using Hi.NcParsers.Syntaxs.Procs;
 
 namespace Hi.NcParsers.Dependencys.Fanuc;
 

@@ -9,7 +9,6 @@ using Hi.NcParsers.Dependencys.Fanuc;
 using Hi.NcParsers.Dependencys.SystemWired;
 using Hi.NcParsers.ParsingSyntaxs;
 using Hi.NcParsers.ParsingSyntaxs.CommentSyntaxs;
-using Hi.NcParsers.ParsingSyntaxs.IsoNcSyntaxs;
 using Hi.NcParsers.Segmenters;
 using Hi.NcParsers.Syntaxs;
 using System;

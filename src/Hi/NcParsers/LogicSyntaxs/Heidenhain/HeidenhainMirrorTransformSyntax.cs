@@ -3,7 +3,6 @@ using Hi.Common.Messages;
 using Hi.Common.XmlUtils;
 using Hi.Geom;
 using Hi.NcParsers.Dependencys;
-using Hi.NcParsers.Spans;
 using Hi.NcParsers.Syntaxs;
 using System.Collections.Generic;
 using System.Numerics;

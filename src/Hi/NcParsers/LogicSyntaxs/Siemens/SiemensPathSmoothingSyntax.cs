@@ -8,8 +8,6 @@ using Hi.Geom;
 using Hi.NcParsers;
 using Hi.NcParsers.Syntaxs;
 using Hi.NcParsers.Dependencys;
-using Hi.NcParsers.Instructions;
-using Hi.NcParsers.Generators;
 using System.Text.Json.Nodes;
 
 namespace Hi.NcParsers.LogicSyntaxs.Siemens

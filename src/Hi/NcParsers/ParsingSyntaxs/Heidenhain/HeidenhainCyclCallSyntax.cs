@@ -18,7 +18,6 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Hi.Common.IONamingUtils;
-using Hi.NcParsers.Util;
 
 namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain;
 

@@ -14,7 +14,6 @@ using Hi.NcParsers.Commands.Syntaxs;
 using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.Localization.ResourceHosts;
 using Hi.NcParsers.Syntaxs;
-using Hi.NcParsers.Util;
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;

@@ -6,7 +6,6 @@
 using Hi.Common;
 using Hi.Common.NamedTagValueUtils.MatchDelegatorImpls;
 using Hi.NcParsers.Syntaxs;
-using Hi.NcParsers.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;

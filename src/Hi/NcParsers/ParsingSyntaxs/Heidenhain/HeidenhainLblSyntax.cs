@@ -11,7 +11,6 @@ using Hi.Common.NamedTagValueUtils.MatchDelegatorImpls;
 using Hi.Common.XmlUtils;
 using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.Syntaxs;
-using Hi.NcParsers.Util;
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;

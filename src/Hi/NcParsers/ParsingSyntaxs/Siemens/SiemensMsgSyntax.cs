@@ -8,7 +8,6 @@
  */
 using Hi.Common.XmlUtils;
 using Hi.NcParsers.Dependencys;
-using Hi.NcParsers.NcSentences;
 using Hi.NcParsers.Syntaxs;
 using System;
 using System.Collections.Generic;

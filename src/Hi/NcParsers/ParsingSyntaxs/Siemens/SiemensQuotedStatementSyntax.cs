@@ -7,7 +7,6 @@
  */
 using Hi.Common.XmlUtils;
 using Hi.NcParsers.Dependencys;
-using Hi.NcParsers.NcSentences;
 using Hi.NcParsers.Syntaxs;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;

@@ -5,7 +5,6 @@ using Hi.Common.Messages;
 using Hi.Common.XmlUtils;
 using Hi.NcParsers;
 using Hi.NcParsers.Dependencys;
-using Hi.NcParsers.Primitives;
 using Hi.NcParsers.Syntaxs;
 using System;
 using System.Collections.Generic;
