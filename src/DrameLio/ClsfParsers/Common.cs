@@ -4,15 +4,15 @@ namespace DrameLio.ClsfParsers
     public static class Common
     {
         public const string ConfigurationObjectKey = nameof(ConfigurationObjectKey);
-        public const string CounterClockWise = "COUNTERCLOCKWISE";
+        public const string CounterClockWise = nameof(CounterClockWise);
         public const string CutPos = nameof(CutPos);
         public const string Direction = nameof(Direction);
         public const string Fsd = nameof(Fsd);
-        public const string GotoS = "GOTOS";
+        public const string GotoS = nameof(GotoS);
         public const string GotoS_SC = nameof(GotoS_SC);
         public const string Helix = nameof(Helix);
         public const string Kind = nameof(Kind);
-        public const string M5 = "M5";
+        public const string M5 = nameof(M5);
         public const string Mch00Issue326651982ActualKey = nameof(Mch00Issue326651982ActualKey);
         public const string NormalX = nameof(NormalX);
         public const string NormalY = nameof(NormalY);
@@ -24,7 +24,7 @@ namespace DrameLio.ClsfParsers
         public const string Speed = nameof(Speed);
         public const string Spindle = nameof(Spindle);
         public const string Star = nameof(Star);
-        public const string ToolPath = "TOOLPATH";
+        public const string ToolPath = nameof(ToolPath);
         public const string ValidationObjectKey = nameof(ValidationObjectKey);
         public const string X_mm = nameof(X_mm);
         public const string XWord = nameof(XWord);
