@@ -1,10 +1,8 @@
 using Hi.Common;
 using Hi.Common.XmlUtils;
 using Hi.Geom;
-using Hi.NcParsers.Dependencys.Camts;
-using Hi.NcParsers.Dependencys.Simulators;
+using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.EvaluationSyntaxs.Evaluation;
-using Hi.NcParsers.Programs;
 using Hi.NcParsers.Syntaxs;
 using System.Collections.Generic;
 using System.Text.Json;
