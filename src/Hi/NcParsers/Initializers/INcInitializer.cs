@@ -1,6 +1,10 @@
 using Hi.Common;
 using Hi.Common.XmlUtils;
 using Hi.Geom;
+<<<<<<< HEAD
+=======
+using Hi.NcParsers.Dependencys;
+>>>>>>> ncrunner
 using Hi.NcParsers.EvaluationSyntaxs.Evaluation;
 using Hi.NcParsers.Syntaxs;
 using System.Collections.Generic;
