@@ -8,7 +8,6 @@ using System.Xml.Linq;
 using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.Syntaxs;
 using System.Text.Json.Nodes;
-using DrameLio.CsvParsers.Dependencys;
 using App.Motion;
 
 namespace DrameLio.CsvParsers;
@@ -22,10 +21,10 @@ public class RowToTimingSyntax : ISituNcSyntax
 	public const string SectionName = "CsvTiming";
 
 	/// <summary>所要時間のキー</summary>
-	public const string DurationKey = "Duration";
+	public static string DurationKey => App.Localization.StringTable.CachedText202();
 
 	/// <summary>実時刻のキー</summary>
-	public const string ActualTimeKey = "ActualTime";
+	public static string ActualTimeKey => App.Localization.StringTable.CachedText205();
 
 	/// <summary>実時刻の日数のキー</summary>
 	public const string ActualTimeDayKey = "ActualTimeDay";
