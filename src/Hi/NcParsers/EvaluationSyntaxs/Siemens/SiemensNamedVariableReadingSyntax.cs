@@ -17,7 +17,7 @@ namespace Hi.NcParsers.EvaluationSyntaxs.Siemens;
 /// </summary>
 public class SiemensNamedVariableReadingSyntax : ISituNcSyntax
 {
-    public const string NamedVariablesKey = nameof(NamedVariablesKey);
+    public const string NamedVariablesKey = SiemensNamedVariableLookup.NamedVariablesKey;
 
     public static void Reg(XFactory? factory = null)
     {
