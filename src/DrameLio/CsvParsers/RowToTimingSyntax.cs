@@ -27,7 +27,7 @@ public class RowToTimingSyntax : ISituNcSyntax
 	public static string ActualTimeKey => App.Localization.StringTable.CachedText205();
 
 	/// <summary>実時刻の日数のキー</summary>
-	public const string ActualTimeDayKey = "ActualTimeDay";
+	public static string ActualTimeDayKey => App.Localization.StringTable.CachedText206();
 
 	/// <summary>XFactory.GeneratorsにXNameとXGeneratorDelegateを登録します</summary>
 	public static void Reg(XFactory? factory = null)

@@ -51,6 +51,8 @@ public static class MappingUtil
 
 		return null;
 	}
+	internal static bool A(TimeSpan d) => IsWithinOneDay(d);
+	internal static int A(TimeSpan overlapTime, TimeSpan d, int dayCounter) => CountRolloverWithinMinute(overlapTime, d, dayCounter);
 	internal static readonly TimeSpan MaxRolloverWindow = TimeSpan.FromMinutes(1);
 
 	/// <summary>
