@@ -8,7 +8,6 @@ using System.Xml.Linq;
 using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.Syntaxs;
 using System.Text.Json.Nodes;
-using DrameLio.CsvParsers.Dependencys;
 using App.Motion;
 
 namespace DrameLio.CsvParsers;

@@ -5,7 +5,6 @@ using Hi.NcParsers.Initializers;
 using Hi.NcParsers.Segmenters;
 using Hi.NcParsers.Semantics;
 using Hi.NcParsers.Syntaxs;
-using Hi.NcParsers.Tokens.StringTokens;
 using System;
 using System.Linq;
 using System.Xml.Linq;

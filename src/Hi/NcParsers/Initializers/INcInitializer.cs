@@ -1,6 +1,7 @@
 using Hi.Common;
 using Hi.Common.XmlUtils;
 using Hi.Geom;
+using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.EvaluationSyntaxs.Evaluation;
 using Hi.NcParsers.Syntaxs;
 using System.Collections.Generic;

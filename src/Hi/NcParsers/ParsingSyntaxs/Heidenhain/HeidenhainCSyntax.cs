@@ -12,7 +12,6 @@ using Hi.Common.Messages;
 using Hi.Common.XmlUtils;
 using Hi.Gs.Impls.DispUtils;
 using Hi.NcParsers.Dependencys;
-using Hi.NcParsers.Snippets.General;
 using Hi.NcParsers.Syntaxs;
 using System;
 using System.Collections.Generic;

@@ -11,7 +11,6 @@ using Hi.Common.Messages.MessageItemUtil;
 using Hi.Common.TextSentenceUtils;
 using Hi.Common.XmlUtils;
 using Hi.NcParsers.Dependencys;
-using Hi.NcParsers.Localization.ResourceHosts;
 using Hi.NcParsers.Syntaxs;
 using System;
 using System.Collections.Generic;
