@@ -1,14 +1,7 @@
 using Hi.Common;
 using Hi.Common.XmlUtils;
 using Hi.Geom;
-<<<<<<< HEAD
-<<<<<<< HEAD
-=======
 using Hi.NcParsers.Dependencys;
->>>>>>> ncrunner
-=======
-using Hi.NcParsers.Dependencys;
->>>>>>> nc-core
 using Hi.NcParsers.EvaluationSyntaxs.Evaluation;
 using Hi.NcParsers.Syntaxs;
 using System.Collections.Generic;
