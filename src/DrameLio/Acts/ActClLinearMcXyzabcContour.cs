@@ -1,6 +1,5 @@
 using App.Motion;
 using App.Selection;
-using Hi.CutterLocations.Component;
 using Hi.Common;
 using Hi.Geom;
 using DrameLio.MachiningMotionResolutionUtils;
