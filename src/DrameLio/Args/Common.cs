@@ -1,12 +1,12 @@
 namespace DrameLio.Args
 {
-    /// <summary>Key and token names; each value is a placeholder naming its member.</summary>
+    /// <summary>Key and token names; each value is a placeholder naming its member, or refers to the key under which the value is also written or read.</summary>
     public static class Common
     {
-        public const string A_a = nameof(A_a);
-        public const string B_b = nameof(B_b);
-        public const string C__YA = nameof(C__YA);
-        public const string C__ZB = nameof(C__ZB);
-        public const string C_k = nameof(C_k);
+        public static string A_a => App.Localization.StringTable.CachedText155();
+        public static string B_b => App.Localization.StringTable.CachedText156();
+        public static string C__YA => nameof(PolarModeDirEnum.YA);
+        public static string C__ZB => nameof(PolarModeDirEnum.ZB);
+        public static string C_k => App.Localization.StringTable.CachedText157();
     }
 }

@@ -1,6 +1,6 @@
 namespace Hi.NcParsers
 {
-    /// <summary>Key and token names; each value is a placeholder naming its member.</summary>
+    /// <summary>Key and token names; each value is a placeholder naming its member, or refers to the key under which the value is also written or read.</summary>
     public static class NcKeyNames
     {
         public const string A = nameof(A);
@@ -30,7 +30,7 @@ namespace Hi.NcParsers
         public const string Length = nameof(Length);
         public const string LengthSpecialValue = nameof(LengthSpecialValue);
         public const string Linear = nameof(Linear);
-        public const string LocalCoordinate = nameof(LocalCoordinate);
+        public static string LocalCoordinate => App.Localization.StringTable.CachedString2207();
         public const string McAxes = nameof(McAxes);
         public const string McSystem = nameof(McSystem);
         public const string Mode = nameof(Mode);

@@ -40,7 +40,7 @@ public static class SoftNcUtil {
 		return new vec3d_t(x, y, z);
 	}
 	/// <summary>Like <see cref="GetVec3d(JO,string,ISentenceCarrier,NcDiagnosticProgress)"/> but reads machine-state axes (current position, velocity, machine position) and throws on an unreadable value instead of reporting it.</summary>
-	public static vec3d_t? GetMachineStateVec3d(JO json, string sectionKey) {
+	public static vec3d_t? GetMachineStateVec3d(this JO json, string sectionKey) {
 		var section = json[sectionKey] as JO;
 		if(section is null) return null;
 		var x = GetMachineStateDouble(section, StringTable.CachedText152());

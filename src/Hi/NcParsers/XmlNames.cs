@@ -1,6 +1,6 @@
 namespace Hi.NcParsers
 {
-    /// <summary>Key and token names; each value is a placeholder naming its member.</summary>
+    /// <summary>Key and token names; each value is a placeholder naming its member, or refers to the key under which the value is also written or read.</summary>
     public static class XmlNames
     {
         public const string A = nameof(A);
@@ -18,7 +18,7 @@ namespace Hi.NcParsers
         public const string K = nameof(K);
         public const string LocalVariablesKey = nameof(LocalVariablesKey);
         public const string ProgramOptimResultKey = nameof(ProgramOptimResultKey);
-        public const string ProgramResultKey = nameof(ProgramResultKey);
+        public static string ProgramResultKey => App.Localization.StringTable.CachedText293();
         public const string RuntimeVariableLookupsKey = nameof(RuntimeVariableLookupsKey);
         public const string Table = nameof(Table);
         public const string UnableOrientationParallelityOfMachineMotion = nameof(UnableOrientationParallelityOfMachineMotion);
@@ -27,7 +27,7 @@ namespace Hi.NcParsers
         public const string UnableTableScheduleFromCommandGetG68p2Msg = nameof(UnableTableScheduleFromCommandGetG68p2Msg);
         public const string VariableEvaluatorExpressionParseErrorMessage = nameof(VariableEvaluatorExpressionParseErrorMessage);
         public const string VariableEvaluatorLocalVariableForwardReferenceWarningMessage = nameof(VariableEvaluatorLocalVariableForwardReferenceWarningMessage);
-        public const string VariableEvaluatorLocalVariableNumberFormat = nameof(VariableEvaluatorLocalVariableNumberFormat);
+        public const string VariableEvaluatorLocalVariableNumberFormat = "R";
         public const string VariableEvaluatorSyntax = nameof(VariableEvaluatorSyntax);
         public const string VolatileKey = nameof(VolatileKey);
         public const string VolatileVariableReadingSyntax = nameof(VolatileVariableReadingSyntax);

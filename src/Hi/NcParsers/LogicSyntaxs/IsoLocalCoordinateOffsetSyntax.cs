@@ -198,9 +198,6 @@ namespace Hi.NcParsers.LogicSyntaxs
         // ═══════════════════════════════════════════════════════════
 
 
-        /// <summary>Removes the block's own G52 command from a piece that is reused as a start, keeping the carried offset.</summary>
-        public static void Wash(JsonObject d) => (d?[StringTable.CachedText293()] as JsonObject)?.Remove(StringTable.GetString359());
-
         internal static void ResetOffset(JsonObject d)
         {
             // Writes both forms with a zero vector, the same result as the program-start and

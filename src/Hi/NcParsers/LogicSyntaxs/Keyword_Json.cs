@@ -1,6 +1,6 @@
 namespace Hi.NcParsers.LogicSyntaxs
 {
-    /// <summary>Key and token names; each value is a placeholder naming its member.</summary>
+    /// <summary>Key and token names; each value is a placeholder naming its member, or refers to the key under which the value is also written or read.</summary>
     public static class Keyword_Json
     {
         public static class Auxiliary
@@ -10,7 +10,7 @@ namespace Hi.NcParsers.LogicSyntaxs
             public const string ShiftZ = nameof(ShiftZ);
             public const string TapPitch = nameof(TapPitch);
         }
-        public const string CannedCycle = nameof(CannedCycle);
+        public static string CannedCycle => App.Localization.StringTable.CachedText293();
         public const string G85 = nameof(G85);
         public const string G86 = nameof(G86);
         public const string G87 = nameof(G87);
@@ -19,16 +19,16 @@ namespace Hi.NcParsers.LogicSyntaxs
         {
             public const string UserRead = nameof(UserRead);
         }
-        public const string Q = nameof(Q);
-        public const string X = nameof(X);
-        public const string Y = nameof(Y);
+        public static string Q => App.Localization.StringTable.CachedText332();
+        public static string X => App.Localization.StringTable.CachedText152();
+        public static string Y => App.Localization.StringTable.CachedText153();
         public static class Z08
         {
             public const string Aggregator89 = nameof(Aggregator89);
             public const string Cancelled = nameof(Cancelled);
             public const string ShouldBeP90 = nameof(ShouldBeP90);
         }
-        public const string Z1 = nameof(Z1);
-        public const string Z2 = nameof(Z2);
+        public static string Z1 => App.Localization.StringTable.CachedText154();
+        public static string Z2 => App.Localization.StringTable.CachedText333();
     }
 }

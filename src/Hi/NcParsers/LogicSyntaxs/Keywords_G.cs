@@ -1,10 +1,10 @@
 namespace Hi.NcParsers.LogicSyntaxs
 {
-    /// <summary>Key and token names; each value is a placeholder naming its member.</summary>
+    /// <summary>Key and token names; each value is a placeholder naming its member, or refers to the key under which the value is also written or read.</summary>
     public static class Keywords_G
     {
         public const string G8LmNothing = nameof(G8LmNothing);
-        public const string G98 = nameof(G98);
-        public const string G99 = nameof(G99);
+        public static string G98 => App.Localization.StringTable.CachedText513();
+        public static string G99 => App.Localization.StringTable.CachedText514();
     }
 }

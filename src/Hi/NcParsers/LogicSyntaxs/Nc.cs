@@ -1,6 +1,6 @@
 namespace Hi.NcParsers.LogicSyntaxs
 {
-    /// <summary>Key and token names; each value is a placeholder naming its member.</summary>
+    /// <summary>Key and token names; each value is a placeholder naming its member, or refers to the key under which the value is also written or read.</summary>
     public static class Nc
     {
         public const string A = nameof(A);
@@ -10,7 +10,7 @@ namespace Hi.NcParsers.LogicSyntaxs
         public const string Forced = nameof(Forced);
         public const string Machine = nameof(Machine);
         public const string MachineState = nameof(MachineState);
-        public const string Mc = nameof(Mc);
+        public static string Mc => App.Localization.StringTable.EN();
         public const string NCSyntaxName = nameof(NCSyntaxName);
         public const string Parameters = nameof(Parameters);
         public const string Parsing = nameof(Parsing);

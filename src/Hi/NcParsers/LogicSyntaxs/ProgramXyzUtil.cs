@@ -129,7 +129,7 @@ public static class ProgramXyzUtil
     }
 
     public static vec3d_t? FindPreviousMc(
-        LazyLinkedListNode<SyntaxPiece> node)
+        this LazyLinkedListNode<SyntaxPiece> node)
     {
         LazyLinkedListNode<SyntaxPiece>? prev = node.Previous;
         if (prev is null)

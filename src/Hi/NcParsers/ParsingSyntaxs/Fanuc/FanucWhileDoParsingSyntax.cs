@@ -33,7 +33,7 @@ namespace Hi.NcParsers.ParsingSyntaxs.Fanuc
         public static string MetaFrameKey => CallStackUtil.CallStackKey;
         public static string CallStackKey => CallStackUtil.FramesKey;
         /// <summary>Head symbol of the sequence labels scanned for a loop end.</summary>
-        public const string MacroSystemOptionCode = IsoNcSyntaxNames.ProgramNumberHeadIndex;
+        public static string MacroSystemOptionCode => IsoNcSyntaxNames.ProgramNumberHeadIndex;
 
         static readonly Regex WhileRegex = new(
             @"^\s*WHILE\s*(?<c>" + FanucControlStatementUtil.BracketExpr + @")\s*DO\s*(?<n>\d+)\s*$",
