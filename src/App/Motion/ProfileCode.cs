@@ -34,6 +34,8 @@ namespace App.Motion
 		Option35 = 35,
 		Option36 = 36,
 		Option37 = 37,
-		Option38 = 38
+		Option38 = 38,
+		LinearContour = Option34,
+		SpiralContour = Option36
 	}
 }

@@ -38,7 +38,7 @@ namespace DrameLio.Acts {
         public override string ToString() {
             var s = new StringBuilder();
             s.Append($"{nameof(ActClArc)}:");
-            s.Append($"{nameof(ClPath.IClPath)}={ClCircleArc},");
+            s.Append($"{nameof(IClPath)}={ClCircleArc},");
             s.Append(")");
             return s.ToString();
         }

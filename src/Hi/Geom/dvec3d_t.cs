@@ -26,6 +26,8 @@ public struct dvec3d_t : IEquatable<dvec3d_t>
 	}
 
 	public static dvec3d_t operator +(dvec3d_t a, dvec3d_t b) => new(a.Point + b.Point, a.Normal + b.Normal);
+	public static dvec3d_t operator -(dvec3d_t a, dvec3d_t b) => new(a.Point - b.Point, a.Normal - b.Normal);
+	public readonly dvec3d_t GetEachValueAbs() => new(Point.GetEachValueAbs(), Normal.GetEachValueAbs());
 	public static dvec3d_t operator *(dvec3d_t a, double s) => new(a.Point * s, a.Normal * s);
 	public static bool operator ==(dvec3d_t a, dvec3d_t b) => a.Equals(b);
 	public static bool operator !=(dvec3d_t a, dvec3d_t b) => !a.Equals(b);
