@@ -6,13 +6,14 @@ using Hi.Coloring;
 using Hi.Common;
 using Hi.Common.XmlUtils;
 using Hi.Geom;
+using Hi.Milling.Apts;
+using Hi.Milling.Cutters;
 using Hi.Milling.MillingTools;
 using Hi.NcMech.Fixtures;
 using Hi.NcMech.Holders;
 using Hi.NcMech.Solids;
 using Hi.NcMech.Workpieces;
 using Hi.NcMech.Xyzabc;
-using NormeTo;
 using NormeTo.MachiningEquipmentUtils;
 using TalvoVan.Topo;
 using Xunit;
@@ -35,8 +36,6 @@ public class EquipmentTests
         var fixture = Fixture.CreateDefault();
         fixture.Geom = new Box3d(new vec3d_t(-50, -50, 0), new vec3d_t(50, 50, 40));
         Branch.Get(fixture.GeomAnchor, fixture.WorkpieceMount).Transformer = new StaticTranslation(0, 0, 40);
-        var cutter = new FreeformRemover { ShaperGeom = new Cylindroid([new PairZr(0, 5), new PairZr(50, 5)]) };
-        cutter.ClearCache();
         var setup = new SetupEquipment
         {
             MachiningChain = machine,
@@ -44,7 +43,7 @@ public class EquipmentTests
             MachiningTool = new MillingTool
             {
                 Holder = new CylindroidHolder(new Cylindroid([new PairZr(0, 20), new PairZr(40, 20)])),
-                Cutter = cutter,
+                Cutter = new MillingCutter { ShaperProfile = new AptProfile { Apt = new GeneralApt(10, 0, 5, GeneralApt.SelfAgreeingRz_mm(5, 0, 0), 0, 0, 50) } },
                 ExposedCutterHeight_mm = 60,
             },
             AmbientTemperature_C = 22,
