@@ -44,8 +44,8 @@ foreach (var step in host.ClStrip.StripPosesThreadSafeSelect(pos => pos.Machinin
 }
 
 void Print(string source, IMessage m) => Console.WriteLine($"{source} {m.GetSeverity()} {m.GetCategory()} [{m.GetId()}] {m.GetNotification()}");
-foreach (var m in host.ShellMessages.Messages) Print("host", m);
-foreach (var m in session.ShellProgress.Messages) Print("session", m);
+foreach (var m in host.ShellMessages.Messages.GetIndexBasedEnumerable()) Print("host", m);
+foreach (var m in session.ShellProgress.Messages.GetIndexBasedEnumerable()) Print("session", m);
 foreach (var d in host.NcDiagnosticProgress.Diagnostics) Print("nc", d);
-foreach (var d in host.StepDiagnosticProgress.Messages) Print($"step {d.StepIndex}", d);
+foreach (var d in host.StepDiagnosticProgress.Messages.GetIndexBasedEnumerable()) Print($"step {d.StepIndex}", d);
 return played ? 0 : 2;

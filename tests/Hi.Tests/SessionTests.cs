@@ -45,7 +45,7 @@ public class SessionTests
     {
         using var host = NewHost();
         host.MachiningSession.PlayNcFile(host.BaseDirectory, "no-such-program.nc");
-        Assert.Contains(host.MachiningSession.ShellProgress.Messages, m => m.GetSeverity() == Severity.Error);
+        Assert.Contains(host.MachiningSession.ShellProgress.Messages.GetIndexBasedEnumerable(), m => m.GetSeverity() == Severity.Error);
         Assert.Equal(0, host.ClStrip.StripPosesCount);
     }
 
@@ -55,7 +55,7 @@ public class SessionTests
         using var host = NewHost();
         Assert.True(host.MachiningSession.PlayNc("G01 X10. Y0. Z0. F600.\n"));
         Assert.Equal(StepRefusal.LeaseExpired, host.MachiningActRunner.StepRefusal);
-        Assert.Contains(host.StepDiagnosticProgress.Messages, d => d.GetId() == StringTable.License_LeaseExpiredKey());
+        Assert.Contains(host.StepDiagnosticProgress.Messages.GetIndexBasedEnumerable(), d => d.GetId() == StringTable.License_LeaseExpiredKey());
         Assert.Equal(0, host.ClStrip.StripPosesCount);
     }
 
@@ -84,7 +84,7 @@ public class SessionTests
         Assert.Null(steps[0].CollidedKeyPairs);
         Assert.NotEmpty(steps[1].CollidedKeyPairs);
         Assert.Single(results.OfType<MechCollisionResult>());
-        Assert.Contains(host.StepDiagnosticProgress.Messages, d => d.StepIndex == 1 && d.GetId() == StringTable.Machining_Collision());
+        Assert.Contains(host.StepDiagnosticProgress.Messages.GetIndexBasedEnumerable(), d => d.StepIndex == 1 && d.GetId() == StringTable.Machining_Collision());
     }
 
     [Fact]
@@ -95,7 +95,7 @@ public class SessionTests
         limits.SetPositiveLimit(StrokeLimitUtil.McAxisNames[0], 100);
         Play(host, [.. Setup(), new ActMcXyzabcStep(new dvec3d_t(50, 0, 50, 0, 0, 0), TimeSpan.FromSeconds(1)), new ActMcXyzabcStep(new dvec3d_t(150, 0, 50, 0, 0, 0), TimeSpan.FromSeconds(1))]);
         Assert.False(host.CheckStrokeLimitOnStep(1));
-        Assert.Contains(host.StepDiagnosticProgress.Messages, d => d.StepIndex == 1 && d.GetSeverity() == Severity.Error && d.GetCategory() == Category.Validation);
+        Assert.Contains(host.StepDiagnosticProgress.Messages.GetIndexBasedEnumerable(), d => d.StepIndex == 1 && d.GetSeverity() == Severity.Error && d.GetCategory() == Category.Validation);
     }
 
     [Fact]
@@ -105,7 +105,7 @@ public class SessionTests
         host.MachiningSession.NcOptOption = new NcOptOption();
         Play(host, new ActLineCsScript("MachiningSession.BeginPreserve();"), new ActMcXyzabcStep(new dvec3d_t(0, 0, 50, 0, 0, 0), TimeSpan.FromSeconds(1)));
         bool ran = host.MachiningSession.NcOptOption.EnableOpt == false;
-        Assert.True(ran || host.StepDiagnosticProgress.Messages.Any(d => d.GetId() == "C# Script") || host.NcDiagnosticProgress.Diagnostics.Any(d => d.GetId() == "C# Script"));
+        Assert.True(ran || host.StepDiagnosticProgress.Messages.GetIndexBasedEnumerable().Any(d => d.GetId() == "C# Script") || host.NcDiagnosticProgress.Diagnostics.Any(d => d.GetId() == "C# Script"));
         Assert.Equal(1, host.ClStrip.StripPosesCount);
     }
 
