@@ -1,10 +1,10 @@
-using System.Xml;
 using System.Xml.Linq;
 using Hi.Common;
 using Hi.Common.Messages;
 using Hi.Common.XmlUtils;
 using Hi.Disp;
 using Hi.Geom;
+using Hi.Milling.Cutters;
 using Hi.Milling.FluteContours;
 using Hi.NcMech.Holders;
 using NormeTo;
@@ -13,7 +13,9 @@ using TalvoVan.Topo;
 namespace Hi.Milling.MillingTools;
 
 /// <summary>
-/// A milling tool: a holder on the spindle mount and a cutter in the holder, sticking out by <see cref="ExposedCutterHeight_mm"/>.
+/// A milling tool: a cutter in an optional holder, hung from the spindle mount. The spindle takes the holder at its
+/// spindle mount, the holder takes the cutter at its cutter mount, and the cutter sticks out of it by
+/// <see cref="ExposedCutterHeight_mm"/>; without a holder the spindle takes the cutter directly.
 /// </summary>
 public class MillingTool : IMachiningTool, INameNote
 {
@@ -22,22 +24,20 @@ public class MillingTool : IMachiningTool, INameNote
     public static void Reg(XFactory factory = null)
     {
         factory ??= XFactory.Default;
+        MillingCutter.Reg(factory);
         CylindroidHolder.Reg(factory);
         FreeformHolder.Reg(factory);
         FreeformRemover.Reg(factory);
         factory.Generators.TryAdd(XName, (src, baseDirectory, relFile, progress, res) => new MillingTool(src, baseDirectory, progress));
     }
 
-    private readonly Asmb asmb = new(XName);
-    private Branch holderBranch, cutterBranch;
-    private IHolder holder;
-    private ICutter cutter;
-    private double exposedCutterHeight_mm = 30;
-    private readonly List<Asmb> parts = new();
+    readonly Asmb asmb = new(XName);
+    readonly List<Branch> mounts = [];
 
     public MillingTool()
     {
         SpindleMount = new Anchor(asmb, nameof(SpindleMount));
+        Cutter = new MillingCutter();
     }
 
     public MillingTool(XElement src, string baseDirectory, IProgress<IMessage> progress) : this()
@@ -45,124 +45,113 @@ public class MillingTool : IMachiningTool, INameNote
         this.SetNameNote(src);
         Holder = XFactory.GenByChild<IHolder>(src.Element(nameof(Holder)), baseDirectory, progress, true);
         Cutter = XFactory.GenByChild<ICutter>(src.Element(nameof(Cutter)), baseDirectory, progress, true);
-        if (src.Element(nameof(ExposedCutterHeight_mm)) is { } h)
-            ExposedCutterHeight_mm = XmlConvert.ToDouble(h.Value);
+        ExposedCutterHeight_mm = XmlDoubleUtil.Original(src, nameof(ExposedCutterHeight_mm), ExposedCutterHeight_mm);
+        SetupAngle_rad = XmlDoubleUtil.Original(src, nameof(SetupAngle_rad), SetupAngle_rad);
+        ObservationHeightFromToolTip = XmlDoubleUtil.Original(src, nameof(ObservationHeightFromToolTip), ObservationHeightFromToolTip);
     }
 
     public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
         => new(XName, this.GetNameNoteXElementList(),
-            new XElement(nameof(Holder), (Holder as IMakeXmlSource)?.MakeXmlSource(baseDirectory, null, exhibitionOnly)),
-            new XElement(nameof(Cutter), (Cutter as IMakeXmlSource)?.MakeXmlSource(baseDirectory, null, exhibitionOnly)),
-            new XElement(nameof(ExposedCutterHeight_mm), XmlConvert.ToString(ExposedCutterHeight_mm)));
+            Holder is IMakeXmlSource h ? new XElement(nameof(Holder), h.MakeXmlSource(baseDirectory, null, exhibitionOnly)) : null,
+            Cutter is IMakeXmlSource c ? new XElement(nameof(Cutter), c.MakeXmlSource(baseDirectory, null, exhibitionOnly)) : null,
+            new XElement(nameof(ExposedCutterHeight_mm), ExposedCutterHeight_mm),
+            new XElement(nameof(SetupAngle_rad), SetupAngle_rad),
+            new XElement(nameof(ObservationHeightFromToolTip), ObservationHeightFromToolTip));
 
     public string Name { get; set; }
     public string Note { get; set; }
-    public string AbstractNote => $"{Holder?.AbstractNote} {(Cutter as IAbstractNote)?.AbstractNote}";
 
-    /// <summary>The anchor the tool is mounted on the spindle by.</summary>
+    /// <summary>Where the machine's tool mount takes the tool.</summary>
     public Anchor SpindleMount { get; }
+    public Asmb Asmb => asmb;
 
-    public IHolder Holder
-    {
-        get => holder;
-        set
-        {
-            holder = value;
-            Rewire();
-        }
-    }
+    IHolder holder;
+    public IHolder Holder { get => holder; set { Swap(holder, value); holder = value; Rewire(); } }
 
-    public ICutter Cutter
-    {
-        get => cutter;
-        set
-        {
-            cutter = value;
-            Rewire();
-        }
-    }
+    ICutter cutter;
+    public ICutter Cutter { get => cutter; set { Swap(cutter, value); cutter = value; Rewire(); } }
 
-    /// <summary>Length of the cutter out of the holder: from the holder's cutter mount down to the cutter tip.</summary>
+    double exposedCutterHeight_mm = double.NaN;
+    /// <summary>Length of the cutter out of the holder; kept by a <see cref="MillingCutter"/> as its exposed height.</summary>
     public double ExposedCutterHeight_mm
     {
-        get => exposedCutterHeight_mm;
-        set
-        {
-            exposedCutterHeight_mm = value;
-            PlaceCutter();
-        }
+        get => Cutter is MillingCutter mc ? mc.ExposedHeight_mm : exposedCutterHeight_mm;
+        set { if (Cutter is MillingCutter mc) mc.ExposedHeight_mm = value; else exposedCutterHeight_mm = value; }
     }
 
-    /// <summary>Sets the cutter branch so that the tip stands <see cref="ExposedCutterHeight_mm"/> below the holder's cutter mount.</summary>
-    private void PlaceCutter()
-    {
-        if (cutterBranch?.Transformer is not StaticTranslation t || cutter is not IGetFletchMount mount || cutter.CutterTip is not { } tip)
-            return;
-        var tipZ = asmb.TryGetMat4d(mount.GetFletchMount(), tip, out var mat) ? mat.Trans.z : 0;
-        t.Trans = new vec3d_t(0, 0, -tipZ - exposedCutterHeight_mm);
-    }
+    /// <summary>Turn of the cutter about its axis in the spindle, added to the flute offset angles.</summary>
+    public double SetupAngle_rad { get; set; }
 
+    /// <summary>Height above the tool tip where the cutter displacement is observed.</summary>
+    public double ObservationHeightFromToolTip { get; set; }
+
+    /// <summary>Distance from the spindle mount down to the tool tip.</summary>
     public double SpindleMountToToolTipLength
-        => ((IMachiningTool)this).ToolTip is { } tip && asmb.TryGetMat4d(SpindleMount, tip, out var mat) ? -mat.Trans.z : double.NaN;
+        => ((IMachiningTool)this).ToolTip is { } tip && asmb.TryGetMat4d(SpindleMount, tip, out var m) ? -m.Trans.z : double.NaN;
 
-    public double ExposedCutterBendingPara_umdN => double.NaN;
-    public double ExposedCutterZDeflectionPara_umdN => double.NaN;
+    public double ExposedCutterBendingPara_umdN => (Cutter as MillingCutter)?.GetBeamCompliance()?.TipBendingPara_umdN ?? double.NaN;
+    public double ExposedCutterZDeflectionPara_umdN => (Cutter as MillingCutter)?.GetBeamCompliance()?.TipZDeflectionPara_umdN ?? double.NaN;
 
-    /// <summary>Hangs the holder on the spindle mount and the cutter on the holder's cutter mount.</summary>
-    private void Rewire()
+    public int GetFluteNum() => (Cutter as IGetFluteNum)?.GetFluteNum() ?? 0;
+
+    void Swap(object old, object now)
     {
-        holderBranch?.Detach();
-        cutterBranch?.Detach();
-        holderBranch = cutterBranch = null;
-        foreach (var child in parts)
-            asmb.Remove(child);
-        parts.Clear();
-        if (holder != null)
+        if (old is IGetAsmb o && !ReferenceEquals(old, now)) asmb.Remove(o.GetAsmb());
+        if (now is IGetAsmb n) asmb.Add(n.GetAsmb());
+    }
+
+    /// <summary>Branches spindle mount → holder → cutter.</summary>
+    void Rewire()
+    {
+        foreach (var b in mounts) b.Detach();
+        mounts.Clear();
+        var cutterMount = SpindleMount;
+        if (Holder != null)
         {
-            parts.Add(holder.GetAsmb());
-            holderBranch = Branch.Attach(SpindleMount, holder.SpindleMount, new NoTransform());
+            mounts.Add(Branch.Attach(SpindleMount, Holder.SpindleMount));
+            cutterMount = Holder.CutterMount;
         }
-        if (cutter is IGetAsmb cutterAsmb && cutter is IGetFletchMount cutterMount)
-        {
-            parts.Add(cutterAsmb.GetAsmb());
-            var mount = holder?.CutterMount ?? SpindleMount;
-            cutterBranch = Branch.Attach(mount, cutterMount.GetFletchMount(), new StaticTranslation());
-        }
-        foreach (var part in parts)
-            asmb.Add(part);
-        PlaceCutter();
+        if (Cutter?.GetFletchMount() is { } fm)
+            mounts.Add(Branch.Attach(cutterMount, fm));
     }
 
     public Asmb GetAsmb() => asmb;
-    public Anchor GetAnchor() => SpindleMount;
+    public Anchor GetAnchor() => ((IMachiningTool)this).ToolTip ?? SpindleMount;
     public Anchor GetFletchMount() => SpindleMount;
-    public int GetFluteNum() => (Cutter as IGetFluteNum)?.GetFluteNum() ?? 0;
 
     public List<IAnchoredDisplayee> GetAnchoredDisplayeeList()
-    {
-        var list = new List<IAnchoredDisplayee>();
-        if (holder is IGetAnchoredDisplayeeList h) list.AddRange(h.GetAnchoredDisplayeeList());
-        if (cutter is IGetAnchoredDisplayeeList c) list.AddRange(c.GetAnchoredDisplayeeList());
-        return list;
-    }
+        => [.. (Holder?.GetAnchoredDisplayeeList() ?? []), .. (Cutter?.GetAnchoredDisplayeeList() ?? [])];
 
-    public void Display(Bind bind) => asmb.Display(bind, SpindleMount, GetAnchoredDisplayeeList().ToArray());
+    public void Display(Bind bind) => TopoDisplayeeUtil.Display(this, bind);
+    public void ExpandToBox3d(ref box3d_t dst) => TopoDisplayeeUtil.ExpandToBox3d(this, ref dst);
 
-    public void ExpandToBox3d(ref box3d_t dst) => asmb.ExpandToBox3d(ref dst, SpindleMount, GetAnchoredDisplayeeList().ToArray());
+    public string AbstractNote => $"{Name} {(Cutter as IAbstractNote)?.AbstractNote ?? Cutter?.Name}";
 
     public object Duplicate(params object[] res) => new MillingTool
     {
-        Name = Name,
-        Note = Note,
-        Holder = Holder?.TryDuplicate<IHolder>(res),
-        Cutter = Cutter?.TryDuplicate<ICutter>(res),
+        Name = Name, Note = Note,
+        Holder = Holder?.Duplicate(res) as IHolder,
+        Cutter = Cutter?.Duplicate(res) as ICutter,
         ExposedCutterHeight_mm = ExposedCutterHeight_mm,
+        SetupAngle_rad = SetupAngle_rad,
+        ObservationHeightFromToolTip = ObservationHeightFromToolTip,
     };
 
     public void ClearCache()
     {
-        (Holder as IClearCache)?.ClearCache();
         Cutter?.ClearCache();
-        PlaceCutter();
+        (Holder as IClearCache)?.ClearCache();
+    }
+
+    /// <summary>Whether <paramref name="mat"/> keeps the Z axis, so a revolved body stays revolved about it.</summary>
+    public static bool TryGetAxisAlignedOffsetZ(mat4d_t mat)
+        => (mat.AxialNormal - vec3d_t.UnitZ).Length <= 1e-9 && Math.Abs(mat.MatScale - 1) <= 1e-9;
+
+    /// <summary>Whether <paramref name="transformer"/> only shifts along Z, with that shift.</summary>
+    public static bool TryGetAxisAlignedOffsetZ(ITransformer transformer, out double offsetZ)
+    {
+        var mat = transformer?.GetMat() ?? mat4d_t.Idt;
+        offsetZ = mat.Trans.z;
+        return TryGetAxisAlignedOffsetZ(mat) && Math.Abs(mat.Trans.x) <= 1e-9 && Math.Abs(mat.Trans.y) <= 1e-9;
     }
 }
