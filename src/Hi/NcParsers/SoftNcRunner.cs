@@ -187,7 +187,7 @@ public partial class SoftNcRunner : INcRunner, IMakeXmlSource
 		ProgramEndCleanSyntax.Wash(startJson);
 		if (startJson[NcKeyNames.LocalCoordinate] is JsonObject)
 		{
-			IsoLocalCoordinateOffsetSyntax.Wash(startJson);
+			IsoLocalCoordinateOffsetSyntax.ResetOffset(startJson);
 		}
 
 		startJson.Remove(NcKeyNames.ToolChangeState);
