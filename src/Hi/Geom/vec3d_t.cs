@@ -20,6 +20,8 @@ public struct vec3d_t : IEquatable<vec3d_t>, IExpandToBox3d
 	{
 		this[axis % 3] = a; this[(axis + 1) % 3] = b; this[(axis + 2) % 3] = c;
 	}
+	/// <summary>軸 <paramref name="axis"/> の成分だけを a とする。</summary>
+	public vec3d_t(int axis, double a) : this(axis, a, 0, 0) { }
 	public vec3d_t(Polar3d src) : this(src.R * Math.Cos(src.Angle_rad), src.R * Math.Sin(src.Angle_rad), src.Z) { }
 	public vec3d_t(BinaryReader reader) : this(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble()) { }
 	public vec3d_t(IEnumerable<double> src) : this()

@@ -13,7 +13,6 @@ using Hi.NcParsers.Syntaxs;
 using Hi.NcParsers.Dependencys;
 using Hi.Common.FileLines;
 using Hi.Common.Messages;
-using Hi.NcParsers.Syntaxs.SourceRecognizers;
 using System.Xml.Linq;
 using System;
 using System.Collections;

@@ -2,7 +2,6 @@ using App.Motion;
 using Hi.Common;
 using Hi.Common.Collections;
 using Hi.Common.XmlUtils;
-using Hi.Diagnostics;
 using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.EvaluationSyntaxs.Evaluation;
 using Hi.NcParsers.Syntaxs;
