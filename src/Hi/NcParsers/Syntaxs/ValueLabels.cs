@@ -44,12 +44,12 @@ namespace Hi.NcParsers.Syntaxs
         // Word letters.
         public static string Va => StringTable.CachedText155();
         public static string Vb => StringTable.CachedText156();
-        public static string Vg => StringTable.CachedText314();
+        public const string Vg = nameof(Vg);
         public static string Vi => StringTable.CachedText329();
         public static string Vj => StringTable.CachedText330();
         public static string Vk => StringTable.CachedText331();
         public const string Vl = nameof(Vl);
-        public static string Vm => StringTable.CachedText315();
+        public const string Vm = nameof(Vm);
         public const string Vo = nameof(Vo);
         public static string Vp => StringTable.CachedText316();
         public static string Vq => StringTable.CachedText332();
