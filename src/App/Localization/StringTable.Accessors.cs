@@ -1774,4 +1774,11 @@ internal partial class StringTable
   public static string ta() => nameof(ta);
   public static string vInt() => nameof(vInt);
   public static string vR() => nameof(vR);
+  // nc2: NcOpt XML names
+  public static string xnMillingCutterOptOption() => nameof(xnMillingCutterOptOption);
+  public static string xnMillingCutterOptOptionInInputData() => nameof(xnMillingCutterOptOptionInInputData);
+  public static string xnMillingCutterOptOptionInPrj() => nameof(xnMillingCutterOptOptionInPrj);
+  public static string xnMillingCutterOptOptionInOpt() => nameof(xnMillingCutterOptOptionInOpt);
+  public static string xnEnableLimitByMinimumUncutChipThickness() => nameof(xnEnableLimitByMinimumUncutChipThickness);
+  public static string xnEnableLimitByReliefAngle() => nameof(xnEnableLimitByReliefAngle);
 }

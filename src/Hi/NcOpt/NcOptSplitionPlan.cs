@@ -149,4 +149,18 @@ public class NcOptSplitionPlan
 	/// A collection of splittion fragments.
 	/// </summary>
 	public List<NcOptSplitionFragmentPlan> Fragments { get; set; } = new();
+
+	/// <summary>Removes every <see cref="StripModalTokens"/> word outside the comments of the block and, when
+	/// <see cref="StripWorkOffsetIndexWord"/> is set, the index word that follows a work-offset selection.</summary>
+	public void ApplyModalStrip(ref string blockText, Func<string?, IReadOnlyList<(int, int)>?>? commentSpanProvider, string varPrefix)
+	{
+		foreach (var token in StripModalTokens)
+		{
+			while (Hi.NcParsers.NcWriteback.NcPatchUtil.RemoveFlagTrimmingTail(ref blockText, System.Text.RegularExpressions.Regex.Escape(token), out int at, commentSpanProvider?.Invoke(blockText)))
+			{
+				if (StripWorkOffsetIndexWord && IsWorkOffsetSelectionToken(token))
+					Hi.NcParsers.NcWriteback.NcPatchUtil.RemoveScopedParamWordTrimmingTail(ref blockText, at, "P", varPrefix, commentSpanProvider?.Invoke(blockText));
+			}
+		}
+	}
 }

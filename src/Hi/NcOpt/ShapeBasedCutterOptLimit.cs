@@ -66,6 +66,9 @@ namespace Hi.NcOpt
 
         private double _SafetyFactor = 1.1;
 
+        public ShapeBasedCutterOptLimit(MillingCutter cutter)
+            : this(() => cutter?.GetFluteNum() ?? 0, () => cutter?.EffectiveCuttingDiameter_mm / 2 ?? double.NaN, () => cutter?.ReliefAngle_rad ?? double.NaN) { }
+
         public ShapeBasedCutterOptLimit(
             Func<int> fluteNumFunc,
             Func<double> radiusFunc_mm,

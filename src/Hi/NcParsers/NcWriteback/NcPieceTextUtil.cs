@@ -14,7 +14,7 @@ public static class NcPieceTextUtil
     /// </summary>
     /// <param name="syntaxPieces">変換元</param>
     /// <returns>Enumerable of <see cref="string"/></returns>
-    public static IEnumerable<string> ToLines(IEnumerable<SyntaxPiece> syntaxPieces)
+    public static IEnumerable<string> ToLines(this IEnumerable<SyntaxPiece> syntaxPieces)
     {
         if (syntaxPieces is null)
             yield break;

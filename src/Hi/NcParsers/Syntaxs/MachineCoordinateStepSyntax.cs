@@ -1,4 +1,4 @@
-namespace Hi.NcParsers.Ps;
+namespace Hi.NcParsers.Syntaxs;
 
 /// <summary>
 /// Its name is the JSON key of the machine XYZ that <see cref="Semantics.MachineCoordinateStepSemantic"/> turns into a
