@@ -374,7 +374,7 @@ internal partial class StringTable
   public static string CachedString3919() => nameof(CachedString3919);
   public static string CachedString426() => CachedText426();
   public static string CachedString442() => GetString442();
-  public static string CachedString445() => nameof(CachedString445);
+  public static string CachedString445() => Eo();
   public static string CachedString446() => CachedText446();
   public static string CachedString447() => GetString447();
   public static string CachedString454() => GetString454();
@@ -701,15 +701,15 @@ internal partial class StringTable
   public static string Fw() => nameof(Fw);
   public static string Fx() => nameof(Fx);
   public static string Fy() => nameof(Fy);
-  public static string GB() => nameof(GB);
+  public static string GB() => CachedText315() + "08";
   public static string GI() => nameof(GI);
   public static string GN() => nameof(GN);
   public static string GO() => nameof(GO);
   public static string GP() => nameof(GP);
   public static string GS() => nameof(GS);
   public static string GT() => nameof(GT);
-  public static string Ga() => nameof(Ga);
-  public static string Gb() => nameof(Gb);
+  public static string Ga() => CachedText315() + "07";
+  public static string Gb() => CachedText315() + "09";
   public static string GeomAnchorKey() => nameof(GeomAnchorKey);
   public static string GetString1128() => nameof(GetString1128);
   public static string GetString1129() => nameof(GetString1129);
@@ -1267,7 +1267,7 @@ internal partial class StringTable
   public static string SpindleKey() => nameof(SpindleKey);
   public static string SpindleOrientationKey() => nameof(SpindleOrientationKey);
   public static string SpindleRevPrefixesTag() => nameof(SpindleRevPrefixesTag);
-  public static string SpindleSpeedKey() => nameof(SpindleSpeedKey);
+  public static string SpindleSpeedKey() => Eo();
   public static string SpiralEndKey() => nameof(SpiralEndKey);
   public static string SpiralStartKey() => nameof(SpiralStartKey);
   public static string StackCountMiddle() => nameof(StackCountMiddle);
@@ -1410,7 +1410,7 @@ internal partial class StringTable
   public static string VM() => nameof(VM);
   public static string VN() => nameof(VN);
   public static string VO() => nameof(VO);
-  public static string VP() => nameof(VP);
+  public static string VP() => CachedString2214();
   public static string VY() => nameof(VY);
   public static string ValueArraysKey() => nameof(ValueArraysKey);
   public static string ValueOutOfRangeFormat() => nameof(ValueOutOfRangeFormat);

@@ -58,7 +58,7 @@ namespace Hi.NcParsers.LogicSyntaxs
             if (coolantMode != null)
             {
                 foreach (var code
-                   in IsoKeywords.CoolantCodes)
+                   in new[] { StringTable.Ga(), StringTable.GB(), StringTable.Gb() })
                 {
                     SoftNcUtil.RemoveFlagFromArray(situJo!, code);
                 }

@@ -38,11 +38,11 @@ namespace Hi.NcParsers.LogicSyntaxs
             // 1) 파서가 채운 값
             var parsing = jsonObject[General.SyntaxParse]?.AsObject();
             var sys = ncDependencyList?.OfType<Dependencys.ISpindleControlConfig>().FirstOrDefault();
-            double? rpm = SoftNcUtil.GetParsedDouble(parsing, "S", syntaxPieceNode.Value, ncDiagnosticProgress);
+            double? rpm = SoftNcUtil.GetParsedDouble(parsing, App.Localization.StringTable.CachedText151(), syntaxPieceNode.Value, ncDiagnosticProgress);
             SpindleDirection? dir = ResolveDirection(parsing, sys);
             if (rpm.HasValue)
             {
-                parsing?.Remove("S");
+                parsing?.Remove(App.Localization.StringTable.CachedText151());
             }
             if (rpm.HasValue || dir.HasValue)
             {
@@ -115,9 +115,9 @@ namespace Hi.NcParsers.LogicSyntaxs
                 {
                     candidate = mapped;
                 }
-                else if (flag.Equals("M3", System.StringComparison.OrdinalIgnoreCase)) { candidate = SpindleDirection.CW; }
-                else if (flag.Equals("M4", System.StringComparison.OrdinalIgnoreCase)) { candidate = SpindleDirection.CCW; }
-                else if (flag.Equals("M5", System.StringComparison.OrdinalIgnoreCase)) { candidate = SpindleDirection.STOP; }
+                else if (flag.Equals(FlagTakeUtil.M("03"), System.StringComparison.OrdinalIgnoreCase)) { candidate = SpindleDirection.CW; }
+                else if (flag.Equals(FlagTakeUtil.M("04"), System.StringComparison.OrdinalIgnoreCase)) { candidate = SpindleDirection.CCW; }
+                else if (flag.Equals(FlagTakeUtil.M("05"), System.StringComparison.OrdinalIgnoreCase)) { candidate = SpindleDirection.STOP; }
                 else { continue; }  // 주축 코드가 아닌 플래그는 건드리지 않는다
 
                 dir = candidate;

@@ -4,7 +4,7 @@ namespace Hi.NcParsers.LogicSyntaxs
     public static class SyntaxNode
     {
         public static string Flags => App.Localization.StringTable.CachedText306();
-        public const string SpindleDir = nameof(SpindleDir);
-        public const string SpindleSpeed = nameof(SpindleSpeed);
+        public static string SpindleDir => App.Localization.StringTable.CachedString559();
+        public static string SpindleSpeed => App.Localization.StringTable.Eo();
     }
 }
