@@ -27,7 +27,7 @@ namespace Hi.NcOpt
     /// </summary>
     public class SoftNcOptProc
     {
-        /// <summary>Refuses the optimisation without a licence of the milling force model.</summary>
+        /// <summary>Refuses the optimisation without a licence of the milling force model (called by the session before <see cref="OptimizeToFiles"/>).</summary>
         public static void ThrowIfNotLicensed(IProgress<IMessage> progress)
         {
             if (MillingForceLicense.LicenseType != LicenseType.Unlicensed)
@@ -43,7 +43,6 @@ namespace Hi.NcOpt
             ReadBulkDelegate<StepLuggage> readStepLuggages, ReadBulkDelegate<StepBrief> readStepBriefs,
             ReadBulkDelegate<StepProbeLuggage>? readStepProbeLuggages)
         {
-            ThrowIfNotLicensed(messageProgress);
             var briefs = (machiningSteps.Count > 0 ? readStepBriefs(0, machiningSteps.Count) : new List<StepBrief>())
                 .Where(b => b != null).ToDictionary(b => b.StepIndex);
             var stepsBySentence = machiningSteps.Where(s => s?.SourceCommand != null)

@@ -14,6 +14,13 @@ namespace Hi.NcParsers.NcWriteback
         private static readonly string[] TiltLetters = { StringTable.CachedText152(), StringTable.CachedText153(), StringTable.CachedText154() };
         private static readonly string[] TiltAngleLetters = { StringTable.CachedText329(), StringTable.CachedText330(), StringTable.CachedText331() };
 
+        /// <summary>Composer with the coordinate and feedrate digits of <see cref="NcOutputDecimalDigits.HardNcLegacy"/>.</summary>
+        public FanucNcSentenceComposer()
+        {
+            CoordinateFormat = NcOutputDecimalDigits.HardNcLegacy.CoordinateFormat;
+            FeedrateFormat = NcOutputDecimalDigits.HardNcLegacy.FeedrateFormat;
+        }
+
         public override string TargetBrand => CncBrandDependency.Fanuc;
 
         /// <summary>Work offset selection written in the header and after the tool length.</summary>
@@ -63,7 +70,7 @@ namespace Hi.NcParsers.NcWriteback
         }
 
         protected override string SpindleLine(double rpm, bool isCounterClockwise)
-            => StringTable.CachedText151() + FormatNumber(rpm, StringTable.CachedText3442()) + " "
+            => StringTable.CachedText151() + FormatNumber(rpm, FeedrateFormat) + " "
             + (isCounterClockwise ? IsoKeywords.M04 : IsoKeywords.M03);
 
         protected override string SpindleStopLine => IsoKeywords.M05;
