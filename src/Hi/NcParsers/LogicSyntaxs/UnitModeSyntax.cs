@@ -47,8 +47,8 @@ public class UnitModeSyntax : ISituNcSyntax
 
     public static UnitModeSyntax Default => new UnitModeSyntax();
 
-    private static readonly string[] InchDefaults = new[] { "G20" };
-    private static readonly string[] MetricDefault = new[] { "G21" };
+    private static readonly string[] InchDefaults = new[] { FlagTakeUtil.G("20") };
+    private static readonly string[] MetricDefault = new[] { FlagTakeUtil.G("21") };
 
     /// <summary>
     /// These field initializers give the parameterless constructor G20 and G21.

@@ -126,7 +126,7 @@ public static class IsoKeywords
     public const string M01 = "M01";
 
     // program_stop 判定用配列 (M00/M01)
-    public static readonly string[] ProgramStopCodes = { M00, M01 };
+    public static readonly string[] ProgramStopCodes = { StringTable.CachedText315() + "00", StringTable.CachedText315() + "01" };
 
     // CoolantGroup: M03～M09
     public const string M03 = "M03";
