@@ -166,7 +166,7 @@ namespace Hi.NcOpt
             for (int i = 0; i < 3; i++)
                 end[i] = NcPatchUtil.GetTagNumber(text, ((char)('X' + i)).ToString(), "#", spans);
             string code = NcOptMixedPatchConverter.RemoveCommentText(text, NcPatchWriter.GetCommentSpans);
-            if (runs.Count < 2 || lastMc == null || lastMc.Length < 3 || end.All(double.IsNaN)
+            if (runs.Count < 2 || stepIndices[^1] - stepIndices[0] + 1 != stepIndices.Count || lastMc == null || lastMc.Length < 3 || end.All(double.IsNaN)
                 || code.Any(c => char.IsLetter(c) && "GXYZFgxyzf".IndexOf(c) < 0)
                 || piece.JsonObject[NcModeKeywords.Positioning]?[NcModeKeywords.Mode]?.GetValue<string>() == NcModeKeywords.Incremental
                 || Feedrate.IsStatedOn(piece.JsonObject) && piece.JsonObject[Feedrate.Key]?[Feedrate.TermKey]?.GetValue<string>() == Feedrate.PerRevolutionTerm)
