@@ -88,7 +88,7 @@ namespace Hi.NcOpt
                 writer.RotaryFormat = digits.RotaryFormat;
                 writer.FeedrateFormat = digits.FeedrateFormat;
                 string relNcFilePath = PathUtil.GetPathByTemplate(relNcFileTemplate, group.Key, StringTable.CachedString899(), StringTable.CachedString900());
-                var conversion = new NcOptMixedPatchConverter(writer, plans).Convert(group, dstPieceFactoryProvider(relNcFilePath), diagnosticProgress);
+                var conversion = new NcOptMixedPatchConverter(writer, group.Where(p => plans.ContainsKey(p.SentenceIndex)).ToDictionary(p => p.SentenceIndex, p => plans[p.SentenceIndex])).Convert(group, dstPieceFactoryProvider(relNcFilePath), diagnosticProgress);
                 conversion.SrcFilePath ??= group.Key;
                 if (!PathPolicy.Current.TryResolve(baseDirectory, relNcFilePath, PathAccess.Write, messageProgress, out string filePath))
                     continue;
