@@ -21,9 +21,8 @@ public class WritebackTests
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         File.WriteAllLines(Path.Combine(dir, "part.nc"),
-            [$"{T}2", $"{S}1000 {M("03")}", $"{G("00")} {X}0. {Y}0. {Z}5.", $"{G("01")} {Z}-1. {F}300.", $"{X}20. {Y}10. {F}500.", M("05"), M("30")]);
+            [$"{T}2 {M("06")}", $"{S}1000 {M("03")}", $"{G("00")} {X}0. {Y}0. {Z}5.", $"{G("01")} {Z}-1. {F}300.", $"{X}20. {Y}10. {F}500.", M("05"), M("30")]);
         var host = new PlayNcHost(dir, collisionDetection: false);
-        ((SoftNcRunner)host.ActiveNcRunner).PipelineNcDependencyList.OfType<IToolChangeTriggerConfig>().First().ToolWordTriggersChange = true;
         if (play)
             host.MachiningSession.PlayNcFile(dir, "part.nc");
         return host;

@@ -187,7 +187,7 @@ public class ToolChangeSyntax : ISituNcSyntax
         foreach (var flag in flags)
         {
             var text = flag?.GetValue<string>();
-            if (text != null && text.Equals(StringTable.CachedString2215(), StringComparison.OrdinalIgnoreCase))
+            if (text != null && (text.Equals(StringTable.CachedString2215(), StringComparison.OrdinalIgnoreCase) || text.Equals(FlagTakeUtil.M("06"), StringComparison.OrdinalIgnoreCase)))
             {
                 found = true;
                 break;
@@ -195,7 +195,10 @@ public class ToolChangeSyntax : ISituNcSyntax
         }
 
         if (found)
+        {
             SoftNcUtil.RemoveFlagFromArray(useToolUse!, StringTable.CachedString2215());
+            SoftNcUtil.RemoveFlagFromArray(useToolUse!, FlagTakeUtil.M("06"));
+        }
         return found;
     }
 }
