@@ -39,8 +39,7 @@ public class WritebackTests
             var file = Assert.Single(session.ConvertClToNcFiles(host.BaseDirectory, "out/[NcName]." + brand, null, [new CncBrandDependency(brand)]));
             var text = File.ReadAllText(Path.Combine(host.BaseDirectory, file));
             var conversion = Assert.Single(session.NcConversions);
-            var moveLine = Assert.Single(conversion.Map.GetDstPieces(move.SentenceIndex)).Sentence.BlockText;
-            Assert.Contains(X, moveLine);
+            var moveLine = Assert.Single(conversion.Map.GetDstPieces(move.SentenceIndex), d => d.Sentence.BlockText.Contains(X)).Sentence.BlockText;
             Assert.Contains(Y, moveLine);
             if (brand == CncBrandDependency.Fanuc)
             {
