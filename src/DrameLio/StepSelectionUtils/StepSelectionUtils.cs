@@ -17,7 +17,7 @@ public class BoundSelectorStepSectionBundle : IMakeXmlSource
             factory = XFactory.Default;
         }
         BoundSelectorPair.Reg( factory );
-        factory.Generators.TryAdd( XName, ( s, b, p, m ) => new BoundSelectorStepSectionBundle( s, b, p ) );
+        factory.Generators.TryAdd( XName, ( s, b, _, p, m ) => new BoundSelectorStepSectionBundle( s, b, p ) );
     }
     public static string XName
     {

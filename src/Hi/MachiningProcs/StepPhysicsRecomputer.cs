@@ -305,43 +305,49 @@ namespace Hi.MachiningProcs
                 IReadOnlyList<ToolPhysicsFingerprint> history = table.GetToolHistory(tool);
                 if (isTarget && (!stepTools.Contains(tool) || missing.Contains(tool)))
                 {
-                    StepStatus status = new StepStatus();
-                    status.IsTracked = true;
-                    status.Scale = double.NaN;
-                    status.Offset = current?.FrictionCoefficient ?? double.NaN;
+                    StepStatus status = new StepStatus
+                    {
+                        IsTracked = true,
+                        Scale = double.NaN,
+                        Offset = current?.FrictionCoefficient ?? double.NaN,
+                    };
                     statuses[tool] = status;
                     continue;
                 }
 
                 if (current == null || history.Count == 0 || staleRanges.ContainsKey(tool))
                 {
-                    StepStatus status = new StepStatus();
-                    status.HasInput = true;
-                    status.HasOutput = true;
-                    status.IsTracked = true;
-                    status.IsPending = true;
-                    status.IsCut = true;
-                    status.IsCompleted = true;
-                    status.IsFixed = true;
-                    status.IsRotated = true;
-                    status.Scale = double.NaN;
-                    status.Offset = current?.FrictionCoefficient ?? double.NaN;
+                    StepStatus status = new StepStatus
+                    {
+                        HasInput = true,
+                        HasOutput = true,
+                        IsTracked = true,
+                        IsPending = true,
+                        IsCut = true,
+                        IsCompleted = true,
+                        IsFixed = true,
+                        IsRotated = true,
+                        Scale = double.NaN,
+                        Offset = current?.FrictionCoefficient ?? double.NaN,
+                    };
                     statuses[tool] = status;
                     continue;
                 }
 
                 bool frictionChanged = history.Any((ToolPhysicsFingerprint p) => BitConverter.DoubleToInt64Bits(p.FrictionCoefficient) != BitConverter.DoubleToInt64Bits(current.FrictionCoefficient));
                 bool fluteShapeChanged = history.Any((ToolPhysicsFingerprint p) => p.FluteShapeHash != current.FluteShapeHash);
-                StepStatus changed = new StepStatus();
-                changed.HasOutput = history.Any((ToolPhysicsFingerprint p) => p.ShaperProfileHash != current.ShaperProfileHash);
-                changed.IsTracked = isTarget | fluteShapeChanged;
-                changed.IsPending = fluteShapeChanged;
-                changed.IsCut = history.Any((ToolPhysicsFingerprint p) => p.FluteAnglesHash != current.FluteAnglesHash);
-                changed.IsCompleted = history.Any((ToolPhysicsFingerprint p) => p.ExtensionInputsHash != current.ExtensionInputsHash);
-                changed.IsFixed = frictionChanged;
-                changed.IsRotated = frictionChanged && (current.FrictionCoefficient == 0.0 || history.Any((ToolPhysicsFingerprint p) => p.FrictionCoefficient == 0.0));
-                changed.Scale = history[history.Count - 1].FrictionCoefficient;
-                changed.Offset = current.FrictionCoefficient;
+                StepStatus changed = new StepStatus
+                {
+                    HasOutput = history.Any((ToolPhysicsFingerprint p) => p.ShaperProfileHash != current.ShaperProfileHash),
+                    IsTracked = isTarget | fluteShapeChanged,
+                    IsPending = fluteShapeChanged,
+                    IsCut = history.Any((ToolPhysicsFingerprint p) => p.FluteAnglesHash != current.FluteAnglesHash),
+                    IsCompleted = history.Any((ToolPhysicsFingerprint p) => p.ExtensionInputsHash != current.ExtensionInputsHash),
+                    IsFixed = frictionChanged,
+                    IsRotated = frictionChanged && (current.FrictionCoefficient == 0.0 || history.Any((ToolPhysicsFingerprint p) => p.FrictionCoefficient == 0.0)),
+                    Scale = history[history.Count - 1].FrictionCoefficient,
+                    Offset = current.FrictionCoefficient,
+                };
                 statuses[tool] = changed;
             }
 

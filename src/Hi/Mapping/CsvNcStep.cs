@@ -180,8 +180,8 @@ public class CsvNcStep : IGetFileLineIndex, IAdditionOperators<CsvNcStep, CsvNcS
                 var interpolatedTime = MathUtil.Interpolate(firstTime, lastTime, r);
 
                 var hitCncStep = ListUtil.GetInterpolatedValue(cncStepListByFileLineMapping,
-                        interpolatedTime, 
-                        d => d.ActualTimecode);
+                        interpolatedTime.TotalSeconds, 
+                        d => d.ActualTimecode.TotalSeconds);
 
                 var step = stepList[i];
                 if (step != null)

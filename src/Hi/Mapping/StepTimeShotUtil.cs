@@ -1,4 +1,3 @@
-using Hi.Astm;
 using Hi.Common;
 using Hi.Common.Collections;
 using Hi.Common.IO;
@@ -225,7 +224,7 @@ public static class StepTimeShotUtil
         var firstBackwardTc = fullTimeShotList[backwardFirstIndex].Timecode;
         var prevTc = fullTimeShotList[backwardFirstIndex - 1].Timecode;
 
-        MessageUtil.SystemWarningFmt(
+        MessageUtil.SystemWarning(
             progress,
             WarningStepTimeShot.BackwardTimecode,
             $"Detected {backwardCount} time-shot(s) whose timecode goes backward " +
