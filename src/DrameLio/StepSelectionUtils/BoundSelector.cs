@@ -34,7 +34,7 @@ namespace DrameLio.StepSelectionUtils
 		{
 			return new XElement(XName,
 				new XElement("KeyAnchorMode", this.KeyAnchorMode),
-				new XElement("Shift", this.Shift),
+				new XElement("Shift", this.Shift?.MakeXmlSource(baseDirectory, null, exhibitionOnly)),
 				this.FileLineIndex?.MakeXmlSource(baseDirectory, null, exhibitionOnly),
 				new XElement("BoundStepIndex", this.BoundStepIndex));
 		}
