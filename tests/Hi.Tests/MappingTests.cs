@@ -50,7 +50,7 @@ public class MappingTests
 
     /// <summary>A force sample every millisecond with Fx equal to the time in seconds.</summary>
     static IEnumerable<string> ForceRows(double from_s, double to_s)
-        => Enumerable.Range(0, (int)Math.Round((to_s - from_s) * 1000) + 1).Select(i => $"{from_s + i * 0.001:R},{from_s + i * 0.001:R},0,1");
+        => Enumerable.Range(0, (int)Math.Round((to_s - from_s) * 1000) + 1).Select(i => FormattableString.Invariant($"{from_s + i * 0.001:R},{from_s + i * 0.001:R},0,1"));
 
     static void WriteCsv(PlayNcHost host, string file, IEnumerable<string> rows)
         => File.WriteAllLines(Path.Combine(host.BaseDirectory, file), rows.Prepend("Time,Fx,Fy,Fz"));

@@ -52,7 +52,7 @@ namespace DrameLio.StepSelectionUtils
             IsBackward = System.Xml.XmlConvert.ToBoolean(
                 src.Element(nameof(IsBackward)).Value);
 
-            ShiftTimeSpan = TimeSpan.Parse(
+            ShiftTimeSpan = System.Xml.XmlConvert.ToTimeSpan(
                 src.Element(nameof(ShiftTimeSpan)).Value);
         }
         /// <summary>
