@@ -1,4 +1,5 @@
 using System.Xml.Linq;
+using Hi.Cbtr;
 using Hi.Common.XmlUtils;
 using Hi.Geom;
 using Hi.Geom.Resolution;
@@ -34,4 +35,12 @@ public class AptProfile : IShaperProfile
     public object Duplicate(params object[] res) => new AptProfile { Apt = Apt?.GetGeneralApt()?.Duplicate(res) as IGetGeneralApt ?? Apt };
 
     public void ClearCache() { }
+
+    /// <summary>The profile's solid as a convex body for single-pose removal; null with a <paramref name="warning"/> when there is none.</summary>
+    public InitStickConvex GetInitStickConvex(out string warning)
+    {
+        var tris = RefusesGeometry ? null : GenStl(new PolarResolution2d(0.01, Math.PI / 90))?.Tris;
+        warning = tris is { Count: > 0 } ? null : nameof(RefusesGeometry);
+        return warning == null ? new InitStickConvex(tris) : null;
+    }
 }

@@ -1,0 +1,6 @@
+namespace Hi.Cbtr;
+
+public interface IGetInitStickConvex
+{
+	InitStickConvex GetInitStickConvex();
+}
