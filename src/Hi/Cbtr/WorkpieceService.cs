@@ -66,14 +66,16 @@ public partial class WorkpieceService
     public void ClearRawGeomCache() { lock (this) builtMeshedGeom = null; }
 
     /// <summary>
-    /// Removes <paramref name="geomBoolCache"/>'s body from the stock. Before the removal, the cutter's
-    /// engagement at the step's end pose (<paramref name="engagement"/>, a layer per entry of <paramref name="fluteZToDzList"/>)
-    /// is taken against the stock; the contact contours come from it.
+    /// Removes <paramref name="geomBoolCache"/>'s body from the stock, then takes the cutter's engagement at the step's end pose
+    /// (<paramref name="engagement"/>, a layer per entry of <paramref name="fluteZToDzList"/>) against what remains; the contact
+    /// contours come from it.
     /// </summary>
     public Substraction Substract(GeomBoolCache geomBoolCache, MachineMotionStep step, MillingCutter cutter,
         SortedList<double, double> fluteZToDzList, int rotationDivisionNum, out LayerMillingEngagement engagement)
     {
         var stock = GetOrBuildMeshedGeom(CancellationToken.None, null);
+        var tris = geomBoolCache?.GetTris();
+        double removed_mm3 = stock != null && tris is { Count: > 0 } ? stock.Remove(tris) : 0;
         engagement = null;
         var contours = new List<List<vec3d_t>>();
         if (stock != null && step?.SeqOnWorkpieceGeomCoordinate != null && cutter?.ShaperProfile?.GetZrList() is { Count: > 1 } zrs)
@@ -83,8 +85,6 @@ public partial class WorkpieceService
             engagement = MillingEngagementUtil.GetLayerMillingEngagement(stock, zrs, zToDz, toWorkpieceGeom, rotationDivisionNum);
             contours = MillingEngagementUtil.GetContactContours(engagement, toWorkpieceGeom);
         }
-        var tris = geomBoolCache?.GetTris();
-        double removed_mm3 = stock != null && tris is { Count: > 0 } ? stock.Remove(tris) : 0;
         return new Substraction(contours, removed_mm3);
     }
 

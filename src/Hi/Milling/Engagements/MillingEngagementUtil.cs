@@ -16,8 +16,8 @@ namespace Hi.Milling.Engagements
 
         /// <summary>
         /// The engagement of the cutter of profile <paramref name="zrs"/> at its pose (tool-running coordinates, tip at the origin)
-        /// against <paramref name="stock"/>: a layer per entry of <paramref name="zToDz"/>, a division engaged where the edge point
-        /// lies in the material.
+        /// against <paramref name="stock"/> after the step's removal: a layer per entry of <paramref name="zToDz"/>, a division engaged
+        /// where the material touches the edge, i.e. where the point three quarters of a cube width outside the edge lies in the material.
         /// </summary>
         public static LayerMillingEngagement GetLayerMillingEngagement(CubeTree stock, List<PairZr> zrs, SortedList<double, double> zToDz,
             mat4d_t cdnTransformToolRunningToWorkpieceGeom, int rotationDivisionNum)
@@ -25,7 +25,7 @@ namespace Hi.Milling.Engagements
             var engagement = new LayerMillingEngagement(rotationDivisionNum);
             foreach (var (z, dz) in zToDz)
             {
-                double r = PairZrUtil.GetMaxRByZ(zrs, z);
+                double r = PairZrUtil.GetMaxRByZ(zrs, z), probe = r + 0.75 * stock.Resolution;
                 if (!(r > 0))
                     continue;
                 int layer = engagement.Add(z, dz, r);
@@ -33,7 +33,7 @@ namespace Hi.Milling.Engagements
                 {
                     double a = engagement.GetAngle_rad(d);
                     engagement.BitwiseMillingEngagement[layer, d] =
-                        stock.IsInside(new vec3d_t(r * Math.Cos(a), r * Math.Sin(a), z) * cdnTransformToolRunningToWorkpieceGeom);
+                        stock.IsInside(new vec3d_t(probe * Math.Cos(a), probe * Math.Sin(a), z) * cdnTransformToolRunningToWorkpieceGeom);
                 }
             }
             return engagement;
