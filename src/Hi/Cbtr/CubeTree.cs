@@ -6,7 +6,7 @@ namespace Hi.Cbtr;
 /// The stock model: a grid of Z-dexels (columns of cube width <see cref="Resolution"/> over the box's XY,
 /// each holding the material intervals along Z) from which the machining steps remove the swept bodies.
 /// </summary>
-public partial class CubeTree : IExpandToBox3d
+public class CubeTree : IExpandToBox3d, IGetStl
 {
 	readonly List<(double lo, double hi)>[] columns;
 	readonly int nx, ny;
@@ -41,12 +41,16 @@ public partial class CubeTree : IExpandToBox3d
 		var hits = tree.GetCrossings(stl.Tris);
 		foreach (var (index, zs) in hits)
 		{
+			tree.OpenColumnCount += zs.Count % 2;
 			zs.Sort();
 			for (int k = 0; k + 1 < zs.Count; k += 2)
 				tree.columns[index].Add((zs[k], zs[k + 1]));
 		}
 		return tree;
 	}
+
+	/// <summary>The columns the source mesh crosses an odd number of times: the mesh is not closed there.</summary>
+	public int OpenColumnCount { get; private set; }
 
 	/// <summary>The material volume [mm³].</summary>
 	public double Volume_mm3
@@ -130,6 +134,21 @@ public partial class CubeTree : IExpandToBox3d
 	}
 
 	public void ExpandToBox3d(ref box3d_t dst) => dst = dst.Expanded(Box);
+
+	/// <summary>The faces of the material's dexels.</summary>
+	public Stl GetStl()
+	{
+		var stl = new Stl();
+		lock (columns)
+			for (int index = 0; index < columns.Length; index++)
+				foreach (var (lo, hi) in columns[index])
+				{
+					vec3d_t a = new(Box.Min.x + index % nx * Resolution, Box.Min.y + index / nx * Resolution, lo);
+					var b = new vec3d_t(a.x + Resolution, a.y + Resolution, hi);
+					stl.Tris.AddRange(new Box3d(a, b).GetStl().Tris);
+				}
+		return stl;
+	}
 
 	readonly HashSet<IDisposable> attached = new();
 

@@ -1,9 +1,11 @@
 using Hi.Common.Messages;
 using Hi.Common.XmlUtils;
+using Hi.Disp;
 using Hi.Geom;
 using Hi.MachiningSteps;
 using Hi.Milling.Cutters;
 using Hi.Milling.Engagements;
+using Hi.NcMech.Solids;
 using Hi.NcMech.Workpieces;
 
 namespace Hi.Cbtr;
@@ -62,8 +64,41 @@ public partial class WorkpieceService
         CubeTree.DisposeBackground(retiring);
     }
 
-    /// <summary>Drops the stock model; the next call builds it anew from the initial geometry.</summary>
-    public void ClearRawGeomCache() { lock (this) builtMeshedGeom = null; }
+    Solid initSolid, idealSolid;
+
+    /// <summary>The solid of the workpiece's initial geometry.</summary>
+    public Solid InitSolid => initSolid ??= Workpiece?.InitGeom is IGetStl geom ? new Solid(geom) : null;
+
+    /// <summary>The solid of the workpiece's ideal (finished) geometry.</summary>
+    public Solid IdealSolid => idealSolid ??= Workpiece?.IdealGeom is { } geom ? new Solid(geom) : null;
+
+    /// <summary>The initial geometry's edges where it is not closed (where the stock found an odd count of crossings); null when none.</summary>
+    public IDisplayee ConstructionDefectDisplayee => BuiltMeshedGeom is { OpenColumnCount: > 0 } && InitSolid?.GetStl() is { } stl
+        ? new FuncDisplayee(bind => Tri3dDispUtil.ToLineDrawing(stl.Tris).Display(bind))
+        : null;
+
+    /// <summary>Drops the stock model and the initial solid; the next call builds them anew from the initial geometry.</summary>
+    public void ClearRawGeomCache() { lock (this) { builtMeshedGeom = null; initSolid = null; } }
+
+    public void ClearIdealGeomCache() => idealSolid = null;
+
+    /// <summary>Draws the stock if it is built; otherwise starts building it and returns.</summary>
+    public void DisplayMeshedGeomWithoutWaiting(Bind bind, IProgress<object> progress)
+    {
+        if (BuiltMeshedGeom is { } stock)
+            Tri3dDispUtil.GetFaceDrawing(stock.GetStl().Tris).Display(bind);
+        else
+            Task.Run(() => GetOrBuildMeshedGeom(CancellationToken.None, null));
+    }
+
+    /// <summary>Expands <paramref name="dst"/> by the stock's box if it is built; otherwise starts building it.</summary>
+    public void ExpandToMeshedGeomBox3dWithoutWaiting(ref box3d_t dst, IProgress<object> progress)
+    {
+        if (BuiltMeshedGeom is { } stock)
+            stock.ExpandToBox3d(ref dst);
+        else
+            Task.Run(() => GetOrBuildMeshedGeom(CancellationToken.None, null));
+    }
 
     /// <summary>
     /// Removes <paramref name="geomBoolCache"/>'s body from the stock, then takes the cutter's engagement at the step's end pose
