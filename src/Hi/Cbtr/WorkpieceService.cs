@@ -15,7 +15,7 @@ namespace Hi.Cbtr;
 /// its model. The volume model itself (the meshed geometry the strip positions attach to) belongs
 /// to the material-removal stage.
 /// </summary>
-public partial class WorkpieceService
+public class WorkpieceService
 {
     public WorkpieceService(Workpiece workpiece)
     {
