@@ -80,22 +80,22 @@ public class ActStateRunner
     {
         if (act is ActRapid rapid)
         {
-            if (prevFeedActRapid is true && feedrate_mmds == rapid.Feedrate_mmds)
+            if (prevFeedActRapid is true && feedrate_mmds == rapid.CommandedClFeedrate_mmds)
                 return false;
 
             prevFeedActRapid = true;
-            feedrate_mmds = rapid.Feedrate_mmds;
+            feedrate_mmds = rapid.CommandedClFeedrate_mmds;
         }
         else
         {
-            if (feedrate_mmds == act.Feedrate_mmds)
+            if (feedrate_mmds == act.CommandedClFeedrate_mmds)
             {
                 prevFeedActRapid = false;
                 return false;
             }
 
             prevFeedActRapid = false;
-            feedrate_mmds = act.Feedrate_mmds;
+            feedrate_mmds = act.CommandedClFeedrate_mmds;
         }
 
         return true;
@@ -160,7 +160,7 @@ public class ActStateRunner
         TimeSpan? actualTime  = ActualTime;
         Action<MachiningStep> R = m =>
         {
-            m.ActualTime = actualTime;
+            m.ActualTime = actualTime is { } t ? new StepActualTime { Timecode = t } : null;
             if (dataToAdd is not null)
             {
                 var dict = m.CallFlexDictionary<object>();

@@ -36,6 +36,15 @@ public class FeedPerToothNcResolution0 : IMachiningMotionResolution, IMakeXmlSou
         set => RotaryResolution_rad = MathUtil.ToRad(value);
     }
 
+    public double RotaryAxisResolution_rad => App.Motion.CoreInterop.MotionResolutionRotaryAxisResolutionRad(ToLibraryState());
+
+    /// <summary>No duration rule (as the fixed resolution): null.</summary>
+    public int? GetStepNumByDuration(TimeSpan duration, double travel_mm)
+        => App.Motion.CoreInterop.MotionResolutionStepNumByDuration(ToLibraryState(), duration.Ticks, travel_mm, out var c) == 0 ? null : c;
+
+    App.Motion.CoreInterop.MotionResolution ToLibraryState()
+        => new() { LinearStep = LinearResolution_mm, Scale = RotaryResolution_rad, RotaryStep = 1.0 };
+
     public void AdjustResolution(int fluteNum, double feedrate_mmds, double spindleSpeed_radds)
     {
         if (spindleSpeed_radds > 0 && feedrate_mmds > 0 && fluteNum != -1)

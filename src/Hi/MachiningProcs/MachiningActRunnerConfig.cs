@@ -1,6 +1,5 @@
 using Hi.Common.Messages;
 using Hi.Common.XmlUtils;
-using Hi.Geometries;
 using Hi.MachiningProcs;
 using Hi.MachiningSteps;
 using Hi.NcParsers;

@@ -3,13 +3,6 @@ using App.Localization;
 
 namespace Hi.MachiningProcs
 {
-    public enum NcKind : int
-    {
-        Cl = 0,
-        Csv = 1,
-        BrandNc = 2,
-    }
-
     public static class NcKindUtil
     {
         public static NcKind DetectByPath(string? filePath)

@@ -149,7 +149,7 @@ public sealed class PhysicsInputFingerprintTable
     /// </summary>
     public void RecordWorkpieceAndEnvironment(
         Workpiece? workpiece,
-        Machining.MachiningEquipmentUtils.MachiningEquipment? equipment,
+        NormeTo.MachiningEquipmentUtils.MachiningEquipment? equipment,
         MachiningActRunnerConfig? config) =>
         RecordWorkpieceAndEnvironment(
             PhysicsInputFingerprints.OfWorkpiece(workpiece),

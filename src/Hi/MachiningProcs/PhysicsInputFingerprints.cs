@@ -188,8 +188,7 @@ namespace Hi.MachiningProcs
             {
                 if (p == null) { d.MixNull(); continue; }
                 var pol = p.Polar;
-                if (pol == null) d.MixNull();
-                else { d.MixDouble(pol.R); d.MixDouble(pol.Angle_rad); d.MixDouble(pol.Z); }
+                d.MixDouble(pol.R); d.MixDouble(pol.Angle_rad); d.MixDouble(pol.Z);
                 d.MixDouble(p.RadialAngle_rad);
             }
         }
@@ -253,7 +252,7 @@ namespace Hi.MachiningProcs
             if (g is TransformationGeom tg)
             {
                 var mat = tg.Transformer;
-                if (mat != null) foreach (double v in mat.GetMat().ToArray()) d.MixDouble(v); else d.MixNull();
+                if (mat != null) { var mm = mat.GetMat(); for (int k = 0; k < 16; k++) d.MixDouble(mm.At(k % 4, k / 4)); } else d.MixNull();
                 WriteGeom(ref d, tg.Geom);
             }
             else WriteZrList(ref d, PairZrUtil.GetZrList(g));
@@ -326,6 +325,19 @@ namespace Hi.MachiningProcs
         }
 
         /// <summary>Spindle capability (<see cref="SpindleCapability"/>) = efficiency + contour reading flag + temperature limit + gear shift speed / run-up duration (when set) + dry-run friction and windage coefficients + power and torque contours.</summary>
+        private static void WriteContoursDictionary(ref Fnv1aHasher d, Dictionary<double, List<vec2d_t>> dict)
+        {
+            if (dict == null) { d.MixNull(); return; }
+            d.MixInt32(dict.Count);
+            foreach (var kv in dict.OrderBy(kv => kv.Key))
+            {
+                d.MixDouble(kv.Key);
+                if (kv.Value == null) { d.MixNull(); continue; }
+                d.MixInt32(kv.Value.Count);
+                foreach (var p in kv.Value) { d.MixDouble(p.x); d.MixDouble(p.y); }
+            }
+        }
+
         private static void WriteSpindleCapability(ref Fnv1aHasher d, SpindleCapability s)
         {
             if (s == null) { d.MixNull(); return; }

@@ -1,4 +1,3 @@
-using Hi.Geometries;
 using Hi.MachiningSteps;
 using Hi.NcParsers.Dependencys;
 

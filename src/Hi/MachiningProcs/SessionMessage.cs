@@ -45,6 +45,11 @@ namespace Hi.MachiningProcs
             get => Data as MultiTagMessage;
             set => Data = value;
         }
+        public MessageFlag MessageFlag
+        {
+            get => Data as MessageFlag;
+            set => Data = value;
+        }
         public Exception Exception
         {
             get => Data as Exception;

@@ -1,10 +1,5 @@
 using Hi.CutterLocations.ClStrips;
-using Hi.CutterLocations.CommonCutterTrajectories;
-using Hi.AbstractClasses;
-using Hi.CutterLocations.ClStrips.Tunnel;
 using Hi.Geom;
-using Hi.Geom.Curves;
-using Hi.Geom.GeomSys;
 using Hi.MachiningSteps;
 using Hi.NcParsers;
 using System;
@@ -30,7 +25,9 @@ namespace Hi.MachiningProcs
         public int Index => SessionMessage.Index;
         public HashSet<string> Tags => SessionMessage.Tags;
         public string Message => SessionMessage.Message;
-        public IIndexedFileLine SourceCommand => Host.GetSourceCommand(SessionMessage);
+        public IIndexedFileLine SourceCommand => Host?.GetSourceCommand(SessionMessage) ?? copyHost?.GetSourceCommand(SessionMessage);
+        readonly SessionMessageHost copyHost;
+        public SessionMessagePack(SessionMessageHost host, SessionMessage msg) { copyHost = host; SessionMessage = msg; }
 
         public SessionMessagePack(SessionProgress host, SessionMessage msg)
         {

@@ -1,10 +1,5 @@
 using Hi.CutterLocations.ClStrips;
-using Hi.CutterLocations.CommonCutterTrajectories;
-using Hi.AbstractClasses;
-using Hi.CutterLocations.ClStrips.Tunnel;
 using Hi.Geom;
-using Hi.Geom.Curves;
-using Hi.Geom.GeomSys;
 using Hi.MachiningSteps;
 using Hi.NcParsers;
 using System;

@@ -2,7 +2,6 @@ using Hi.CutterLocations.ClStrips;
 using NormeTo;
 using NormeTo.MachiningEquipmentUtils;
 using Hi.Mapping;
-using Hi.MillingSteps;
 using Hi.MachiningProcs;
 using Hi.Coloring;
 using Hi.Common.ParallelBulkUtils;
@@ -25,7 +24,7 @@ namespace Hi.MachiningSteps
         MachiningToolHouse MachiningToolHouse { get; }
 
         /// <summary> ミリングステップ付帯データの読み取り用リーダを取得します </summary>
-        ParallelBulkReader<MillingStepLuggage> MillingStepLuggageReader { get; }
+        ParallelBulkReader<StepLuggage> MillingStepLuggageReader { get; }
 
         /// <summary> 時間対応付けを取得します </summary>
         TimeMapping? TimeMapping { get; }

@@ -89,13 +89,26 @@ public class MachineMotionStep
     public IMachiningTool? GetMachiningTool(MachiningToolHouse? house)
         => house != null && house.TryGetValue(ToolId, out var tool) ? tool : null;
 
-    /// <summary>The step's frame changes as the native step processor gives them: MatA workpiece geometry to tool running, MatB the reverse.</summary>
+    /// <summary>The tool poses of the tooth pass ending at the step end (one tooth-arc duration long) on the tool-running frame <paramref name="transform"/>.</summary>
+    public SeqPair<mat4d_t> GetPreAndCurTransformWorkpieceGeomToToolRunning(IGetFluteNum? tool, in mat4d_t transform)
+    {
+        var seq = SeqOnWorkpieceGeomCoordinate ?? new SeqPair<mat4d_t>(mat4d_t.Idt, mat4d_t.Idt);
+        var noCl = new dvec3d_t(double.NaN, double.NaN, double.NaN, double.NaN, double.NaN, double.NaN);
+        NativeMotionApi.MotionStepToothSeqOnToolRunningByFrame(seq.pre, seq.cur, noCl, GetToothArcDuration_s(tool), transform, StepDuration.TotalSeconds, out var pre, out var cur);
+        return new SeqPair<mat4d_t>(pre, cur);
+    }
+
+    /// <summary>The step's frame changes as the native step processor gives them: MatA workpiece geometry to tool running, MatB the reverse, MatD/MatC the tooth pass and ScalarD its duration.</summary>
     internal MachiningNative.StepSegment ToStepSegment(IMachiningTool? tool)
     {
+        var tooth = GetPreAndCurTransformWorkpieceGeomToToolRunning(tool, CdnTransformWorkpieceGeomToToolRunning);
         return new MachiningNative.StepSegment
         {
             MatA = CdnTransformWorkpieceGeomToToolRunning,
             MatB = CdnTransformToolRunningToWorkpieceGeom,
+            MatC = tooth.cur,
+            MatD = tooth.pre,
+            ScalarD = GetToothArcDuration_s(tool),
         };
     }
 

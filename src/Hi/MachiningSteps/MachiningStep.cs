@@ -13,8 +13,11 @@ namespace Hi.MachiningSteps;
 /// A built machining step: its index on the strip, the kinematic step, the NC sentence it came from,
 /// the collision and material-removal results and, when computed, the physics results.
 /// </summary>
-public class MachiningStep : IMotionStepIndex
+public class MachiningStep : IMotionStepIndex, DrameLio.IFlexDictionaryHost<object>
 {
+    /// <summary>The separator of joined step texts (tags, names).</summary>
+    public const string StringSplitter = ", ";
+
     /// <summary>The keys of two collided parts.</summary>
     public sealed record CollidedKeyPair(string KeyA, string KeyB);
 
@@ -49,6 +52,13 @@ public class MachiningStep : IMotionStepIndex
 
     [Present("Line No", "Line", PhysicsUnit.None, "G")]
     public int? LineNo => GetSentence()?.FirstIndexedFileLine?.LineNo;
+
+    /// <summary>The NC text of the source sentence.</summary>
+    public string? LineText => GetSentence()?.BlockText;
+
+    public bool IsRapid => MachineMotionStep.IsRapid;
+
+    public TimeSpan StepDuration => MachineMotionStep.StepDuration;
 
     [Present("Tool ID", "T", PhysicsUnit.None, "G")]
     public int ToolId => MachineMotionStep.ToolId;
@@ -88,6 +98,8 @@ public class MachiningStep : IMotionStepIndex
     public TimeSpan? ActualTimecode => ActualTime?.Timecode;
 
     /// <summary>Step variables written by data acts.</summary>
+    public Dictionary<string, object>? FlexDictionary { get => variables; set => variables = value; }
+
     public object? this[string key]
     {
         get { lock (this) return variables != null && variables.TryGetValue(key, out var v) ? v : null; }

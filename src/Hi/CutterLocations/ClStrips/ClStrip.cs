@@ -429,7 +429,7 @@ public partial class ClStrip :
 				DrawingsEnd.Clear();
 				DrawingsBegin.Clear();
 			}
-			retiredPoses = new List<ClStripPos>(StripPoses);
+			retiredPoses = new List<ClStripPos>(StripPoses.GetIndexBasedEnumerable());
 			StripPoses.Clear();
 			Volatile.Write(ref _firstStepIndexLowerBound, int.MaxValue);
 			_selectedPos = null;
