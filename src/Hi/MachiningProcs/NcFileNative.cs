@@ -3,6 +3,14 @@ using App.Localization;
 
 namespace Hi.MachiningProcs
 {
+    public enum NcKind : int
+    {
+        Auto = -1,
+        Cl = 0,
+        Csv = 1,
+        BrandNc = 2,
+    }
+
     public static class NcKindUtil
     {
         public static NcKind DetectByPath(string? filePath)
