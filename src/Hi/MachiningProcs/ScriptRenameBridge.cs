@@ -23,9 +23,9 @@ public static class ScriptRenameBridge
 		int insertionPoint=ScriptRenameBridge.FindInsertionPoint (text,root);
 		string head=scriptText.Substring (0,insertionPoint);
 		if(head.Length>0&&!ScriptRenameBridge.IsLineBreak (head[head.Length-1]))
-			head+=StringTable.Lc ();
+			head+=System.Environment.NewLine;
 		int insertedLine=text.Lines.GetLineFromPosition (insertionPoint).LineNumber+1;
-		return head+StringTable.Sh ()+$"#line {insertedLine}"+StringTable.Lc ()+scriptText
+		return head+UsingAliasLines+$"#line {insertedLine}"+System.Environment.NewLine+scriptText
 			.Substring (insertionPoint);
 	}
 
