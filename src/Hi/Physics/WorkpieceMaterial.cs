@@ -5,7 +5,7 @@ using Hi.Common.XmlUtils;
 namespace Hi.Physics;
 
 /// <summary>Work material constants: elastic, strength, thermal and density. The defaults are those of a carbon steel (C45).</summary>
-public class WorkpieceMaterial : IMakeXmlSource, IDuplicate, INameNote
+public class WorkpieceMaterial : IStructureMaterial
 {
     public static string XName => nameof(WorkpieceMaterial);
 

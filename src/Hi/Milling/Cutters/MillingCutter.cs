@@ -36,6 +36,7 @@ public partial class MillingCutter : IGetZrList, IMakeXmlSource, INameNote, IGet
         CustomSpinningProfile.Reg(factory);
         FluteDependentAreaEquivalentRatioProfile.Reg(factory);
         UniformFluting.Reg(factory);
+        FreeFluting.Reg(factory);
         CutterMaterial.Reg(factory);
         StructureMaterial.Reg(factory);
         ThermalLayer1D.Reg(factory);
@@ -90,6 +91,8 @@ public partial class MillingCutter : IGetZrList, IMakeXmlSource, INameNote, IGet
         HoneRadius_um = XmlDoubleUtil.Original(src, nameof(HoneRadius_um), HoneRadius_um);
         ReliefAngle_rad = XmlDoubleUtil.Original(src, nameof(ReliefAngle_rad), ReliefAngle_rad);
         ExposedHeight_mm = XmlDoubleUtil.Original(src, nameof(ExposedHeight_mm), ExposedHeight_mm);
+        ShankMassAssignmentMode = Enum.Parse<ShankMassAssignmentModeEnum>(src.Element(nameof(ShankMassAssignmentMode))?.Value ?? nameof(ShankMassAssignmentModeEnum.Estimated));
+        ShankMass_g = XmlDoubleUtil.Original(src, nameof(ShankMass_g), ShankMass_g);
     }
 
     public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
@@ -109,7 +112,9 @@ public partial class MillingCutter : IGetZrList, IMakeXmlSource, INameNote, IGet
             new XElement(nameof(SumInsertMass_g), SumInsertMass_g),
             new XElement(nameof(HoneRadius_um), HoneRadius_um),
             new XElement(nameof(ReliefAngle_rad), ReliefAngle_rad),
-            new XElement(nameof(ExposedHeight_mm), ExposedHeight_mm));
+            new XElement(nameof(ExposedHeight_mm), ExposedHeight_mm),
+            new XElement(nameof(ShankMassAssignmentMode), ShankMassAssignmentMode),
+            new XElement(nameof(ShankMass_g), ShankMass_g));
     }
 
     public string Name { get; set; }
@@ -312,6 +317,7 @@ public partial class MillingCutter : IGetZrList, IMakeXmlSource, INameNote, IGet
             CoatingLayerList = [.. CoatingLayerList],
             IntegralMode = IntegralMode, InsertThickness_mm = InsertThickness_mm, SumInsertMass_g = SumInsertMass_g,
             HoneRadius_um = HoneRadius_um, ReliefAngle_rad = ReliefAngle_rad, ExposedHeight_mm = ExposedHeight_mm,
+            ShankMassAssignmentMode = ShankMassAssignmentMode, ShankMass_g = ShankMass_g,
         };
         r.Fluting = Fluting?.Duplicate(r);
         return r;
