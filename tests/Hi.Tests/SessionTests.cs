@@ -99,13 +99,12 @@ public class SessionTests
     }
 
     [Fact]
-    public void ScriptBlockRunsAgainstTheSessionShellAndItsErrorsAreReported()
+    public void ScriptBlockRunsAgainstTheSessionShell()
     {
         using var host = NewHost();
         host.MachiningSession.NcOptOption = new NcOptOption();
         Play(host, new ActLineCsScript("MachiningSession.BeginPreserve();"), new ActMcXyzabcStep(new dvec3d_t(0, 0, 50, 0, 0, 0), TimeSpan.FromSeconds(1)));
-        bool ran = host.MachiningSession.NcOptOption.EnableOpt == false;
-        Assert.True(ran || host.StepDiagnosticProgress.Messages.GetIndexBasedEnumerable().Any(d => d.GetId() == "C# Script") || host.NcDiagnosticProgress.Diagnostics.Any(d => d.GetId() == "C# Script"));
+        Assert.False(host.MachiningSession.NcOptOption.EnableOpt);
         Assert.Equal(1, host.ClStrip.StripPosesCount);
     }
 
