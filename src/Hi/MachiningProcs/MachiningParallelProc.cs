@@ -6,7 +6,9 @@ using Hi.Cbtr;
 using Hi.CutterLocations.ClStrips;
 using Hi.Geom;
 using Hi.MachiningSteps;
+using Hi.Milling;
 using Hi.Milling.Cutters;
+using Hi.Milling.Engagements;
 using Hi.MillingForces;
 using Hi.NcParsers;
 using Hi.Physics;
@@ -21,8 +23,8 @@ namespace Hi.MachiningProcs;
 /// The per-step pipeline behind <see cref="MachiningActRunner"/>'s RunStep: the motion step from the
 /// equipment's current pose, its position on the ClStrip, the step record and its consignment to the
 /// runner's step storage. Steps are built on the calling thread, so each bundle's tasks are complete
-/// when <see cref="BuildStep"/> returns. The removal, force and thermal stages give no result here:
-/// a step is built as for a tool without physics (untouched, no force brief, the thermal state carried on).
+/// when <see cref="BuildStep"/> returns. The removal stage takes the step's body off the workpiece's stock;
+/// the force and thermal stages give no result here (no force brief, the thermal state carried on).
 /// </summary>
 public partial class MachiningParallelProc : IDisposable
 {
@@ -154,16 +156,26 @@ public partial class MachiningParallelProc : IDisposable
         var step = new MachiningStep(pos.Index, service, motion, carrier, collidedKeyPairs);
         stepObserver?.Invoke(step);
 
+        var geomBoolCache = snapshot.WorkpieceService == null ? null
+            : MachiningVolumeRemovalProc.StepGetGeomBoolCache(snapshot.MachiningTool?.Cutter, resolution_mm, snapshot.Seq, snapshot.EnableSweeping, null);
+        Substraction? removed = null;
+        LayerMillingEngagement? engagement = null;
+        if (geomBoolCache != null)
+        {
+            removed = snapshot.WorkpieceService!.Substract(geomBoolCache, motion, snapshot.MachiningTool?.Cutter as MillingCutter, snapshot.FluteZToDzList, runner.Config!.RotationDivisionNum, out engagement);
+            step.SubstractionBrief = BriefOf(removed, motion);
+        }
+
         var previousState = previous?.GetThermalSeed() ?? new SeqPhysicsState(snapshot.AmbientTemperature_K, runner.Config!.InitSpindleTemperature_K);
         var state = new SeqPhysicsState(previousState);
-        var luggage = new StepLuggageBytes(step.StepIndex, null, null, null);
+        var luggage = StepLuggageBytes.Of(new StepLuggage(step.StepIndex, removed, engagement, null, null));
         var consignment = new StepConsignment(luggage, null, state);
         step.AttachConsignment(consignment);
         pos.MachiningStep = step;
 
-        var substraction = new SubstractionResult(null, pos);
+        var substraction = new SubstractionResult(removed, pos);
         substraction.SetSegment(motion.ToStepSegment(snapshot.MachiningTool));
-        var bundle = new StepTaskBundle(step.StepIndex, motion, null, null,
+        var bundle = new StepTaskBundle(step.StepIndex, motion, null, geomBoolCache == null ? null : Task.FromResult(geomBoolCache),
             Task.FromResult(substraction),
             Task.FromResult(new StepPhysicsResult(null, step.SubstractionBrief, luggage)),
             Task.FromResult(new StepBuildResult(step, state)));
@@ -178,6 +190,26 @@ public partial class MachiningParallelProc : IDisposable
         Interlocked.Increment(ref builtCount);
         SetStage(string.Empty);
         return bundle;
+    }
+
+    /// <summary>Touch, cutting depth (contact height along the tool), cutting width (contact extent across the move) and removal rate of a removal.</summary>
+    private static SubstractionBrief BriefOf(Substraction removed, MachineMotionStep motion)
+    {
+        if (!removed.IsTouched)
+            return new SubstractionBrief(false, 0, 0, 0, 0);
+        MillingRemovalUtil.TransformContours(removed.ContactContours, motion.CdnTransformWorkpieceGeomToToolRunning, out var contours, out var bounds);
+        var direction = motion.MovingDirectionOnWorkpieceGeomCoordinate.GetMulWithoutTrans(motion.CdnTransformWorkpieceGeomToToolRunning);
+        var across = new vec3d_t(-direction.y, direction.x, 0);
+        double min = double.PositiveInfinity, max = double.NegativeInfinity;
+        foreach (var contour in contours)
+            foreach (var p in contour)
+            {
+                double t = across.Length == 0 ? Math.Sqrt(p.x * p.x + p.y * p.y) : (p.x * across.x + p.y * across.y) / across.Length;
+                min = Math.Min(min, t);
+                max = Math.Max(max, t);
+            }
+        double mrr_mm3ds = double.IsNaN(motion.ActualTipFeedrate_mmds) ? double.NaN : MillingRemovalUtil.GetMrr_mm3ds(contours, direction, motion.ActualTipFeedrate_mmds);
+        return new SubstractionBrief(true, 0, SubstractionBrief.GetBoxHeight(bounds), max >= min ? max - min : 0, mrr_mm3ds);
     }
 
     private void ObserveMonitors(MachiningStep step, IMachiningTool? tool, StepDiagnosticProgress? progress)
