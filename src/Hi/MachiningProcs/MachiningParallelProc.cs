@@ -113,6 +113,9 @@ public partial class MachiningParallelProc : IDisposable
 
     public static bool HasStepFluteEnvelope(IMachiningTool? machiningTool) => machiningTool?.Cutter is MillingCutter { ShaperProfile: not null };
 
+    /// <summary>The form StepPhysicsRecomputer calls: whether the tool's steps get physics.</summary>
+    internal static bool A(IMachiningTool? machiningTool) => HasStepFluteEnvelope(machiningTool);
+
     /// <summary>
     /// Builds the step that ends at the equipment's current pose: <paramref name="duration"/> long from
     /// <paramref name="beginTimecode"/>. Returns null when the play is canceled.

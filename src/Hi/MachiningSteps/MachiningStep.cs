@@ -109,6 +109,12 @@ public class MachiningStep : IMotionStepIndex, DrameLio.IFlexDictionaryHost<obje
     /// <summary>Holds the consignment written for this step; null drops it.</summary>
     public void AttachConsignment(StepConsignment? stepConsignment) => Volatile.Write(ref consignment, stepConsignment);
 
+    // The forms StepPhysicsRecomputer calls: the attached consignment, the force brief's format code (read and set), attaching.
+    internal StepConsignment? b() => Volatile.Read(ref consignment);
+    internal byte A() => SubstractionBrief.MillingForceBriefTag;
+    internal void A(byte formatCode) => SubstractionBrief = SubstractionBrief.WithMillingForceTag(formatCode);
+    internal void A(StepConsignment? stepConsignment) => AttachConsignment(stepConsignment);
+
     public bool TryGetMillingForceBrief(out MillingForceBrief? brief)
     {
         if (Pins.TryGetValue(StepIndex, out var pin) && pin.Brief != null)
