@@ -15,7 +15,7 @@ namespace Hi.Tests;
 
 /// <summary>
 /// The session through PlayNc's host. The licence stand-in refuses every step, so the step tests
-/// start behind the check, at <see cref="MachiningActRunner.ProcLicensedAct"/>.
+/// start behind the check, at <see cref="MachiningActRunner.ProcLicensedAct"/>. NC words the code hides are spelt as their placeholders.
 /// </summary>
 public class SessionTests
 {
@@ -53,7 +53,7 @@ public class SessionTests
     public void PlayedMotionIsRefusedByTheLicence()
     {
         using var host = NewHost();
-        Assert.True(host.MachiningSession.PlayNc("G01 X10. Y0. Z0. F600.\n"));
+        Assert.True(host.MachiningSession.PlayNc($"{StringTable.CachedText314()}01 {StringTable.CachedText152()}10. {StringTable.CachedText153()}0. {StringTable.CachedText154()}0. {StringTable.CachedText321()}600.\n"));
         Assert.Equal(StepRefusal.LeaseExpired, host.MachiningActRunner.StepRefusal);
         Assert.Contains(host.StepDiagnosticProgress.Messages.GetIndexBasedEnumerable(), d => d.GetId() == StringTable.License_LeaseExpiredKey());
         Assert.Equal(0, host.ClStrip.StripPosesCount);
