@@ -1059,3 +1059,152 @@ namespace App.Motion
         private static ContourCache contourCache;
     }
 }
+
+namespace App.Motion
+{
+    internal static partial class MillingNative
+    {
+        internal static bool TryComputeMillingForceWithTruncation(MillingToolPhysicsPack physicsPack, MillingCutter cutter, ICuttingPara cuttingPara, LayerMillingEngagement engagement, mat4d_t previousTransform, mat4d_t currentTransform, double arcDuration_s, double feedrate_mmds, double spindleSpeed_radds, bool isClockwise, double trialClippingHeight_mm, bool enableRelief, double clippingHeight_mm, int rotationDivisionNum, nint engagementHandle, nint secondHandle, nint truncation, nint reserved, out MillingForceBrief millingForceBrief, out MillingForceLuggage millingForceLuggage)
+            => TryComputeMillingForceCore(physicsPack, cutter, cuttingPara, engagement, previousTransform, currentTransform, arcDuration_s, feedrate_mmds, spindleSpeed_radds, isClockwise, trialClippingHeight_mm, enableRelief, clippingHeight_mm, rotationDivisionNum, engagementHandle, secondHandle, truncation, reserved, out millingForceBrief, out millingForceLuggage);
+
+        /// <summary>
+        /// Runs the native force step over the engagement (its native handle when given, else built from its binary)
+        /// and gives the brief and the per-division forces and moments on the tool-running frame.
+        /// </summary>
+        internal static bool TryComputeMillingForceCore(MillingToolPhysicsPack physicsPack, MillingCutter cutter, ICuttingPara cuttingPara, LayerMillingEngagement engagement, mat4d_t previousTransform, mat4d_t currentTransform, double arcDuration_s, double feedrate_mmds, double spindleSpeed_radds, bool isClockwise, double trialClippingHeight_mm, bool enableRelief, double clippingHeight_mm, int rotationDivisionNum, nint engagementHandle, nint secondHandle, nint truncation, nint reserved, out MillingForceBrief millingForceBrief, out MillingForceLuggage millingForceLuggage)
+        {
+            millingForceBrief = null;
+            millingForceLuggage = null;
+            Interlocked.Increment(ref forceCount);
+            ForceSession session = GetForceSession(physicsPack, cutter, cuttingPara);
+            if (session == null)
+            {
+                Interlocked.Increment(ref failureCount);
+                return false;
+            }
+            nint handle = engagementHandle;
+            if (handle == IntPtr.Zero && engagement != null)
+            {
+                byte[] bytes = Hi.Common.BinIoUtil.GetBytesWithWriter(engagement.WriteBin);
+                handle = MillingEngagementNewByBytes(bytes, bytes.Length);
+            }
+            try
+            {
+                ForceStepInput input = MakeForceInput(previousTransform, currentTransform, arcDuration_s, feedrate_mmds, spindleSpeed_radds, isClockwise, trialClippingHeight_mm, enableRelief, clippingHeight_mm, rotationDivisionNum, truncation);
+                double[] shear = new double[rotationDivisionNum * 3], plough = new double[rotationDivisionNum * 3], moment = new double[rotationDivisionNum * 3];
+                int status = MillingPhysicsRunForceStep(session.ReadHandle(), handle, ref input, shear, plough, moment, out ForceStepResult result);
+                GC.KeepAlive(session);
+                if (status != 0)
+                {
+                    Interlocked.Increment(ref failureCount);
+                    return false;
+                }
+                Interlocked.Increment(ref successCount);
+                if (!(result.powerMean > 0))
+                {
+                    millingForceBrief = MillingForceBrief.NoCut(rotationDivisionNum);
+                    millingForceLuggage = MillingForceLuggage.NoCut(rotationDivisionNum);
+                    return true;
+                }
+                millingForceLuggage = new MillingForceLuggage
+                {
+                    ShearForcesOnTr = ToVectorList(shear, rotationDivisionNum),
+                    PloughForcesOnTr = ToVectorList(plough, rotationDivisionNum),
+                    MomentsToToolAboutToolTipOnToolRunningCoordinate_Nm = ToVectorList(moment, rotationDivisionNum),
+                };
+                millingForceBrief = new MillingForceBrief(rotationDivisionNum)
+                {
+                    AvgContactEdgeLengthPerFlute_mm = result.forceAxial,
+                    AvgRadialForcePerFluteToTool_N = result.forceAxialRate,
+                    RakeFaceCycleAvgContactArea_mm2 = result.forceRadial,
+                    ChipVolume_mm3 = result.forceRadialRate,
+                    UncutChipThickness_mm = result.forceTangential,
+                    ChipThickness_mm = result.forceTangentialRate,
+                    FrictionPower_W = result.torqueMean,
+                    FrictionCoefficient = result.torqueRate,
+                };
+                millingForceBrief.SetPrimaryEngagement(result.powerMean);
+                millingForceBrief.SetSecondaryEngagement(result.powerRate);
+                millingForceBrief.SetTertiaryEngagement(result.energyTotal);
+                return true;
+            }
+            finally
+            {
+                if (handle != engagementHandle)
+                {
+                    MillingEngagementDelete(handle);
+                }
+            }
+        }
+
+        /// <summary>Recomputes the force on the step's native engagement and returns the luggage also as its binary.</summary>
+        internal static bool TryRepairMillingForce(MillingToolPhysicsPack physicsPack, MillingCutter cutter, ICuttingPara cuttingPara, nint engagementHandle, int luggageByteCount, double profileRz_mm, List<PairZr> zrList, mat4d_t previousTransform, mat4d_t currentTransform, double arcDuration_s, double feedrate_mmds, double spindleSpeed_radds, bool isClockwise, double trialClippingHeight_mm, bool enableRelief, double clippingHeight_mm, int rotationDivisionNum, out MillingForceBrief millingForceBrief, out MillingForceLuggage millingForceLuggage, out double usedTrialClippingHeight_mm, out byte[] luggageBytes)
+        {
+            usedTrialClippingHeight_mm = zrList is { Count: > 0 } ? Math.Min(trialClippingHeight_mm, zrList[^1].Z) : trialClippingHeight_mm;
+            luggageBytes = null;
+            if (engagementHandle == IntPtr.Zero
+                || !TryComputeMillingForceCore(physicsPack, cutter, cuttingPara, null, previousTransform, currentTransform, arcDuration_s, feedrate_mmds, spindleSpeed_radds, isClockwise, usedTrialClippingHeight_mm, enableRelief, clippingHeight_mm, rotationDivisionNum, engagementHandle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, out millingForceBrief, out millingForceLuggage))
+            {
+                millingForceBrief = null;
+                millingForceLuggage = null;
+                return false;
+            }
+            luggageBytes = Hi.Common.BinIoUtil.GetBytesWithWriter(millingForceLuggage.WriteBin);
+            Interlocked.Increment(ref replayCount);
+            return true;
+        }
+
+        /// <summary>The rotation division number of a step: from <paramref name="rotationStartIndex"/> up to <paramref name="rotationSpan"/>, fine enough for the narrowest engaged arc.</summary>
+        internal static int FindRotationIndex(MillingToolPhysicsPack physicsPack, MillingCutter cutter, ICuttingPara cuttingPara, LayerMillingEngagement engagement, mat4d_t previousTransform, mat4d_t currentTransform, double trialClippingHeight_mm, double clippingHeight_mm, int rotationStartIndex, int rotationSpan)
+        {
+            ForceSession session = GetForceSession(physicsPack, cutter, cuttingPara);
+            if (session == null || engagement == null)
+            {
+                return rotationStartIndex;
+            }
+            byte[] bytes = Hi.Common.BinIoUtil.GetBytesWithWriter(engagement.WriteBin);
+            nint handle = MillingEngagementNewByBytes(bytes, bytes.Length);
+            try
+            {
+                ForceStepInput input = MakeForceInput(previousTransform, currentTransform, 0, 0, 0, false, trialClippingHeight_mm, false, clippingHeight_mm, rotationStartIndex, IntPtr.Zero);
+                input.samplePoints = rotationStartIndex;
+                input.stepCount = rotationSpan;
+                int n = MillingPhysicsForceDivisionNum(session.ReadHandle(), handle, ref input, MinEngagedArcDivisionNum);
+                GC.KeepAlive(session);
+                return n;
+            }
+            finally
+            {
+                MillingEngagementDelete(handle);
+            }
+        }
+
+        /// <summary>Divisions the narrowest engaged arc holds at least.</summary>
+        internal const int MinEngagedArcDivisionNum = 4;
+
+        static ForceSession GetForceSession(MillingToolPhysicsPack physicsPack, MillingCutter cutter, ICuttingPara cuttingPara)
+        {
+            double rake_rad = double.IsFinite(physicsPack.FakeRakeAngle_rad) ? physicsPack.FakeRakeAngle_rad : 0;
+            return physicsPack.GetBeamState(() => ForceSession.Create(cutter, cuttingPara, rake_rad, physicsPack.SetupAngle_rad));
+        }
+
+        static unsafe ForceStepInput MakeForceInput(mat4d_t previousTransform, mat4d_t currentTransform, double arcDuration_s, double feedrate_mmds, double spindleSpeed_radds, bool isClockwise, double trialClippingHeight_mm, bool enableRelief, double clippingHeight_mm, int rotationDivisionNum, nint truncation)
+        {
+            ForceStepInput input = new ForceStepInput
+            {
+                spindleRate = spindleSpeed_radds,
+                toolRadius = trialClippingHeight_mm,
+                reliefAngle = clippingHeight_mm,
+                helixAngle = arcDuration_s,
+                feedRate = feedrate_mmds,
+                fluteCount = rotationDivisionNum,
+                sideCount = isClockwise ? 1 : 0,
+                shearLayers = enableRelief ? 1 : 0,
+                iterations = truncation,
+            };
+            *(mat4d_t*)input.firstPadding = previousTransform;
+            *(mat4d_t*)input.secondPadding = currentTransform;
+            return input;
+        }
+    }
+}

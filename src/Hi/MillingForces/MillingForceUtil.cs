@@ -258,6 +258,10 @@ public static class MillingForceUtil
             rotationStartIndex, rotationSpan);
     }
 
+    internal static int A(ICuttingPara millingPara, IMachiningTool millingTool, MachineMotionStep machineStep,
+        LayerMillingEngagement engagement, double trialClippingHeight_mm, int rotationStartIndex, int rotationSpan, MillingToolPhysicsPack? physicsPack)
+        => GetMillingFoce(millingPara, millingTool, machineStep, engagement, trialClippingHeight_mm, rotationStartIndex, rotationSpan, physicsPack);
+
     private static void SetEngagedEdgeHeightFromToolTip_mm(MillingForceBrief? brief, MillingCutter millingCutter,
         LayerMillingEngagement engagement,
         double trialClippingHeight_mm, SeqPair<mat4d_t> transforms, double profileRz_mm)
@@ -267,7 +271,7 @@ public static class MillingForceUtil
             return;
         }
 
-        var direction = new vec3d_t(0, 0, profileRz_mm) * (transforms.cur - transforms.pre);
+        var direction = new vec3d_t(0, 0, profileRz_mm) * transforms.cur - new vec3d_t(0, 0, profileRz_mm) * transforms.pre;
         brief.CuttingForceHeightFromToolTip_mm = MillingEngagementUtil.GetEngagedEdgeHeightFromToolTip_mm(
             engagement,
             ((IGetZrList) millingCutter.ShaperProfile)?.GetZrList(),

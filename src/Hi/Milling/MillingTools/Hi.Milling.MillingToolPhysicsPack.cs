@@ -135,6 +135,8 @@ public sealed record MillingToolPhysicsPack(
         }
     }
 
+    internal MillingNative.ThermalSession A(Func<MillingNative.ThermalSession> d) => GetBeamState(d);
+
     /// <summary>Returns the cached thermal session, creating it with <paramref name="d"/> on first use.</summary>
     internal MillingNative.ThermalSession GetBeamState(Func<MillingNative.ThermalSession> d)
     {

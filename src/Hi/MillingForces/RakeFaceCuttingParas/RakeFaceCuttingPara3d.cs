@@ -371,8 +371,8 @@ namespace Hi.MillingForces.RakeFaceCuttingParas
 		{
 			get
 			{
-				return FormattableString.Invariant($"{ShearEdgeCoeff.ToInv()},{ShearCuttingCoefficient.ToInv()},{ShearNormalCoefficient.ToInv()},"
-					+ $"{PloughEdgeCoeff.ToInv()},{PloughingCuttingCoefficient.ToInv()},{PloughingNormalCoefficient.ToInv()},{AnchorRakeAngle_deg}");
+				return FormattableString.Invariant($"{ShearEdgeCoeff.ToInv()},{ShearCuttingCoefficient.ToInv()},{ShearNormalCoefficient.ToInv()},")
+					+ FormattableString.Invariant($"{PloughEdgeCoeff.ToInv()},{PloughingCuttingCoefficient.ToInv()},{PloughingNormalCoefficient.ToInv()},{AnchorRakeAngle_deg}");
 			}
 			set
 			{
