@@ -1,7 +1,6 @@
 using Hi.Common.Messages;
 using Hi.Common.PathUtils;
 using Hi.Common.XmlUtils;
-using Hi.DataProcessing;
 using Hi.Geom;
 using Hi.MillingForces.Fittings;
 using Hi.MillingForces.RakeFaceCuttingParas;

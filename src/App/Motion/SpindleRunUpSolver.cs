@@ -343,6 +343,25 @@ internal static class SpindleRunUpSolver {
         return result;
     }
 
+    /// <summary>
+    /// Turns the spindle through one step under the load torque of <paramref name="profile"/>, scaled so that its mean
+    /// takes <paramref name="axialPower"/> at the nominal speed. Time = end speed ratio, Speed = mean speed ratio, Torque = end angle.
+    /// </summary>
+    internal static SpindleStepResult SolveStep(SpindleCurves curves, in SpindleState state, double nominalSpeed, double duration, double? axialPower, double maxAxialTorque, ForceProfile profile, double loadCoupling, ContourScaling scaling, double scalingFactor) {
+        double power = axialPower.GetValueOrDefault() / GetScalingFactor(scaling, scalingFactor) * (double.IsFinite(loadCoupling) ? loadCoupling : 1d);
+        if (!(nominalSpeed > 0d) || !(duration > 0d) || !(power > 0d)) {
+            return new SpindleStepResult(1d, 1d, state.Angle, 0d, 0d, RunUpStage.Holding, 0, 0d);
+        }
+        double[] samples = new double[profile.Count];
+        profile.FillSamples(samples, 1d);
+        double sum = samples.Sum();
+        double scale = sum > 0d ? power / nominalSpeed * samples.Length / sum : 0d;
+        double startRatio = double.IsFinite(state.LoadRatio) ? state.LoadRatio : 1d;
+        SpindleTrace trace = SimulateSpindleRotation(curves, nominalSpeed, startRatio * nominalSpeed, state.Angle, samples, scale, duration, cachedTrace ??= new SpindleTrace());
+        double endRatio = ClampSpeedRatio(trace.FinalSpeed, nominalSpeed);
+        return new SpindleStepResult(endRatio, Math.Min(1d, trace.TotalAngle / duration / nominalSpeed), trace.FinalAngle, power, trace.NetEnergy, endRatio < 1d ? RunUpStage.Decelerating : RunUpStage.Holding, trace.IterationCount, 0d);
+    }
+
     internal static SpindleLoadResult SolveSpindleLimit(SpindleCurves curves, double nominalSpeed, SpindleTrace trace, double duration) {
         double nominal = nominalSpeed;
         if (EvaluateEnergyBalance(curves, nominal, trace, duration, 0d, out _, out _, out _) <= 0d) {
@@ -526,8 +545,8 @@ internal static class SpindleRunUpSolver {
             if (power == null || power.Count == 0) {
                 throw new SpindleCapabilityException(StringTable.PowerContourMissing());
             }
-            double holdTorque = GetInterpolatedValue<vec2d_t>(torque, speed, p => p.x, default(OuterPolationMode)).y;
-            double holdPower = GetInterpolatedValue<vec2d_t>(power, speed, p => p.x, default(OuterPolationMode)).y;
+            double holdTorque = torque.GetInterpolatedValue(speed, p => p.x, default(OuterPolationMode)).y;
+            double holdPower = power.GetInterpolatedValue(speed, p => p.x, default(OuterPolationMode)).y;
             double powerStart = power[0].x;
             if (powerStart > 0d && speed < powerStart) {
                 holdPower = holdPower * speed / powerStart;

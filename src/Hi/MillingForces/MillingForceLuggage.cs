@@ -179,7 +179,7 @@ public class MillingForceLuggage
     static double CalculateBottomStress(vec3d_t tipForce, double radiusOfCylinder, double yungModulus)
     {
         var r20 = tipForce.XY.LengthSquare;
-        var resultInTesianPa = (Math.Sqrt(r20) + Math.Sqrt(r20 + tipForce.Z.Square())) * 2 * 1000 * yungModulus / (Math.PI * radiusOfCylinder.Pow4());
+        var resultInTesianPa = (Math.Sqrt(r20) + Math.Sqrt(r20 + tipForce.Z.Square())) * 2 * 1000 * yungModulus / (Math.PI * MathUtil.Pow4(radiusOfCylinder));
         return resultInTesianPa;
     }
 
@@ -267,10 +267,10 @@ public class MillingForceLuggage
         var hasMatchingProfiles = HaveSameHeights(innerProfile, shaperProfile);
         if (exposedHeight_mm > 0)
         {
-            innerProfile = ListUtil.GetSubListWithInterpolatedTail(innerProfile, exposedHeight_mm, d => d.Z);
+            innerProfile = MillingCutter.GetZrListUpToHeight(innerProfile, exposedHeight_mm);
             if (hasMatchingProfiles)
             {
-                shaperProfile = ListUtil.GetSubListWithInterpolatedTail(shaperProfile, exposedHeight_mm, d => d.Z);
+                shaperProfile = MillingCutter.GetZrListUpToHeight(shaperProfile, exposedHeight_mm);
             }
         }
 

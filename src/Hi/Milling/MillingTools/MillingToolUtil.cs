@@ -1,6 +1,5 @@
 using Hi.Geom;
 using NormeTo;
-using NormeTo.Processes;
 
 namespace Hi.Milling.MillingTools
 {
