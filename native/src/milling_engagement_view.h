@@ -1,22 +1,22 @@
-// What the force model reads of a native milling engagement (milling_engagement family).
+// What the force model reads of a milling engagement: the binary of Hi.Milling.Engagements.LayerMillingEngagement
+// (LayerMillingEngagement.WriteBin: step index, layer count, per layer z, dz, r; then the bitwise engagement:
+// division number, layer count, per layer (division number + 63) / 64 words, bit d of a layer set where division d
+// of a revolution, counted counter-clockwise from the tool-running X, is in the material).
 #pragma once
 #include <cstdint>
 #include <vector>
 
 namespace mg {
 
-// One layer of the cutter in the tool-running frame (tip at the origin, axis +Z): its middle height,
-// its thickness, and over one turn, sampled evenly counter-clockwise from +X, whether the layer's
-// circle lies in stock.
 struct EngagementLayer
 {
     double z = 0;
     double dz = 0;
-    std::vector<uint8_t> engaged;
+    double r = 0;
+    std::vector<uint8_t> engaged; // per division
 };
 
-// Fills the layers of an engagement handle; false for a null or unreadable handle.
-// The milling_engagement family defines it; a weak fallback answers false until it does.
-bool read_engagement_layers(const void* engagement, std::vector<EngagementLayer>& layers);
+// Reads `size` bytes at `blob`; false for a null, short or malformed binary.
+bool read_engagement_layers(const void* blob, int64_t size, std::vector<EngagementLayer>& layers);
 
 } // namespace mg

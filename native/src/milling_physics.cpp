@@ -11,6 +11,32 @@
 #include <cstring>
 #include <vector>
 
+bool mg::read_engagement_layers(const void* blob, int64_t size, std::vector<EngagementLayer>& layers)
+{
+    layers.clear();
+    const uint8_t* p = static_cast<const uint8_t*>(blob);
+    int64_t at = 0;
+    auto take = [&](void* dst, int64_t n) { if (!p || at + n > size) return false; std::memcpy(dst, p + at, (size_t)n); at += n; return true; };
+    int32_t step, count, divisions, bit_layers;
+    if (!take(&step, 4) || !take(&count, 4) || count < 0) return false;
+    layers.resize((size_t)count);
+    for (auto& L : layers)
+        if (!take(&L.z, 8) || !take(&L.dz, 8) || !take(&L.r, 8)) return false;
+    if (!take(&divisions, 4) || !take(&bit_layers, 4) || divisions <= 0 || bit_layers != count) return false;
+    int words = (divisions + 63) / 64;
+    for (auto& L : layers)
+    {
+        L.engaged.assign((size_t)divisions, 0);
+        for (int w = 0; w < words; w++)
+        {
+            uint64_t bits;
+            if (!take(&bits, 8)) return false;
+            for (int b = 0; b < 64 && w * 64 + b < divisions; b++) L.engaged[(size_t)(w * 64 + b)] = (bits >> b) & 1;
+        }
+    }
+    return true;
+}
+
 namespace {
 
 const double PI = 3.14159265358979323846;
@@ -106,13 +132,14 @@ CORE_API void milling_physics_session__delete(void* s) { delete static_cast<Sess
 // ---- force step ----
 // ForceStepInput: pre and cur workpiece-to-tool-running transforms, spindle speed (rad/s), trial clipping height (mm),
 // minimum uncut chip thickness (mm), tooth arc duration (s), tip feedrate (mm/s), rotation division number,
-// 1 for clockwise, relief check flag, rotation start index and span (division search), chip truncation handle.
+// 1 for clockwise, relief check flag, rotation start index and span (division search), chip truncation handle,
+// byte count of the engagement binary.
 struct ForceStepInput
 {
     double pre[16], cur[16];
     double spindle_radds, clip_height_mm, min_chip_mm, tooth_arc_s, feed_mmds;
     int32_t division_num, clockwise, relief, start_index;
-    int64_t span, truncation, reserved;
+    int64_t span, truncation, engagement_size;
 };
 
 // ForceStepResult: contact edge length per flute (mm), radial force per flute (N), rake contact area (mm2),
@@ -140,7 +167,7 @@ double truncated_chip(const ChipTruncation* t, int flute, int layer, int divisio
 int run(const Session* s, const void* engagement, const ForceStepInput& in, double* shear, double* plough, double* moment, ForceStepResult* res)
 {
     std::vector<mg::EngagementLayer> layers;
-    if (!s || !mg::read_engagement_layers(engagement, layers)) return 1;
+    if (!s || !mg::read_engagement_layers(engagement, in.engagement_size, layers)) return 1;
     int n = in.division_num, nf = (int)s->flutes.size();
     if (n <= 0 || nf == 0 || !(std::fabs(in.spindle_radds) > 0)) return 2;
     // Feed per tooth in the current tool-running frame: where the tool tip was, seen from where it is.
@@ -228,7 +255,7 @@ CORE_API int32_t milling_physics__force_division_num(void* session, void* engage
 {
     int start = in ? in->start_index : 0;
     std::vector<mg::EngagementLayer> layers;
-    if (!session || !in || in->span <= start || !mg::read_engagement_layers(engagement, layers)) return start;
+    if (!session || !in || in->span <= start || !mg::read_engagement_layers(engagement, in->engagement_size, layers)) return start;
     double narrow = 2 * PI;
     for (const auto& L : layers)
     {
@@ -289,7 +316,3 @@ CORE_API void MillingForce_ToString(char* buffer, int32_t capacity)
         std::snprintf(buffer, (size_t)capacity, "MillingForce mechanistic shear/plough model; licence type 0");
 }
 
-#if defined(__GNUC__)
-// Stands until the milling_engagement family defines the reader: no engagement is readable.
-__attribute__((weak)) bool mg::read_engagement_layers(const void*, std::vector<mg::EngagementLayer>&) { return false; }
-#endif

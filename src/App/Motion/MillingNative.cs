@@ -1068,10 +1068,10 @@ namespace App.Motion
             => TryComputeMillingForceCore(physicsPack, cutter, cuttingPara, engagement, previousTransform, currentTransform, arcDuration_s, feedrate_mmds, spindleSpeed_radds, isClockwise, trialClippingHeight_mm, enableRelief, clippingHeight_mm, rotationDivisionNum, engagementHandle, secondHandle, truncation, reserved, out millingForceBrief, out millingForceLuggage);
 
         /// <summary>
-        /// Runs the native force step over the engagement (its native handle when given, else built from its binary)
+        /// Runs the native force step over the engagement's binary (or <paramref name="engagementByteCount"/> bytes at <paramref name="engagementHandle"/>)
         /// and gives the brief and the per-division forces and moments on the tool-running frame.
         /// </summary>
-        internal static bool TryComputeMillingForceCore(MillingToolPhysicsPack physicsPack, MillingCutter cutter, ICuttingPara cuttingPara, LayerMillingEngagement engagement, mat4d_t previousTransform, mat4d_t currentTransform, double arcDuration_s, double feedrate_mmds, double spindleSpeed_radds, bool isClockwise, double trialClippingHeight_mm, bool enableRelief, double clippingHeight_mm, int rotationDivisionNum, nint engagementHandle, nint secondHandle, nint truncation, nint reserved, out MillingForceBrief millingForceBrief, out MillingForceLuggage millingForceLuggage)
+        internal static bool TryComputeMillingForceCore(MillingToolPhysicsPack physicsPack, MillingCutter cutter, ICuttingPara cuttingPara, LayerMillingEngagement engagement, mat4d_t previousTransform, mat4d_t currentTransform, double arcDuration_s, double feedrate_mmds, double spindleSpeed_radds, bool isClockwise, double trialClippingHeight_mm, bool enableRelief, double clippingHeight_mm, int rotationDivisionNum, nint engagementHandle, nint secondHandle, nint truncation, nint engagementByteCount, out MillingForceBrief millingForceBrief, out MillingForceLuggage millingForceLuggage)
         {
             millingForceBrief = null;
             millingForceLuggage = null;
@@ -1082,68 +1082,66 @@ namespace App.Motion
                 Interlocked.Increment(ref failureCount);
                 return false;
             }
-            nint handle = engagementHandle;
-            if (handle == IntPtr.Zero && engagement != null)
+            byte[] bytes = engagement == null ? null : Hi.Common.BinIoUtil.GetBytesWithWriter(engagement.WriteBin);
+            if (bytes == null && engagementHandle == IntPtr.Zero)
             {
-                byte[] bytes = Hi.Common.BinIoUtil.GetBytesWithWriter(engagement.WriteBin);
-                handle = MillingEngagementNewByBytes(bytes, bytes.Length);
+                return false;
             }
-            try
+            ForceStepInput input = MakeForceInput(previousTransform, currentTransform, arcDuration_s, feedrate_mmds, spindleSpeed_radds, isClockwise, trialClippingHeight_mm, enableRelief, clippingHeight_mm, rotationDivisionNum, truncation);
+            input.lengthTicks = bytes?.Length ?? engagementByteCount;
+            double[] shear = new double[rotationDivisionNum * 3], plough = new double[rotationDivisionNum * 3], moment = new double[rotationDivisionNum * 3];
+            int status;
+            ForceStepResult result;
+            unsafe
             {
-                ForceStepInput input = MakeForceInput(previousTransform, currentTransform, arcDuration_s, feedrate_mmds, spindleSpeed_radds, isClockwise, trialClippingHeight_mm, enableRelief, clippingHeight_mm, rotationDivisionNum, truncation);
-                double[] shear = new double[rotationDivisionNum * 3], plough = new double[rotationDivisionNum * 3], moment = new double[rotationDivisionNum * 3];
-                int status = MillingPhysicsRunForceStep(session.ReadHandle(), handle, ref input, shear, plough, moment, out ForceStepResult result);
-                GC.KeepAlive(session);
-                if (status != 0)
+                fixed (byte* blob = bytes)
                 {
-                    Interlocked.Increment(ref failureCount);
-                    return false;
+                    status = MillingPhysicsRunForceStep(session.ReadHandle(), bytes == null ? engagementHandle : (nint)blob, ref input, shear, plough, moment, out result);
                 }
-                Interlocked.Increment(ref successCount);
-                if (!(result.powerMean > 0))
-                {
-                    millingForceBrief = MillingForceBrief.NoCut(rotationDivisionNum);
-                    millingForceLuggage = MillingForceLuggage.NoCut(rotationDivisionNum);
-                    return true;
-                }
-                millingForceLuggage = new MillingForceLuggage
-                {
-                    ShearForcesOnTr = ToVectorList(shear, rotationDivisionNum),
-                    PloughForcesOnTr = ToVectorList(plough, rotationDivisionNum),
-                    MomentsToToolAboutToolTipOnToolRunningCoordinate_Nm = ToVectorList(moment, rotationDivisionNum),
-                };
-                millingForceBrief = new MillingForceBrief(rotationDivisionNum)
-                {
-                    AvgContactEdgeLengthPerFlute_mm = result.forceAxial,
-                    AvgRadialForcePerFluteToTool_N = result.forceAxialRate,
-                    RakeFaceCycleAvgContactArea_mm2 = result.forceRadial,
-                    ChipVolume_mm3 = result.forceRadialRate,
-                    UncutChipThickness_mm = result.forceTangential,
-                    ChipThickness_mm = result.forceTangentialRate,
-                    FrictionPower_W = result.torqueMean,
-                    FrictionCoefficient = result.torqueRate,
-                };
-                millingForceBrief.SetPrimaryEngagement(result.powerMean);
-                millingForceBrief.SetSecondaryEngagement(result.powerRate);
-                millingForceBrief.SetTertiaryEngagement(result.energyTotal);
+            }
+            GC.KeepAlive(session);
+            if (status != 0)
+            {
+                Interlocked.Increment(ref failureCount);
+                return false;
+            }
+            Interlocked.Increment(ref successCount);
+            if (!(result.powerMean > 0))
+            {
+                millingForceBrief = MillingForceBrief.NoCut(rotationDivisionNum);
+                millingForceLuggage = MillingForceLuggage.NoCut(rotationDivisionNum);
                 return true;
             }
-            finally
+            millingForceLuggage = new MillingForceLuggage
             {
-                if (handle != engagementHandle)
-                {
-                    MillingEngagementDelete(handle);
-                }
-            }
+                ShearForcesOnTr = ToVectorList(shear, rotationDivisionNum),
+                PloughForcesOnTr = ToVectorList(plough, rotationDivisionNum),
+                MomentsToToolAboutToolTipOnToolRunningCoordinate_Nm = ToVectorList(moment, rotationDivisionNum),
+            };
+            millingForceBrief = new MillingForceBrief(rotationDivisionNum)
+            {
+                AvgContactEdgeLengthPerFlute_mm = result.forceAxial,
+                AvgRadialForcePerFluteToTool_N = result.forceAxialRate,
+                RakeFaceCycleAvgContactArea_mm2 = result.forceRadial,
+                ChipVolume_mm3 = result.forceRadialRate,
+                UncutChipThickness_mm = result.forceTangential,
+                ChipThickness_mm = result.forceTangentialRate,
+                FrictionPower_W = result.torqueMean,
+                FrictionCoefficient = result.torqueRate,
+            };
+            millingForceBrief.SetPrimaryEngagement(result.powerMean);
+            millingForceBrief.SetSecondaryEngagement(result.powerRate);
+            millingForceBrief.SetTertiaryEngagement(result.energyTotal);
+            return true;
         }
 
-        /// <summary>Recomputes the force on the step's native engagement and returns the luggage also as its binary.</summary>
+        /// <summary>Recomputes the force on the engagement binary of <paramref name="luggageByteCount"/> bytes at <paramref name="engagementHandle"/> and returns the luggage also as its binary.</summary>
         internal static bool TryRepairMillingForce(MillingToolPhysicsPack physicsPack, MillingCutter cutter, ICuttingPara cuttingPara, nint engagementHandle, int luggageByteCount, double profileRz_mm, List<PairZr> zrList, mat4d_t previousTransform, mat4d_t currentTransform, double arcDuration_s, double feedrate_mmds, double spindleSpeed_radds, bool isClockwise, double trialClippingHeight_mm, bool enableRelief, double clippingHeight_mm, int rotationDivisionNum, out MillingForceBrief millingForceBrief, out MillingForceLuggage millingForceLuggage, out double usedTrialClippingHeight_mm, out byte[] luggageBytes)
         {
             usedTrialClippingHeight_mm = zrList is { Count: > 0 } ? Math.Min(trialClippingHeight_mm, zrList[^1].Z) : trialClippingHeight_mm;
             luggageBytes = null;
             if (engagementHandle == IntPtr.Zero
-                || !TryComputeMillingForceCore(physicsPack, cutter, cuttingPara, null, previousTransform, currentTransform, arcDuration_s, feedrate_mmds, spindleSpeed_radds, isClockwise, usedTrialClippingHeight_mm, enableRelief, clippingHeight_mm, rotationDivisionNum, engagementHandle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, out millingForceBrief, out millingForceLuggage))
+                || !TryComputeMillingForceCore(physicsPack, cutter, cuttingPara, null, previousTransform, currentTransform, arcDuration_s, feedrate_mmds, spindleSpeed_radds, isClockwise, usedTrialClippingHeight_mm, enableRelief, clippingHeight_mm, rotationDivisionNum, engagementHandle, IntPtr.Zero, IntPtr.Zero, luggageByteCount, out millingForceBrief, out millingForceLuggage))
             {
                 millingForceBrief = null;
                 millingForceLuggage = null;
@@ -1163,20 +1161,20 @@ namespace App.Motion
                 return rotationStartIndex;
             }
             byte[] bytes = Hi.Common.BinIoUtil.GetBytesWithWriter(engagement.WriteBin);
-            nint handle = MillingEngagementNewByBytes(bytes, bytes.Length);
-            try
+            ForceStepInput input = MakeForceInput(previousTransform, currentTransform, 0, 0, 0, false, trialClippingHeight_mm, false, clippingHeight_mm, rotationStartIndex, IntPtr.Zero);
+            input.samplePoints = rotationStartIndex;
+            input.stepCount = rotationSpan;
+            input.lengthTicks = bytes.Length;
+            int n;
+            unsafe
             {
-                ForceStepInput input = MakeForceInput(previousTransform, currentTransform, 0, 0, 0, false, trialClippingHeight_mm, false, clippingHeight_mm, rotationStartIndex, IntPtr.Zero);
-                input.samplePoints = rotationStartIndex;
-                input.stepCount = rotationSpan;
-                int n = MillingPhysicsForceDivisionNum(session.ReadHandle(), handle, ref input, MinEngagedArcDivisionNum);
-                GC.KeepAlive(session);
-                return n;
+                fixed (byte* blob = bytes)
+                {
+                    n = MillingPhysicsForceDivisionNum(session.ReadHandle(), (nint)blob, ref input, MinEngagedArcDivisionNum);
+                }
             }
-            finally
-            {
-                MillingEngagementDelete(handle);
-            }
+            GC.KeepAlive(session);
+            return n;
         }
 
         /// <summary>Divisions the narrowest engaged arc holds at least.</summary>

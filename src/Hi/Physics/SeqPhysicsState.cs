@@ -13,7 +13,6 @@ using Hi.Milling.Engagements;
 using Hi.Milling.FluteContours;
 using Hi.Milling.MillingTools;
 using Hi.MillingForces;
-using Hi.NcMech.Reforms;
 using Hi.NcMech.Workpieces;
 using DrameLio;
 using System;
