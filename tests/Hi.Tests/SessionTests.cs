@@ -15,7 +15,7 @@ namespace Hi.Tests;
 
 /// <summary>
 /// The session through PlayNc's host. The licence stand-in refuses every step, so the step tests
-/// start behind the check, at <see cref="MachiningActRunner.ProcLicensedAct"/>.
+/// start behind the check, at <see cref="MachiningActRunner.ProcLicensedAct"/>. NC words the code hides are spelt as their placeholders.
 /// </summary>
 public class SessionTests
 {
@@ -53,7 +53,7 @@ public class SessionTests
     public void PlayedMotionIsRefusedByTheLicence()
     {
         using var host = NewHost();
-        Assert.True(host.MachiningSession.PlayNc("G01 X10. Y0. Z0. F600.\n"));
+        Assert.True(host.MachiningSession.PlayNc($"{StringTable.CachedText314()}01 {StringTable.CachedText152()}10. {StringTable.CachedText153()}0. {StringTable.CachedText154()}0. {StringTable.CachedText321()}600.\n"));
         Assert.Equal(StepRefusal.LeaseExpired, host.MachiningActRunner.StepRefusal);
         Assert.Contains(host.StepDiagnosticProgress.Messages.GetIndexBasedEnumerable(), d => d.GetId() == StringTable.License_LeaseExpiredKey());
         Assert.Equal(0, host.ClStrip.StripPosesCount);
@@ -99,13 +99,12 @@ public class SessionTests
     }
 
     [Fact]
-    public void ScriptBlockRunsAgainstTheSessionShellAndItsErrorsAreReported()
+    public void ScriptBlockRunsAgainstTheSessionShell()
     {
         using var host = NewHost();
         host.MachiningSession.NcOptOption = new NcOptOption();
         Play(host, new ActLineCsScript("MachiningSession.BeginPreserve();"), new ActMcXyzabcStep(new dvec3d_t(0, 0, 50, 0, 0, 0), TimeSpan.FromSeconds(1)));
-        bool ran = host.MachiningSession.NcOptOption.EnableOpt == false;
-        Assert.True(ran || host.StepDiagnosticProgress.Messages.GetIndexBasedEnumerable().Any(d => d.GetId() == "C# Script") || host.NcDiagnosticProgress.Diagnostics.Any(d => d.GetId() == "C# Script"));
+        Assert.False(host.MachiningSession.NcOptOption.EnableOpt);
         Assert.Equal(1, host.ClStrip.StripPosesCount);
     }
 

@@ -5,6 +5,7 @@ namespace Hi.MachiningProcs
 {
     public enum NcKind : int
     {
+        Auto = -1,
         Cl = 0,
         Csv = 1,
         BrandNc = 2,
