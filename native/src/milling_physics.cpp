@@ -54,19 +54,7 @@ struct Session
     Coeffs k{};
 };
 
-// Row-vector rigid transform p' = p R + t (m[0..2] image of X, m[12..14] translation).
 struct V3 { double x, y, z; };
-V3 apply(const double* m, V3 p)
-{
-    return { p.x * m[0] + p.y * m[4] + p.z * m[8] + m[12],
-             p.x * m[1] + p.y * m[5] + p.z * m[9] + m[13],
-             p.x * m[2] + p.y * m[6] + p.z * m[10] + m[14] };
-}
-V3 origin_of(const double* m) // the point that m maps to the origin
-{
-    V3 t{ -m[12], -m[13], -m[14] };
-    return { t.x * m[0] + t.y * m[1] + t.z * m[2], t.x * m[4] + t.y * m[5] + t.z * m[6], t.x * m[8] + t.y * m[9] + t.z * m[10] };
-}
 
 // Edge point of a flute at height z, linear between side points, clamped at the ends.
 bool edge_at(const Flute& f, double z, EdgePoint& e, double& drdz)
@@ -130,7 +118,7 @@ CORE_API void* milling_physics_session__new(double relief_rad, double rake_rad, 
 CORE_API void milling_physics_session__delete(void* s) { delete static_cast<Session*>(s); }
 
 // ---- force step ----
-// ForceStepInput: pre and cur workpiece-to-tool-running transforms, spindle speed (rad/s), trial clipping height (mm),
+// ForceStepInput: pre and cur tooth-pass transforms (carried, unused), spindle speed (rad/s), trial clipping height (mm),
 // minimum uncut chip thickness (mm), tooth arc duration (s), tip feedrate (mm/s), rotation division number,
 // 1 for clockwise, relief check flag, rotation start index and span (division search), chip truncation handle,
 // byte count of the engagement binary.
@@ -170,12 +158,9 @@ int run(const Session* s, const void* engagement, const ForceStepInput& in, doub
     if (!s || !mg::read_engagement_layers(engagement, in.engagement_size, layers)) return 1;
     int n = in.division_num, nf = (int)s->flutes.size();
     if (n <= 0 || nf == 0 || !(std::fabs(in.spindle_radds) > 0)) return 2;
-    // Feed per tooth in the current tool-running frame: where the tool tip was, seen from where it is.
-    V3 was = apply(in.cur, origin_of(in.pre));
-    V3 f{ -was.x, -was.y, -was.z };
-    double fl = std::sqrt(f.x * f.x + f.y * f.y + f.z * f.z);
+    // Feed per tooth along the tool-running X, the moving direction the engagement's divisions count from.
     double fz = in.feed_mmds * 2 * PI / std::fabs(in.spindle_radds) / nf;
-    V3 fd = fl > 0 ? V3{ f.x / fl * fz, f.y / fl * fz, f.z / fl * fz } : V3{ fz, 0, 0 };
+    V3 fd{ fz, 0, 0 };
     double dir = in.clockwise ? -1 : 1;
     const Coeffs& k = s->k;
     double beta = std::atan(s->mu), phi = PI / 4 - (beta - s->rake) / 2;

@@ -80,7 +80,7 @@ struct ThermalStepInput
     double contact_area_mm2, touch_ratio, uncut_mm, plastic_mm, chip_mm, friction_W, axial_W, chip_mass_g;
     double chip_power_ratio, rake_area_mm2, shear_share, body_K, surface_K, shear_fraction, friction_fraction;
     double crater_um, flank_width_um, crater_snapshot_um, flank_depth_um;
-    int32_t contact, reserved;
+    int32_t wear, reserved; // wear: 1 where tool wear accumulates
 };
 
 struct ThermalStepResult
@@ -128,8 +128,8 @@ CORE_API int32_t milling_physics__run_thermal_step(void* handle, const ThermalSt
     const Material& surf = s->materials[s->coating >= 0 ? s->coating : s->base];
     double et = std::sqrt(surf.k * surf.rho * surf.c), ew = std::sqrt(in->wk * in->wrho * in->wc);
     double rt = et + ew > 0 ? et / (et + ew) : 0.5;
-    double cutting = in->contact ? std::max(0.0, in->axial_W) : 0;
-    double friction = in->contact ? std::max(0.0, std::min(in->friction_W, cutting)) : 0;
+    double cutting = std::max(0.0, in->axial_W);
+    double friction = std::max(0.0, std::min(in->friction_W, cutting));
     double plough = cutting * (1 - std::clamp(in->shear_share, 0.0, 1.0));
     double shear = std::max(0.0, cutting - plough - friction);
     double q_tool = rt * (friction + plough);
@@ -172,9 +172,9 @@ CORE_API int32_t milling_physics__run_thermal_step(void* handle, const ThermalSt
     if (!std::isfinite(wear)) wear = 0;
     res->flank_rate = wear;
     double stress = in->rake_area_mm2 > 0 ? friction / in->rake_area_mm2 : 0; // W/mm2 on the rake face
-    res->crater_instant_um = in->contact ? wear * stress * in->duration_s : 0;
+    res->crater_instant_um = in->wear ? wear * stress * in->duration_s : 0;
     res->crater_um = in->crater_um + res->crater_instant_um;
-    res->flank_depth_um = in->flank_depth_um + (in->contact ? wear * plough * in->duration_s : 0);
+    res->flank_depth_um = in->flank_depth_um + (in->wear ? wear * plough * in->duration_s : 0);
     double tr = std::tan(s->relief);
     res->flank_width_um = tr > 0 ? res->flank_depth_um / tr : in->flank_width_um;
     res->warning = T[0] >= s->melting ? 1 : 0;

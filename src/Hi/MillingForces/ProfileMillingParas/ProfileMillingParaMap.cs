@@ -307,7 +307,7 @@ namespace Hi.MillingForces.ProfileMillingParas
                                     x_yawItem);
                     for (int pitchIndex = 0; pitchIndex < SideZParaNum; pitchIndex++)
                     {
-                        var x_pitchValue = new XElement(ProfileMillingParaMapXN.ValueXele, string.Join(ProfileMillingParaMapXN.CsvSeparator, SideShearParas[fluteIndex, yawIndex, pitchIndex].GetCsvText(ProfileMillingParaMapXN.DIGILE_COUNT)));
+                        var x_pitchValue = new XElement(ProfileMillingParaMapXN.ValueXele, string.Join(ProfileMillingParaMapXN.CsvSeparator, SideShearParas[fluteIndex, yawIndex, pitchIndex].GetCsvText("G" + ProfileMillingParaMapXN.DIGILE_COUNT)));
                         x_yawItem.Add(new XComment(ProfileMillingParaMapXN.PitchIndex + $"{pitchIndex}"),
                                         new XComment(ProfileMillingParaMapXN.PitchAngle + $"{MathUtil.ToDeg(GetPitchRad(pitchIndex, _SideZ_pitchangle_per_division_rad)):R3}"),
                                         x_pitchValue);
@@ -318,10 +318,10 @@ namespace Hi.MillingForces.ProfileMillingParas
             var x_bottomShearParas = new XElement(ProfileMillingParaMapXN.BottomShearParas);
             for (int fluteIndex = 0; fluteIndex < FluteFormNum; fluteIndex++)
             {
-                var x_bottomItem = new XElement(ProfileMillingParaMapXN.Item, BottomShearParas[fluteIndex].GetCsvText(ProfileMillingParaMapXN.DIGILE_COUNT));
+                var x_bottomItem = new XElement(ProfileMillingParaMapXN.Item, BottomShearParas[fluteIndex].GetCsvText("G" + ProfileMillingParaMapXN.DIGILE_COUNT));
                 x_bottomShearParas.Add(new XComment(ProfileMillingParaMapXN.FluteIndex + $"{fluteIndex}"), x_bottomItem);
             }
-            var x_ploughPara = new XElement(ProfileMillingParaMapXN.PloughPara, PloughPara.GetCsvText(ProfileMillingParaMapXN.DIGILE_COUNT));
+            var x_ploughPara = new XElement(ProfileMillingParaMapXN.PloughPara, PloughPara.GetCsvText("G" + ProfileMillingParaMapXN.DIGILE_COUNT));
             var dst = new XElement(XName,
                                     new XElement(ProfileMillingParaMapXN.Name, Name),
                                     new XElement(ProfileMillingParaMapXN.Note, Note),
@@ -605,7 +605,7 @@ namespace Hi.MillingForces.ProfileMillingParas
                                     x_yawItem);
                     for (int pitchIndex = 0; pitchIndex < SideZParaNum; pitchIndex++)
                     {
-                        var x_pitchValue = new XElement(ProfileMillingParaMapXN.ValueXele, string.Join(ProfileMillingParaMapXN.CsvSeparator, SideShearParas[i, yawIndex, pitchIndex].GetCsvText(ProfileMillingParaMapXN.DIGILE_COUNT)));
+                        var x_pitchValue = new XElement(ProfileMillingParaMapXN.ValueXele, string.Join(ProfileMillingParaMapXN.CsvSeparator, SideShearParas[i, yawIndex, pitchIndex].GetCsvText("G" + ProfileMillingParaMapXN.DIGILE_COUNT)));
                         x_yawItem.Add(new XComment(ProfileMillingParaMapXN.PitchIndex + $"{pitchIndex}"),
                                         new XComment(ProfileMillingParaMapXN.PitchAngle + $"{MathUtil.ToDeg(GetPitchRad(pitchIndex, _SideZ_pitchangle_per_division_rad)):R3}"),
                                         x_pitchValue);
@@ -615,10 +615,10 @@ namespace Hi.MillingForces.ProfileMillingParas
             var x_bottomShearParas = new XElement(ProfileMillingParaMapXN.BottomShearParas);
             for (int fluteIndex = 0; fluteIndex < FluteFormNum; fluteIndex++)
             {
-                var x_bottomItem = new XElement(ProfileMillingParaMapXN.Item, BottomShearParas[fluteIndex].GetCsvText(ProfileMillingParaMapXN.DIGILE_COUNT));
+                var x_bottomItem = new XElement(ProfileMillingParaMapXN.Item, BottomShearParas[fluteIndex].GetCsvText("G" + ProfileMillingParaMapXN.DIGILE_COUNT));
                 x_bottomShearParas.Add(new XComment(ProfileMillingParaMapXN.FluteIndex + $"{fluteIndex}"), x_bottomItem);
             }
-            var x_ploughPara = new XElement(ProfileMillingParaMapXN.PloughPara, PloughPara.GetCsvText(ProfileMillingParaMapXN.DIGILE_COUNT));
+            var x_ploughPara = new XElement(ProfileMillingParaMapXN.PloughPara, PloughPara.GetCsvText("G" + ProfileMillingParaMapXN.DIGILE_COUNT));
 
             return new XElement(XName,
                 new XElement(ProfileMillingParaMapXN.FluteNum, FluteFormNum),
