@@ -86,6 +86,10 @@ public class MachineMotionStep
     public double GetFeedPerTooth_mm(IMachiningTool? tool)
         => NativeMotionApi.MotionStepFeedPerToothMm(ActualTipFeedrate_mmds, SpindleSpeed_radds, tool?.GetFluteNum() ?? 0);
 
+    /// <summary>The chip thickness the tool's physics pack resolves as its least uncut chip (mm); NaN without a pack.</summary>
+    internal static double A(IMachiningTool? tool, Hi.Milling.MillingTools.MillingToolPhysicsPack? pack)
+        => pack?.MinimumUncutChipThickness_mm ?? double.NaN;
+
     public IMachiningTool? GetMachiningTool(MachiningToolHouse? house)
         => house != null && house.TryGetValue(ToolId, out var tool) ? tool : null;
 
