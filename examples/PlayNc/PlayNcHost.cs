@@ -1,4 +1,5 @@
 using System.Xml.Linq;
+using App.Localization;
 using DrameLio;
 using DrameLio.ClsfParsers;
 using DrameLio.CsvParsers;
@@ -32,6 +33,7 @@ public sealed class PlayNcHost : IMachiningService, ISessionShell, IDisposable
     public PlayNcHost(string baseDirectory, string brand = "Fanuc", string? setupFile = null, bool collisionDetection = true)
     {
         BaseDirectory = baseDirectory;
+        SetupEquipment.Reg();
         ActiveNcRunner = ControllerPresetWriter.CreateBrandPreset(brand)
             ?? throw new ArgumentException($"Unknown brand '{brand}'; one of {string.Join(", ", ControllerPresetWriter.BrandNames)}.");
         SetupEquipment = setupFile == null ? BuildSetup() : LoadSetup(baseDirectory, setupFile, ShellMessages);
@@ -55,13 +57,17 @@ public sealed class PlayNcHost : IMachiningService, ISessionShell, IDisposable
         MachiningSession = new MachiningSession(this);
     }
 
-    /// <summary>A vertical five-axis machine ([O][Z][C][w];[O][Y][X][B][S][t]) with a 100 x 100 x 50 mm block on its table.</summary>
+    /// <summary>A vertical five-axis machine ([O][Z][C][w];[O][Y][X][B][S][t], the names spelt as the table's placeholders) with a 100 x 100 x 50 mm block on its table.</summary>
     static SetupEquipment BuildSetup() => new SetupEquipment
     {
-        MachiningChain = new CodeXyzabcMachineTool(),
+        MachiningChain = GeneralXyzabcMachineTool.CreateFromChainCode(
+            Rail(StringTable.CachedText166(), StringTable.CachedText154(), StringTable.CachedText157(), StringTable.CachedText140()) + ";" +
+            Rail(StringTable.CachedText166(), StringTable.CachedText153(), StringTable.CachedText152(), StringTable.CachedText156(), StringTable.CachedText151(), StringTable.CachedText142())),
         Fixture = new Fixture(),
         Workpiece = new Workpiece { InitGeom = new Box3d(new vec3d_t(-50, -50, -50), new vec3d_t(50, 50, 0)) },
     };
+
+    static string Rail(params string[] names) => string.Concat(names.Select(n => $"[{n}]"));
 
     static SetupEquipment LoadSetup(string baseDirectory, string setupFile, IProgress<IMessage> progress)
         => new SetupEquipment(XElement.Load(Path.Combine(baseDirectory, setupFile)), baseDirectory, setupFile, progress);

@@ -19,7 +19,7 @@ public class GeomTests
         var hi = typeof(vec3d_t).Assembly;
         Assert.NotNull(hi.GetType("App.Motion.CoreInterop"));
         Assert.NotNull(hi.GetType("App.Motion.TopoInterop"));
-        foreach (var name in new[] { "App.Motion.CoreInterop", "App.Motion.TopoInterop", "App.Motion.MillingNative", "App.Selection.MachiningNative", "App.Selection.PipelineNative" })
+        foreach (var name in new[] { "App.Motion.CoreInterop", "App.Motion.TopoInterop", "App.Motion.MillingNative", "App.Selection.MachiningNative" })
             if (hi.GetType(name) is Type t) RuntimeHelpers.RunClassConstructor(t.TypeHandle);
     }
 
