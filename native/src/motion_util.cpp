@@ -60,6 +60,12 @@ CORE_API int32_t motion_util__is_linear(const mat4d_t* m0, const mat4d_t* m1, co
     return dot(t1 - t0, t2 - t1) > 0 && linear_ratio(t0, t1, t2) > 0.9999999 ? 1 : 0;
 }
 
+// first applied, then second.
+CORE_API void motion_util__compose(const mat4d_t* first, const mat4d_t* second, mat4d_t* result)
+{
+    *result = mul(*first, *second);
+}
+
 CORE_API void motion_util__interpolation(const mat4d_t* m0, const mat4d_t* m1, double alpha, mat4d_t* result)
 {
     *result = interpolate(*m0, *m1, alpha);

@@ -27,7 +27,7 @@ namespace NormeTo
         public MatInterpolationKit(mat4d_t m0, mat4d_t m1)
         {
             NativeMotionApi.MatInterpolationBuild(in m0, in m1, out kit);
-            rotationAxisAngle = new AxisAngle4d(kit.AxisAngle.Axis, kit.AxisAngle.Angle);
+            rotationAxisAngle = new AxisAngle4d(kit.AxisAngle.Direction, kit.AxisAngle.Angle);
         }
 
 

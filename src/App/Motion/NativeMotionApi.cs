@@ -15,6 +15,8 @@ internal static class NativeMotionApi
     internal static extern int MotionUtilIsLinear(in mat4d_t m0, in mat4d_t m1, in mat4d_t m2);
     [DllImport("core.dll", EntryPoint = "motion_util__interpolation")]
     internal static extern void MotionUtilInterpolation(in mat4d_t m0, in mat4d_t m1, double p2, out mat4d_t p3);
+    [DllImport("core.dll", EntryPoint = "motion_util__compose")]
+    internal static extern void MotionUtilCompose(in mat4d_t first, in mat4d_t second, out mat4d_t p2);
     [DllImport("core.dll", EntryPoint = "motion_util__interpolate_cl_mat")]
     internal static extern int MotionUtilInterpolateClMat(in mat4d_t cl_mat0, in dvec3d_t target_cl, [Out] mat4d_t[] p2, int p3);
     [DllImport("core.dll", EntryPoint = "motion_util__interpolate_cl_rot_mat_by_cl_normal")]

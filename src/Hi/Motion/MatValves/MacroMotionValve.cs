@@ -28,7 +28,7 @@ public class MacroMotionValve : IMotionValve
 		this.v12 = null;
 	}
 
-	public SeqPair<Mat4d> Step(Mat4d v)
+	public SeqPair<mat4d_t> Step(mat4d_t v)
 	{
 		// On the first call, v01 and v00 both fall back to the given matrix, so A sees that one
 		// matrix three times.
@@ -44,19 +44,19 @@ public class MacroMotionValve : IMotionValve
 			this.v00 = this.v01;
 		}
 
-		if(MotionUtil.A(this.v00 ,this.v01 ,this.v12))
+		if(MotionUtil.AreTransformsCollinear(this.v00.Value, this.v01.Value, this.v12.Value))
 		{
 			return null;
 		}
 		else
 		{
-			SeqPair<Mat4d> result = new SeqPair<Mat4d>(this.v00, this.v01);
+			SeqPair<mat4d_t> result = new SeqPair<mat4d_t>(this.v00.Value, this.v01.Value);
 			this.v00 = this.v01;
 			return result;
 		}
 	}
 
-	public SeqPair<Mat4d> Finish()
+	public SeqPair<mat4d_t> Finish()
 	{
 		// Finish leaves the fields as they are, so call ClearState before feeding a new sequence.
 		if (this.v00 is null)
@@ -65,17 +65,17 @@ public class MacroMotionValve : IMotionValve
 		}
 		else
 		{
-			if (MotionUtil.A(this.v00, this.v01, this.v12))
+			if (MotionUtil.AreTransformsCollinear(this.v00.Value, this.v01.Value, this.v12.Value))
 			{
-				return new SeqPair<Mat4d>(this.v00, this.v12);
+				return new SeqPair<mat4d_t>(this.v00.Value, this.v12.Value);
 			}
 			else
 			{
-				return new SeqPair<Mat4d>(this.v01, this.v12);
+				return new SeqPair<mat4d_t>(this.v01.Value, this.v12.Value);
 			}
 		}
 	}
-	private Mat4d v00;
-	private Mat4d v01;
-	private Mat4d v12;
+	private mat4d_t? v00;
+	private mat4d_t? v01;
+	private mat4d_t? v12;
 }
