@@ -38,12 +38,12 @@ namespace DrameLio
                 public const string ClXyzo = nameof(ClXyzo);
                 public static string DefTime => App.Localization.StringTable.CachedText201();
                 public const string McCl = nameof(McCl);
-                public const string Tooling = nameof(Tooling);
+                public static string Tooling => Hi.NcParsers.NcAddress.E._Tool.ToString();
             }
             public static class EToolingKey
             {
-                public const string IsChange = nameof(IsChange);
-                public const string ToolId = nameof(ToolId);
+                public static string IsChange => Hi.NcParsers.NcAddress.E.IsInitialized.ToString();
+                public static string ToolId => Hi.NcParsers.NcAddress.E.Tool.ToString();
             }
             public static class EXsiType
             {

@@ -82,14 +82,12 @@ public class RowToSpindleSyntax : ISituNcSyntax
         if (!hasRpm && dir == null) return;
 
         // 將 SpindleInformation 作為同層標籤插入 RowInformation 同層
-        var spindleJson = new JsonObject
+        jsonObject[App.Localization.StringTable.CachedText218()] = new JsonObject { [App.Localization.StringTable.Eo()] = hasRpm ? rpm : 0d };
+        jsonObject[NcAddress.E.PhraseJsonEntries.ToString()] = new JsonObject
         {
-            ["Speed"] = hasRpm ? rpm : 0d,
-            ["Direction"] = (dir ?? (hasRpm
+            [NcAddress.E.SpindleDirection.ToString()] = (dir ?? (hasRpm
                 ? SpindleDirection.Forward
                 : SpindleDirection.Stop)).ToString()
         };
-
-        jsonObject[nameof(RowToSpindleSyntax)] = spindleJson;
     }
 }
