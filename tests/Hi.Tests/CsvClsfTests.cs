@@ -20,10 +20,10 @@ public class CsvClsfTests
     {
         using var host = new PlayNcHost(Path.GetTempPath());
         var acts = Run(host, host.CsvRunner, "toolpath." + StringTable.CachedString1847(),
-            "M_S152_,M_S153_,M_S154_,M_S155_,M_S156_,M_S157_,ToolId,Feedrate_mmdmin,Duration,Probe_Load",
-            "0,0,20,0,0,0,1,1200,00:00:00,0.5",
-            "10,0,20,0,0,0,1,1200,00:00:02,0.7",
-            "10,10,20,0,0,0,1,1200,-00:00:01,0.9");
+            "M_S152_,M_S153_,M_S154_,M_S155_,M_S156_,M_S157_,ToolId,Spindle_Speed_rpm,Feedrate_mmdmin,Duration,Probe_Load",
+            "0,0,20,0,0,0,1,3000,1200,00:00:00,0.5",
+            "10,0,20,0,0,0,1,3000,1200,00:00:02,0.7",
+            "10,10,20,0,0,0,1,3000,1200,-00:00:01,0.9");
         Assert.Equal(new dvec3d_t(0, 0, 20, 0, 0, 0), Assert.Single(acts.OfType<ActMcXyzabcStep>()).McXyzabc);
         var moves = acts.OfType<ActMcXyzabcLinearContour>().ToList();
         Assert.Equal(2, moves.Count);
@@ -31,6 +31,8 @@ public class CsvClsfTests
         Assert.Equal(TimeSpan.FromSeconds(2), moves[0].ActDuration);
         Assert.Equal(1200, Assert.Single(acts.OfType<ActFeedrate>()).CommandedClFeedrate_mmdmin, 6);
         Assert.Contains(acts.OfType<ActData>(), a => a.Data.ContainsKey("Probe_Load"));
+        Assert.Equal(1, Assert.Single(acts.OfType<ActToolingTeleport>()).ToolId);
+        Assert.Contains(acts.OfType<ActSpindleSpeed>(), a => Math.Abs(a.SpindleSpeed_rpm - 3000) < 1e-9);
         // The negative duration of the last row is the harmless mistake: warned, the move kept with no time.
         Assert.Equal(TimeSpan.Zero, moves[1].ActDuration);
         Assert.Contains(host.NcDiagnosticProgress.Diagnostics, d => d.GetId() == StringTable.CachedString2840());
