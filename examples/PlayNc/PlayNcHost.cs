@@ -63,9 +63,16 @@ public sealed class PlayNcHost : IMachiningService, ISessionShell, IDisposable
         MachiningChain = GeneralXyzabcMachineTool.CreateFromChainCode(
             Rail(StringTable.CachedText166(), StringTable.CachedText154(), StringTable.CachedText157(), StringTable.CachedText140()) + ";" +
             Rail(StringTable.CachedText166(), StringTable.CachedText153(), StringTable.CachedText152(), StringTable.CachedText156(), StringTable.CachedText151(), StringTable.CachedText142())),
-        Fixture = new Fixture(),
-        Workpiece = new Workpiece { InitGeom = new Box3d(new vec3d_t(-50, -50, -50), new vec3d_t(50, 50, 0)) },
+        Fixture = Fixture.CreateDefault(),
+        Workpiece = CreateBlock(),
     };
+
+    static Workpiece CreateBlock()
+    {
+        var workpiece = Workpiece.CreateDefault();
+        workpiece.InitGeom = new Box3d(new vec3d_t(-50, -50, -50), new vec3d_t(50, 50, 0));
+        return workpiece;
+    }
 
     static string Rail(params string[] names) => string.Concat(names.Select(n => $"[{n}]"));
 

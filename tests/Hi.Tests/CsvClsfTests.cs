@@ -1,4 +1,5 @@
 using App.Localization;
+using DrameLio;
 using DrameLio.Acts;
 using Hi.Geom;
 using Hi.NcParsers;
