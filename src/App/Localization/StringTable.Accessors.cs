@@ -323,9 +323,9 @@ internal partial class StringTable
   public static string CachedString3117() => nameof(CachedString3117);
   public static string CachedString3123() => nameof(CachedString3123);
   public static string CachedString3135() => nameof(CachedString3135);
-  public static string CachedString3143() => nameof(CachedString3143);
+  public static string CachedString3143() => nameof(Hi.NcParsers.ParsingSyntaxs.TagAssignmentSyntax);
   public static string CachedString3144() => nameof(CachedString3144);
-  public static string CachedString3145() => nameof(CachedString3145);
+  public static string CachedString3145() => nameof(Hi.NcParsers.ParsingSyntaxs.TagValueSyntax);
   public static string CachedString3146() => nameof(CachedString3146);
   public static string CachedString3147() => nameof(CachedString3147);
   public static string CachedString3148() => nameof(CachedString3148);

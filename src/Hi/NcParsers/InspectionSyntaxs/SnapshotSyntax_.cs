@@ -5,7 +5,7 @@ namespace Hi.NcParsers.InspectionSyntaxs
     {
         public const string EmptySectionNameException = nameof(EmptySectionNameException);
         public const string IsEnabled = nameof(IsEnabled);
-        public const string Name = nameof(Name);
+        public const string Name = nameof(SnapshotSyntax);
         public const string SectionName = nameof(SectionName);
     }
 }

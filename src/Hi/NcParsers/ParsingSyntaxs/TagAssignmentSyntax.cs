@@ -370,6 +370,10 @@ namespace Hi.NcParsers.ParsingSyntaxs
         /// <summary>XML上の要素名</summary>
         public static new string XName => StringTable.GetString4358();
 
+        /// <summary>Written under <see cref="XName"/>, the name its generator reads.</summary>
+        public override XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
+        { var src = base.MakeXmlSource(baseDirectory, relFile, exhibitionOnly); src.Name = XName; return src; }
+
         /// <summary>A signed decimal number, as a regular expression.</summary>
         public const string RegexString = @"[+-]?(?:\d+\.?\d*|\.\d+)";
 

@@ -10,7 +10,7 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
         public const string CycleDefSyntax = nameof(CycleDefSyntax);
         public const string DynAxis = nameof(DynAxis);
         public const string DynAxVal = nameof(DynAxVal);
-        public const string FunctionAssignSyntax = nameof(FunctionAssignSyntax);
+        public const string FunctionAssignSyntax = nameof(HeidenhainFnAssignmentSyntax);
         public const string FunctionFeatureSyntax = nameof(FunctionFeatureSyntax);
         public const string GotoSyntax = nameof(GotoSyntax);
         public const string GotoSyntaxRegex = nameof(GotoSyntaxRegex);
