@@ -1,3 +1,4 @@
+using App.Localization;
 using DrameLio;
 using DrameLio.Acts;
 using Hi.Common;
@@ -7,6 +8,9 @@ using Hi.MachiningProcs;
 using Hi.MachiningSteps;
 using Hi.Mapping;
 using Hi.Mappings;
+using Hi.Milling.Cutters;
+using Hi.Milling.FluteContours;
+using Hi.MillingForces.RakeFaceCuttingParas;
 using Hi.NcParsers;
 using PlayNc;
 using Xunit;
@@ -108,5 +112,71 @@ public class MappingTests
 
         host.TimeMapping.MapSeriesByActualTime("force.csv", CycleSamplingMode.SpindleCycle, host.ClStrip, messages);
         AssertShots(host.TimeMapping.GetShots(1), 11, 11 + steps[1].SpindleCyclePeriodAtForceSpeed_s);
+    }
+
+    /// <summary>
+    /// <see cref="SelectionTests.PlayCut"/> with cutting parameters on the workpiece and the fingerprints a session's play records;
+    /// then the tool is given <paramref name="fluteNum"/> flutes.
+    /// </summary>
+    static List<MachiningStep> PlayCutAndChangeFlutes(PlayNcHost host, int fluteNum)
+    {
+        var equipment = host.MachiningEquipment;
+        equipment.Workpiece.CuttingPara = new RakeFaceCuttingPara2d
+        {
+            ShearCuttingCoefficient = 2000, ShearNormalCoefficient = -800, PloughingCuttingCoefficient = 20, PloughingNormalCoefficient = -20,
+        };
+        var steps = SelectionTests.PlayCut(host);
+        host.MachiningSession.PhysicsInputFingerprints.RecordWorkpieceAndEnvironment(equipment.Workpiece, equipment, host.MachiningActRunner.Config);
+        host.MachiningSession.PhysicsInputFingerprints.RecordTool(1, host.MachiningToolHouse[1]);
+        ((UniformFluting)((MillingCutter)host.MachiningToolHouse[1].Cutter).Fluting).TrackNum = fluteNum;
+        return steps;
+    }
+
+    /// <summary>The recompute's readers over the luggage the played steps hold (the host stores none).</summary>
+    static StepPhysicsRecomputeOptions Options(List<MachiningStep> steps, IProgress<Hi.Common.Messages.IMessage> progress = null) => new()
+    {
+        LuggageReader = (b, e) => [],
+        BriefReader = (b, e) => [],
+        StoredLuggageKindsReader = (b, e) => steps.Skip(b).Take(e - b).ToDictionary(s => s.StepIndex, s => s.b().StepLuggage.Kinds),
+        StoredStepBriefIndicesReader = (b, e) => [],
+        AmendmentWriter = a => { },
+        Progress = progress,
+    };
+
+    [Fact]
+    public void ToolGeometryChangeRecomputesTheTouchedStepsBehindTheLicenceCheck()
+    {
+        using var host = NewHost();
+        var steps = PlayCutAndChangeFlutes(host, 3);
+        var messages = new ShellProgress();
+        Assert.Equal(StepPhysicsRecomputeOutcome.Refused, host.MachiningSession.RecomputeStepPhysics(Options(steps, messages)).Outcome);
+        Assert.Contains(messages.Messages.GetIndexBasedEnumerable(), m => m.GetId() == StringTable.Th());
+
+        var result = host.MachiningSession.CreateStepPhysicsRecomputeJob(Options(steps)).RunLicensed();
+        Assert.Equal((StepPhysicsRecomputeOutcome.Done, 3), (result.Outcome, result.ForceStepCount));
+        Assert.True(steps[2].TryGetMillingForceBrief(out var three));
+        ((UniformFluting)((MillingCutter)host.MachiningToolHouse[1].Cutter).Fluting).TrackNum = 4;
+        Assert.Equal(3, host.MachiningSession.CreateStepPhysicsRecomputeJob(Options(steps)).RunLicensed().ForceStepCount);
+        Assert.True(steps[2].TryGetMillingForceBrief(out var four));
+        Assert.True(four.AvgAbsForce_N > three.AvgAbsForce_N, $"{three.AvgAbsForce_N} {four.AvgAbsForce_N}");
+    }
+
+    [Fact]
+    public void PhysicsChannelsAndPresentKeysReadAPlayedStep()
+    {
+        using var host = NewHost();
+        var steps = PlayCutAndChangeFlutes(host, 3);
+        host.MachiningSession.CreateStepPhysicsRecomputeJob(Options(steps)).RunLicensed();
+        var reader = host.MachiningActRunner.StepPhysicsChannelReader;
+        Assert.True(steps[2].TryGetMillingForceBrief(out var brief));
+        Assert.Equal((float)brief.MaxForceOnToolRunningCoordinate_N.Value.y, reader.MaxForce_N(steps[2], 1));
+        Assert.Equal((float)brief.StressRatio, reader.StressRatio(steps[2]));
+        Assert.True(double.IsNaN(reader.MaxForce_N(steps[5], 1)));
+
+        var access = StepPresentCatalog.BuildNativeAccessDictionary();
+        Assert.Equal(access.Keys.ToHashSet(), StepPresentCatalog.NativeKeys);
+        Assert.Equal(2, access[nameof(MachiningStep.CuttingDepth_mm)].QuantityFunc(steps[2]).Value, 0.5);
+        Assert.Equal(1, access[nameof(MachiningStep.IsTouched)].QuantityFunc(steps[2]));
+        Assert.Equal(0, access[nameof(MachiningStep.IsTouched)].QuantityFunc(steps[5]));
     }
 }

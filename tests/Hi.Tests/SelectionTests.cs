@@ -15,11 +15,11 @@ public class SelectionTests
     /// Steps 0 to 5 on lines 1 to 6; steps 1 to 3 cut 2 mm into the block, step 4 retracts by 7 mm. Machine Z is the spindle
     /// mount's, 30 mm (the tool's exposed height) above the tip; the stock is built at 1 mm, finer than the licence's cap.
     /// </summary>
-    static void PlayCut(PlayNc.PlayNcHost host)
+    internal static List<Hi.MachiningSteps.MachiningStep> PlayCut(PlayNc.PlayNcHost host)
     {
         host.WorkpieceService.BuildMeshedGeom(1);
-        Assert.Equal(6, PlayLines(host, "sel.nc", ("T1 M6", null), ("G01 Z5.", Move(0, 35)), ("G01 Z-2.", Move(0, 28)), ("G01 X10.", Move(10, 28)),
-            ("G01 X20.", Move(20, 28)), ("G01 Z5.", Move(20, 35)), ("G01 X40.", Move(40, 35))).Count);
+        return PlayLines(host, "sel.nc", ("T1 M6", null), ("G01 Z5.", Move(0, 35)), ("G01 Z-2.", Move(0, 28)), ("G01 X10.", Move(10, 28)),
+            ("G01 X20.", Move(20, 28)), ("G01 Z5.", Move(20, 35)), ("G01 X40.", Move(40, 35)));
     }
 
     static BoundSelector Bound(AnchorMode mode, int lineIndex, int stepIndex, IStepShift shift = null) => new(mode, shift, new FileLineIndex(0, lineIndex), stepIndex);

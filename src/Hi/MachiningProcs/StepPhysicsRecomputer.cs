@@ -128,6 +128,8 @@ namespace Hi.MachiningProcs
 
         private bool chainConverged;
 
+        private bool[] toolMismatch;
+
         public const string EnvironmentMovedWarning = "The environment (the ambient temperature, the coolant condition, the spindle capability, the wear switch, the swept-arc switch, the initial spindle temperature, or the chip-stock truncation or the spindle slowdown's feedback — their switches, the licence's plan or its weekly Feedback Mode steps) changed while the recompute ran: the steps before the change carry the earlier environment, the steps from it on the later one, and both are on record. Run the recompute again to bring every step to the environment of the moment; after a change of the chip-stock truncation or of the spindle slowdown's feedback, or of the spindle capability with that feedback on, it asks for a replay of the program instead.";
 
         private int progressStride = 1;
@@ -688,7 +690,17 @@ namespace Hi.MachiningProcs
             FinishAbandoned();
         }
 
-        private StepPhysicsRecomputeResult Prepare()
+        private StepPhysicsRecomputeResult Prepare() => PrepareSelection() ?? RefuseBeyondRemainedSteps() ?? PrepareLicensed();
+
+        /// <summary>Runs the job with the preparation after the licence check of <see cref="Prepare"/>: the code behind the check.</summary>
+        internal StepPhysicsRecomputeResult RunLicensed()
+        {
+            Result = PrepareSelection() ?? PrepareLicensed();
+            prepared = !(finished = Result != null);
+            return finished ? Result : Run();
+        }
+
+        private StepPhysicsRecomputeResult PrepareSelection()
         {
             service = session.Host;
             actRunner = service.MachiningActRunner;
@@ -718,7 +730,7 @@ namespace Hi.MachiningProcs
             HashSet<int> toolsBeforeRecorded = new HashSet<int>();
             int recordedFrom = Math.Min(session.PhysicsInputFingerprints.RecordedFromStepIndex, stepCount);
             tools = new Dictionary<int, IMachiningTool>();
-            bool[] toolMismatch = new bool[stepCount];
+            toolMismatch = new bool[stepCount];
             for (int i = 0; i < stepCount; i++)
             {
                 MachineMotionStep motionStep = steps[i]?.MachineMotionStep;
@@ -842,6 +854,12 @@ namespace Hi.MachiningProcs
                 return Outcome(StepPhysicsRecomputeOutcome.NoChange, toolIds);
             }
 
+            return null;
+        }
+
+        /// <summary>The licence check: refuses a run of more steps than the milling-force licence has left.</summary>
+        private StepPhysicsRecomputeResult RefuseBeyondRemainedSteps()
+        {
             int recomputeCount = selection.Index;
             int remainedSteps = MillingForceLicense.RemainedStep;
             if (remainedSteps >= 0 && recomputeCount > remainedSteps)
@@ -854,6 +872,13 @@ namespace Hi.MachiningProcs
                 return Outcome(StepPhysicsRecomputeOutcome.Refused, toolIds);
             }
 
+            return null;
+        }
+
+        private StepPhysicsRecomputeResult PrepareLicensed()
+        {
+            int recomputeCount = selection.Index;
+            MachiningToolHouse toolHouse = service.MachiningToolHouse;
             cuttingPara = workpiece.CuttingPara;
             if (cuttingPara == null && recomputeCount > 0)
             {
