@@ -34,8 +34,9 @@ public sealed class PlayNcHost : IMachiningService, ISessionShell, IDisposable
     {
         BaseDirectory = baseDirectory;
         SetupEquipment.Reg();
-        ActiveNcRunner = ControllerPresetWriter.CreateBrandPreset(brand)
+        NcRunnerSuit.SoftNcRunner = ControllerPresetWriter.CreateBrandPreset(brand)
             ?? throw new ArgumentException($"Unknown brand '{brand}'; one of {string.Join(", ", ControllerPresetWriter.BrandNames)}.");
+        NcRunnerSuit.WireNcDependencyProxies();
         SetupEquipment = setupFile == null ? BuildSetup() : LoadSetup(baseDirectory, setupFile, ShellMessages);
         MachiningEquipment = SetupEquipment.MaterialiseMachiningEquipment(baseDirectory, ShellMessages);
         MachiningToolHouse.CreateStickMillingTool();
@@ -95,7 +96,9 @@ public sealed class PlayNcHost : IMachiningService, ISessionShell, IDisposable
     public ISessionShell GetSessionShell() => this;
     public ScriptOptions ScriptOptions { get; }
     public MachiningActRunner MachiningActRunner { get; }
-    public INcRunner ActiveNcRunner { get; }
+    /// <summary>The brand runner with its per-case tables (parameters, coordinates, tool offsets) that its proxies stand for.</summary>
+    public NcRunnerSuit NcRunnerSuit { get; } = new NcRunnerSuit();
+    public INcRunner ActiveNcRunner => NcRunnerSuit.SoftNcRunner;
     public INcRunner CsvRunner { get; } = GeneralCsvRunner.Create();
     public INcRunner ClRunner { get; } = NxClRunner.Create();
     public StepDiagnosticProgress StepDiagnosticProgress { get; } = new StepDiagnosticProgress();
@@ -113,7 +116,7 @@ public sealed class PlayNcHost : IMachiningService, ISessionShell, IDisposable
     /// <summary>Checks the machine axes of the step against the stroke limits of the active runner's dependencies.</summary>
     public bool CheckStrokeLimitOnStep(int stepIndex)
     {
-        var limits = (ActiveNcRunner as SoftNcRunner)?.PipelineNcDependencyList?.OfType<IStrokeLimitConfig>().FirstOrDefault();
+        var limits = (ActiveNcRunner as SoftNcRunner)?.GetEffectiveNcDependencyList()?.OfType<IStrokeLimitConfig>().FirstOrDefault();
         if (limits == null || MachiningEquipment.GetMachiningChain() is not IXyzabcAxes axes)
             return true;
         return limits.CheckStrokeLimit(axes, StepDiagnosticAnchorUtil.AnchoredToStep(StepDiagnosticProgress, stepIndex));

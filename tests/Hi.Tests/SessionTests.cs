@@ -91,7 +91,7 @@ public class SessionTests
     public void StrokeLimitViolationIsReported()
     {
         using var host = NewHost();
-        var limits = ((SoftNcRunner)host.ActiveNcRunner).PipelineNcDependencyList.OfType<IStrokeLimitConfig>().First();
+        var limits = ((SoftNcRunner)host.ActiveNcRunner).GetEffectiveNcDependencyList().OfType<IStrokeLimitConfig>().First();
         limits.SetPositiveLimit(StrokeLimitUtil.McAxisNames[0], 100);
         Play(host, [.. Setup(), new ActMcXyzabcStep(new dvec3d_t(50, 0, 50, 0, 0, 0), TimeSpan.FromSeconds(1)), new ActMcXyzabcStep(new dvec3d_t(150, 0, 50, 0, 0, 0), TimeSpan.FromSeconds(1))]);
         Assert.False(host.CheckStrokeLimitOnStep(1));
