@@ -54,6 +54,7 @@ public class SessionTests
     {
         using var host = NewHost();
         Assert.True(host.MachiningSession.PlayNc($"{StringTable.CachedText314()}01 {StringTable.CachedText152()}10. {StringTable.CachedText153()}0. {StringTable.CachedText154()}0. {StringTable.CachedText321()}600.\n"));
+        Assert.DoesNotContain(host.NcDiagnosticProgress.Diagnostics, d => d.GetSeverity() == Severity.Error);
         Assert.Equal(StepRefusal.LeaseExpired, host.MachiningActRunner.StepRefusal);
         Assert.Contains(host.StepDiagnosticProgress.Messages.GetIndexBasedEnumerable(), d => d.GetId() == StringTable.License_LeaseExpiredKey());
         Assert.Equal(0, host.ClStrip.StripPosesCount);
