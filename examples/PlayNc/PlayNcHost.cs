@@ -5,6 +5,7 @@ using DrameLio.ClsfParsers;
 using DrameLio.CsvParsers;
 using DrameLio.Tracks;
 using DrameLio.Xyzabc;
+using Hi.Cbtr;
 using Hi.Coloring;
 using Hi.Common.Messages;
 using Hi.CutterLocations.ClStrips;
@@ -38,6 +39,7 @@ public sealed class PlayNcHost : IMachiningService, ISessionShell, IDisposable
             ?? throw new ArgumentException($"Unknown brand '{brand}'; one of {string.Join(", ", ControllerPresetWriter.BrandNames)}.");
         SetupEquipment = setupFile == null ? BuildSetup() : LoadSetup(baseDirectory, setupFile, ShellMessages);
         MachiningEquipment = SetupEquipment.MaterialiseMachiningEquipment(baseDirectory, ShellMessages);
+        WorkpieceService = new WorkpieceService(MachiningEquipment.Workpiece);
         MachiningToolHouse.CreateStickMillingTool();
         NcDiagnosticProgress = new NcDiagnosticProgress(ShellMessages);
         NcManipulationDiagnosticProgress = new NcDiagnosticProgress(ShellMessages);
@@ -46,7 +48,7 @@ public sealed class PlayNcHost : IMachiningService, ISessionShell, IDisposable
             consignments => StoredSteps += consignments.Count,
             () => MachiningToolHouse,
             () => MachiningEquipment,
-            () => null,
+            () => WorkpieceService,
             () => StoredSteps = 0)
         {
             Config = new MachiningActRunnerConfig { EnableCollisionDetection = collisionDetection },
@@ -86,6 +88,8 @@ public sealed class PlayNcHost : IMachiningService, ISessionShell, IDisposable
 
     public ClStrip ClStrip => MachiningActRunner.ClStrip;
     public MachiningEquipment MachiningEquipment { get; }
+    /// <summary>The stock of the equipment's workpiece, from which the steps remove material.</summary>
+    public WorkpieceService WorkpieceService { get; }
     public MachiningEquipment GetMachiningEquipment() => MachiningEquipment;
     public MachiningToolHouse MachiningToolHouse { get; } = new MachiningToolHouse();
     public TimeMapping TimeMapping => timeMapping ??= new TimeMapping(() => BaseDirectory);

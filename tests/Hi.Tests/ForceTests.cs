@@ -1,4 +1,5 @@
 using DrameLio;
+using DrameLio.Acts;
 using Hi.Geom;
 using Hi.MachiningSteps;
 using Hi.Milling.Cutters;
@@ -9,6 +10,7 @@ using Hi.MillingForces.RakeFaceCuttingParas;
 using Hi.NcMech.Holders;
 using Hi.NcMech.Workpieces;
 using Hi.Physics;
+using PlayNc;
 using Xunit;
 
 namespace Hi.Tests;
@@ -88,5 +90,29 @@ public class ForceTests
         double dry = ToolTemperatureAfterCutting(CoolantMode.Off), wet = ToolTemperatureAfterCutting(CoolantMode.On);
         Assert.True(dry > 293.15 + 1, $"{dry}");
         Assert.True(wet < dry, $"{wet} {dry}");
+    }
+
+    [Fact]
+    public void SessionStepsCuttingTheBlockCarryMrrForceAndToolHeat()
+    {
+        // Behind the licence checks: the stand-in caps the stock to one cell and refuses every step, so the
+        // stock is built at 0.5 mm and the acts go to ProcLicensedAct.
+        using var host = new PlayNcHost(Path.GetTempPath(), collisionDetection: false);
+        host.MachiningEquipment.Workpiece.CuttingPara = Para;
+        host.WorkpieceService.BuildMeshedGeom(0.5);
+        IAct[] setup = [new ActToolingTeleport(1), new ActSpindleSpeed { SpindleSpeed_radds = 1000 }, new ActSpindleDirection(SpindleDirection.Clockwise), new ActFeedrate(10)];
+        // Machine Z 28 puts the tip 2 mm under the block's top; X from -60 (the tool in the air) to -40 (10 mm into the block) at 10 mm/s.
+        var moves = Enumerable.Range(0, 101).Select(i => new ActMcXyzabcStep(new dvec3d_t(-60 + 0.2 * i, 0, 28, 0, 0, 0), TimeSpan.FromSeconds(0.02)));
+        foreach (var act in setup.Concat(moves))
+            host.MachiningActRunner.ProcLicensedAct(act, host.MachiningSession, host, null, CancellationToken.None, host.StepDiagnosticProgress).ToList();
+        host.MachiningActRunner.WaitAll();
+        var steps = host.ClStrip.StripPosesThreadSafeSelect(p => p.MachiningStep);
+        MachiningStep air = steps[10], cut = steps[^1];
+        Assert.False(air.IsTouched);
+        Assert.False(air.TryGetMillingForceBrief(out _));
+        Assert.True(air.TryGetSeqPhysicsState(out var airState));
+        Assert.Equal(10 * 2 * 10, cut.Mrr_mm3ds, 1.0);
+        Assert.True(cut.TryGetMillingForceBrief(out var brief) && brief.AvgAbsForce_N > 0);
+        Assert.True(cut.TryGetSeqPhysicsState(out var state) && state.CutterSurfaceTemperature_K > airState.CutterSurfaceTemperature_K + 5, $"{state?.CutterSurfaceTemperature_K}");
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using App.Motion;
 using App.Selection;
 using Hi.Cbtr;
 using Hi.CutterLocations.ClStrips;
@@ -23,8 +24,8 @@ namespace Hi.MachiningProcs;
 /// The per-step pipeline behind <see cref="MachiningActRunner"/>'s RunStep: the motion step from the
 /// equipment's current pose, its position on the ClStrip, the step record and its consignment to the
 /// runner's step storage. Steps are built on the calling thread, so each bundle's tasks are complete
-/// when <see cref="BuildStep"/> returns. The removal stage takes the step's body off the workpiece's stock;
-/// the force and thermal stages give no result here (no force brief, the thermal state carried on).
+/// when <see cref="BuildStep"/> returns. The removal stage takes the step's body off the workpiece's stock,
+/// the force stage computes the milling force of the engagement and the thermal stage advances the physics state.
 /// </summary>
 public partial class MachiningParallelProc : IDisposable
 {
@@ -169,25 +170,56 @@ public partial class MachiningParallelProc : IDisposable
             step.SubstractionBrief = BriefOf(removed, motion);
         }
 
-        var previousState = previous?.GetThermalSeed() ?? new SeqPhysicsState(snapshot.AmbientTemperature_K, runner.Config!.InitSpindleTemperature_K);
-        var state = new SeqPhysicsState(previousState);
-        var luggage = StepLuggageBytes.Of(new StepLuggage(step.StepIndex, removed, engagement, null, null));
-        var consignment = new StepConsignment(luggage, null, state);
+        var config = runner.Config!;
+        var tool = snapshot.MachiningTool;
+        var para = snapshot.Workpiece?.CuttingPara;
+        var physicsPack = tool == null || para == null ? null : service.MachiningSession?.GetToolPhysicsPack(toolId);
+        MillingForceBrief? forceBrief = null;
+        MillingForceLuggage? forceLuggage = null;
+        if (config.EnablePhysics && engagement != null && removed!.IsTouched && para != null && SeqPhysicsState.IsSpindleRotating(motion))
+        {
+            int divisionNum = MillingForceUtil.A(para, tool!, motion, engagement, double.PositiveInfinity, config.RotationDivisionNum, config.EnableNarrowArcFineDivision ? 360 : 0, physicsPack);
+            MillingForceUtil.GetMillingFoce(para, tool!, motion, engagement, out forceBrief, out forceLuggage, double.PositiveInfinity, true, divisionNum, physicsPack);
+            if (forceLuggage != null)
+            {
+                forceLuggage.StepIndex = step.StepIndex;
+                forceBrief!.ComputeForces(tool!, motion, forceLuggage, physicsPack!, 1);
+            }
+            step.A(MillingForceBrief.GetFormatCode(forceBrief!));
+        }
+
+        double ambient_K = snapshot.AmbientTemperature_K;
+        var previousState = previous?.GetThermalSeed() ?? new SeqPhysicsState(ambient_K, config.InitSpindleTemperature_K);
+        var previousMotion = previousState.CutterFluteTemperatureList == null ? null : previous?.GetEndMotion();
+        var startState = previousState.ResetOnToolChange(previousMotion, motion, ambient_K);
+        var state = new SeqPhysicsState(startState);
+        var capability = runner.CurrentEquipment?.SpindleCapability;
+        var spindleCache = capability == null ? null : runner.ComputeSpindleCache(capability, motion, previous?.SpindleSpeedCache,
+            StepDiagnosticAnchorUtil.AnchoredToStep(stepDiagnosticProgress, step.StepIndex, carrier));
+        state.BuildSpindleTemperatureAndRatio(motion, forceBrief, ambient_K, capability, spindleCache, previous?.GetSpindleSeed() ?? config.InitSpindleTemperature_K);
+        state.AccumulateMeterEnergy(motion, forceBrief, step.IsTouched, capability);
+        state.ComputeSpindleLoadOutcome(previous?.GetEndMotion(), previous?.StepIndex == step.StepIndex - 1, motion, forceBrief, step.IsTouched, capability, spindleCache,
+            SpindleRunUpSolver.ForceProfile.FromMoments(forceLuggage, forceBrief?.RotationDivisionNum ?? 0), out _);
+        if (config.EnablePhysics && A(tool) && snapshot.Workpiece != null)
+            state.BuildCuttingTemperatureAndWear(startState, previousMotion, motion, ambient_K, capability, tool, snapshot.Workpiece, step.StepIndex, removed, engagement, forceBrief,
+                runner.CurrentEquipment?.CoolantHeatCondition, coolantMode, config.EnableWearEffect, config.EnableEngagementAngleSweepingArc, physicsPack);
+        var luggage = StepLuggageBytes.Of(new StepLuggage(step.StepIndex, removed, engagement, forceLuggage, null));
+        var consignment = new StepConsignment(luggage, forceBrief, state);
         step.AttachConsignment(consignment);
         pos.MachiningStep = step;
 
         var substraction = new SubstractionResult(removed, pos);
         substraction.SetSegment(motion.ToStepSegment(snapshot.MachiningTool));
-        var bundle = new StepTaskBundle(step.StepIndex, motion, null, geomBoolCache == null ? null : Task.FromResult(geomBoolCache),
+        var bundle = new StepTaskBundle(step.StepIndex, motion, spindleCache, geomBoolCache == null ? null : Task.FromResult(geomBoolCache),
             Task.FromResult(substraction),
-            Task.FromResult(new StepPhysicsResult(null, step.SubstractionBrief, luggage)),
+            Task.FromResult(new StepPhysicsResult(forceBrief, step.SubstractionBrief, luggage)),
             Task.FromResult(new StepBuildResult(step, state)));
         bundle.SetThermalSeed(state);
-        bundle.SetSpindleSeed(previous?.GetSpindleSeed() ?? runner.Config!.InitSpindleTemperature_K);
+        bundle.SetSpindleSeed(state.SpindleTemperature_K);
 
         runner.GetStepWriter().Enqueue(consignment);
         runner.PublishStepValues(step.StepIndex, consignment);
-        ObserveMonitors(step, snapshot.MachiningTool, stepDiagnosticProgress);
+        ObserveMonitors(step, tool, forceBrief, stepDiagnosticProgress);
         runner.RaiseStepBuilt(previous?.GetStepResultTask()?.Result?.GetStep()!, step);
         scopedProgress?.FlushTo(stepDiagnosticProgress);
         Interlocked.Increment(ref builtCount);
@@ -215,7 +247,7 @@ public partial class MachiningParallelProc : IDisposable
         return new SubstractionBrief(true, 0, SubstractionBrief.GetBoxHeight(bounds), max >= min ? max - min : 0, mrr_mm3ds);
     }
 
-    private void ObserveMonitors(MachiningStep step, IMachiningTool? tool, StepDiagnosticProgress? progress)
+    private void ObserveMonitors(MachiningStep step, IMachiningTool? tool, MillingForceBrief? forceBrief, StepDiagnosticProgress? progress)
     {
         var config = runner.Config!;
         if (runner.RapidCutMonitor.Observe(RapidCutMonitor.SampleOf(step), config.RapidCutVolumeThreshold_mm3, config.EnableCollisionDetection, out var report))
@@ -225,7 +257,7 @@ public partial class MachiningParallelProc : IDisposable
         }
         runner.ToolSectionTouchMonitor.Observe(ToolSectionTouchMonitor.SampleOf(step), progress);
         if (tool != null && config.EnablePhysics)
-            runner.PhysicsNoneMonitor.Observe(PhysicsNoneMonitor.SampleOf(step, tool, null));
+            runner.PhysicsNoneMonitor.Observe(PhysicsNoneMonitor.SampleOf(step, tool, forceBrief));
     }
 
     public void Dispose()
