@@ -54,6 +54,7 @@ public class SessionTests
     {
         using var host = NewHost();
         Assert.True(host.MachiningSession.PlayNc($"{StringTable.CachedText314()}01 {StringTable.CachedText152()}10. {StringTable.CachedText153()}0. {StringTable.CachedText154()}0. {StringTable.CachedText321()}600.\n"));
+        Assert.DoesNotContain(host.NcDiagnosticProgress.Diagnostics, d => d.GetSeverity() == Severity.Error);
         Assert.Equal(StepRefusal.LeaseExpired, host.MachiningActRunner.StepRefusal);
         Assert.Contains(host.StepDiagnosticProgress.Messages.GetIndexBasedEnumerable(), d => d.GetId() == StringTable.License_LeaseExpiredKey());
         Assert.Equal(0, host.ClStrip.StripPosesCount);
@@ -91,7 +92,7 @@ public class SessionTests
     public void StrokeLimitViolationIsReported()
     {
         using var host = NewHost();
-        var limits = ((SoftNcRunner)host.ActiveNcRunner).PipelineNcDependencyList.OfType<IStrokeLimitConfig>().First();
+        var limits = ((SoftNcRunner)host.ActiveNcRunner).GetEffectiveNcDependencyList().OfType<IStrokeLimitConfig>().First();
         limits.SetPositiveLimit(StrokeLimitUtil.McAxisNames[0], 100);
         Play(host, [.. Setup(), new ActMcXyzabcStep(new dvec3d_t(50, 0, 50, 0, 0, 0), TimeSpan.FromSeconds(1)), new ActMcXyzabcStep(new dvec3d_t(150, 0, 50, 0, 0, 0), TimeSpan.FromSeconds(1))]);
         Assert.False(host.CheckStrokeLimitOnStep(1));
