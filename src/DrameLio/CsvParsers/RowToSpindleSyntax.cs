@@ -82,9 +82,9 @@ public class RowToSpindleSyntax : ISituNcSyntax
         if (!hasRpm && dir == null) return;
 
         // 將 SpindleInformation 作為同層標籤插入 RowInformation 同層
-        jsonObject[App.Localization.StringTable.CachedText218()] = new JsonObject { [App.Localization.StringTable.Eo()] = hasRpm ? rpm : 0d };
-        jsonObject[NcAddress.E.PhraseJsonEntries.ToString()] = new JsonObject
+        jsonObject[App.Localization.StringTable.CachedText218()] = new JsonObject
         {
+            [App.Localization.StringTable.Eo()] = hasRpm ? rpm : 0d,
             [NcAddress.E.SpindleDirection.ToString()] = (dir ?? (hasRpm
                 ? SpindleDirection.Forward
                 : SpindleDirection.Stop)).ToString()
