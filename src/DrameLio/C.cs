@@ -7,22 +7,22 @@ namespace DrameLio
         {
             public static class EClMcArcKey
             {
-                public const string CenterX = nameof(CenterX);
-                public const string CenterY = nameof(CenterY);
-                public const string CenterZ = nameof(CenterZ);
-                public const string Direction = nameof(Direction);
-                public const string NormalX = nameof(NormalX);
-                public const string NormalY = nameof(NormalY);
-                public const string NormalZ = nameof(NormalZ);
+                public static string CenterX => App.Localization.StringTable.WI();
+                public static string CenterY => App.Localization.StringTable.Wi();
+                public static string CenterZ => App.Localization.StringTable.WJ();
+                public static string Direction => App.Localization.StringTable.WL();
+                public static string NormalX => App.Localization.StringTable.Wj();
+                public static string NormalY => App.Localization.StringTable.WK();
+                public static string NormalZ => App.Localization.StringTable.Wk();
             }
             public static class EClXyzoKey
             {
-                public const string XAxisNormalX = nameof(XAxisNormalX);
-                public const string XAxisNormalY = nameof(XAxisNormalY);
-                public const string XAxisNormalZ = nameof(XAxisNormalZ);
-                public const string XAxisPoint = nameof(XAxisPoint);
-                public const string YAxisPoint = nameof(YAxisPoint);
-                public const string ZAxisPoint = nameof(ZAxisPoint);
+                public static string XAxisNormalX => App.Localization.StringTable.CachedText329();
+                public static string XAxisNormalY => App.Localization.StringTable.CachedText330();
+                public static string XAxisNormalZ => App.Localization.StringTable.CachedText331();
+                public static string XAxisPoint => App.Localization.StringTable.CachedText152();
+                public static string YAxisPoint => App.Localization.StringTable.CachedText153();
+                public static string ZAxisPoint => App.Localization.StringTable.CachedText154();
             }
             public static class EDefTimeKey
             {
@@ -30,14 +30,14 @@ namespace DrameLio
             }
             public static class EMoveTypeKey
             {
-                public const string IsRapid = nameof(IsRapid);
+                public static string IsRapid => App.Localization.StringTable.ET();
             }
             public static class EScope
             {
-                public const string ClMcArc = nameof(ClMcArc);
-                public const string ClXyzo = nameof(ClXyzo);
+                public static string ClMcArc => App.Localization.StringTable.VN();
+                public static string ClXyzo => App.Localization.StringTable.CachedText214();
                 public static string DefTime => App.Localization.StringTable.CachedText201();
-                public const string McCl = nameof(McCl);
+                public static string McCl => App.Localization.StringTable.CachedText294();
                 public static string Tooling => Hi.NcParsers.NcAddress.E._Tool.ToString();
             }
             public static class EToolingKey
@@ -47,15 +47,14 @@ namespace DrameLio
             }
             public static class EXsiType
             {
-                public const string ClMc = nameof(ClMc);
-                public const string ClMcArc = nameof(ClMcArc);
-                public const string ClMcRapid = nameof(ClMcRapid);
+                public static string ClMc => App.Localization.StringTable.EW();
+                public static string ClMcArc => App.Localization.StringTable.CachedString829();
+                public static string ClMcRapid => App.Localization.StringTable.Et();
             }
             public static class EXsiTypeKey
             {
-                public const string XsiType = nameof(XsiType);
+                public static string XsiType => App.Localization.StringTable.CachedText295();
             }
-            public const string XsiType = nameof(XsiType);
         }
         public static class XNames
         {

@@ -44,10 +44,10 @@ public class CsvClsfTests
     {
         using var host = new PlayNcHost(Path.GetTempPath());
         var acts = Run(host, host.ClRunner, "path.cl",
-            "ABX/0,0,10,1,0,0,0,1,0",
-            "ACH/600",
-            "ACA/0,0,5",
-            "ACA/30,0,5,0,0,1",
+            "abx/0,0,10,1,0,0,0,1,0",
+            "aCh/600",
+            "aCA/0,0,5",
+            "aCA/30,0,5,0,0,1",
             "FOO/1");
         var move = Assert.Single(acts.OfType<ActClLinear>());
         Assert.Equal(new vec3d_t(30, 0, 15), move.ClLinear.End.Point);

@@ -62,7 +62,7 @@ public class ClArcMcMotionSemantic : INcSemantic
 	)
 	{
 		JsonObject jo = syntaxPieceNode.Value.JsonObject;
-		JsonObject? d = jo[$"{C.Cr.EScope.McCl}:{C.Cr.XsiType}"]?.AsObject();
+		JsonObject? d = jo[C.Cr.EScope.McCl]?.AsObject();
 		if (d?[C.Cr.EXsiTypeKey.XsiType]?.GetValue<string>() != C.Cr.EXsiType.ClMcArc) yield break;
 
 		//MC頂点取得

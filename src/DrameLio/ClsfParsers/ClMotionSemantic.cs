@@ -58,9 +58,9 @@ public class ClMotionSemantic : INcSemantic
 	)
 	{
 		JsonObject jn = syntaxPieceNode.Value.JsonObject;
-		JsonObject? joXsiOrNull = jn[$"{C.Cr.EScope.McCl}:{C.Cr.XsiType}"]?.AsObject();
+		JsonObject? joXsiOrNull = jn[C.Cr.EScope.McCl]?.AsObject();
 		string? xiName = joXsiOrNull?[C.Cr.EXsiTypeKey.XsiType]?.GetValue<string>();
-		if (xiName is not C.Cr.EXsiType.ClMc and not C.Cr.EXsiType.ClMcRapid and not C.Cr.EXsiType.ClMcArc)
+		if (xiName != C.Cr.EXsiType.ClMc && xiName != C.Cr.EXsiType.ClMcRapid && xiName != C.Cr.EXsiType.ClMcArc)
 			yield break;
 
 		if (ReadFrame(jn) is not { } nowClP)
@@ -74,7 +74,7 @@ public class ClMotionSemantic : INcSemantic
 			yield break;
 		}
 
-		if (xiName is C.Cr.EXsiType.ClMcRapid)
+		if (xiName == C.Cr.EXsiType.ClMcRapid)
 		{
 			yield return new ActClTeleport(nowClP, null);
 			yield break;
@@ -113,7 +113,7 @@ public class ClMotionSemantic : INcSemantic
 				null
 			);
 		}
-		if (xiName is C.Cr.EXsiType.ClMcArc)
+		if (xiName == C.Cr.EXsiType.ClMcArc)
 		{
 			JsonObject? jo;
 			if ((jo = jn[C.Cr.EScope.ClMcArc]?.AsObject()) is null)

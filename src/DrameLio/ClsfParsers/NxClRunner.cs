@@ -3,10 +3,12 @@
  * factory entry for every piece; `Create` assembles a `SoftNcRunner` from the dependencies, the
  * CLSF segmenter, one bundle of record syntaxes run in order (the cleanup last) and the semantics.
  */
+using App.Localization;
 using Hi.Common.XmlUtils;
 using Hi.NcParsers;
 using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.Dependencys.SystemWired;
+using Hi.NcParsers.PostLogicSyntaxs;
 using Hi.NcParsers.Syntaxs;
 
 namespace DrameLio.ClsfParsers;
@@ -54,13 +56,15 @@ public static class NxClRunner
         ];
         runner.Segmenter = new ClsfSegmenter();
         runner.NcInitializationList = [];
-        // The MSYS matrix is read by the motion syntax, so it is built first; the cleanup removes
-        // whatever record no syntax took.
+        // The MSYS matrix, the last CL point and the feedrate carry from record to record; the MSYS
+        // matrix is read by the motion syntax, so it is built first; the cleanup removes whatever
+        // record no syntax took.
         runner.NcSyntaxList =
         [
             new BundleSyntax(nameof(NxClRunner),
             [
                 new ClsfRecordSyntax(),
+                new ModalCarrySyntax { TrackedKeys = [StringTable.CachedText213(), StringTable.CachedText214(), StringTable.CachedText217()] },
                 new RecordToMsysSyntax(),
                 new RecordToToolingSyntax(),
                 new RecordToClMotionSyntax(),

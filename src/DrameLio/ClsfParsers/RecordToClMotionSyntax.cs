@@ -73,7 +73,7 @@ namespace DrameLio.ClsfParsers
             var syntaxPiece = syntaxPieceNode.Value;
             var json = syntaxPiece.JsonObject;
             var itemsJson = JsonNodeExtensions.GetChildObject(json);
-            string type = JsonNodeExtensions.GetString(itemsJson)?.ToUpperInvariant();
+            string type = JsonNodeExtensions.GetString(itemsJson);
 
             if (type == StringTable.aby())
             {

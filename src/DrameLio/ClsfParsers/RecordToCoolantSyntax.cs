@@ -68,7 +68,7 @@ namespace DrameLio.ClsfParsers
             if (!string.Equals(JsonNodeExtensions.GetString(itemsJson), StringTable.aCE(), StringComparison.OrdinalIgnoreCase))
                 return;
 
-            var rawMode = JsonNodeExtensions.GetStringAt(JsonNodeExtensions.GetOrCreateArray(itemsJson), 0)?.Trim().ToUpperInvariant();
+            var rawMode = JsonNodeExtensions.GetStringAt(JsonNodeExtensions.GetOrCreateArray(itemsJson), 0)?.Trim();
             string mode;
             if (rawMode == StringTable.aCe() || rawMode == StringTable.aCF())
             {

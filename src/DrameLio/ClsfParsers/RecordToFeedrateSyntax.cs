@@ -79,7 +79,7 @@ namespace DrameLio.ClsfParsers
                 }
                 else if (unit == null)
                 {
-                    unit = JsonNodeExtensions.GetStringAt(values, i)?.Trim().ToUpperInvariant();
+                    unit = JsonNodeExtensions.GetStringAt(values, i)?.Trim();
                 }
             }
             if (value == null)

@@ -57,7 +57,7 @@ public class RecordToSpindleSyntax : ISituNcSyntax
                 spindleSpeedRpm = aSpeed;
                 continue;
             }
-            var token = JsonNodeExtensions.GetStringAt( tailArray, aOperandIndex )?.Trim().ToUpperInvariant();
+            var token = JsonNodeExtensions.GetStringAt( tailArray, aOperandIndex )?.Trim();
             if (token is null)
             {
                 continue;

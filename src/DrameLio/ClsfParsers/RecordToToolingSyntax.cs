@@ -45,7 +45,7 @@ public class RecordToToolingSyntax : ISituNcSyntax
     public void Build( LazyLinkedListNode<SyntaxPiece> syntaxPieceNode, List<INcDependency> ncDependencyList, NcDiagnosticProgress ncDiagnosticProgress )
     {
         var aJsonObject = JsonNodeExtensions.GetChildObject( syntaxPieceNode.Value.JsonObject );
-        var kind        = JsonNodeExtensions.GetString( aJsonObject )?.ToUpperInvariant();
+        var kind        = JsonNodeExtensions.GetString( aJsonObject );
         if (kind == Common.ToolPath)
         {
             // 记录语句项：
@@ -65,7 +65,7 @@ public class RecordToToolingSyntax : ISituNcSyntax
         var aSyntaxPieceJsonObject = syntaxPieceNode.Value.JsonObject;
         var info1Array             = JsonNodeExtensions.GetOrCreateArray( aJsonObject );
 
-        var text = JsonNodeExtensions.GetStringAt( info1Array, 0 )?.Trim().ToUpperInvariant();
+        var text = JsonNodeExtensions.GetStringAt( info1Array, 0 )?.Trim();
         if (text is null || !text.Contains( Common.ToolPath ))
         {
             ncDiagnosticProgress.ConfigurationWarningFmt( syntaxPieceNode.Value, Common.ConfigurationObjectKey, $"Mch00Issue625982351 Not found ToolPath text, actual text: {text}" );
