@@ -21,6 +21,7 @@ using Hi.SessionShellUtils;
 using Microsoft.CodeAnalysis.Scripting;
 using NormeTo;
 using NormeTo.MachiningEquipmentUtils;
+using NormeTo.Milling;
 
 namespace PlayNc;
 
@@ -30,14 +31,14 @@ namespace PlayNc;
 /// </summary>
 public sealed class PlayNcHost : IMachiningService, ISessionShell, IDisposable
 {
-    public PlayNcHost(string baseDirectory, string brand = "Fanuc", string? setupFile = null, bool collisionDetection = true)
+    public PlayNcHost(string baseDirectory, string brand = "Fanuc", string? setupFile = null, bool collisionDetection = true, bool clDevice = false)
     {
         BaseDirectory = baseDirectory;
         SetupEquipment.Reg();
         NcRunnerSuit.SoftNcRunner = ControllerPresetWriter.CreateBrandPreset(brand)
             ?? throw new ArgumentException($"Unknown brand '{brand}'; one of {string.Join(", ", ControllerPresetWriter.BrandNames)}.");
         NcRunnerSuit.WireNcDependencyProxies();
-        SetupEquipment = setupFile == null ? BuildSetup() : LoadSetup(baseDirectory, setupFile, ShellMessages);
+        SetupEquipment = setupFile == null ? BuildSetup(clDevice) : LoadSetup(baseDirectory, setupFile, ShellMessages);
         MachiningEquipment = SetupEquipment.MaterialiseMachiningEquipment(baseDirectory, ShellMessages);
         MachiningToolHouse.CreateStickMillingTool();
         NcDiagnosticProgress = new NcDiagnosticProgress(ShellMessages);
@@ -58,10 +59,10 @@ public sealed class PlayNcHost : IMachiningService, ISessionShell, IDisposable
         MachiningSession = new MachiningSession(this);
     }
 
-    /// <summary>A vertical five-axis machine ([O][Z][C][w];[O][Y][X][B][S][t], the names spelt as the table's placeholders) with a 100 x 100 x 50 mm block on its table.</summary>
-    static SetupEquipment BuildSetup() => new SetupEquipment
+    /// <summary>A vertical five-axis machine ([O][Z][C][w];[O][Y][X][B][S][t], the names spelt as the table's placeholders) with a 100 x 100 x 50 mm block on its table; for cutter-location programs a CL device (no machine axes) in its place.</summary>
+    static SetupEquipment BuildSetup(bool clDevice) => new SetupEquipment
     {
-        MachiningChain = GeneralXyzabcMachineTool.CreateFromChainCode(
+        MachiningChain = clDevice ? new ClMillingDevice() : GeneralXyzabcMachineTool.CreateFromChainCode(
             Rail(StringTable.CachedText166(), StringTable.CachedText154(), StringTable.CachedText157(), StringTable.CachedText140()) + ";" +
             Rail(StringTable.CachedText166(), StringTable.CachedText153(), StringTable.CachedText152(), StringTable.CachedText156(), StringTable.CachedText151(), StringTable.CachedText142())),
         Fixture = Fixture.CreateDefault(),

@@ -26,7 +26,7 @@ if (program == null)
 }
 
 string path = Path.GetFullPath(program);
-using var host = new PlayNcHost(Path.GetDirectoryName(path)!, brand, setup, collision);
+using var host = new PlayNcHost(Path.GetDirectoryName(path)!, brand, setup, collision, NcKindUtil.DetectByPath(path) == NcKind.Cl);
 var session = host.MachiningSession;
 bool played = session.PlayNcFile(host.BaseDirectory, Path.GetFileName(path), NcKind.Auto, session.ShellProgress);
 host.MachiningActRunner.WaitAll();

@@ -6,7 +6,7 @@ namespace DrameLio.ClsfParsers
         public const string ConfigurationObjectKey = nameof(ConfigurationObjectKey);
         public const string CounterClockWise = nameof(CounterClockWise);
         public const string CutPos = nameof(CutPos);
-        public const string Direction = nameof(Direction);
+        public static string Direction => Hi.NcParsers.NcAddress.E.SpindleDirection.ToString();
         public const string Fsd = nameof(Fsd);
         public const string GotoS = nameof(GotoS);
         public const string GotoS_SC = nameof(GotoS_SC);
@@ -21,8 +21,8 @@ namespace DrameLio.ClsfParsers
         public const string OriginZ_mm = nameof(OriginZ_mm);
         public const string Point = nameof(Point);
         public const string Record = nameof(Record);
-        public const string Speed = nameof(Speed);
-        public const string Spindle = nameof(Spindle);
+        public static string Speed => App.Localization.StringTable.Eo();
+        public static string Spindle => App.Localization.StringTable.CachedText218();
         public const string Star = nameof(Star);
         public const string ToolPath = nameof(ToolPath);
         public const string ValidationObjectKey = nameof(ValidationObjectKey);

@@ -9,6 +9,7 @@ using Hi.NcParsers;
 using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.Dependencys.SystemWired;
 using Hi.NcParsers.PostLogicSyntaxs;
+using Hi.NcParsers.Semantics;
 using Hi.NcParsers.Syntaxs;
 
 namespace DrameLio.ClsfParsers;
@@ -77,6 +78,8 @@ public static class NxClRunner
         runner.NcSemanticList =
         [
             new ClsfToolBuildSemantic(),
+            new SpindleSpeedSemantic(),
+            new CoolantSemantic(),
             new ClMotionValveSemantic()
         ];
         return runner;
