@@ -46,6 +46,7 @@ public class CsvClsfTests
         var acts = Run(host, host.ClRunner, "path.cl",
             "abx/0,0,10,1,0,0,0,1,0",
             "aCh/600",
+            "Record/8000",
             "aCA/0,0,5",
             "aCA/30,0,5,0,0,1",
             "FOO/1");
@@ -53,6 +54,7 @@ public class CsvClsfTests
         Assert.Equal(new vec3d_t(30, 0, 15), move.ClLinear.End.Point);
         Assert.Equal(TimeSpan.FromSeconds(3), move.ActDuration);
         Assert.Contains(acts.OfType<ActFeedrate>(), a => Math.Abs(a.CommandedClFeedrate_mmdmin - 600) < 1e-9);
+        Assert.Contains(acts.OfType<ActSpindleSpeed>(), a => Math.Abs(a.SpindleSpeed_rpm - 8000) < 1e-9);
         Assert.Contains(host.NcDiagnosticProgress.Diagnostics, d => d.GetId() == nameof(ISituNcSyntax.UndefinedKey));
     }
 }
