@@ -1,6 +1,8 @@
 using Hi.Common;
 using DrameLio.Xyzabc;
 using Hi.Geom;
+using Vec3d = Hi.Geom.vec3d_t;
+using DVec3d = Hi.Geom.dvec3d_t;
 using DrameLio.MachiningMotionResolutionUtils;
 
 namespace DrameLio.Acts
@@ -28,7 +30,7 @@ namespace DrameLio.Acts
             if(ActDuration == TimeSpan.Zero) yield break;
             // The step count comes from the machine-axis pair, not from the controller
             // cutter-location points.
-            int stepNum = ActUtil.GetStepNum(this.McSeq, this.CoordinateConverter, spindleBuckleToToolTipLength, ncResolution); // spindle tip point로 보간
+            int stepNum = ActUtil.GetStepNum(this.McSeq, this.CoordinateConverter, spindleBuckleToToolTipLength, ncResolution, ActDuration); // spindle tip point로 보간
             if(stepNum == 0) yield break;
             TimeSpan durPerStep = ActDuration / stepNum;
             // The first step is already one step past the start, so the start pose is never

@@ -1,6 +1,7 @@
 using Hi.Common;
 using DrameLio.Xyzabc;
 using Hi.Geom;
+using DVec3d = Hi.Geom.dvec3d_t;
 using DrameLio.MachiningMotionResolutionUtils;
 
 namespace DrameLio.Acts
@@ -24,7 +25,7 @@ namespace DrameLio.Acts
         /// </summary>
         public IEnumerable<ActMcXyzabcStep> GetActMcXyzabcSteps(IMachiningMotionResolution ncResolution, double spindleBuckleToToolTipLength, Action<object> coordinateConversionFailedAction)
         {
-            int stepNum = ActUtil.GetStepNum(this.McSeq, this.CoordinateConverter, spindleBuckleToToolTipLength, ncResolution);
+            int stepNum = ActUtil.GetStepNum(this.McSeq, this.CoordinateConverter, spindleBuckleToToolTipLength, ncResolution, ActDuration);
             // Zero steps means no motion is needed, and it also keeps the division below from
             // running.
             if(stepNum == 0) yield break;
