@@ -1,6 +1,9 @@
 namespace DrameLio.Xyzabc
 {
     using Hi.Geom;
+    using Vec3d = Hi.Geom.vec3d_t;
+    using DVec3d = Hi.Geom.dvec3d_t;
+    using Mat4d = Hi.Geom.mat4d_t;
 
     public interface ICoordinateConverter
     {
