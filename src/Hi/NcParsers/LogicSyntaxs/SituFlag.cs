@@ -7,7 +7,7 @@ namespace Hi.NcParsers.LogicSyntaxs
         public const string AxisDistanceModes_ = nameof(AxisDistanceModes_);
         public const string bO_ = nameof(bO_);
         public const string handyProgramXyz = nameof(handyProgramXyz);
-        public const string ifM_ = nameof(ifM_);
+        public const string ifM_ = Hi.NcParsers.Syntaxs.TransformationUtil.KindStatic;
         public const string IIC_ = nameof(IIC_);
         public const string IO_ = nameof(IO_);
         public const string Multiline_ = nameof(Multiline_);
