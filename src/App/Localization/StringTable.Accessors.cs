@@ -593,7 +593,7 @@ internal partial class StringTable
   public static string CalledFileKey() => nameof(CalledFileKey);
   public static string CallerFilePathKey() => nameof(CallerFilePathKey);
   public static string CarriedSlotKey() => nameof(CarriedSlotKey);
-  public static string CenterXyzKey() => nameof(CenterXyzKey);
+  public static string CenterXyzKey() => Eq();
   public static string ChainEntrySizeCheck() => nameof(ChainEntrySizeCheck);
   public static string CircularCarryKey() => nameof(CircularCarryKey);
   public static string CircularInterpolationName() => nameof(CircularInterpolationName);
@@ -607,7 +607,7 @@ internal partial class StringTable
   public static string ControllerBrandElement() => nameof(ControllerBrandElement);
   public static string CornerToleranceKey() => nameof(CornerToleranceKey);
   public static string CounterClockwiseCode() => CachedText314() + "03";
-  public static string CounterClockwiseKey() => nameof(CounterClockwiseKey);
+  public static string CounterClockwiseKey() => ER();
   public static string CutterCompLeftKey() => nameof(CutterCompLeftKey);
   public static string CutterCompRightKey() => nameof(CutterCompRightKey);
   public static string CuttingToolMaterialCemented_carbide() => nameof(CuttingToolMaterialCemented_carbide);
@@ -1216,7 +1216,7 @@ internal partial class StringTable
   public static string RotaryPositionXName() => nameof(RotaryPositionXName);
   public static string RotaryRapidRateElement() => nameof(RotaryRapidRateElement);
   public static string RotaryStrokeElement() => nameof(RotaryStrokeElement);
-  public static string RotationIndexKey() => nameof(RotationIndexKey);
+  public static string RotationIndexKey() => Er();
   public static string RotationKindKey() => nameof(RotationKindKey);
   public static string RotationMismatchDiagId() => nameof(RotationMismatchDiagId);
   public static string RotationMismatchText1() => nameof(RotationMismatchText1);

@@ -109,7 +109,7 @@ public class UnconsumedCheckSyntax : ISituNcSyntax
         LazyLinkedListNode<SyntaxPiece> syntaxPieceNode,
         NcDiagnosticProgress diagnosticProgress)
     {
-        JsonObject? unconsumed = jsonObject["未消耗"]?.AsObject();
+        JsonObject? unconsumed = jsonObject[StringTable.CachedText293()]?.AsObject();
         if (unconsumed == null || unconsumed.Count == 0)
         {
             return;
@@ -135,7 +135,7 @@ public class UnconsumedCheckSyntax : ISituNcSyntax
         LazyLinkedListNode<SyntaxPiece> syntaxPieceNode,
         NcDiagnosticProgress diagnosticProgress)
     {
-        string? unparsed = jsonObject["_未解析片段"]?.GetValue<string>();
+        string? unparsed = jsonObject[StringTable.CachedText307()]?.GetValue<string>();
         // A whitespace-only fragment counts as nothing left over; any other fragment is trimmed
         // before it goes into the message.
         if (string.IsNullOrWhiteSpace(unparsed))
