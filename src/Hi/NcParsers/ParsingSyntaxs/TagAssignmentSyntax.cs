@@ -44,6 +44,7 @@ namespace Hi.NcParsers.ParsingSyntaxs
             // TryAdd keeps an existing generator for the same name, so calling Reg again leaves
             // the first registration in place and does not throw.
             factory.Generators.TryAdd(XName, (XElement src, string baseDirectory, string relFile, IProgress<Hi.Common.Messages.IMessage> progress, object[] args) => new TagAssignmentSyntax(src));
+            factory.Generators.TryAdd(nameof(TagAssignmentSyntax), factory.Generators[XName]);
         }
 
         /// <summary>XML上の要素名</summary>
@@ -366,6 +367,7 @@ namespace Hi.NcParsers.ParsingSyntaxs
             // The generator builds a FloatTagValueSyntax through the base XML constructor, so its
             // XML reads the same child elements as TagValueSyntax under a different element name.
             factory.Generators.TryAdd(XName, (XElement src, string baseDirectory, string relFile, IProgress<Hi.Common.Messages.IMessage> progress, object[] args) => new FloatTagValueSyntax(src));
+            factory.Generators.TryAdd(nameof(FloatTagValueSyntax), factory.Generators[XName]);
         }
         /// <summary>XML上の要素名</summary>
         public static new string XName => StringTable.GetString4358();

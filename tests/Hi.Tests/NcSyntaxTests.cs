@@ -1,0 +1,105 @@
+using System.Xml.Linq;
+using App.Localization;
+using DrameLio;
+using DrameLio.Acts;
+using Hi.Common.Messages;
+using Hi.Common.XmlUtils;
+using Hi.MachiningProcs;
+using Hi.Geom;
+using Hi.NcParsers;
+using PlayNc;
+using Xunit;
+
+namespace Hi.Tests;
+
+/// <summary>
+/// The brand presets run NC lines with PlayNc's session. NC words the code hides are spelt as their
+/// placeholders (G is <c>S314_</c>, X <c>S152_</c>...); plain-text words as they are.
+/// </summary>
+public class NcSyntaxTests
+{
+    static string G(string n) => StringTable.CachedText314() + n;
+    static string M(string n) => StringTable.CachedText315() + n;
+    static string X(string v) => StringTable.CachedText152() + v;
+    static string Y(string v) => StringTable.CachedText153() + v;
+    static string Z(string v) => StringTable.CachedText154() + v;
+    static string I(string v) => StringTable.CachedText329() + v;
+    static string J(string v) => StringTable.CachedText330() + v;
+    static string F(string v) => StringTable.CachedText321() + v;
+    static string S(string v) => StringTable.CachedText151() + v;
+    static string T(string v) => StringTable.CachedText322() + v;
+
+    static string[] IsoProgram =>
+    [
+        $"{T("1")} {M("06")}",
+        $"{S("3000")} {M("03")}",
+        M("08"),
+        $"{G("00")} {G("90")} {X("0.")} {Y("0.")} {Z("50.")}",
+        $"{G("01")} {Z("-1.")} {F("300.")}",
+        M("30"),
+    ];
+
+    static (List<IAct> Acts, List<NcDiagnostic> Diagnostics) Run(SoftNcRunner runner, string[] lines)
+    {
+        using var host = new PlayNcHost(Path.GetTempPath(), collisionDetection: false);
+        new NcRunnerSuit { SoftNcRunner = runner }.WireNcDependencyProxies();
+        var acts = runner.RunNcLines("brand.nc", lines, host.MachiningSession, host.StepDiagnosticProgress, host.NcDiagnosticProgress, CancellationToken.None)
+            .Select(e => e.Act).Where(a => a != null).ToList();
+        return (acts, host.NcDiagnosticProgress.Diagnostics.ToList());
+    }
+
+    static vec3d_t End(IAct act) => ((ActMcXyzLinearContour)act).McSeq.cur;
+
+    [Theory]
+    [InlineData("Fanuc")]
+    [InlineData("Siemens")]
+    public void IsoProgramBecomesActsWithItsToolSpindleCoolantPositionsAndFeeds(string brand)
+    {
+        var acts = Run(ControllerPresetWriter.CreateBrandPreset(brand), IsoProgram).Acts;
+        Assert.Equal(1, acts.OfType<ActToolingStep>().Single().ToolId);
+        Assert.Equal(3000, acts.OfType<ActSpindleSpeed>().Single().SpindleSpeed_rpm, 6);
+        Assert.Equal(SpindleDirection.Clockwise, acts.OfType<ActSpindleDirection>().First().SpindleDirection);
+        Assert.True(acts.OfType<ActCooling>().Single().IsOn);
+        var moves = acts.OfType<ActMcXyzLinearContour>().ToList();
+        Assert.Equal([new vec3d_t(0, 0, 50), new vec3d_t(0, 0, -1)], moves.Select(m => m.McSeq.cur));
+        Assert.IsType<ActRapid>(acts[acts.IndexOf(moves[0]) - 1]);
+        Assert.Equal(300, Assert.IsType<ActFeedrate>(acts[acts.IndexOf(moves[1]) - 1]).CommandedClFeedrate_mmdmin, 9);
+        Assert.Equal(TimeSpan.FromSeconds(51 / 5d), moves[1].ActDuration);
+    }
+
+    [Fact]
+    public void FanucArcIsASpiralContourFromTheLastPointAroundItsCentre()
+    {
+        var acts = Run(SoftNcRunner.FanucNcRunner, [.. IsoProgram[3..5], $"{G("17")} {G("02")} {X("20.")} {Y("0.")} {I("10.")} {J("0.")}"]).Acts;
+        var arc = acts.OfType<ActMcXyzSpiralContour>().Single();
+        Assert.Equal((new vec3d_t(0, 0, -1), new vec3d_t(20, 0, -1), new vec3d_t(10, 0, -1)), (arc.ProgramPosBegin, arc.ProgramPosEnd, arc.ProgramPosCenterOnBeginPlane));
+        Assert.Equal(Math.PI * 10 / 5, arc.ActDuration.TotalSeconds, 6);
+    }
+
+    [Fact]
+    public void BlockNothingParsesGetsTheUnconsumedWarning()
+    {
+        var diagnostics = Run(SoftNcRunner.FanucNcRunner, ["QQQ 123"]).Diagnostics;
+        var warning = Assert.Single(diagnostics, d => d.GetSeverity() == Severity.Warning);
+        Assert.Equal(Category.Unsupported, warning.GetCategory());
+        Assert.Contains("QQQ 123", warning.GetNotification());
+        Assert.Null(ControllerPresetWriter.CreateBrandPreset("NoSuchBrand"));
+    }
+
+    [Fact]
+    public void PresetFilesLoadBackIntoRunnersThatGiveTheSameActs()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var paths = ControllerPresetWriter.WriteAllBrandPresetFiles(dir);
+        Assert.Equal(ControllerPresetWriter.BrandNames.Select(b => Path.Combine(dir, b + ".Controller")), paths);
+        SoftNcRunner.Reg();
+        foreach (var brand in ControllerPresetWriter.BrandNames)
+        {
+            var loaded = XFactory.Gen<SoftNcRunner>(XElement.Load(Path.Combine(dir, brand + ".Controller")), dir, new ShellProgress());
+            Assert.NotNull(loaded);
+            Assert.Equal(Describe(Run(ControllerPresetWriter.CreateBrandPreset(brand), IsoProgram).Acts), Describe(Run(loaded, IsoProgram).Acts));
+        }
+    }
+
+    static List<string> Describe(List<IAct> acts) => [.. acts.Select(a => a is ActMcXyzLinearContour c ? $"{c.McSeq.pre.CsvText}>{c.McSeq.cur.CsvText}" : a.GetType().Name)];
+}
