@@ -48,8 +48,6 @@ public class NcSyntaxTests
         return (acts, host.NcDiagnosticProgress.Diagnostics.ToList());
     }
 
-    static vec3d_t End(IAct act) => ((ActMcXyzLinearContour)act).McSeq.cur;
-
     [Theory]
     [InlineData("Fanuc")]
     [InlineData("Siemens")]
@@ -68,11 +66,12 @@ public class NcSyntaxTests
     }
 
     [Fact]
-    public void FanucArcIsASpiralContourFromTheLastPointAroundItsCentre()
+    public void FanucVariableFeedsALaterBlockAndTheArcTurnsAroundItsCentre()
     {
-        var acts = Run(SoftNcRunner.FanucNcRunner, [.. IsoProgram[3..5], $"{G("17")} {G("02")} {X("20.")} {Y("0.")} {I("10.")} {J("0.")}"]).Acts;
+        var acts = Run(SoftNcRunner.FanucNcRunner, ["#100=25.", .. IsoProgram[3..5], $"{G("01")} {X("#100")}", $"{G("17")} {G("02")} {X("45.")} {Y("0.")} {I("10.")} {J("0.")}"]).Acts;
+        Assert.Equal(new vec3d_t(25, 0, -1), acts.OfType<ActMcXyzLinearContour>().Last().McSeq.cur);
         var arc = acts.OfType<ActMcXyzSpiralContour>().Single();
-        Assert.Equal((new vec3d_t(0, 0, -1), new vec3d_t(20, 0, -1), new vec3d_t(10, 0, -1)), (arc.ProgramPosBegin, arc.ProgramPosEnd, arc.ProgramPosCenterOnBeginPlane));
+        Assert.Equal((new vec3d_t(25, 0, -1), new vec3d_t(45, 0, -1), new vec3d_t(35, 0, -1)), (arc.ProgramPosBegin, arc.ProgramPosEnd, arc.ProgramPosCenterOnBeginPlane));
         Assert.Equal(Math.PI * 10 / 5, arc.ActDuration.TotalSeconds, 6);
     }
 

@@ -16,7 +16,7 @@ namespace Hi.NcParsers
         public const string IsoG68RotationSyntax = nameof(IsoG68RotationSyntax);
         public const string J = nameof(J);
         public const string K = nameof(K);
-        public const string LocalVariablesKey = nameof(LocalVariablesKey);
+        public static string LocalVariablesKey => App.Localization.StringTable.CachedString3123();
         public const string ProgramOptimResultKey = nameof(ProgramOptimResultKey);
         public static string ProgramResultKey => App.Localization.StringTable.CachedText293();
         public const string RuntimeVariableLookupsKey = nameof(RuntimeVariableLookupsKey);

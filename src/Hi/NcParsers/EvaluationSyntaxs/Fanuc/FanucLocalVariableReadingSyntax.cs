@@ -22,7 +22,7 @@ namespace Hi.NcParsers.EvaluationSyntaxs.Fanuc
         public const int LocalMin = 1;
         public const int LocalMax = 33;
         /// <summary>Piece key of the local variable state.</summary>
-        public const string LocalVariablesKey = XmlNames.LocalVariablesKey;
+        public static string LocalVariablesKey => XmlNames.LocalVariablesKey;
         /// <summary>Key of the frame of #1-#33 inside the local variable state.</summary>
         public const string LocalKey = "Local";
         /// <summary>Element name of the local variable lookup.</summary>
