@@ -644,8 +644,8 @@ internal partial class StringTable
   public static string DwellRevUnsupportedFormat() => nameof(DwellRevUnsupportedFormat);
   public static string DwellRevUnsupportedId() => nameof(DwellRevUnsupportedId);
   public static string DwellSecondsKey() => nameof(DwellSecondsKey);
-  public static string DwellSectionKey() => nameof(DwellSectionKey);
-  public static string DwellSectionKeyAlt() => nameof(DwellSectionKeyAlt);
+  public static string DwellSectionKey() => CachedText314() + "04";
+  public static string DwellSectionKeyAlt() => CachedText314() + "4";
   public static string DwellSyntaxName() => nameof(DwellSyntaxName);
   public static string EG() => nameof(EG);
   public static string EN() => nameof(EN);

@@ -16,7 +16,7 @@ namespace Hi.NcParsers.ParsingSyntaxs
         public const string MillisecondsParamPrefixesName = nameof(MillisecondsParamPrefixesName);
         public const string NbrCTGroup = "(";
         public const string NbrCTTail = @"(?![\d.])";
-        public const string ParameterizedFlagMergingPerH = @")\()(?:";
+        public const string ParameterizedFlagMergingPerH = @"\()(?:";
         public const string ParameterizedFlagMergingPerPar = @"(?<=^|\s)(?!(?:";
         public const string ParameterizedFlagName = nameof(ParameterizedFlagName);
         public const string ParamPrefixesName = nameof(ParamPrefixesName);

@@ -38,7 +38,7 @@ public static class IsoKeywords
     /// Only the dwell group lists both the padded "G04" and the unpadded "G4", so a lookup in this
     /// array matches either spelling. The other named constants exist only in padded form.
     /// </summary>
-    public static readonly string[] DwellCodes = [G04, "G4"];
+    public static readonly string[] DwellCodes = [StringTable.CachedText314() + "04", StringTable.CachedText314() + "4"];
 
     // MachPosSelectGroup: G53
     public const string G53 = "G53";
