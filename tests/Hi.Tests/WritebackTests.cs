@@ -23,8 +23,14 @@ public class WritebackTests
         File.WriteAllLines(Path.Combine(dir, "part.nc"),
             [$"{T}2 {M("06")}", $"{S}1000 {M("03")}", $"{G("00")} {X}0. {Y}0. {Z}5.", $"{G("01")} {Z}-1. {F}300.", $"{X}20. {Y}10. {F}500.", M("05"), M("30")]);
         var host = new PlayNcHost(dir, collisionDetection: false);
-        if (play)
-            host.MachiningSession.PlayNcFile(dir, "part.nc");
+        if (!play)
+            return host;
+        // the session's play loop behind the licence check (the stand-in refuses every step)
+        var runner = host.MachiningActRunner;
+        foreach (var entry in host.ActiveNcRunner.RunNcLines("part.nc", File.ReadAllLines(Path.Combine(dir, "part.nc")), host.MachiningSession, host.StepDiagnosticProgress, host.NcDiagnosticProgress, CancellationToken.None))
+            foreach (var act in entry.Act == null ? [] : runner.ExpandToActMcStep(entry.Act, host.StepDiagnosticProgress))
+                foreach (var _ in runner.ProcLicensedAct(act, host.MachiningSession, host, entry.SentenceSource, CancellationToken.None, host.StepDiagnosticProgress)) { }
+        runner.WaitAll();
         return host;
     }
 

@@ -341,7 +341,7 @@ internal partial class StringTable
   public static string CachedString3328() => nameof(CachedString3328);
   public static string CachedString3329() => nameof(CachedString3329);
   public static string CachedString3334() => nameof(CachedString3334);
-  public static string CachedString3468() => nameof(CachedString3468);
+  public static string CachedString3468() => nameof(DrameLio.SpindleDirection.CounterClockwise);
   public static string CachedString3469() => nameof(CachedString3469);
   public static string CachedString3470() => nameof(CachedString3470);
   public static string CachedString3471() => nameof(CachedString3471);
@@ -352,7 +352,7 @@ internal partial class StringTable
   public static string CachedString3668() => nameof(CachedString3668);
   public static string CachedString3669() => nameof(CachedString3669);
   public static string CachedString3670() => nameof(CachedString3670);
-  public static string CachedString370() => CachedText370();
+  public static string CachedString370() => nameof(DrameLio.SpindleDirection.Stop);
   public static string CachedString3819() => nameof(CachedString3819);
   public static string CachedString3890() => nameof(CachedString3890);
   public static string CachedString3892() => nameof(CachedString3892);

@@ -212,7 +212,7 @@ public class ToolHeightOffsetSyntax : ISituNcSyntax {
     var t = new mat4d_t();
     t.Trans = axial * value;
 
-    TransformationUtil.AddOrReplaceTransform(situ, nameof(SituFlag.ToolHeightCompensation), nameof(SituFlag.ifM_), t);
+    TransformationUtil.AddOrReplaceTransform(situ, nameof(SituFlag.ToolHeightCompensation), TransformationUtil.KindStatic, t);
   }
 
   private static string? FindPreferredToolOrientationKey(JsonObject? obj) {
