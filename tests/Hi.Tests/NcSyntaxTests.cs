@@ -16,7 +16,7 @@ namespace Hi.Tests;
 /// The brand presets run NC lines with PlayNc's session. NC words the code hides are spelt as their
 /// placeholders (G is <c>S314_</c>, X <c>S152_</c>...); plain-text words as they are.
 /// </summary>
-public class NcSyntaxTests
+public partial class NcSyntaxTests
 {
     static string G(string n) => StringTable.CachedText314() + n;
     static string M(string n) => StringTable.CachedText315() + n;
