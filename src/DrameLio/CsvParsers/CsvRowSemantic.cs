@@ -14,6 +14,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Unicode;
+using DVec3d = Hi.Geom.dvec3d_t;
 
 namespace DrameLio.CsvParsers
 {
@@ -115,7 +116,7 @@ namespace DrameLio.CsvParsers
             {
                 // a가 Null이 아니면 무조건 Linear 모드
                 var kin = dependencyList?.OfType<IMachineKinematics>().FirstOrDefault();
-                yield return new ActMcXyzabcLinearContour(new SeqPair<DVec3d>(a, b), duration, kin);
+                yield return new ActMcXyzabcLinearContour(new SeqPair<DVec3d>(a.Value, b), duration, kin);
             }
 
             // F. 잔존 데이터(? 관련 등) 전체 처리
@@ -141,16 +142,16 @@ namespace DrameLio.CsvParsers
             for (int i = 0; i < 3; i++)
             {
                 if (AsDouble(f[$"{g}{(char)('X' + i)}"], out var rp))
-                    v.Point.At(i) = rp;
+                    v.Point[i] = rp;
 
                 if (AsDouble(f[$"{g}{(char)('A' + i)}"], out var mp))
-                    v.Normal.At(i) = mp;
+                    v.Normal[i] = mp;
             }
 
             return v;
         }
 
-        static DVec3d FetchGaxxyBack(LazyLinkedListNode<SyntaxPiece> f, string g)
+        static DVec3d? FetchGaxxyBack(LazyLinkedListNode<SyntaxPiece> f, string g)
         {
             var prevNode = f.Previous;
             if (prevNode == null) return null;

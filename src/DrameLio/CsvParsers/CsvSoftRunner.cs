@@ -18,7 +18,7 @@ public static class CsvSoftRunner
         // instances.
         return new SoftNcRunner
         {
-            NcDependencyList = [
+            PipelineNcDependencyList = [
                 config ?? new CsvRunnerConfig(),
                 new NcKinematicsDependency(),
                 new StepPropertyAccessDictionaryDependency(),

@@ -1,3 +1,5 @@
+using SeqPhysicsBrief = Hi.Physics.SeqPhysicsState;
+
 namespace Hi.Physics;
 
 /// <summary>
