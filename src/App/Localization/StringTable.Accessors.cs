@@ -1782,3 +1782,50 @@ internal partial class StringTable
   public static string xnEnableLimitByMinimumUncutChipThickness() => nameof(xnEnableLimitByMinimumUncutChipThickness);
   public static string xnEnableLimitByReliefAngle() => nameof(xnEnableLimitByReliefAngle);
 }
+
+// whole: accessors MillingForce calls
+internal partial class StringTable
+{
+  public static string LD() => nameof(LD);
+  public static string Ld() => nameof(Ld);
+  public static string PE() => nameof(PE);
+  public static string ee() => nameof(ee);
+  public static string xR() => nameof(xR);
+  public static string yI() => nameof(yI);
+  public static string yJ() => nameof(yJ);
+  public static string yK() => nameof(yK);
+  public static string yL() => nameof(yL);
+  public static string yM() => nameof(yM);
+  public static string yN() => nameof(yN);
+  public static string yO() => nameof(yO);
+  public static string yP() => nameof(yP);
+  public static string yQ() => nameof(yQ);
+  public static string yR() => nameof(yR);
+  public static string yS() => nameof(yS);
+  public static string yT() => nameof(yT);
+  public static string yU() => nameof(yU);
+  public static string yV() => nameof(yV);
+  public static string yW() => nameof(yW);
+  public static string yX() => nameof(yX);
+  public static string yY() => nameof(yY);
+  public static string yZ() => nameof(yZ);
+  public static string yh() => nameof(yh);
+  public static string yi() => nameof(yi);
+  public static string yj() => nameof(yj);
+  public static string yk() => nameof(yk);
+  public static string yl() => nameof(yl);
+  public static string ym() => nameof(ym);
+  public static string yn() => nameof(yn);
+  public static string yo() => nameof(yo);
+  public static string yp() => nameof(yp);
+  public static string yq() => nameof(yq);
+  public static string yr() => nameof(yr);
+  public static string ys() => nameof(ys);
+  public static string yt() => nameof(yt);
+  public static string yu() => nameof(yu);
+  public static string yv() => nameof(yv);
+  public static string yw() => nameof(yw);
+  public static string yx() => nameof(yx);
+  public static string yy() => nameof(yy);
+  public static string LC() => nameof(LC);
+}
