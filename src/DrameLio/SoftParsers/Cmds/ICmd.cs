@@ -1,0 +1,8 @@
+namespace DrameLio.SoftParsers.Cmds;
+
+/// <summary>
+/// One command of a <see cref="CmdBlock"/>.
+/// </summary>
+public interface ICmd
+{
+}
