@@ -1,3 +1,5 @@
+using Hi.NcParsers;
+
 namespace DrameLio.SoftParsers
 {
     public interface ICommentGrabber

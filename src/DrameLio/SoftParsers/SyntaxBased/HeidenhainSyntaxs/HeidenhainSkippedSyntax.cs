@@ -1,3 +1,4 @@
+using SoftNcUtil = Hi.NcParsers.SoftNcUtil;
 using DrameLio.SoftParsers.Syntaxs;
 using System.Text.Json.Nodes;
 
