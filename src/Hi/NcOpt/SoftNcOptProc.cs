@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Hi.Common;
 using Hi.Common.FileLines;
 using Hi.Geom;
@@ -164,10 +165,10 @@ namespace Hi.NcOpt
             var spans = NcPatchWriter.GetCommentSpans(text);
             var end = new double[3];
             for (int i = 0; i < 3; i++)
-                end[i] = NcPatchUtil.GetTagNumber(text, ((char)('X' + i)).ToString(), "#", spans);
+                end[i] = NcPatchUtil.GetTagNumber(text, NcPatchUtil.ConventionalTagOrder[i], "#", spans);
             string code = NcOptMixedPatchConverter.RemoveCommentText(text, NcPatchWriter.GetCommentSpans);
             if (runs.Count < 2 || stepIndices[^1] - stepIndices[0] + 1 != stepIndices.Count || lastMc == null || lastMc.Length < 3 || end.All(double.IsNaN)
-                || code.Any(c => char.IsLetter(c) && "GXYZFgxyzf".IndexOf(c) < 0)
+                || Regex.Replace(code, string.Join("|", new[] { StringTable.CachedText314(), StringTable.CachedText152(), StringTable.CachedText153(), StringTable.CachedText154(), StringTable.CachedText321() }.Select(Regex.Escape)), "", RegexOptions.IgnoreCase).Any(char.IsLetter)
                 || piece.JsonObject[NcModeKeywords.Positioning]?[NcModeKeywords.Mode]?.GetValue<string>() == NcModeKeywords.Incremental
                 || Feedrate.IsStatedOn(piece.JsonObject) && piece.JsonObject[Feedrate.Key]?[Feedrate.TermKey]?.GetValue<string>() == Feedrate.PerRevolutionTerm)
                 return null;

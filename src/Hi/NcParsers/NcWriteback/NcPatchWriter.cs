@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
+using App.Localization;
 using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.Syntaxs;
 
@@ -23,7 +24,7 @@ public class NcPatchWriter
     public string CoordinateFormat { get; set; } = NcOutputDecimalDigits.HardNcLegacy.CoordinateFormat;
     public string RotaryFormat { get; set; } = NcOutputDecimalDigits.HardNcLegacy.RotaryFormat;
     public string FeedrateFormat { get; set; } = NcOutputDecimalDigits.HardNcLegacy.FeedrateFormat;
-    public string ArcRadiusTag { get; set; } = "R";
+    public string ArcRadiusTag { get; set; } = StringTable.CachedText333();
     /// <summary>Comment spans (start, length) of a block; by default parenthesised text and text after ';'.</summary>
     public Func<string?, IReadOnlyList<(int, int)>?>? CommentSpanProvider { get; set; } = GetCommentSpans;
     public IReadOnlyList<string>? KeywordValues { get; set; }
@@ -66,9 +67,9 @@ public class NcPatchWriter
             (processedEmittedGotoLines ??= new()).Add(segment.Begin.LineIndex);
         if (patch[FeedrateKey] is JsonValue feedValue && feedValue.TryGetValue(out double feedrate_mmdmin))
         {
-            ReportSetTagResult(NcPatchUtil.SetTagNumber(ref text, "F", feedrate_mmdmin, FeedrateFormat, VarPrefix,
+            ReportSetTagResult(NcPatchUtil.SetTagNumber(ref text, StringTable.CachedText321(), feedrate_mmdmin, FeedrateFormat, VarPrefix,
                 CommentSpanProvider?.Invoke(text), KeywordValues, true, false, PreFeedWordPatterns, WordSpelling),
-                "F", piece, conversionProgress);
+                StringTable.CachedText321(), piece, conversionProgress);
         }
         return text;
     }
