@@ -48,9 +48,9 @@ namespace App.Motion
                 }
 
                 // Dwell
-                if (entry[StringTable.DwellKey()] as JsonObject is { } dwell)
+                if (entry[StringTable.SpeedGroupKey()] as JsonObject is { } dwell)
                 {
-                    var seconds = SoftNcUtil.GetParsedDouble(dwell, StringTable.DwellSecondsKey(), carrier, ncDiagnosticProgress).GetValueOrDefault();
+                    var seconds = SoftNcUtil.GetParsedDouble(dwell, StringTable.SpeedValueKey(), carrier, ncDiagnosticProgress).GetValueOrDefault();
                     if (seconds > 0)
                         yield return new ActDelay(TimeSpan.FromSeconds(seconds));
                     continue;

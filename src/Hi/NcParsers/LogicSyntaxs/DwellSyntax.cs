@@ -92,15 +92,15 @@ public class DwellSyntax : ISituNcSyntax, INcSyntax, IMakeXmlSource
         if(!(targetValue > 0))
             return;
 
-        if(wrJo[StringTable.IsKey()] is not null){
+        if(wrJo[StringTable.MotionKey()] is not null){
             ncDiagnosticProgress?.ValidationWarningFmt(piece, StringTable.DwellConflictWarningId(),
                 FormattableStringFactory.Create(StringTable.DwellConflictWarningFormat(), sectionKey), null);
             return;
         }
 
-        wrJo[StringTable.IsKey()] = new JsonObject{
-            [StringTable.LsKey()] = sectionKey,
-            [StringTable.ReplaceByDefineKey()] = new JsonArray{
+        wrJo[StringTable.MotionKey()] = new JsonObject{
+            [StringTable.MotionNameKey()] = sectionKey,
+            [StringTable.MotionArgsKey()] = new JsonArray{
                 MotionJsonBuilder.BuildSpeedNode(targetValue.Value),
             },
         };

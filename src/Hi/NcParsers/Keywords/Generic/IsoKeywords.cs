@@ -75,20 +75,20 @@ public static class IsoKeywords
     public const string G69 = "G69";    // 回転解除
 
     // CannedCycleGroup: G80～G89
-    public const string G80 = "G80";    // 固定サイクルキャンセル
-    public const string G81 = "G81";    // ドリリングサイクル
-    public const string G82 = "G82";    // カウンタボーリング
-    public const string G73 = "G73";    // ハイスピードペッキング
-    public const string G74 = "G74";    // 逆タップ
-    public const string G76 = "G76";    // 精密中ぐり
-    public const string G83 = "G83";    // ペックドリリングサイクル
-    public const string G84 = "G84";    // タッピングサイクル
-    public const string G85 = "G85";    // ボーリングサイクル
-    public const string G86 = "G86";    // ボーリングサイクル
-    public const string G87 = "G87";    // バックボーリング
-    public const string G89 = "G89";    // ボーリングサイクル
-    public const string G98 = "G98";    // 固定サイクル初期点復帰
-    public const string G99 = "G99";    // 固定サイクルR点復帰
+    public static string G80 => StringTable.CachedText314() + "80";    // 固定サイクルキャンセル
+    public static string G81 => StringTable.CachedText314() + "81";    // ドリリングサイクル
+    public static string G82 => StringTable.CachedText314() + "82";    // カウンタボーリング
+    public static string G73 => StringTable.CachedText314() + "73";    // ハイスピードペッキング
+    public static string G74 => StringTable.CachedText314() + "74";    // 逆タップ
+    public static string G76 => StringTable.CachedText314() + "76";    // 精密中ぐり
+    public static string G83 => StringTable.CachedText314() + "83";    // ペックドリリングサイクル
+    public static string G84 => StringTable.CachedText314() + "84";    // タッピングサイクル
+    public static string G85 => StringTable.CachedText314() + "85";    // ボーリングサイクル
+    public static string G86 => StringTable.CachedText314() + "86";    // ボーリングサイクル
+    public static string G87 => StringTable.CachedText314() + "87";    // バックボーリング
+    public static string G89 => StringTable.CachedText314() + "89";    // ボーリングサイクル
+    public static string G98 => StringTable.CachedText314() + "98";    // 固定サイクル初期点復帰
+    public static string G99 => StringTable.CachedText314() + "99";    // 固定サイクルR点復帰
 
     /// <summary>
     /// The arrays are separate from the constants, so a code is matched through an array only once
@@ -96,7 +96,7 @@ public static class IsoKeywords
     /// </summary>
     public static readonly string[] CannedCycleCodes =
     {
-        "G92", G80, G81, G82, G83,
+        StringTable.CachedText314() + "92", G80, G81, G82, G83,
         G73, G74, G76, G84, G85, G86
     };
 
