@@ -57,7 +57,7 @@ public partial class NcSyntaxTests
         Assert.Equal(1, acts.OfType<ActToolingStep>().Single().ToolId);
         Assert.Equal(3000, acts.OfType<ActSpindleSpeed>().Single().SpindleSpeed_rpm, 6);
         Assert.Equal(SpindleDirection.Clockwise, acts.OfType<ActSpindleDirection>().First().SpindleDirection);
-        Assert.True(acts.OfType<ActCooling>().Single().IsOn);
+        Assert.Equal([true, false], acts.OfType<ActCooling>().Select(c => c.IsOn));
         var moves = acts.OfType<ActMcXyzLinearContour>().ToList();
         Assert.Equal([new vec3d_t(0, 0, 50), new vec3d_t(0, 0, -1)], moves.Select(m => m.McSeq.cur));
         Assert.IsType<ActRapid>(acts[acts.IndexOf(moves[0]) - 1]);

@@ -86,7 +86,7 @@ namespace Hi.NcParsers.LogicSyntaxs
             }
 
             // Pieces that already hold a motion event form are left untouched.
-            if (SoftNcUtil.GetOccupiedMotionEventForm(d) != null)
+            if (SoftNcUtil.GetOccupiedMotionEventForm(d) != null || d[StringTable.MotionKey()] != null)
                 return;
 
             // Reading comes before collapsing for the same reason as in the marker branch.

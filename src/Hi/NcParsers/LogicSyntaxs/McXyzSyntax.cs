@@ -30,6 +30,9 @@ namespace Hi.NcParsers.LogicSyntaxs
         public void Build(LazyLinkedListNode<SyntaxPiece> syntaxPieceNode, List<INcDependency> ncDependencyList, NcDiagnosticProgress ncDiagnosticProgress)
         {
             var json = syntaxPieceNode.Value.JsonObject;
+            foreach (var arg in (json[StringTable.MotionKey()]?[StringTable.MotionArgsKey()] as JsonArray ?? []).OfType<JsonObject>())
+                if (SoftNcUtil.GetMachineStateVec3d(arg, StringTable.Fq()) is { } p)
+                    SoftNcUtil.SetVec3d(arg, McAbcSyntax.McKey, p * TransformationUtil.GetComposedTransform(json));
             if (SoftNcUtil.GetMachineStateVec3d(json, StringTable.Fq()) is not { } program) return;
             var mc = json[McAbcSyntax.McKey] as JsonObject;
             if (mc?[StringTable.CachedText152()] != null || mc?[StringTable.CachedText153()] != null || mc?[StringTable.CachedText154()] != null) return;

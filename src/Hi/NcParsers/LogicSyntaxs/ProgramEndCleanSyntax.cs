@@ -9,9 +9,9 @@ using Hi.NcParsers.Syntaxs;
 namespace Hi.NcParsers.LogicSyntaxs
 {
     /// <summary>
-    /// Clears at a program end the modal states that the end switches off and that their syntaxes
-    /// would otherwise carry on (spindle rotation and coolant), so that the program restarts without
-    /// them. <see cref="Wash"/> removes the end itself from a piece that is reused as a start.
+    /// Switches off at a program end the modal states that the end stops and that their syntaxes
+    /// would otherwise carry on (spindle rotation and coolant), so that their semantics give the stop
+    /// and the program restarts without them. <see cref="Wash"/> removes the end itself from a piece that is reused as a start.
     /// </summary>
     public class ProgramEndCleanSyntax : ISituNcSyntax
     {
@@ -34,7 +34,8 @@ namespace Hi.NcParsers.LogicSyntaxs
         {
             var json = syntaxPieceNode.Value.JsonObject;
             if (json[ProgramEndSyntax.ProgramEndKey] is not JsonObject) return;
-            foreach (var key in ClearedKeys) json.Remove(key);
+            json[ClearedKeys[0]] = new JsonObject { [SyntaxNode.SpindleDir] = nameof(DrameLio.SpindleDirection.Stopped) };
+            json[ClearedKeys[1]] = new JsonObject { [StringTable.VP()] = false, [StringTable.CachedString842()] = StringTable.CachedString759() };
         }
 
         /// <summary>Removes the program end from a piece, so that the piece after it is no reset edge.</summary>
