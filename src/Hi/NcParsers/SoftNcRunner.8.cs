@@ -76,6 +76,7 @@ public partial class SoftNcRunner : INcRunner, IMakeXmlSource
     var ncDiagnosticProgressT = ncDiagnosticProgress;
     var syntaxPieceLayers = nrss.SyntaxPieceLayers;
     var dependencyList = nrss.EffectiveNcDependencyList;
+    if (ncFileTextLines is string[] memoryLines) dependencyList?.OfType<NcLineSourceDependency>().FirstOrDefault()?.Register(ncFileText, memoryLines);
 
     var fileIndexCounterDependency = dependencyList?.OfType<FileIndexCounterDependency>().FirstOrDefault();
     var segmenterDependency = dependencyList?.OfType<SegmenterDependency>().FirstOrDefault();

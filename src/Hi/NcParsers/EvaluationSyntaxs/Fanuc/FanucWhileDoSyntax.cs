@@ -369,8 +369,9 @@ public class FanucWhileDoSyntax : ISituNcSyntax
     private static JsonObject? GetWhileFramesFromLastSentence(LazyLinkedListNode<SyntaxPiece> syntaxPieceNode)
     {
         if (syntaxPieceNode.Value.GetCarried()) return null;
-        if (syntaxPieceNode.Previous?.Value.JsonObject[WhileFramesKey] is not JsonObject previousFrames) return null;
-        return (JsonObject)previousFrames.DeepClone();
+        for (var node = syntaxPieceNode.Previous; node != null; node = node.Previous)
+            if (node.Value.JsonObject[WhileFramesKey] is JsonObject previousFrames) return (JsonObject)previousFrames.DeepClone();
+        return null;
     }
 
     private static List<SyntaxPiece>? SegmentFromBeginLine(ISegmenter segmenter, List<INcDependency>? ncDependencyList,
