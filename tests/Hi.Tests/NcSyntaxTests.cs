@@ -28,6 +28,7 @@ public partial class NcSyntaxTests
     static string F(string v) => StringTable.CachedText321() + v;
     static string S(string v) => StringTable.CachedText151() + v;
     static string T(string v) => StringTable.CachedText322() + v;
+    static string R(string v) => StringTable.CachedText333() + v;
 
     static string[] IsoProgram =>
     [
@@ -73,6 +74,21 @@ public partial class NcSyntaxTests
         var arc = acts.OfType<ActMcXyzSpiralContour>().Single();
         Assert.Equal((new vec3d_t(25, 0, -1), new vec3d_t(45, 0, -1), new vec3d_t(35, 0, -1)), (arc.ProgramPosBegin, arc.ProgramPosEnd, arc.ProgramPosCenterOnBeginPlane));
         Assert.Equal(Math.PI * 10 / 5, arc.ActDuration.TotalSeconds, 6);
+    }
+
+    [Fact]
+    public void FanucDwellDrillingCycleWhileLoopAndProgramEndGiveTheirActs()
+    {
+        var acts = Run(SoftNcRunner.FanucNcRunner, [IsoProgram[3], $"{G("04")} {X("1.5")}", $"{G("81")} {X("10.")} {Y("0.")} {R("5.")} {Z("-3.")} {F("100.")}", G("80"),
+            "#1=0", "WHILE[#1LT20.]DO1", "#1=#1+10.", $"{G("01")} {Y("#1")} {F("300.")}", "END1", M("30")]).Acts;
+        Assert.Equal(TimeSpan.FromSeconds(1.5), acts.OfType<ActDelay>().Single().ActDuration);
+        var moves = acts.OfType<ActMcXyzLinearContour>().ToList();
+        Assert.Equal([new(0, 0, 50), new(10, 0, 50), new(10, 0, 5), new(10, 0, -3), new(10, 0, 50), new(10, 10, 50), new vec3d_t(10, 20, 50)], moves.Select(m => m.McSeq.cur));
+        Assert.Equal(100, Assert.IsType<ActFeedrate>(acts[acts.IndexOf(moves[3]) - 1]).CommandedClFeedrate_mmdmin, 9);
+        Assert.Equal(TimeSpan.FromSeconds(8 / 100d * 60), moves[3].ActDuration);
+        Assert.IsType<ActRapid>(acts[acts.IndexOf(moves[4]) - 1]);
+        Assert.Equal(SpindleDirection.Stopped, acts.OfType<ActSpindleDirection>().Single().SpindleDirection);
+        Assert.False(acts.OfType<ActCooling>().Single().IsOn);
     }
 
     [Fact]
