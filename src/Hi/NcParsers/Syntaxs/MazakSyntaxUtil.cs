@@ -45,7 +45,7 @@ namespace Hi.NcParsers.Syntaxs
                   new TapeBoundarySyntax(),
                   new FanucProgramNumberSyntax(),
                   new QuoteCommentSyntax(),
-                  new HeadIndexSyntax("#"),
+                  new HeadIndexSyntax(StringTable.CachedText341()),
                   new CsScriptSyntax(),
                   new BlockSkipSyntax(),
                   new FanucIfThenParsingSyntax(),
@@ -68,8 +68,8 @@ namespace Hi.NcParsers.Syntaxs
                       NcSyntaxUtil.FloatTagList,
                       variableTag: SituationFlagEnum.StandardOption
                   ),
-                  new FloatTagValueSyntax([], [ValueLabels.Vtt, ValueLabels.Vtb, ValueLabels.Vrs, ValueLabels.Vrx, ValueLabels.Vrz], variableTag: SituationFlagEnum.StandardOption ),
-                  new IntegerTagValueSyntax([], [ValueLabels.Vm, ValueLabels.Vp, ValueLabels.Vg, ValueLabels.Vl, ValueLabels.Vsk], situationFlag: SituationFlagEnum.StandardOption ),
+                  new FloatTagValueSyntax([], [ValueLabels.Vtt, ValueLabels.Vtb, ValueLabels.Vrs, ValueLabels.Vrx, ValueLabels.Vrz, StringTable.CachedText157(), StringTable.CachedText321(), StringTable.CachedText151()], variableTag: SituationFlagEnum.StandardOption ),
+                  new IntegerTagValueSyntax([], [ValueLabels.Vm, ValueLabels.Vp, ValueLabels.Vg, ValueLabels.Vl, ValueLabels.Vsk, StringTable.CachedText322(), StringTable.CachedText327(), StringTable.CachedText319()], situationFlag: SituationFlagEnum.StandardOption ),
                   new NumberedFlagSyntax([StringTable.CachedText306()], [StringTable.CachedText314(), StringTable.CachedText315()], allowDecimal: true ),
               ]),
               new BundleSyntax(GenericSyntaxKit.VariableAccessingBundleKey, new List<ISituNcSyntax>
