@@ -13,7 +13,7 @@ public partial class NcSyntaxTests
     public void SyntecProgramLoopsOnItsVariableAndGivesToolSpindleCoolantMovesAndArc()
     {
         string[] program = ["#100=25.", .. IsoProgram[..5], "#101=0", $"{StringTable.CachedText341()}10 #101=#101+1", $"{G("01")} {X("[#100*#101]")}",
-            "IF [#101 LT 2] GOTO10", $"{G("17")} {G("02")} {X("70.")} {Y("0.")} {I("10.")} {J("0.")}", IsoProgram[5]];
+            "IF [#101 LT 2] GOTO10", $"{G("17")} {G("02")} {X("70.")} {Y("0.")} {I("10.")} {J("0.")}", $"{G("04")} {StringTable.CachedText316()}1500.7", IsoProgram[5]];
         var runner = SoftNcRunner.SyntecNcRunner;
         runner.PipelineNcDependencyList.OfType<NcLineSourceDependency>().Single().Register("brand.nc", program);
         var (acts, diagnostics) = Run(runner, program);
@@ -24,6 +24,7 @@ public partial class NcSyntaxTests
         Assert.Equal(300, acts.OfType<ActFeedrate>().Single(f => f is not ActRapid).CommandedClFeedrate_mmdmin, 9);
         Assert.Equal([new vec3d_t(0, 0, 50), new vec3d_t(0, 0, -1), new vec3d_t(25, 0, -1), new vec3d_t(50, 0, -1)],
             acts.OfType<ActMcXyzLinearContour>().Select(m => m.McSeq.cur));
+        Assert.Equal(TimeSpan.FromSeconds(1.5), acts.OfType<ActDelay>().Single().ActDuration);
         var arc = acts.OfType<ActMcXyzSpiralContour>().Single();
         Assert.Equal((new vec3d_t(50, 0, -1), new vec3d_t(70, 0, -1), new vec3d_t(60, 0, -1)), (arc.ProgramPosBegin, arc.ProgramPosEnd, arc.ProgramPosCenterOnBeginPlane));
     }
