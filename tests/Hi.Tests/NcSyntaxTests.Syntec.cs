@@ -1,8 +1,8 @@
 using App.Localization;
+using DrameLio;
 using DrameLio.Acts;
 using Hi.Geom;
 using Hi.NcParsers;
-using Hi.NcParsers.Dependencys.SystemWired;
 using Xunit;
 
 namespace Hi.Tests;
@@ -10,19 +10,19 @@ namespace Hi.Tests;
 public partial class NcSyntaxTests
 {
     [Fact]
-    public void SyntecProgramLoopsOnItsVariableAndGivesToolSpindleCoolantMovesAndArc()
+    public void SyntecProgramLoopsOnItsVariableDwellsDrillsAndEnds()
     {
         string[] program = ["#100=25.", .. IsoProgram[..5], "#101=0", $"{StringTable.CachedText341()}10 #101=#101+1", $"{G("01")} {X("[#100*#101]")}",
-            "IF [#101 LT 2] GOTO10", $"{G("17")} {G("02")} {X("70.")} {Y("0.")} {I("10.")} {J("0.")}", $"{G("04")} {StringTable.CachedText316()}1500.7", IsoProgram[5]];
-        var runner = SoftNcRunner.SyntecNcRunner;
-        runner.PipelineNcDependencyList.OfType<NcLineSourceDependency>().Single().Register("brand.nc", program);
-        var (acts, diagnostics) = Run(runner, program);
+            "IF [#101 LT 2] GOTO10", $"{G("17")} {G("02")} {X("70.")} {Y("0.")} {I("10.")} {J("0.")}", $"{G("04")} {StringTable.CachedText316()}1500.7",
+            $"{G("00")} {Z("50.")}", $"{G("81")} {X("10.")} {Y("0.")} {R("5.")} {Z("-3.")} {F("100.")}", G("80"), IsoProgram[5]];
+        var (acts, diagnostics) = Run(SoftNcRunner.SyntecNcRunner, program);
         Assert.DoesNotContain(diagnostics, d => d.GetSeverity() >= Hi.Common.Messages.Severity.Warning);
         Assert.Equal(1, acts.OfType<ActToolingStep>().Single().ToolId);
         Assert.Equal(3000, acts.OfType<ActSpindleSpeed>().Single().SpindleSpeed_rpm, 6);
-        Assert.True(acts.OfType<ActCooling>().Single().IsOn);
-        Assert.Equal(300, acts.OfType<ActFeedrate>().Single(f => f is not ActRapid).CommandedClFeedrate_mmdmin, 9);
-        Assert.Equal([new vec3d_t(0, 0, 50), new vec3d_t(0, 0, -1), new vec3d_t(25, 0, -1), new vec3d_t(50, 0, -1)],
+        Assert.Equal([SpindleDirection.Clockwise, SpindleDirection.Stopped], acts.OfType<ActSpindleDirection>().Select(d => d.SpindleDirection));
+        Assert.Equal([true, false], acts.OfType<ActCooling>().Select(c => c.IsOn));
+        Assert.Equal([300, 100], acts.OfType<ActFeedrate>().Where(f => f is not ActRapid).Select(f => f.CommandedClFeedrate_mmdmin));
+        Assert.Equal([new(0, 0, 50), new(0, 0, -1), new(25, 0, -1), new(50, 0, -1), new(70, 0, 50), new(10, 0, 50), new(10, 0, 5), new(10, 0, -3), new vec3d_t(10, 0, 50)],
             acts.OfType<ActMcXyzLinearContour>().Select(m => m.McSeq.cur));
         Assert.Equal(TimeSpan.FromSeconds(1.5), acts.OfType<ActDelay>().Single().ActDuration);
         var arc = acts.OfType<ActMcXyzSpiralContour>().Single();
