@@ -135,7 +135,8 @@ public static class SiemensSyntaxUtil {
                 StringTable.CachedText321(),
                 StringTable.CachedText151(),
                 StringTable.CachedText332(),
-                StringTable.CachedText328()], StringTable.CachedText333()) {
+                StringTable.CachedText328(),
+                Keywords.Siemens.SiemensKeywords.CrTag], StringTable.CachedText333()) {
                 AllowEqualsForm = true,
                 RhsDialect = Hi.NcParsers.EvaluationSyntaxs.Evaluation.NcExpressionDialect.Siemens,
             },

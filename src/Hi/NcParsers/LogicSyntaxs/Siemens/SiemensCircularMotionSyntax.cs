@@ -13,12 +13,13 @@ using Hi.NcParsers.Dependencys;
 using System.Text.Json.Nodes;
 using System.Collections.Generic;
 using MathNet.Numerics.LinearAlgebra;
+using Hi.NcParsers.Keywords.Siemens;
 
 #nullable enable
 namespace Hi.NcParsers.LogicSyntaxs.Siemens;
 
 public class SiemensCircularMotionSyntax : ISituNcSyntax {
-  private static readonly string[] _allPlaneSelects = [nameof(MppSituFlag.G17_), nameof(MppSituFlag.G18_)];
+  private static readonly string[] _allPlaneSelects = [App.Localization.StringTable.ClockwiseCode(), App.Localization.StringTable.CounterClockwiseCode()];
 
   public static void Reg(XFactory? factory = null) {
     factory ??= XFactory.Default;
@@ -39,9 +40,9 @@ public class SiemensCircularMotionSyntax : ISituNcSyntax {
 
   public void Build(LazyLinkedListNode<SyntaxPiece> syntaxPieceNode, List<INcDependency> ncDependencyList, NcDiagnosticProgress ncDiagnosticProgress) {
     var situ = syntaxPieceNode.Value.JsonObject;
-    if (situ[nameof(SituFlag.Multiline_)] != null) return;
+    if (situ[App.Localization.StringTable.MotionKey()] != null) return;
     if (SoftNcUtil.GetOccupiedMotionEventForm(situ) != null) return;
-    var flags = situ[nameof(nc.situ)]?.AsObject();
+    var flags = situ[App.Localization.StringTable.CachedText293()]?.AsObject();
     if (!HasCircleEndpointData(flags)) return;
 
     string? planeSelectKey = GetExplicitPlaneSelectKey(flags);
@@ -55,21 +56,21 @@ public class SiemensCircularMotionSyntax : ISituNcSyntax {
       SoftNcUtil.PruneEmptyEntries(situ);
     }
 
-    bool clockwise = planeSelect.Equals(nameof(MppSituFlag.G18_), StringComparison.OrdinalIgnoreCase);
+    bool clockwise = planeSelect.Equals(_allPlaneSelects[1], StringComparison.OrdinalIgnoreCase);
     int planeNormalDir = PlaneSelectSyntax.GetPlaneNormalDir(situ);
 
     vec3d_t programXyz_start = ProgramXyzUtil.GetLastProgramXyz(syntaxPieceNode);
-    vec3d_t programXyz_end = SoftNcUtil.GetVec3d(situ, nameof(MppSituFlag.ForignProgramXyz), syntaxPieceNode.Value, ncDiagnosticProgress) ?? programXyz_start;
-    if (situ[nameof(MppSituFlag.ForignProgramXyz)] is null) {
-      SoftNcUtil.SetVec3d(situ, nameof(MppSituFlag.ForignProgramXyz), programXyz_end);
+    vec3d_t programXyz_end = SoftNcUtil.GetVec3d(situ, App.Localization.StringTable.TargetXyzKey(), syntaxPieceNode.Value, ncDiagnosticProgress) ?? programXyz_start;
+    if (situ[App.Localization.StringTable.TargetXyzKey()] is null) {
+      SoftNcUtil.SetVec3d(situ, App.Localization.StringTable.TargetXyzKey(), programXyz_end);
       var composedTransform = TransformationUtil.GetComposedTransform(situ);
-      SoftNcUtil.SetVec3d(situ, nameof(SituFlag.handyProgramXyz), programXyz_end * composedTransform);
+      SoftNcUtil.SetVec3d(situ, App.Localization.StringTable.MachiningXyzKey(), programXyz_end * composedTransform);
     }
 
-    var radius = SoftNcUtil.GetParsedDouble(flags, nameof(ArcImcValueFlags.R360_), syntaxPieceNode.Value, ncDiagnosticProgress);
-    var radiusX = SoftNcUtil.GetParsedDouble(flags, nameof(ArcImcValueFlags.R360X_), syntaxPieceNode.Value, ncDiagnosticProgress);
-    var radiusY = SoftNcUtil.GetParsedDouble(flags, nameof(ArcImcValueFlags.R360Y_), syntaxPieceNode.Value, ncDiagnosticProgress);
-    var radiusZ = SoftNcUtil.GetParsedDouble(flags, nameof(ArcImcValueFlags.R360Z_), syntaxPieceNode.Value, ncDiagnosticProgress);
+    var radius = SoftNcUtil.GetParsedDouble(flags, SiemensKeywords.CrTag, syntaxPieceNode.Value, ncDiagnosticProgress);
+    var radiusX = SoftNcUtil.GetParsedDouble(flags, App.Localization.StringTable.CachedText329(), syntaxPieceNode.Value, ncDiagnosticProgress);
+    var radiusY = SoftNcUtil.GetParsedDouble(flags, App.Localization.StringTable.CachedText330(), syntaxPieceNode.Value, ncDiagnosticProgress);
+    var radiusZ = SoftNcUtil.GetParsedDouble(flags, App.Localization.StringTable.CachedText331(), syntaxPieceNode.Value, ncDiagnosticProgress);
     double? arcOrientation = SoftNcUtil.GetParsedDouble(flags, nameof(ArcImcValueFlags.CAO_), syntaxPieceNode.Value, ncDiagnosticProgress);
     int? arcDirForward = arcOrientation is null ? null : (int)arcOrientation.Value;
 
@@ -89,9 +90,9 @@ public class SiemensCircularMotionSyntax : ISituNcSyntax {
         return;
       }
       var axisModes = situ[nameof(SituFlag.AxisDistanceModes_)]?.AsObject();
-      bool incrementalX = axisModes?[nameof(ArcImcValueFlags.R360X_)]?.GetValue<string>() == nameof(MppSituFlag.IC_);
-      bool incrementalY = axisModes?[nameof(ArcImcValueFlags.R360Y_)]?.GetValue<string>() == nameof(MppSituFlag.IC_);
-      bool incrementalZ = axisModes?[nameof(ArcImcValueFlags.R360Z_)]?.GetValue<string>() == nameof(MppSituFlag.IC_);
+      bool incrementalX = axisModes?[App.Localization.StringTable.CachedText329()]?.GetValue<string>() == nameof(MppSituFlag.IC_);
+      bool incrementalY = axisModes?[App.Localization.StringTable.CachedText330()]?.GetValue<string>() == nameof(MppSituFlag.IC_);
+      bool incrementalZ = axisModes?[App.Localization.StringTable.CachedText331()]?.GetValue<string>() == nameof(MppSituFlag.IC_);
       bArcCenterBase = incrementalX || incrementalY || incrementalZ
         ? CircularMotionMath.ComputeAxisOffsets(
             programXyz_start, planeNormalDir,
@@ -109,8 +110,8 @@ public class SiemensCircularMotionSyntax : ISituNcSyntax {
   }
 
   private static void WriteIDllCapture(JsonObject situ, string stage) {
-    situ[nameof(nc.OccupiedPlaneSelect)] = new JsonObject {
-      [nameof(t.Ep_)] = stage
+    situ[App.Localization.StringTable.ArcDirectionKey()] = new JsonObject {
+      [App.Localization.StringTable.MotionNameKey()] = stage
     };
   }
 
@@ -119,10 +120,10 @@ public class SiemensCircularMotionSyntax : ISituNcSyntax {
       return false;
     }
 
-    return obj[nameof(ArcImcValueFlags.R360X_)] != null ||
-           obj[nameof(ArcImcValueFlags.R360Y_)] != null ||
-           obj[nameof(ArcImcValueFlags.R360Z_)] != null ||
-           obj[nameof(ArcImcValueFlags.R360_)] != null;
+    return obj[App.Localization.StringTable.CachedText329()] != null ||
+           obj[App.Localization.StringTable.CachedText330()] != null ||
+           obj[App.Localization.StringTable.CachedText331()] != null ||
+           obj[SiemensKeywords.CrTag] != null;
   }
 
   private static void ClearTemporaryFlags(JsonObject? obj) {
@@ -130,10 +131,10 @@ public class SiemensCircularMotionSyntax : ISituNcSyntax {
       return;
     }
 
-    _ = obj.Remove(nameof(ArcImcValueFlags.R360X_));
-    _ = obj.Remove(nameof(ArcImcValueFlags.R360Y_));
-    _ = obj.Remove(nameof(ArcImcValueFlags.R360Z_));
-    _ = obj.Remove(nameof(ArcImcValueFlags.R360_));
+    _ = obj.Remove(App.Localization.StringTable.CachedText329());
+    _ = obj.Remove(App.Localization.StringTable.CachedText330());
+    _ = obj.Remove(App.Localization.StringTable.CachedText331());
+    _ = obj.Remove(SiemensKeywords.CrTag);
     _ = obj.Remove(nameof(ArcImcValueFlags.CAO_));
   }
 
@@ -142,7 +143,7 @@ public class SiemensCircularMotionSyntax : ISituNcSyntax {
       return null;
     }
 
-    var array = obj[nameof(SituFlag.arr_)] as JsonArray;
+    var array = obj[App.Localization.StringTable.CachedText306()] as JsonArray;
     if (array is null) {
       return null;
     }
@@ -164,8 +165,8 @@ public class SiemensCircularMotionSyntax : ISituNcSyntax {
   }
 
   private static string? GetPreviousPlaneSelectKey(LazyLinkedListNode<SyntaxPiece> syntaxPieceNode) {
-    var previousPlaneSelect = syntaxPieceNode.Previous?.Value.JsonObject[nameof(nc.OccupiedPlaneSelect)]?.AsObject();
-    string? key = previousPlaneSelect?[nameof(t.Ep_)]?.GetValue<string>();
+    var previousPlaneSelect = syntaxPieceNode.Previous?.Value.JsonObject[App.Localization.StringTable.ArcDirectionKey()]?.AsObject();
+    string? key = previousPlaneSelect?[App.Localization.StringTable.MotionNameKey()]?.GetValue<string>();
     if (key is null) {
       return null;
     }
