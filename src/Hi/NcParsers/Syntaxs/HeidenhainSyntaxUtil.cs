@@ -95,6 +95,7 @@ public static class HeidenhainSyntaxUtil
 
             new HeidenhainProgramSyntax(),
             new HeidenhainBlkFormSyntax(),
+            new HeidenhainToolCallSyntax(),
             new HeidenhainCallSyntax(),
             new HeidenhainGotoParsingSyntax(),
             new HeidenhainLblSyntax(),
@@ -132,7 +133,6 @@ public static class HeidenhainSyntaxUtil
 
             new HeidenhainCSyntax(),
 
-            new HeidenhainToolCallSyntax(),
             new HeidenhainToolDefSyntax(),
 
             new FloatTagValueSyntax([], NcSyntaxUtil.FloatTagList, StringTable.CachedText332()),

@@ -100,7 +100,7 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
             // A line with no unparsed-text entry has nothing left to parse, so Build returns
             // before touching the context.
             var UnparsedText = jo[StringTable.CachedText307()]?.GetValue<string>();
-            if (UnparsedText is null) return;
+            if (UnparsedText is null || !SoftNcUtil.GrabFlag(ref UnparsedText, KeyConst)) return;
 
             // Matches, from the start of the text, a run of axis letters, each followed by a
             // signed decimal, by Q and digits, or by nothing when the next character is not a
@@ -249,12 +249,11 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
             // at most one character other than Z, and it carries a signed decimal, Q and digits,
             // or nothing. For " R0 X10" the space is taken by [^Z] and " R0" is matched; a line
             // without such an R returns here untouched.
-            var m = Regex.Match(UnparsedText, @"^(?:\s*[XYZABCUVW])*?(?:|[^Z])R((?:[+-]?(?:[0-9]+\.?[0-9]*|[0-9]*\.[0-9]+|Q[0-9]+))|(?![A-Za-z0-9.]))");
-            if (!m.Success) return;
-
-            UnparsedText = UnparsedText.Remove(m.Index, m.Length);
+            if (!SoftNcUtil.GrabFlag(ref UnparsedText, StatementKey)) return;
+            var isRapid = SoftNcUtil.GrabFlag(ref UnparsedText, LogicSyntaxs.Heidenhain.HeidenhainMotionModeSyntax.FmaxFlag);
             JsonObject ctxJsonObject = SoftNcUtil.GetOrCreateNestedObject(jo);
             ctxJsonObject["IsHeidenhainLnContext"] = true;
+            JsonUtil.CallJsonArrayByPath(ctxJsonObject, [StringTable.CachedText306()]).Add(isRapid ? StringTable.GetString516() : StringTable.GetString517());
 
             // Uses the configurable TagList instead of the fixed axis list and writes at the
             // context root; no vector tags are grabbed here.
