@@ -60,6 +60,13 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
 
             // Created only after TOOL CALL is taken, so other lines get no ToolCall object.
             var toolCall = JsonUtil.CallJsonObjectByPath(SoftNcUtil.GetOrCreateNestedObject(pieceData), ["ToolCall"]);
+            var number = Regex.Match(unparsedText, "^\\s*(\\d+)");
+            if (number.Success)
+            {
+                SoftNcUtil.GetOrCreateNestedObject(pieceData)[App.Localization.StringTable.CachedText322()] = int.Parse(number.Groups[1].Value);
+                JsonUtil.CallJsonArrayByPath(SoftNcUtil.GetOrCreateNestedObject(pieceData), [App.Localization.StringTable.CachedText306()]).Add(App.Localization.StringTable.CachedString2215());
+                unparsedText = unparsedText.Remove(number.Index, number.Length);
+            }
 
             // first parameter designates the type of tool
             if (SoftNcUtil.GrabFlag(ref unparsedText, XmlInstruction.MillingToolName))

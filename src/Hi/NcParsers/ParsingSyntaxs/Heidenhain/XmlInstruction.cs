@@ -5,7 +5,7 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
     {
         public const string Degree = nameof(Degree);
         public const string DrillingToolName = nameof(DrillingToolName);
-        public const string InputText = nameof(InputText);
+        public static string InputText => App.Localization.StringTable.CachedText307();
         public const string MillingToolName = nameof(MillingToolName);
         public const string TurningToolName = nameof(TurningToolName);
     }
