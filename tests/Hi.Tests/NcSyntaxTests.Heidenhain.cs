@@ -1,0 +1,35 @@
+using DrameLio;
+using DrameLio.Acts;
+using Hi.Geom;
+using Hi.NcParsers;
+using Xunit;
+
+namespace Hi.Tests;
+
+public partial class NcSyntaxTests
+{
+    [Fact]
+    public void HeidenhainProgramGivesToolSpindleCoolantRapidAndFeedMoves()
+    {
+        var acts = Run(ControllerPresetWriter.CreateBrandPreset("Heidenhain"),
+        [
+            "BEGIN PGM PART MM",
+            $"TOOL CALL 1 Z {S("3000")}",
+            $"{M("3")} {M("8")}",
+            $"L {X("+0")} {Y("+0")} {Z("+50")} FMAX",
+            $"L {Z("-1")} {F("300")}",
+            $"L {X("+10")}",
+            M("30"),
+            "END PGM PART MM",
+        ]).Acts;
+        Assert.Equal(1, acts.OfType<ActToolingStep>().Single().ToolId);
+        Assert.Equal(3000, acts.OfType<ActSpindleSpeed>().Single().SpindleSpeed_rpm, 6);
+        Assert.Equal(SpindleDirection.Clockwise, acts.OfType<ActSpindleDirection>().Single().SpindleDirection);
+        Assert.True(acts.OfType<ActCooling>().Single().IsOn);
+        var moves = acts.OfType<ActMcXyzLinearContour>().ToList();
+        Assert.Equal([new vec3d_t(0, 0, 50), new vec3d_t(0, 0, -1), new vec3d_t(10, 0, -1)], moves.Select(m => m.McSeq.cur));
+        Assert.IsType<ActRapid>(acts[acts.IndexOf(moves[0]) - 1]);
+        Assert.Equal(300, Assert.IsType<ActFeedrate>(acts[acts.IndexOf(moves[1]) - 1]).CommandedClFeedrate_mmdmin, 9);
+        Assert.Equal([TimeSpan.FromSeconds(51 / 5d), TimeSpan.FromSeconds(10 / 5d)], moves.Skip(1).Select(m => m.ActDuration));
+    }
+}
