@@ -9,7 +9,7 @@ namespace Hi.Tests;
 public partial class NcSyntaxTests
 {
     [Fact]
-    public void HeidenhainProgramGivesToolSpindleCoolantRapidAndFeedMoves()
+    public void HeidenhainProgramGivesToolSpindleCoolantRapidFeedMovesAndEnd()
     {
         var acts = Run(ControllerPresetWriter.CreateBrandPreset("Heidenhain"),
         [
@@ -24,8 +24,8 @@ public partial class NcSyntaxTests
         ]).Acts;
         Assert.Equal(1, acts.OfType<ActToolingStep>().Single().ToolId);
         Assert.Equal(3000, acts.OfType<ActSpindleSpeed>().Single().SpindleSpeed_rpm, 6);
-        Assert.Equal(SpindleDirection.Clockwise, acts.OfType<ActSpindleDirection>().Single().SpindleDirection);
-        Assert.True(acts.OfType<ActCooling>().Single().IsOn);
+        Assert.Equal([SpindleDirection.Clockwise, SpindleDirection.Stopped], acts.OfType<ActSpindleDirection>().Select(a => a.SpindleDirection));
+        Assert.Equal([true, false], acts.OfType<ActCooling>().Select(a => a.IsOn));
         var moves = acts.OfType<ActMcXyzLinearContour>().ToList();
         Assert.Equal([new vec3d_t(0, 0, 50), new vec3d_t(0, 0, -1), new vec3d_t(10, 0, -1)], moves.Select(m => m.McSeq.cur));
         Assert.IsType<ActRapid>(acts[acts.IndexOf(moves[0]) - 1]);

@@ -34,7 +34,8 @@ namespace Hi.NcParsers.LogicSyntaxs
         {
             var json = syntaxPieceNode.Value.JsonObject;
             if (json[ProgramEndSyntax.ProgramEndKey] is not JsonObject) return;
-            json[ClearedKeys[0]] = new JsonObject { [SyntaxNode.SpindleDir] = nameof(DrameLio.SpindleDirection.Stopped) };
+            if (json[ClearedKeys[0]] is JsonObject spindle) spindle[SyntaxNode.SpindleDir] = nameof(DrameLio.SpindleDirection.Stopped);
+            else json[ClearedKeys[0]] = new JsonObject { [SyntaxNode.SpindleDir] = nameof(DrameLio.SpindleDirection.Stopped) };
             json[ClearedKeys[1]] = new JsonObject { [StringTable.VP()] = false, [StringTable.CachedString842()] = StringTable.CachedString759() };
         }
 
