@@ -20,18 +20,19 @@ public partial class NcSyntaxTests
             $"{G("04")} {F("2.")}",
             "GOTOF LBL2", $"{G("01")} {X("99.")}", "LBL2:",
             "R3=0", $"WHILE R3 {NcStdNameKeyWords.SiemensComparisonLess} 2", "R3=R3+1", $"{G("01")} {Z("=R3")}", "ENDWHILE",
+            "LBL3:", "R3=R3+1", $"{G("01")} {X("=R3")}", "REPEAT LBL3 P=2",
             $"{G("00")} {X("10.")} {Y("10.")}", "CYCLE81(10,0,2,-5)", X("20."), M("30"),
         ];
         var runner = SoftNcRunner.SiemensNcRunner;
         runner.PipelineNcDependencyList.OfType<NcLineSourceDependency>().First().Register("brand.nc", lines);
         var acts = Run(runner, lines).Acts;
-        Assert.Equal([new vec3d_t(0, 0, 50), new(0, 0, -1), new(25, 0, -1), new(25, 0, 1), new(25, 0, 2), new(10, 10, 2), new(10, 10, -5), new(10, 10, 2), new(20, 10, 2)],
+        Assert.Equal([new vec3d_t(0, 0, 50), new(0, 0, -1), new(25, 0, -1), new(25, 0, 1), new(25, 0, 2), new(3, 0, 2), new(4, 0, 2), new(5, 0, 2), new(10, 10, 2), new(10, 10, -5), new(10, 10, 2), new(20, 10, 2)],
             acts.OfType<ActMcXyzLinearContour>().Select(m => m.McSeq.cur));
         var arcs = acts.OfType<ActMcXyzSpiralContour>().ToList();
         Assert.Equal([(new vec3d_t(45, 0, -1), new vec3d_t(35, 0, -1)), (new vec3d_t(25, 0, -1), new vec3d_t(35, 0, -1))], arcs.Select(a => (a.ProgramPosEnd, a.ProgramPosCenterOnBeginPlane)));
         Assert.Equal(Math.PI * 10 / 5, arcs[1].ActDuration.TotalSeconds, 6);
         Assert.Equal(TimeSpan.FromSeconds(2), acts.OfType<ActDelay>().Single().ActDuration);
-        Assert.Equal(TimeSpan.FromSeconds(7 / 5d), acts.OfType<ActMcXyzLinearContour>().ElementAt(6).ActDuration);
+        Assert.Equal(TimeSpan.FromSeconds(7 / 5d), acts.OfType<ActMcXyzLinearContour>().ElementAt(9).ActDuration);
         Assert.Equal(SpindleDirection.Stop, acts.OfType<ActSpindleDirection>().Last().SpindleDirection);
     }
 }

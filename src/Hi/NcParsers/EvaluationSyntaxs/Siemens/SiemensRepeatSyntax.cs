@@ -13,7 +13,7 @@ namespace Hi.NcParsers.EvaluationSyntaxs.Siemens;
 
 /// <summary>
 /// Program-section repetition "REPEAT start [end] P=count" (the RepeatParam section: Name, Interval,
-/// Count). The blocks from the start label to the end label (the start block alone without an end label)
+/// Count). The blocks from the start label to the end label (without an end label, up to the REPEAT block)
 /// are segmented again from the file and put before the rest of the program, Count times (once by default).
 /// </summary>
 public class SiemensRepeatSyntax : ISituNcSyntax
@@ -68,7 +68,7 @@ public class SiemensRepeatSyntax : ISituNcSyntax
                 ncDiagnosticProgress?.UnsupportedErrorFmt(piece, LinearizationStatic.UnsupportedCase, $"Siemens REPEAT: label {from} not found in {filePath}.");
                 return;
             }
-            var end = to is null ? 0 : -1;
+            var end = to is null ? pieces.TakeWhile(p => p.Sentence?.CharIndexSegment?.Begin?.LineIndex < piece.Sentence?.CharIndexSegment?.Begin?.LineIndex).Count() - 1 : -1;
             for (int i = 1; end < 0 && i < pieces.Count; i++)
             {
                 var bookmark = new LazyLinkedList<SyntaxPiece>().AddLast(pieces[i]);
