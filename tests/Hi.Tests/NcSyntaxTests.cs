@@ -79,9 +79,10 @@ public partial class NcSyntaxTests
     [Fact]
     public void FanucDwellDrillingCycleWhileLoopZxArcAndProgramEndGiveTheirActs()
     {
-        var acts = Run(SoftNcRunner.FanucNcRunner, [IsoProgram[3], $"{G("04")} {X("1.5")}", $"{G("81")} {X("10.")} {Y("0.")} {R("5.")} {Z("-3.")} {F("100.")}", G("80"),
+        var (acts, diagnostics) = Run(SoftNcRunner.FanucNcRunner, [IsoProgram[3], $"{G("04")} {X("1.5")}", $"{G("81")} {X("10.")} {Y("0.")} {R("5.")} {Z("-3.")} {F("100.")}", G("80"),
             "#1=0", "WHILE[#1LT20.]DO1", "#1=#1+10.", $"{G("01")} {Y("#1")} {F("300.")}", "END1",
-            $"{G("18")} {G("02")} {X("30.")} {Z("50.")} {I("10.")} {StringTable.CachedText331()}0.", M("30")]).Acts;
+            $"{G("18")} {G("02")} {X("30.")} {Z("50.")} {I("10.")} {StringTable.CachedText331()}0.", M("30")]);
+        Assert.DoesNotContain(diagnostics, d => d.GetSeverity() == Severity.Warning);
         Assert.Equal(TimeSpan.FromSeconds(1.5), acts.OfType<ActDelay>().Single().ActDuration);
         var moves = acts.OfType<ActMcXyzLinearContour>().ToList();
         Assert.Equal([new(0, 0, 50), new(10, 0, 50), new(10, 0, 5), new(10, 0, -3), new(10, 0, 50), new(10, 10, 50), new vec3d_t(10, 20, 50)], moves.Select(m => m.McSeq.cur));
