@@ -7,6 +7,8 @@ using Hi.Common.XmlUtils;
 using Hi.MachiningProcs;
 using Hi.Geom;
 using Hi.NcParsers;
+using Hi.NcParsers.Dependencys.Generic;
+using Hi.NcParsers.EvaluationSyntaxs;
 using PlayNc;
 using Xunit;
 
@@ -77,15 +79,19 @@ public partial class NcSyntaxTests
     }
 
     [Fact]
-    public void FanucDwellDrillingCycleWhileLoopZxArcAndProgramEndGiveTheirActs()
+    public void FanucDwellDrillingCycleWhileLoopZxArcSubProgramAndProgramEndGiveTheirActs()
     {
-        var (acts, diagnostics) = Run(SoftNcRunner.FanucNcRunner, [IsoProgram[3], $"{G("04")} {X("1.5")}", $"{G("81")} {X("10.")} {Y("0.")} {R("5.")} {Z("-3.")} {F("100.")}", G("80"),
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllLines(Path.Combine(dir, string.Format(MacroFileResolver.FilenamePatterns[0], 100)), [$"{G("01")} {Z("40.")}", "M99 P20"]);
+        var runner = SoftNcRunner.FanucNcRunner;
+        runner.PipelineNcDependencyList.OfType<SubProgramFolderConfig>().Single().InternalFolder = dir;
+        var (acts, diagnostics) = Run(runner, [IsoProgram[3], $"{G("04")} {X("1.5")}", $"{G("81")} {X("10.")} {Y("0.")} {R("5.")} {Z("-3.")} {F("100.")}", G("80"),
             "#1=0", "WHILE[#1LT20.]DO1", "#1=#1+10.", $"{G("01")} {Y("#1")} {F("300.")}", "END1",
-            $"{G("18")} {G("02")} {X("30.")} {Z("50.")} {I("10.")} {StringTable.CachedText331()}0.", M("30")]);
+            $"{G("18")} {G("02")} {X("30.")} {Z("50.")} {I("10.")} {StringTable.CachedText331()}0.", "M98 P100", Z("9."), $"{StringTable.CachedText341()}20 {M("30")}"]);
         Assert.DoesNotContain(diagnostics, d => d.GetSeverity() == Severity.Warning);
         Assert.Equal(TimeSpan.FromSeconds(1.5), acts.OfType<ActDelay>().Single().ActDuration);
         var moves = acts.OfType<ActMcXyzLinearContour>().ToList();
-        Assert.Equal([new(0, 0, 50), new(10, 0, 50), new(10, 0, 5), new(10, 0, -3), new(10, 0, 50), new(10, 10, 50), new vec3d_t(10, 20, 50)], moves.Select(m => m.McSeq.cur));
+        Assert.Equal([new(0, 0, 50), new(10, 0, 50), new(10, 0, 5), new(10, 0, -3), new(10, 0, 50), new(10, 10, 50), new(10, 20, 50), new vec3d_t(30, 20, 40)], moves.Select(m => m.McSeq.cur));
         Assert.Equal(100, Assert.IsType<ActFeedrate>(acts[acts.IndexOf(moves[3]) - 1]).CommandedClFeedrate_mmdmin, 9);
         Assert.Equal(TimeSpan.FromSeconds(8 / 100d * 60), moves[3].ActDuration);
         Assert.IsType<ActRapid>(acts[acts.IndexOf(moves[4]) - 1]);
