@@ -69,10 +69,11 @@ public partial class NcSyntaxTests
     }
 
     [Fact]
-    public void FanucVariableFeedsALaterBlockAndTheArcTurnsAroundItsCentre()
+    public void FanucVariableFeedsALaterBlockTheArcTurnsAroundItsCentreAndAnIncrementalMoveRepeatsUnderGoto()
     {
-        var acts = Run(SoftNcRunner.FanucNcRunner, ["#100=25.", .. IsoProgram[3..5], $"{G("01")} {X("#100")}", $"{G("17")} {G("02")} {X("45.")} {Y("0.")} {I("10.")} {J("0.")}"]).Acts;
-        Assert.Equal(new vec3d_t(25, 0, -1), acts.OfType<ActMcXyzLinearContour>().Last().McSeq.cur);
+        var acts = Run(SoftNcRunner.FanucNcRunner, ["#100=25.", .. IsoProgram[3..5], $"{G("01")} {X("#100")}", $"{G("17")} {G("02")} {X("45.")} {Y("0.")} {I("10.")} {J("0.")}",
+            "#101=0", $"{StringTable.CachedText341()}10 {G("91")} {G("01")} {X("#100")}", "#101=#101+1", "IF [#101 LT 2] GOTO10"]).Acts;
+        Assert.Equal([new(25, 0, -1), new(70, 0, -1), new vec3d_t(95, 0, -1)], acts.OfType<ActMcXyzLinearContour>().Select(m => m.McSeq.cur).TakeLast(3));
         var arc = acts.OfType<ActMcXyzSpiralContour>().Single();
         Assert.Equal((new vec3d_t(25, 0, -1), new vec3d_t(45, 0, -1), new vec3d_t(35, 0, -1)), (arc.ProgramPosBegin, arc.ProgramPosEnd, arc.ProgramPosCenterOnBeginPlane));
         Assert.Equal(Math.PI * 10 / 5, arc.ActDuration.TotalSeconds, 6);

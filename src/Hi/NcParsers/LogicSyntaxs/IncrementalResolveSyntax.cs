@@ -175,18 +175,14 @@ public class IncrementalResolveSyntax : ISituNcSyntax
     private static IEnumerable<string> GetAxisNames(List<INcDependency> ncDependencyList)
     {
         IEnumerable<string>? axisNames = ncDependencyList.OfType<IMachineAxisConfig>().FirstOrDefault()?.AxisNames;
-        return axisNames ?? DefaultAxisNames;
+        return axisNames?.Any() == true ? axisNames : DefaultAxisNames;
     }
 
     private static double GetPrevValue(vec3d_t newPt, string nd, LazyLinkedListNode<SyntaxPiece> syntaxPieceNode)
     {
-        switch (nd)
-        {
-            case NcAddressKeywords.X: return newPt.X;
-            case NcAddressKeywords.Y: return newPt.Y;
-            case NcAddressKeywords.Z: return newPt.Z;
-            default:
-                return RotaryAxisUtil.FindPreviousMcAxisDeg(syntaxPieceNode, nd).GetValueOrDefault();
-        }
+        if (nd == NcAddressKeywords.X) return newPt.X;
+        if (nd == NcAddressKeywords.Y) return newPt.Y;
+        if (nd == NcAddressKeywords.Z) return newPt.Z;
+        return RotaryAxisUtil.FindPreviousMcAxisDeg(syntaxPieceNode, nd).GetValueOrDefault();
     }
 }
