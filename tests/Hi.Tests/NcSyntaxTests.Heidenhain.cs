@@ -2,6 +2,7 @@ using DrameLio;
 using DrameLio.Acts;
 using Hi.Geom;
 using Hi.NcParsers;
+using Hi.NcParsers.ParsingSyntaxs.Heidenhain;
 using Xunit;
 
 namespace Hi.Tests;
@@ -19,6 +20,8 @@ public partial class NcSyntaxTests
             $"L {X("+0")} {Y("+0")} {Z("+50")} FMAX",
             $"L {Z("-1")} {F("300")}",
             $"L {X("+10")}",
+            $"{Constants.CSysDefinition} {X("+20")} {Y("+0")}",
+            $"C {X("+30")} {Y("+0")} DR-",
             M("30"),
             "END PGM PART MM",
         ]).Acts;
@@ -30,6 +33,8 @@ public partial class NcSyntaxTests
         Assert.Equal([new vec3d_t(0, 0, 50), new vec3d_t(0, 0, -1), new vec3d_t(10, 0, -1)], moves.Select(m => m.McSeq.cur));
         Assert.IsType<ActRapid>(acts[acts.IndexOf(moves[0]) - 1]);
         Assert.Equal(300, Assert.IsType<ActFeedrate>(acts[acts.IndexOf(moves[1]) - 1]).CommandedClFeedrate_mmdmin, 9);
+        var arc = acts.OfType<ActMcXyzSpiralContour>().Single();
+        Assert.Equal((new vec3d_t(10, 0, -1), new vec3d_t(30, 0, -1), new vec3d_t(20, 0, -1)), (arc.ProgramPosBegin, arc.ProgramPosEnd, arc.ProgramPosCenterOnBeginPlane));
         Assert.Equal([TimeSpan.FromSeconds(51 / 5d), TimeSpan.FromSeconds(10 / 5d)], moves.Skip(1).Select(m => m.ActDuration));
     }
 }

@@ -8,6 +8,7 @@ using Hi.Common.XmlUtils;
 using Hi.Geom;
 using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.Syntaxs;
+using Hi.NcParsers.ParsingSyntaxs.Heidenhain;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
@@ -98,6 +99,8 @@ namespace Hi.NcParsers.LogicSyntaxs.Heidenhain
             outm.Remove(StringTable.ArcMarkKey());
             var arcTypeName = outm[StringTable.ArcTypeKey()]?.GetValue<string>();
             outm.Remove(StringTable.ArcTypeKey());
+            var isCcw = outm[HeidenhainCSyntax.DrKey]?.GetValue<string>() == "+";
+            outm.Remove(HeidenhainCSyntax.DrKey);
             SoftNcUtil.PruneEmptyEntries(json);
 
             if (arcTypeName == null)
@@ -109,14 +112,14 @@ namespace Hi.NcParsers.LogicSyntaxs.Heidenhain
             var pnd = PlaneSelectSyntax.GetPlaneNormalDir(json);
             var lpnd = ProgramXyzUtil.GetLastProgramXyz(syntaxPieceNode);
 
-            var c = SoftNcUtil.GetVec3d(json, StringTable.ProgramXyzKey(), lpnd, sentence, ncDiagnosticProgress);
-            if (json[StringTable.ProgramXyzKey()] == null)
+            var c = SoftNcUtil.GetVec3d(json, StringTable.TargetXyzKey(), lpnd, sentence, ncDiagnosticProgress);
+            if (json[StringTable.TargetXyzKey()] == null)
             {
-                SoftNcUtil.SetVec3d(json, StringTable.ProgramXyzKey(), c);
-                SoftNcUtil.SetVec3d(json, StringTable.MachineXyzKey(), c * TransformationUtil.GetComposedTransform(json));
+                SoftNcUtil.SetVec3d(json, StringTable.TargetXyzKey(), c);
+                SoftNcUtil.SetVec3d(json, StringTable.MachiningXyzKey(), c * TransformationUtil.GetComposedTransform(json));
             }
 
-            var tcout = json[StringTable.ArcEndKey()]?.AsObject();
+            var tcout = json[StringTable.akg()]?.AsObject();
 
             var isXyz = true;
             for (var dir = 0; dir < 3; dir++)
@@ -152,7 +155,7 @@ namespace Hi.NcParsers.LogicSyntaxs.Heidenhain
             var isDir = arcTypeName == StringTable.DirectionArcType();
             var itemName = isDir ? StringTable.DirectionItemKey() : StringTable.ReferenceItemKey();
             var isNarr = CircularMotionMath.IsSameExceptAxis(lpnd, c, pnd, 1e-6);
-            CircularMotionMath.WriteMotionBlock(json, itemName, e, isDir, isNarr ? 1 : 0);
+            CircularMotionMath.WriteMotionBlock(json, isCcw ? StringTable.CounterClockwiseCode() : StringTable.ClockwiseCode(), e, isCcw, isNarr ? 1 : 0);
 
             json[StringTable.CachedText294()]![StringTable.CachedString843()] = isXyz ? StringTable.CachedString925() : StringTable.CachedString844();
         }

@@ -98,12 +98,13 @@ public class HeidenhainCSyntax : ISituNcSyntax, IMakeXmlSource
 
 		var arcJC = SoftNcUtil.GetOrCreateNestedObject(jo);
 
-		arcJC["CArc"] = true;
+		arcJC[App.Localization.StringTable.ArcMarkKey()] = true;
+		arcJC[App.Localization.StringTable.ArcTypeKey()] = App.Localization.StringTable.DirectionArcType();
 
 
 		// DR.
 		match = Regex.Match(unparsedText,
-			@"^DR([+-])");
+			@"\bDR([+-])");
 		// DR is taken only when it sits right at the start of what follows the C, and its sign is
 		// stored as the string "+" or "-".
 		if (match.Success)

@@ -76,27 +76,27 @@ public class HeidenhainCcSyntax : ISituNcSyntax
         JsonObject vJsonObj = SoftNcUtil.GetOrCreateNestedObject(syntaxNode);
 
         NcSyntaxUtil.SetGrabbedTagValues(vJsonObj,
-            [nameof(CoordinateSetWord)],
+            [App.Localization.StringTable.dA()],
             ref unparsedText, NcSyntaxUtil.AxisTagList,
-            AbstractSyntaxWord.Constants.TextTag,
+            NcSyntaxUtil.CrossTagValueSeperateRegex,
             FloatTagValueSyntax.ToFloat, false);
 
         // Runs on the text left by the absolute grab and writes into the same CoordinateSetWord
         // path.
         HeidenhainIncrementalAxisWordUtil.GrabIncrementalAxisWords(
-            syntaxNode, vJsonObj, [nameof(CoordinateSetWord)],
+            syntaxNode, vJsonObj, [App.Localization.StringTable.dA()],
             ref unparsedText, CenterTags);
 
-        JsonObject? vCoordSet = vJsonObj[nameof(CoordinateSetWord)] as JsonObject;
+        JsonObject? vCoordSet = vJsonObj[App.Localization.StringTable.dA()] as JsonObject;
         // Covers both a missing object and one that both grabs left empty.
         if (vCoordSet == null || vCoordSet.Count == 0)
         {
-            JsonObject vMoveWord = JsonUtil.CallJsonObjectByPath(vJsonObj, [nameof(CoordinateSetWord)]);
+            JsonObject vMoveWord = JsonUtil.CallJsonObjectByPath(vJsonObj, [App.Localization.StringTable.dA()]);
             if (string.IsNullOrWhiteSpace(unparsedText))
             {
                 // A centre block with no axis words and no leftover text is flagged so its
                 // coordinate is ignored. If text remains, the object stays empty and unflagged.
-                vMoveWord[CoordinateSetWord.Constants.IgnoreCoordinate] = true;
+                vMoveWord[App.Localization.StringTable.aed()] = true;
             }
         }
 
