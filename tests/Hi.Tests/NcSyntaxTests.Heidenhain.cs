@@ -34,7 +34,7 @@ public partial class NcSyntaxTests
         Assert.IsType<ActRapid>(acts[acts.IndexOf(moves[0]) - 1]);
         Assert.Equal(300, Assert.IsType<ActFeedrate>(acts[acts.IndexOf(moves[1]) - 1]).CommandedClFeedrate_mmdmin, 9);
         var arc = acts.OfType<ActMcXyzSpiralContour>().Single();
-        Assert.Equal((new vec3d_t(10, 0, -1), new vec3d_t(30, 0, -1), new vec3d_t(20, 0, -1)), (arc.ProgramPosBegin, arc.ProgramPosEnd, arc.ProgramPosCenterOnBeginPlane));
+        Assert.Equal((new vec3d_t(10, 0, -1), new vec3d_t(30, 0, -1), new vec3d_t(20, 0, -1), new vec3d_t(0, 0, -1)), (arc.ProgramPosBegin, arc.ProgramPosEnd, arc.ProgramPosCenterOnBeginPlane, arc.CenterNormal));
         Assert.Equal([TimeSpan.FromSeconds(51 / 5d), TimeSpan.FromSeconds(10 / 5d)], moves.Skip(1).Select(m => m.ActDuration));
     }
 }
