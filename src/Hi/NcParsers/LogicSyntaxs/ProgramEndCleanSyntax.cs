@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using App.Localization;
+using Hi.Common;
 using Hi.Common.Collections;
 using Hi.Common.XmlUtils;
 using Hi.NcParsers.Dependencys;
@@ -34,8 +35,7 @@ namespace Hi.NcParsers.LogicSyntaxs
         {
             var json = syntaxPieceNode.Value.JsonObject;
             if (json[ProgramEndSyntax.ProgramEndKey] is not JsonObject) return;
-            if (json[ClearedKeys[0]] is JsonObject spindle) spindle[SyntaxNode.SpindleDir] = nameof(DrameLio.SpindleDirection.Stopped);
-            else json[ClearedKeys[0]] = new JsonObject { [SyntaxNode.SpindleDir] = nameof(DrameLio.SpindleDirection.Stopped) };
+            json.CallJsonObjectByPath([ClearedKeys[0]])[SyntaxNode.SpindleDir] = nameof(DrameLio.SpindleDirection.Stopped);
             json[ClearedKeys[1]] = new JsonObject { [StringTable.VP()] = false, [StringTable.CachedString842()] = StringTable.CachedString759() };
         }
 

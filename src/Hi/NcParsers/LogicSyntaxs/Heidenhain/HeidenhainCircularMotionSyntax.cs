@@ -152,8 +152,6 @@ namespace Hi.NcParsers.LogicSyntaxs.Heidenhain
                 return;
             }
 
-            var isDir = arcTypeName == StringTable.DirectionArcType();
-            var itemName = isDir ? StringTable.DirectionItemKey() : StringTable.ReferenceItemKey();
             var isNarr = CircularMotionMath.IsSameExceptAxis(lpnd, c, pnd, 1e-6);
             CircularMotionMath.WriteMotionBlock(json, isCcw ? StringTable.CounterClockwiseCode() : StringTable.ClockwiseCode(), e, isCcw, isNarr ? 1 : 0);
 

@@ -67,7 +67,7 @@ public class SiemensModalCycleSyntax : ISituNcSyntax
 
         if (type == null)
         {
-            ((SoftNcUtil.GetOrCreateNestedObject(jo)[App.Localization.StringTable.CachedText306()] ??= new JsonArray()) as JsonArray)?.Add(App.Localization.StringTable.CachedText506());
+            Hi.Common.JsonUtil.CallJsonArrayByPath(SoftNcUtil.GetOrCreateNestedObject(jo), [App.Localization.StringTable.CachedText306()]).Add(App.Localization.StringTable.CachedText506());
             CycleFeedProcessor.InitCycleState(jo, null);
             return;
         }

@@ -105,8 +105,8 @@ public class HeidenhainCSyntax : ISituNcSyntax, IMakeXmlSource
 		// DR.
 		match = Regex.Match(unparsedText,
 			@"\bDR([+-])");
-		// DR is taken only when it sits right at the start of what follows the C, and its sign is
-		// stored as the string "+" or "-".
+		// DR is taken wherever it stands in what follows the C, and its sign is stored as the string
+		// "+" or "-".
 		if (match.Success)
 		{
 			arcJC["DR"] = match.Groups[1].Value;
