@@ -14,7 +14,8 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
         public const string BlkFormZKMax = nameof(BlkFormZKMax);
         public const string BlkFormZKMin = nameof(BlkFormZKMin);
         public const string CSysDefinition = nameof(CSysDefinition);
-        public const string CycleCall = nameof(CycleCall);
+        /// <summary>A label call (CALL LBL 1 REP 2); group 1 is the label, group 2 the optional repeat count.</summary>
+        public const string CycleCall = @"^\s*CALL\s+LBL\s+(""[^""]*""|\S+)(?:\s+REP\s*(\d+)(?:/\d+)?)?";
         public const string CycleDefinition = nameof(CycleDefinition);
         public const string PgmCall = nameof(PgmCall);
         public const string TempName = nameof(TempName);

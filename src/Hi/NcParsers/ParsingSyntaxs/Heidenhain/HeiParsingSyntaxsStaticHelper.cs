@@ -17,7 +17,8 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
         public const string HeidenhainC = nameof(HeidenhainC);
         public const string LblSet = nameof(LblSet);
         public const string LbsSyntax = nameof(LbsSyntax);
-        public const string LbsSyntaxRegex = nameof(LbsSyntaxRegex);
+        /// <summary>A label statement (LBL 1, LBL "NAME"); group 1 is the label.</summary>
+        public const string LbsSyntaxRegex = @"^\s*LBL\s+(""[^""]*""|\S+)";
         public const string LocalVar = nameof(LocalVar);
         public const string UseDynArg = nameof(UseDynArg);
     }

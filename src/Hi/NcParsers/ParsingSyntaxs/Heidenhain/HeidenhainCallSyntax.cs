@@ -56,7 +56,7 @@ public class HeidenhainCallSyntax : ISituNcSyntax
             return;
         }
 
-        // CYCL CALL
+        // CALL LBL n [REP m] (CYCL CALL itself is taken by HeidenhainCyclCallSyntax)
         Match vCycleMatch = Regex.Match(unparsedText, Constants.CycleCall,
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         if (vCycleMatch.Success)

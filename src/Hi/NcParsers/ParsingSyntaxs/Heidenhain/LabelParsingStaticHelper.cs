@@ -4,6 +4,6 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
     public static class LabelParsingStaticHelper
     {
         public const string LabelSyntax = nameof(LabelSyntax);
-        public const string TargetLabel = nameof(TargetLabel);
+        public const string TargetLabel = CallWord.Constants.TargetLabelConstant;
     }
 }
