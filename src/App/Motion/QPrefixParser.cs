@@ -6,14 +6,15 @@ namespace App.Motion
     internal static class QPrefixParser
     {
         /// <summary>
-        /// Parses "Q&lt;number&gt;" (either case) into its number.
+        /// Parses the Q word (StringTable.CachedText332, either case) and its number into the number.
         /// </summary>
         public static bool TryParseQNumber(string text, out int number)
         {
             number = 0;
-            if (string.IsNullOrEmpty(text) || text.Length < 2 || (text[0] != 'Q' && text[0] != 'q'))
+            var q = App.Localization.StringTable.CachedText332();
+            if (string.IsNullOrEmpty(text) || text.Length <= q.Length || !text.StartsWith(q, StringComparison.OrdinalIgnoreCase))
                 return false;
-            return int.TryParse(text.AsSpan(1), NumberStyles.None, CultureInfo.InvariantCulture, out number);
+            return int.TryParse(text.AsSpan(q.Length), NumberStyles.None, CultureInfo.InvariantCulture, out number);
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace Hi.NcParsers.Dependencys.Heidenhain;
 /// <summary>
 /// Heidenhain Q 参数表。
 /// </summary>
-public class HeidenhainQParameterTable : INcDependency, IMakeXmlSource
+public class HeidenhainQParameterTable : INcDependency, IMakeXmlSource, EvaluationSyntaxs.Evaluation.IVariableLookup
 {
     public static void Reg(XFactory factory = null)
         => (factory ?? XFactory.Default)
@@ -31,6 +31,9 @@ public class HeidenhainQParameterTable : INcDependency, IMakeXmlSource
     public void SetVariable(int q, double value) => Variables[q] = value;
 
     public void SetQRVariable(int qr, double value) => QRVariables[qr] = value;
+
+    /// <summary>Q 号的值，供后续程序段的表达式读取；其他键为 null。</summary>
+    public double? Get(string key) => App.Motion.QPrefixParser.TryParseQNumber(key, out int q) && Variables.TryGetValue(q, out var v) ? v : null;
 
     public HeidenhainQParameterTable() { }
 

@@ -66,7 +66,7 @@ public static class NcExpressionDialectUtil
         {
             NcExpressionDialect.Fanuc => key[0] == '#',
             NcExpressionDialect.Siemens => key[0] == '$' || key[0] == '_' || char.IsLetter(key[0]),
-            NcExpressionDialect.Heidenhain => key[0] == 'Q' || key[0] == 'q',
+            NcExpressionDialect.Heidenhain => key.StartsWith(App.Localization.StringTable.CachedText332(), StringComparison.OrdinalIgnoreCase),
             _ => false,
         };
     }

@@ -231,6 +231,10 @@ public sealed class HeidenhainExpressionParser
                 if (char.IsLetter(ch))
                 {
                     int start = _position;
+                    string q = StringTable.CachedText332();
+                    if (string.Compare(_source, start, q, 0, q.Length, StringComparison.OrdinalIgnoreCase) == 0
+                        && start + q.Length < _source.Length && char.IsDigit(_source[start + q.Length]))
+                        _position += q.Length;
                     while (_position < _source.Length && char.IsLetter(_source[_position]))
                     {
                         _position++;

@@ -56,7 +56,7 @@ public class HeidenhainQParameterReadingSyntax : Syntaxs.ISituNcSyntax, Common.X
             }
         }
 
-        var rpn = root[ "OpExpr" ]?.AsObject()?[ "RPN" ] as JsonObject;
+        var rpn = SoftNcUtil.GetNestedObject( root )?[ XmlNames.LocalVariablesKey ] as JsonObject;
         var removed = false;
         if( rpn != null )
         {
