@@ -35,4 +35,12 @@ public partial class NcSyntaxTests
         Assert.Equal(TimeSpan.FromSeconds(7 / 5d), acts.OfType<ActMcXyzLinearContour>().ElementAt(9).ActDuration);
         Assert.Equal(SpindleDirection.Stop, acts.OfType<ActSpindleDirection>().Last().SpindleDirection);
     }
+
+    [Fact]
+    public void SiemensMcallDrillsAtEachFollowingPositionReturnsToRtpAndEndsAtABareMcall()
+    {
+        string[] lines = [$"{G("00")} {Z("20.")} {F("300.")}", "MCALL CYCLE81(2,0,2,-5)", $"{X("10.")} {Y("10.")}", X("20."), "MCALL", X("30.")];
+        Assert.Equal([new vec3d_t(0, 0, 20), new(10, 10, 20), new(10, 10, 2), new(10, 10, -5), new(10, 10, 2), new(20, 10, 2), new(20, 10, -5), new(20, 10, 2), new(30, 10, 2)],
+            Run(ControllerPresetWriter.CreateBrandPreset("Siemens"), lines).Acts.OfType<ActMcXyzLinearContour>().Select(m => m.McSeq.cur));
+    }
 }

@@ -18,9 +18,12 @@ namespace Hi.NcParsers.ParsingSyntaxs.Siemens;
 /// <summary>
 /// Cycle calls "CYCLEnn(args)". The drilling cycles CYCLE81/82/83/85 (RTP, RFP, SDIS, DP, DPR, ...)
 /// become the ISO canned-cycle words (G81..G85 with R = RFP + SDIS, Z = DP or RFP - DPR, P dwell in ms,
-/// Q first peck) for the canned-cycle syntaxes; a call without MCALL (<see cref="SiemensMcallSyntax.ModalKey"/>)
-/// ends with the block, so the next block ends the modal cycle. CYCLE800 goes to the Antecedent section
-/// that <see cref="SiemensCycle800TiltSyntax"/> reads. Other cycles stay unparsed.
+/// Q first peck; G99 returns to R when RTP is not above it, else G98 to the initial level) for the
+/// canned-cycle syntaxes; a call without MCALL (<see cref="SiemensMcallSyntax.ModalKey"/>) ends with the
+/// block, so the next block ends the modal cycle. Under MCALL the block keeps the words and drills no hole;
+/// the next block that is not empty gets them, and the modal cycle drills the following positions.
+/// CYCLE800 goes to the Antecedent section that <see cref="SiemensCycle800TiltSyntax"/> reads. Other cycles
+/// stay unparsed.
 /// </summary>
 public class SiemensCycleCallSyntax : ISituNcSyntax
 {
@@ -50,8 +53,13 @@ public class SiemensCycleCallSyntax : ISituNcSyntax
         var m = text is null ? Match.Empty : CycleRegex.Match(text);
         if (!m.Success)
         {
-            if (syntaxPieceNode.Previous?.Value.JsonObject[OneShotKey] is not null
-                && SoftNcUtil.GetNestedObject(json)?[Identifiers.ProgrammingAssistant] is null)
+            var ended = SoftNcUtil.GetNestedObject(json)?[Identifiers.ProgrammingAssistant] is not null;
+            if (!ended && syntaxPieceNode.Previous?.Value.JsonObject[SiemensMcallSyntax.ModalKey] is JsonValue modal && modal.TryGetValue<string>(out var words))
+            {
+                if (string.IsNullOrWhiteSpace(text)) json[SiemensMcallSyntax.ModalKey] = words;
+                else SoftNcUtil.SetAndTrimUnparsedText(json, $"{words} {text}");
+            }
+            if (syntaxPieceNode.Previous?.Value.JsonObject[OneShotKey] is not null && !ended)
                 SoftNcUtil.GetOrCreateNestedObject(json)[Identifiers.ProgrammingAssistant] = new JsonObject { [Identifiers.PaType] = null };
             return;
         }
@@ -73,8 +81,13 @@ public class SiemensCycleCallSyntax : ISituNcSyntax
         var iso = ToIsoWords(name, args);
         if (iso is null)
             return;
-        if (json[SiemensMcallSyntax.ModalKey] is null)
-            json[OneShotKey] = true;
+        if (json[SiemensMcallSyntax.ModalKey] is not null)
+        {
+            json[SiemensMcallSyntax.ModalKey] = iso;
+            SoftNcUtil.SetAndTrimUnparsedText(json, text!.Remove(m.Index, m.Length));
+            return;
+        }
+        json[OneShotKey] = true;
         SoftNcUtil.SetAndTrimUnparsedText(json, text!.Remove(m.Index, m.Length).Insert(m.Index, iso));
     }
 
@@ -98,7 +111,8 @@ public class SiemensCycleCallSyntax : ISituNcSyntax
         if (depth is null)
             return null;
         string F(double d) => d.ToString("0.######", CultureInfo.InvariantCulture);
-        var words = $"{code} {StringTable.CachedText333()}{F(rfp + (At(2) ?? 0))} {StringTable.CachedText154()}{F(depth.Value)}";
+        var r = rfp + (At(2) ?? 0);
+        var words = $"{code} {(At(0) > r ? IsoKeywords.G98 : IsoKeywords.G99)} {StringTable.CachedText333()}{F(r)} {StringTable.CachedText154()}{F(depth.Value)}";
         var dwellIndex = name == SiemensKeywords.Cycle83 ? 8 : 5;
         if (name != SiemensKeywords.Cycle81 && At(dwellIndex) is double dtb && dtb > 0)
             words += $" {StringTable.CachedText316()}{F(dtb * 1000)}";

@@ -20,7 +20,7 @@ namespace Hi.NcParsers.ParsingSyntaxs.Siemens;
 /// </summary>
 public class SiemensMcallSyntax : ISituNcSyntax
 {
-    /// <summary>Top-level flag of a block whose cycle call is modal.</summary>
+    /// <summary>Top-level key of a block whose cycle call is modal; <see cref="SiemensCycleCallSyntax"/> sets it to the cycle's ISO words.</summary>
     public const string ModalKey = "SiemensMcall";
     static readonly Regex McallRegex = new($@"(?<=^|\s){SiemensKeywords.Mcall}(?=\s|$)\s*(?:(?<name>[A-Za-z_]\w*)\s*\((?<vals>[^()]*)\))?",
         RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
