@@ -39,10 +39,10 @@ public class HeidenhainCyclCallSyntax : ISituNcSyntax
     /// Pat or Bare groups succeeds on a match.
     /// </summary>
     private static readonly Regex regStmtHead =
-        new(SoftNcUtil.RegexFlagPrefix + @"(?:" +
-            @"(?<Pos>POS)|" +
-            @"(?<Pat>PAT)|" +
-            @"(?<Bare>CALL)" +
+        new(SoftNcUtil.RegexFlagPrefix + Regex.Escape(CyclCallKey) + @"(?:" +
+            @"\s+(?<Pos>POS)|" +
+            @"\s+(?<Pat>PAT)|" +
+            @"(?<Bare>)" +
             @")",
             RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
     #endregion

@@ -1,5 +1,5 @@
 /*
- * Parses a cycle-definition head with its number, then takes the first line that follows as the
+ * Parses a cycle-definition head with its number, then takes the rest of the head line as the
  * cycle's label. The number is stored as an int under the CycleDefine key of the block's nested
  * object and the label under CycleLabel. The remaining lines go back as unparsed text. When
  * nothing matches, the block is untouched.
@@ -90,15 +90,12 @@ public class HeidenhainCyclDefSyntax : ISituNcSyntax
             return;
         }
 
-        // numStr is escaped into a removal pattern anchored at the start of the text. That pattern
-        // drops the head and everything up to and including the first ';', or to the end when
-        // there is none, and it crosses line breaks because [^;] matches them.
+        // Only the head and its number are cut out; the rest of the head line is the label.
         string numStr = match.Value;
        
 
         // 본문
-        unparsedText = Regex.Replace(unparsedText, @"(?i)^\s*" + Regex.Escape(numStr) + @"[^;]*(;|$)", string.Empty,
-            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        unparsedText = unparsedText.Remove(match.Index, match.Length);
 
         // Removing the head text leaves the signed number, and int.Parse accepts surrounding
         // whitespace and a sign, so " 200" gives 200.
