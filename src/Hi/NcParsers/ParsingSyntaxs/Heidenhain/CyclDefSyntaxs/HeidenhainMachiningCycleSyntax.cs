@@ -25,14 +25,14 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain.CyclDefSyntaxs
     {
 
         public const string MachiningCycleKey = "MachiningCycle";
-        public const string NumberKey = "Number";
+        public static string NumberKey => App.Localization.StringTable.Ws();
         public const string TitleKey = "Title";
         public const string ParamsKey = "Params";
-        public const string ArgsKey = "Args";
+        public static string ArgsKey => App.Localization.StringTable.CachedText211();
 
         private static readonly int[] CyclIndexs = { 7, 32, 247 };
         private static readonly Regex SpacselutypedataRegex = new(
-            @"\bSYMBOLIC\.PARAM\.(Q\d+)\s*=\s*(" + FloatTagValueSyntax.RegexString + ")",
+            @"\b" + Regex.Escape(CommonPropertyName.NumericParams) + @"(\d+)\s*=\s*(" + FloatTagValueSyntax.RegexString + ")",
             RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
         public static void Reg(XFactory factory = null)
