@@ -32,7 +32,7 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain.CyclDefSyntaxs
 
         private static readonly int[] CyclIndexs = { 7, 32, 247 };
         private static readonly Regex SpacselutypedataRegex = new(
-            @"\b" + Regex.Escape(CommonPropertyName.NumericParams) + @"(\d+)\s*=\s*(" + FloatTagValueSyntax.RegexString + ")",
+            @"\b(?:SYMBOLIC\.PARAM\.)?" + Regex.Escape(CommonPropertyName.NumericParams) + @"(\d+)\s*=\s*(" + FloatTagValueSyntax.RegexString + ")",
             RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
         public static void Reg(XFactory factory = null)
