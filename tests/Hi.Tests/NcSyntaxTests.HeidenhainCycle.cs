@@ -2,7 +2,6 @@ using App.Localization;
 using DrameLio.Acts;
 using Hi.Geom;
 using Hi.NcParsers;
-using Hi.NcParsers.ParsingSyntaxs.Heidenhain;
 using Xunit;
 
 namespace Hi.Tests;
@@ -16,7 +15,7 @@ public partial class NcSyntaxTests
         var acts = Run(ControllerPresetWriter.CreateBrandPreset("Heidenhain"),
         [
             $"L {X("+10")} {Y("+20")} {Z("+50")} FMAX",
-            $"{HeiParsingSyntaxsStaticHelper.CycleDefine} 200 DRILLING ~",
+            "CYCL DEF 200 DRILLING ~",
             $"{q}200=2 ~", $"{q}201=-10 ~", $"{q}206=150 ~", $"{q}202=20 ~", $"{q}203=+0 ~", $"{q}211=1.5",
             "CYCL CALL",
             $"CYCL CALL POS {X("+30")} {Y("+20")}",

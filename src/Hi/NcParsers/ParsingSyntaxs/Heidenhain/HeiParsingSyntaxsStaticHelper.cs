@@ -1,12 +1,12 @@
 namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
 {
-    /// <summary>Key and token names; each value is a placeholder naming its member.</summary>
+    /// <summary>Key and token names; each value is a placeholder naming its member, or the name it stands for elsewhere.</summary>
     public static class HeiParsingSyntaxsStaticHelper
     {
         public const string BlockCallCycl = nameof(BlockCallCycl);
         public const string CallCad = nameof(CallCad);
         public const string CyclCallSyntax = nameof(CyclCallSyntax);
-        public const string CycleDefine = nameof(CycleDefine);
+        public const string CycleDefine = HeidenhainCyclDefSyntax.CyclDefConst;
         public const string CycleDefSyntax = nameof(CycleDefSyntax);
         public const string DynAxis = nameof(DynAxis);
         public const string DynAxVal = nameof(DynAxVal);
