@@ -204,9 +204,9 @@ public static class SoftNcUtil {
 	/// <summary>The datum-number word followed by its number (group 1).</summary>
 	public const string ShortOptN = nameof(ShortOptN) + "\\s*(\\d+)";
 	public const string Datum = nameof(Datum);
-	public const string G247X1 = nameof(G247X1);
-	public const string G247Y1 = nameof(G247Y1);
-	public const string G247Z1 = nameof(G247Z1);
+	public static string G247X1 => StringTable.CachedText152();
+	public static string G247Y1 => StringTable.CachedText153();
+	public static string G247Z1 => StringTable.CachedText154();
 
 	/// <summary>
 	/// Tries to find and remove the first regex flag match in text.

@@ -1,6 +1,6 @@
 /*
  * Turns Heidenhain coordinate-offset cycles on a parsed piece into machine-state JSON. Build reads
- * the FormerCycle block and sends cycle 247 to a datum-table preset and cycle 7 to a datum shift,
+ * the piece's nested cycle block and sends cycle 247 to a datum-table preset and cycle 7 to a datum shift,
  * taken either from a table row or from direct values. An applied cycle writes a section and a
  * translation transform, then strips the cycle-definition keys it consumed. When no cycle applies
  * or its input is rejected, the previous linked piece's DatumShift section is copied forward and
@@ -14,6 +14,7 @@ using Hi.Common.XmlUtils;
 using Hi.Geom;
 using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.ParsingSyntaxs.Heidenhain;
+using Hi.NcParsers.ParsingSyntaxs.Heidenhain.CyclDefSyntaxs;
 using Hi.NcParsers.Syntaxs;
 using System;
 using System.Collections.Generic;
@@ -80,10 +81,10 @@ public class HeidenhainCoordinateOffsetSyntax : ISituNcSyntax
     public void Build(LazyLinkedListNode<SyntaxPiece> syntaxPieceNode, List<INcDependency> ncDependencyList, NcDiagnosticProgress ncDiagnosticProgress)
     {
         JsonObject json = syntaxPieceNode.Value.JsonObject;
-        JsonObject? formerCycle = json["FormerCycle"]?.AsObject();
-        // A missing FormerCycle or Number leaves cycleNo null, so control falls through to the
+        JsonObject? formerCycle = json.GetNestedObject();
+        // A missing cycle block or cycle number leaves cycleNo null, so control falls through to the
         // carry-forward step.
-        int? cycleNo = formerCycle?["Number"]?.GetValue<int>();
+        int? cycleNo = formerCycle?[HeiParsingSyntaxsStaticHelper.CycleDefine]?.GetValue<int>();
 
         if (cycleNo == 247)
         {
@@ -141,12 +142,12 @@ public class HeidenhainCoordinateOffsetSyntax : ISituNcSyntax
     }
 
     /// <summary>
-    /// Removes Number, ParamsCommentsIndices and the handler's extra keys from FormerCycle, then
+    /// Removes the cycle number, ParamsCommentsIndices and the handler's extra keys from FormerCycle, then
     /// calls PruneEmptyEntries on the whole piece JSON.
     /// </summary>
     private static void RemoveCycleDefFields(JsonObject json, JsonObject formerCycle, params string[] extraKeys)
     {
-        formerCycle.Remove("Number");
+        formerCycle.Remove(HeiParsingSyntaxsStaticHelper.CycleDefine);
         formerCycle.Remove("ParamsCommentsIndices");
         foreach (string key in extraKeys)
             formerCycle.Remove(key);
@@ -157,21 +158,21 @@ public class HeidenhainCoordinateOffsetSyntax : ISituNcSyntax
         LazyLinkedListNode<SyntaxPiece> syntaxPieceNode, NcDiagnosticProgress? ncDiagnosticProgress)
     {
         ISentenceCarrier sentenceCarrier = syntaxPieceNode.Value;
-        // A ShiftNumber selects the table form, which does not reject input and falls back to the
+        // A datum number selects the table form, which does not reject input and falls back to the
         // zero vector when no datum table is present.
-        if (formerCycle["ShiftNumber"] is { } shiftNumberNode)
+        if (formerCycle[SoftNcUtil.Datum] is { } shiftNumberNode)
         {
             int rowNumber = shiftNumberNode.GetValue<int>();
             HeidenhainDatumTable? datumTable = ncDependencyList.OfType<HeidenhainDatumTable>().FirstOrDefault();
             vec3d_t slash = datumTable?.GetDatumShift(rowNumber) ?? vec3d_t.Zero;
             WriteDatumShiftSection(json, $"{DatumShiftSection}{rowNumber}", slash, RotationConsidered(json));
-            RemoveCycleDefFields(json, formerCycle, "ShiftNumber");
+            RemoveCycleDefFields(json, formerCycle, SoftNcUtil.Datum);
             return true;
         }
 
-        // Direct values may be nested in a P1 object or sit on FormerCycle itself; dlView points
+        // Direct values may be nested in the Shift object or sit on the cycle block itself; dlView points
         // at whichever holds them, and the cleanup below depends on which one it was.
-        JsonObject dlView = formerCycle["P1"] as JsonObject ?? formerCycle;
+        JsonObject dlView = formerCycle[CyclDefSyntax.Shift] as JsonObject ?? formerCycle;
         double? x1 = SoftNcUtil.GetParsedDouble(dlView, SoftNcUtil.G247X1, sentenceCarrier, ncDiagnosticProgress);
         double? y1 = SoftNcUtil.GetParsedDouble(dlView, SoftNcUtil.G247Y1, sentenceCarrier, ncDiagnosticProgress);
         double? z1 = SoftNcUtil.GetParsedDouble(dlView, SoftNcUtil.G247Z1, sentenceCarrier, ncDiagnosticProgress);
@@ -204,8 +205,8 @@ public class HeidenhainCoordinateOffsetSyntax : ISituNcSyntax
             new vec3d_t(Dsum(x1, x2, g7Anchor.X), Dsum(y1, y2, g7Anchor.Y), Dsum(z1, z2, g7Anchor.Z)),
             RotationConsidered(json));
 
-        // Values read from FormerCycle directly must be removed key by key; otherwise dropping the
-        // P1 wrapper removes them all.
+        // Values read from the cycle block directly must be removed key by key; otherwise dropping the
+        // Shift wrapper removes them all.
         if (ReferenceEquals(dlView, formerCycle))
         {
             foreach (string key in new[] { SoftNcUtil.G247X1, SoftNcUtil.G247Y1, SoftNcUtil.G247Z1 })
@@ -217,7 +218,7 @@ public class HeidenhainCoordinateOffsetSyntax : ISituNcSyntax
         }
         else
         {
-            RemoveCycleDefFields(json, formerCycle, "P1");
+            RemoveCycleDefFields(json, formerCycle, CyclDefSyntax.Shift);
         }
         return true;
     }
@@ -256,9 +257,9 @@ public class HeidenhainCoordinateOffsetSyntax : ISituNcSyntax
         // previous piece. If no Tilt entry exists now, the translation is added or replaced
         // normally, while the section keeps the copied flag.
         if (considerRotation && RotationConsidered(json))
-            TransformationUtil.InsertTransformBefore(json, DatumShiftSection, DatumShiftTransformSource, transformUnit, "Tilt");
+            TransformationUtil.InsertTransformBefore(json, DatumShiftTransformSource, TransformationUtil.KindStatic, transformUnit, "Tilt");
         else
-            TransformationUtil.AddOrReplaceTransform(json, DatumShiftSection, DatumShiftTransformSource, transformUnit);
+            TransformationUtil.AddOrReplaceTransform(json, DatumShiftTransformSource, TransformationUtil.KindStatic, transformUnit);
     }
 
     /// <summary>
