@@ -1,10 +1,10 @@
 namespace Hi.NcParsers.EvaluationSyntaxs.Heidenhain
 {
-    /// <summary>Key and token names; each value is a placeholder naming its member.</summary>
+    /// <summary>Key and token names; each is the key or prefix HeidenhainQParameterReadingSyntax carries Q200-Q1999 under.</summary>
     public static class SxUseCase
     {
-        public const string EvaluationsName = nameof(EvaluationsName);
-        public const string EvaluationSyntaxsName = nameof(EvaluationSyntaxsName);
-        public const string QVolatilePrefix = nameof(QVolatilePrefix);
+        public static string EvaluationsName => App.Localization.StringTable.GlobalVariablesKey();
+        public static string EvaluationSyntaxsName => App.Localization.StringTable.CarriedSlotKey();
+        public static string QVolatilePrefix => App.Localization.StringTable.CachedText332();
     }
 }
