@@ -3,8 +3,8 @@
  * number, or in raw text that holds the short cycle-7 flag and matches the cycle-definition
  * pattern. Build reads the piece's JSON, picks the path, extracts values and writes the remaining
  * text back. A numbered datum takes priority over shift values. Shift values come from TagList and
- * from axis tags prefixed with sA. Each nonzero rotary entry (A, B, C; the coordinate-offset logic
- * applies X, Y, Z) raises an unsupported warning through the optional progress sink.
+ * from axis tags prefixed with sA. Each nonzero coordinate entry raises an unsupported warning
+ * through the optional progress sink.
  */
 using Hi.Common;
 using Hi.Common.Collections;
@@ -25,7 +25,8 @@ public class HeidenhainDatumShiftSyntax
   : ISituNcSyntax, IMakeXmlSource
 {
   private const string DatumShiftText = "DATUM SHIFT";
-  static readonly string NameA = App.Localization.StringTable.CachedText155(), NameB = App.Localization.StringTable.CachedText156(), NameC = App.Localization.StringTable.CachedText157();
+  static readonly string NameX = App.Localization.StringTable.CachedText152(), NameY = App.Localization.StringTable.CachedText153(), NameZ = App.Localization.StringTable.CachedText154(),
+    NameA = App.Localization.StringTable.CachedText155(), NameB = App.Localization.StringTable.CachedText156(), NameC = App.Localization.StringTable.CachedText157();
 
   public static void Reg(XFactory? factory = null)
   {
@@ -143,7 +144,7 @@ public class HeidenhainDatumShiftSyntax
       /// coord
       if (d[CyclDefSyntax.Shift] is JsonObject shi)
       {
-        foreach (var k in new string[] { NameA, NameC, NameB })
+        foreach (var k in new string[] { NameX, NameY, NameZ, NameA, NameC, NameB })
         {
           if (shi[k]?.GetDouble() is { } v && v != 0)
           {
