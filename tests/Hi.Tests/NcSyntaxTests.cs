@@ -103,6 +103,14 @@ public partial class NcSyntaxTests
     }
 
     [Fact]
+    public void FanucHighSpeedPeckDrillsByQBackingOffByTheRetractionDistance()
+    {
+        var acts = Run(SoftNcRunner.FanucNcRunner, [IsoProgram[3], $"{G("99")} {G("73")} {X("10.")} {Y("0.")} {R("5.")} {Z("-3.")} {StringTable.CachedText332()}4. {F("100.")}", G("80")]).Acts;
+        Assert.Equal([new(0, 0, 50), new(10, 0, 50), new(10, 0, 5), new(10, 0, 1), new(10, 0, 2), new(10, 0, -3), new(10, 0, -2), new vec3d_t(10, 0, 5)],
+            acts.OfType<ActMcXyzLinearContour>().Select(m => m.McSeq.cur));
+    }
+
+    [Fact]
     public void BlockNothingParsesGetsTheUnconsumedWarning()
     {
         var diagnostics = Run(SoftNcRunner.FanucNcRunner, ["QQQ 123"]).Diagnostics;

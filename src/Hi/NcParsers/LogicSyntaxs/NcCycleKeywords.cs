@@ -1,10 +1,10 @@
 namespace Hi.NcParsers.LogicSyntaxs
 {
-    /// <summary>Key and token names; each value is a placeholder naming its member.</summary>
+    /// <summary>Key and token names; each value is a placeholder naming its member, or refers to the flag under which the value is written (R: the G99 return-to-R mode).</summary>
     public static class NcCycleKeywords
     {
         public const string Arguments = nameof(Arguments);
         public const string I = nameof(I);
-        public const string R = nameof(R);
+        public static string R => Keywords_G.G99;
     }
 }
