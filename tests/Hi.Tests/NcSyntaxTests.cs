@@ -83,7 +83,7 @@ public partial class NcSyntaxTests
     public void FanucDwellDrillingCycleWhileLoopZxArcSubProgramAndProgramEndGiveTheirActs()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllLines(Path.Combine(dir, string.Format(MacroFileResolver.FilenamePatterns[0], 100)), [$"{G("01")} {Z("40.")}", "M99 P20"]);
+        File.WriteAllLines(Path.Combine(dir, string.Format(MacroFileResolver.FilenamePatterns[0], 100)), [$"{G("01")} {Z("40.")}", $"{M("99")} P20"]);
         var runner = SoftNcRunner.FanucNcRunner;
         runner.PipelineNcDependencyList.OfType<SubProgramFolderConfig>().Single().InternalFolder = dir;
         var (acts, diagnostics) = Run(runner, [IsoProgram[3], $"{G("04")} {X("1.5")}", $"{G("81")} {X("10.")} {Y("0.")} {R("5.")} {Z("-3.")} {F("100.")}", G("80"),
@@ -108,6 +108,18 @@ public partial class NcSyntaxTests
         var acts = Run(SoftNcRunner.FanucNcRunner, [IsoProgram[3], $"{G("99")} {G("73")} {X("10.")} {Y("0.")} {R("5.")} {Z("-3.")} {StringTable.CachedText332()}4. {F("100.")}", G("80")]).Acts;
         Assert.Equal([new(0, 0, 50), new(10, 0, 50), new(10, 0, 5), new(10, 0, 1), new(10, 0, 2), new(10, 0, -3), new(10, 0, -2), new vec3d_t(10, 0, 5)],
             acts.OfType<ActMcXyzLinearContour>().Select(m => m.McSeq.cur));
+    }
+
+    [Fact]
+    public void FanucBareM99EndsTheSubProgramAndReturnsToTheLineAfterTheCall()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllLines(Path.Combine(dir, string.Format(MacroFileResolver.FilenamePatterns[0], 100)), [$"{G("01")} {Z("40.")} {F("100.")}", M("99"), Z("30.")]);
+        var runner = SoftNcRunner.FanucNcRunner;
+        runner.PipelineNcDependencyList.OfType<SubProgramFolderConfig>().Single().InternalFolder = dir;
+        var (acts, diagnostics) = Run(runner, [IsoProgram[3], "M98 P100", Z("9.")]);
+        Assert.DoesNotContain(diagnostics, d => d.GetSeverity() == Severity.Warning);
+        Assert.Equal([new(0, 0, 50), new(0, 0, 40), new vec3d_t(0, 0, 9)], acts.OfType<ActMcXyzLinearContour>().Select(m => m.McSeq.cur));
     }
 
     [Fact]

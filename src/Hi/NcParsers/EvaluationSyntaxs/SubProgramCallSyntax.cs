@@ -290,7 +290,7 @@ namespace Hi.NcParsers.EvaluationSyntaxs
     }
     public class SubProgramReturnSyntax : ISituNcSyntax
     {
-        internal const string SubProgramReturnCode = "M99";
+        internal static string SubProgramReturnCode => App.Localization.StringTable.CachedText315() + "99";
 
         public static void Reg(XFactory? factory = null)
         {

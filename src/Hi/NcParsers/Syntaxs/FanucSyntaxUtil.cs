@@ -53,7 +53,7 @@ public static class FanucSyntaxUtil
     public static ParameterizedFlagSyntax M98Syntax => CallSyntax("M98");
 
     /// <summary>M99 P_ : return from a sub-program (to the sequence P).</summary>
-    public static ParameterizedFlagSyntax M99Syntax => CallSyntax("M99");
+    public static ParameterizedFlagSyntax M99Syntax => CallSyntax(SubProgramReturnSyntax.SubProgramReturnCode);
 
     /// <summary>M198 P_ L_ : sub-program call from the external memory.</summary>
     public static ParameterizedFlagSyntax M198Syntax => CallSyntax("M198");
