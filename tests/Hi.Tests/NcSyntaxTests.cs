@@ -123,6 +123,14 @@ public partial class NcSyntaxTests
     }
 
     [Fact]
+    public void SessionRunConfiguresTheRunnerByTheMachineSoRotaryWordsMove()
+    {
+        using var host = new PlayNcHost(Path.GetTempPath(), collisionDetection: false);
+        Assert.True(host.MachiningSession.PlayNc($"{G("01")} {StringTable.CachedText156()}30. {StringTable.CachedText157()}45. {F("600.")}\n"));
+        Assert.DoesNotContain(host.NcDiagnosticProgress.Diagnostics, d => d.GetSeverity() >= Severity.Warning);
+    }
+
+    [Fact]
     public void BlockNothingParsesGetsTheUnconsumedWarning()
     {
         var diagnostics = Run(SoftNcRunner.FanucNcRunner, ["QQQ 123"]).Diagnostics;

@@ -816,6 +816,11 @@ namespace Hi.MachiningProcs
                     if (projectFolderDependency != null) {
                         projectFolderDependency.BaseDirectoryProvider = () => Host.BaseDirectory;
                     }
+                    softNcRunner.ConfigureByMachiningChain(equipment?.MachiningChain);
+                    if (equipment?.MachiningChain is IXyzabcMachineTool kinematicsTool && softNcRunner.PipelineNcDependencyList?.OfType<NcKinematicsDependency>().FirstOrDefault() is { } kinematicsDependency) {
+                        var solver = new XyzabcSolver(kinematicsTool);
+                        kinematicsDependency.KinematicsProvider = () => solver;
+                    }
                 }
                 if (Host.MachiningActRunner.Config?.IsIdealOffsetDependentOnToolHouse ?? true) {
                     Host.UpdateIdealMillingToolOffsetTableByToolHouse();
