@@ -10,7 +10,7 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain.CyclDefSyntaxs
         public const string MirroredAxes = nameof(MirroredAxes);
         public static string NumericParams => App.Localization.StringTable.CachedText332();
         public const string Title = JsonNames.CycleLabel;
-        public const string UnparsedFloatTags = nameof(UnparsedFloatTags);
+        public static string UnparsedFloatTags => XmlNames.LocalVariablesKey;
         public static string UnparsedText => App.Localization.StringTable.CachedText307();
     }
 }
