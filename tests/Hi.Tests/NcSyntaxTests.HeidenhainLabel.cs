@@ -25,4 +25,13 @@ public partial class NcSyntaxTests
         Assert.Equal([50, -1, 5, -1, 5, -1, 5, 5], acts.OfType<ActMcXyzLinearContour>().Select(m => m.McSeq.cur.z));
         Assert.Equal(10, acts.OfType<ActMcXyzLinearContour>().Last().McSeq.cur.x);
     }
+
+    [Fact]
+    public void HeidenhainFn12JumpsBackToItsLabelWhileTheQParameterIsLessThanTheLimit()
+    {
+        var q = App.Localization.StringTable.CachedText332();
+        var acts = Run(ControllerPresetWriter.CreateBrandPreset("Heidenhain"),
+            [$"L {X("+0")} {Y("+0")} {Z("+50")} FMAX", $"{q}1 = 0", "LBL 1", $"{q}1 = {q}1+1", $"L {X("+" + q + "1")} {F("300")}", $"FN 12: IF +{q}1 LT +3 GOTO LBL 1"]);
+        Assert.Equal([0, 1, 2, 3], acts.Acts.OfType<ActMcXyzLinearContour>().Select(m => m.McSeq.cur.x));
+    }
 }

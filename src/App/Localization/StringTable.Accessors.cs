@@ -907,11 +907,11 @@ internal partial class StringTable
   public static string La() => nameof(La);
   public static string LabelCallContextPrefix() => nameof(LabelCallContextPrefix);
   public static string LabelKey() => nameof(LabelKey);
-  public static string LabelNameKey() => nameof(LabelNameKey);
+  public static string LabelNameKey() => Hi.NcParsers.ParsingSyntaxs.Heidenhain.LabelParsingStaticHelper.TargetLabel;
   public static string LabelNotFoundCode() => nameof(LabelNotFoundCode);
   public static string LabelNotFoundFormat() => nameof(LabelNotFoundFormat);
   public static string LabelScanContextPrefix() => nameof(LabelScanContextPrefix);
-  public static string LabelSlotKey() => nameof(LabelSlotKey);
+  public static string LabelSlotKey() => Hi.NcParsers.ParsingSyntaxs.Heidenhain.LabelParsingStaticHelper.LabelSyntax;
   public static string LayerDependencyName() => nameof(LayerDependencyName);
   public static string Lb() => nameof(Lb);
   public static string Lc() => nameof(Lc);
@@ -1186,7 +1186,7 @@ internal partial class StringTable
   public static string RapidKey() => nameof(RapidKey);
   public static string RapidMode() => nameof(RapidMode);
   public static string RapidWord() => nameof(RapidWord);
-  public static string RawSlotKey() => nameof(RawSlotKey);
+  public static string RawSlotKey() => Hi.NcParsers.XmlNames.ProgramOptimResultKey;
   public static string RecordKindPrefix() => nameof(RecordKindPrefix);
   public static string RecordsExhaustedPrefix() => nameof(RecordsExhaustedPrefix);
   public static string RecordsExhaustedSuffix() => nameof(RecordsExhaustedSuffix);

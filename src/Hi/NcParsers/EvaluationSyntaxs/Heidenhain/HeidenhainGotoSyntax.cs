@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using App.Localization;
+using Cmd = Hi.NcParsers.ParsingSyntaxs.Heidenhain.CommandParsingStaticHelper;
 
 namespace Hi.NcParsers.EvaluationSyntaxs.Heidenhain;
 
@@ -87,22 +88,22 @@ public class HeidenhainGotoSyntax :
         var jsonObject = syntaxPieceNode.Value.JsonObject;
         var root = SoftNcUtil.GetNestedObject( jsonObject );
 
-        var gotoSrc = root?[ "GOTO_STATEMENT" ] as JsonObject;
+        var gotoSrc = root?[ Cmd.CommandSyntax ] as JsonObject;
         if( gotoSrc is null ) return;
 
         var piece = syntaxPieceNode.Value;
         var stickedLabelTo = gotoSrc[ "Dst" ]?.GetValue<string>();
-        var kindStr = gotoSrc[ "Kind" ]?.GetValue<string>();
-        var argStr = ResolveArgText( gotoSrc[ "Arg" ], jsonObject );
+        var kindStr = gotoSrc[ Cmd.ControlKind ]?.GetValue<string>();
+        var argStr = ResolveArgText( gotoSrc[ Cmd.UseDynArg ], jsonObject );
 
-        var resolvedRaw = ResolveNumArg( gotoSrc[ "ResolvedNum" ], jsonObject, "ResolvedNum" );
+        var resolvedRaw = ResolveNumArg( gotoSrc[ Cmd.Target ], jsonObject, Cmd.Target );
         var resolvedDouble = resolvedRaw.Value;
         var resolvedText = resolvedRaw.Text;
-        var maxIterationsRaw = ResolveNumArg( gotoSrc[ "MaxIterations" ], jsonObject, "MaxIterations" );
+        var maxIterationsRaw = ResolveNumArg( gotoSrc[ Cmd.Arg0 ], jsonObject, Cmd.Arg0 );
         var maxIterations = maxIterationsRaw.Value;
         var maxIterStr = maxIterationsRaw.Text;
 
-        root!.Remove( "GOTO_STATEMENT" );
+        root!.Remove( Cmd.CommandSyntax );
         SoftNcUtil.PruneEmptyEntries( jsonObject );
 
         bool? decision;
@@ -264,7 +265,7 @@ public class HeidenhainGotoSyntax :
     {
         if( arg is JsonValue value && value.TryGetValue<string>( out var argText ) )
             return argText;
-        return jsonObject[ StringTable.RawSlotKey() ]?[ "GOTO_STATEMENT" ]?[ "Arg" ]?.GetValue<string>();
+        return jsonObject[ StringTable.RawSlotKey() ]?[ Cmd.CommandSyntax ]?[ Cmd.UseDynArg ]?.GetValue<string>();
     }
 
     /// <summary>
@@ -273,7 +274,7 @@ public class HeidenhainGotoSyntax :
     /// </summary>
     private static (double? Value, string? Text) ResolveNumArg( JsonNode? src, JsonObject jsonObject, string key )
     {
-        var rawText = jsonObject[ StringTable.RawSlotKey() ]?[ "GOTO_STATEMENT" ]?[ key ]?.GetValue<string>();
+        var rawText = jsonObject[ StringTable.RawSlotKey() ]?[ Cmd.CommandSyntax ]?[ key ]?.GetValue<string>();
         if( src is not JsonValue value )
             return (null, rawText ?? StringTable.UnresolvedValueText());
 

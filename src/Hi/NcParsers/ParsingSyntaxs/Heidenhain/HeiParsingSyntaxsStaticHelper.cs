@@ -13,7 +13,9 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
         public const string FunctionAssignSyntax = nameof(HeidenhainFnAssignmentSyntax);
         public const string FunctionFeatureSyntax = nameof(FunctionFeatureSyntax);
         public const string GotoSyntax = nameof(GotoSyntax);
-        public const string GotoSyntaxRegex = nameof(GotoSyntaxRegex);
+        /// <summary>A conditional jump (FN 12: IF +Q1 LT +3 GOTO LBL 1): ArgTarget and Arg0 are the compared values, the UseDynArg group the label.</summary>
+        public const string GotoSyntaxRegex = @"^\s*(?:FN\s*12\s*:\s*)?IF\s+(?<ArgTarget>\S+)\s+" + Keywords.Heidenhain.HeidenhainGoto.OpLt
+            + @"\s+(?<Arg0>\S+)\s+(?<Control>GOTO)\s+LBL\s+(?<" + UseDynArg + @">""[^""]*""|\S+)";
         public const string HeidenhainC = nameof(HeidenhainC);
         public const string LblSet = nameof(LblSet);
         public const string LbsSyntax = nameof(LbsSyntax);
