@@ -141,6 +141,14 @@ public partial class NcSyntaxTests
     }
 
     [Fact]
+    public void FanucMetricCodeIsTakenSilentlyAndAnInchCodeIsRefused()
+    {
+        var diagnostics = Run(SoftNcRunner.FanucNcRunner, [$"{G("21")} {G("00")} {X("1.")}", $"{G("20")} {X("2.")}"]).Diagnostics;
+        var refusal = Assert.Single(diagnostics, d => d.GetSeverity() >= Severity.Warning);
+        Assert.Equal((Severity.Error, $"{G("20")} {X("2.")}"), (refusal.GetSeverity(), refusal.GetSentence()!.BlockText));
+    }
+
+    [Fact]
     public void PresetFilesLoadBackIntoRunnersThatGiveTheSameActs()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;

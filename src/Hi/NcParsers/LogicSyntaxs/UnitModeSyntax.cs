@@ -138,7 +138,7 @@ public class UnitModeSyntax : ISituNcSyntax
     private string? FindMixedCode(JsonObject? situJson)
     {
         // Returns null when SituParams or its Flags array is absent.
-        if (situJson?["Flags"] is not JsonArray flags)
+        if (situJson?[App.Localization.StringTable.CachedText306()] is not JsonArray flags)
             return null;
 
         string? found = null;
