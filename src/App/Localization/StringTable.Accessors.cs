@@ -449,7 +449,7 @@ internal partial class StringTable
   public static string CachedString856() => nameof(CachedString856);
   public static string CachedString857() => nameof(CachedString857);
   public static string CachedString858() => nameof(CachedString858);
-  public static string CachedString859() => nameof(CachedString859);
+  public static string CachedString859() => CachedText314() + "40";
   public static string CachedString860() => nameof(CachedString860);
   public static string CachedString861() => nameof(CachedString861);
   public static string CachedString862() => nameof(CachedString862);
@@ -678,8 +678,8 @@ internal partial class StringTable
   public static string Ex() => nameof(Ex);
   public static string FK() => nameof(FK);
   public static string FQ() => nameof(FQ);
-  public static string FV() => nameof(FV);
-  public static string FW() => nameof(FW);
+  public static string FV() => GetString562();
+  public static string FW() => GetString564();
   public static string FX() => nameof(FX);
   public static string FY() => nameof(FY);
   public static string FZ() => nameof(FZ);
@@ -697,7 +697,7 @@ internal partial class StringTable
   public static string Fq() => nameof(Fq);
   public static string Fr() => nameof(Fr);
   public static string FramesKey() => nameof(FramesKey);
-  public static string Fv() => nameof(Fv);
+  public static string Fv() => GetString563();
   public static string Fw() => nameof(Fw);
   public static string Fx() => nameof(Fx);
   public static string Fy() => nameof(Fy);
@@ -740,8 +740,8 @@ internal partial class StringTable
   public static string GetString2432() => nameof(GetString2432);
   public static string GetString2434() => nameof(GetString2434);
   public static string GetString2532() => nameof(GetString2532);
-  public static string GetString355() => nameof(GetString355);
-  public static string GetString356() => nameof(GetString356);
+  public static string GetString355() => CachedText314() + "41";
+  public static string GetString356() => CachedText314() + "42";
   public static string GetString357() => nameof(GetString357);
   public static string GetString358() => nameof(GetString358);
   public static string GetString359() => nameof(GetString359);

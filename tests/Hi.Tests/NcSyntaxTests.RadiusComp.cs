@@ -1,0 +1,25 @@
+using App.Localization;
+using DrameLio.Acts;
+using Hi.Common.Messages;
+using Hi.Geom;
+using Hi.NcParsers;
+using Hi.NcParsers.Dependencys;
+using Xunit;
+
+namespace Hi.Tests;
+
+public partial class NcSyntaxTests
+{
+    [Fact]
+    public void FanucG41TakesTheDRadiusFromTheToolOffsetTableAndOffsetsThePathUntilG40()
+    {
+        var runner = SoftNcRunner.FanucNcRunner;
+        var table = new ToolOffsetTable();
+        table.SetToolOffset(1, 0, 0, 4, 1);
+        runner.PipelineNcDependencyList.Insert(0, table);
+        var (acts, diagnostics) = Run(runner, [$"{G("17")} {G("40")} {G("90")}", $"{G("00")} {X("0.")} {Y("0.")} {Z("0.")}",
+            $"{G("41")} {G("01")} {X("10.")} {StringTable.CachedText327()}1 {F("100.")}", Y("10."), X("0."), $"{G("40")} {X("-10.")}"]);
+        Assert.DoesNotContain(diagnostics, d => d.GetSeverity() >= Severity.Warning);
+        Assert.Equal([new(5, 0, 0), new(5, 5, 0), new(0, 5, 0), new vec3d_t(-10, 10, 0)], acts.OfType<ActMcXyzLinearContour>().Select(m => m.McSeq.cur).TakeLast(4));
+    }
+}
