@@ -647,7 +647,7 @@ internal partial class StringTable
   public static string DwellSectionKey() => CachedText314() + "04";
   public static string DwellSectionKeyAlt() => CachedText314() + "4";
   public static string DwellSyntaxName() => nameof(DwellSyntaxName);
-  public static string EG() => nameof(EG);
+  public static string EG() => GetString428();
   public static string EN() => nameof(EN);
   public static string EO() => nameof(EO);
   public static string EP() => nameof(EP);

@@ -30,7 +30,7 @@ public static class IsoKeywords
     public const string G01 = "G01";
     public const string G02 = "G02";
     public const string G03 = "G03";
-    public const string G28 = "G28";
+    public static string G28 => StringTable.CachedText354();
 
     // DwellGroup: G04
     public const string G04 = "G04";
@@ -61,12 +61,12 @@ public static class IsoKeywords
     public const string G95 = "G95";  // 毎回転送り速度
 
     // WorkOffsetGroup: G54～G59
-    public const string G54 = "G54";
-    public const string G55 = "G55";
-    public const string G56 = "G56";
-    public const string G57 = "G57";
-    public const string G58 = "G58";
-    public const string G59 = "G59";
+    public static string G54 => StringTable.CachedText314() + "54";
+    public static string G55 => StringTable.CachedText314() + "55";
+    public static string G56 => StringTable.CachedText314() + "56";
+    public static string G57 => StringTable.CachedText314() + "57";
+    public static string G58 => StringTable.CachedText314() + "58";
+    public static string G59 => StringTable.CachedText314() + "59";
 
     // G52 / 座標回転
     public const string G52 = "G52";
