@@ -5,7 +5,7 @@ namespace Hi.NcParsers.LogicSyntaxs
     {
         public static class StatusValue
         {
-            public const string Target = nameof(Target);
+            public static string Target => App.Localization.StringTable.PointInterpolationName();
         }
     }
 }

@@ -8,6 +8,7 @@ using Hi.Common.XmlUtils;
 using Hi.Geom;
 using DrameLio;
 using Hi.NcParsers.Dependencys;
+using Hi.NcParsers.Keywords.Generic;
 using Hi.NcParsers.Syntaxs;
 using System.Text.Json.Nodes;
 
@@ -59,13 +60,13 @@ public class ReferenceReturnSyntax : ISituNcSyntax
     {
         var json = syntaxPieceNode.Value.JsonObject;
         var parsing = json[Nc.Parsing]?.AsObject();
-        var parsed = parsing?["ReferenceReturn"] as JsonObject;
+        var parsed = parsing?[IsoKeywords.G28] as JsonObject;
         if ( parsed == null )
         {
-            if ( parsing is null || SoftNcUtil.HasFlagInArray(parsing, "ReferenceReturn") == false )
+            if ( parsing is null || SoftNcUtil.HasFlagInArray(parsing, IsoKeywords.G28) == false )
                 return;
-            SoftNcUtil.RemoveFlagFromArray(parsing, "ReferenceReturn");
-            parsing["ReferenceReturn"] = parsed = new();
+            SoftNcUtil.RemoveFlagFromArray(parsing, IsoKeywords.G28);
+            parsing[IsoKeywords.G28] = parsed = new();
         }
 
         var homeMcConfig = ncDependencyList.OfType<IHomeMcConfig>().FirstOrDefault();
@@ -88,7 +89,7 @@ public class ReferenceReturnSyntax : ISituNcSyntax
             {
                 ncDiagnosticProgress?.ValidationErrorFmt(syntaxPieceNode.Value, CodeEx.NoAxesSpecified,
                     $"{XName}: No axis specified in G28. If a bare G28 is used, use setting {BareG28AttributeName} \"{nameof(BareG28Behavior.FirstUnknownAxisHome)}\".");
-                parsing!.Remove("ReferenceReturn");
+                parsing!.Remove(IsoKeywords.G28);
                 SoftNcUtil.PruneEmptyEntries(json);
                 return;
             }
@@ -103,7 +104,7 @@ public class ReferenceReturnSyntax : ISituNcSyntax
 
             if (anyXYZ == false && anyABC == false)
             {
-                parsing!.Remove("ReferenceReturn");
+                parsing!.Remove(IsoKeywords.G28);
                 SoftNcUtil.PruneEmptyEntries(json);
                 return;
             }
@@ -120,7 +121,7 @@ public class ReferenceReturnSyntax : ISituNcSyntax
 
         bool anyPos = (anyXYZ) || movingABCSet.Count > 0;
 
-        parsing!.Remove("ReferenceReturn");
+        parsing!.Remove(IsoKeywords.G28);
         SoftNcUtil.PruneEmptyEntries(json);
         if ( anyPos == false )
             return;
@@ -287,13 +288,13 @@ public class ReferenceReturnSyntax : ISituNcSyntax
                 double axisFromProgramXyz;
                 switch(axis)
                 {
-                case Nc.A:
+                case var _ when axis == Nc.A:
                     axisFromProgramXyz = lastProgramXyzabcOrNull?.Normal.X ?? double.NaN;
                     break;
-                case Nc.B:
+                case var _ when axis == Nc.B:
                     axisFromProgramXyz = lastProgramXyzabcOrNull?.Normal.Y ?? double.NaN;
                     break;
-                case Nc.C:
+                case var _ when axis == Nc.C:
                     axisFromProgramXyz = lastProgramXyzabcOrNull?.Normal.Z ?? double.NaN;
                     break;
                 default:
@@ -308,13 +309,13 @@ public class ReferenceReturnSyntax : ISituNcSyntax
                 double xyz;
                 switch(axis)
                 {
-                case Nc.X:
+                case var _ when axis == Nc.X:
                     xyz = lastProgramXyz.X;
                     break;
-                case Nc.Y:
+                case var _ when axis == Nc.Y:
                     xyz = lastProgramXyz.Y;
                     break;
-                case Nc.Z:
+                case var _ when axis == Nc.Z:
                     xyz = lastProgramXyz.Z;
                     break;
                 default:
