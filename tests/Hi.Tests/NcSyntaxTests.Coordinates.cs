@@ -1,0 +1,37 @@
+using DrameLio.Acts;
+using Hi.Common.Messages;
+using Hi.Geom;
+using Hi.NcParsers;
+using Hi.NcParsers.Dependencys.Generic;
+using Hi.NcParsers.Keywords.Generic;
+using Xunit;
+
+namespace Hi.Tests;
+
+/// <summary>Fanuc work coordinates (G55 from the IsoCoordinateTable), reference return and machine-coordinate moves.</summary>
+public partial class NcSyntaxTests
+{
+    /// <summary>Runs G55 (offset 100, 200, 300), a rapid to X5 Y6 Z7, then <paramref name="lines"/>; gives the last machine target.</summary>
+    static vec3d_t LastMcInG55(params string[] lines)
+    {
+        var runner = ControllerPresetWriter.CreateBrandPreset("Fanuc");
+        var table = new IsoCoordinateTable();
+        table.SetCoordinateOffset(IsoKeywords.G55, new vec3d_t(100, 200, 300));
+        runner.PipelineNcDependencyList.Insert(0, table);
+        var (acts, diagnostics) = Run(runner, [G("55"), $"{G("00")} {G("90")} {X("5.")} {Y("6.")} {Z("7.")}", .. lines]);
+        Assert.DoesNotContain(diagnostics, d => d.GetSeverity() >= Severity.Warning);
+        return acts.OfType<ActMcXyzLinearContour>().Last().McSeq.cur;
+    }
+
+    [Fact]
+    public void FanucWorkOffsetShiftsTheFollowingMoves()
+        => Assert.Equal(new vec3d_t(105, 206, 307), LastMcInG55());
+
+    [Fact]
+    public void FanucIncrementalReferenceReturnGoesHomeInZ()
+        => Assert.Equal(new vec3d_t(105, 206, 0), LastMcInG55($"{G("91")} {IsoKeywords.G28} {Z("0.")}"));
+
+    [Fact]
+    public void FanucMachineCoordinateMoveIgnoresTheWorkOffset()
+        => Assert.Equal(new vec3d_t(7, 206, 307), LastMcInG55($"{G("53")} {X("7.")}"));
+}
