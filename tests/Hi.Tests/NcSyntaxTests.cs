@@ -7,6 +7,7 @@ using Hi.Common.XmlUtils;
 using Hi.MachiningProcs;
 using Hi.Geom;
 using Hi.NcParsers;
+using Hi.NcParsers.Dependencys;
 using Hi.NcParsers.Dependencys.Generic;
 using Hi.NcParsers.EvaluationSyntaxs;
 using PlayNc;
@@ -146,6 +147,18 @@ public partial class NcSyntaxTests
         var diagnostics = Run(SoftNcRunner.FanucNcRunner, [$"{G("21")} {G("00")} {X("1.")}", $"{G("20")} {X("2.")}"]).Diagnostics;
         var refusal = Assert.Single(diagnostics, d => d.GetSeverity() >= Severity.Warning);
         Assert.Equal((Severity.Error, $"{G("20")} {X("2.")}"), (refusal.GetSeverity(), refusal.GetSentence()!.BlockText));
+    }
+
+    [Fact]
+    public void FanucG43RaisesZByTheHeightOfHFromTheOffsetTableAndG49CancelsIt()
+    {
+        var runner = ControllerPresetWriter.CreateBrandPreset("Fanuc");
+        var offsets = new ToolOffsetTable();
+        offsets.SetToolOffset(1, 10, 0.5, 0, 0);
+        runner.PipelineNcDependencyList.Insert(0, offsets);
+        var (acts, diagnostics) = Run(runner, [$"{G("49")} {G("90")}", $"{G("00")} {G("43")} {Z("50.")} {StringTable.CachedText319()}1", $"{G("49")} {Z("30.")}"]);
+        Assert.DoesNotContain(diagnostics, d => d.GetSeverity() >= Severity.Warning);
+        Assert.Equal([60.5, 30], acts.OfType<ActMcXyzLinearContour>().Select(m => m.McSeq.cur.Z));
     }
 
     [Fact]

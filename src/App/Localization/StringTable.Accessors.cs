@@ -742,8 +742,8 @@ internal partial class StringTable
   public static string GetString2532() => nameof(GetString2532);
   public static string GetString355() => nameof(GetString355);
   public static string GetString356() => nameof(GetString356);
-  public static string GetString357() => nameof(GetString357);
-  public static string GetString358() => nameof(GetString358);
+  public static string GetString357() => CachedText314() + "43";
+  public static string GetString358() => CachedText314() + "44";
   public static string GetString359() => nameof(GetString359);
   public static string GetString360() => nameof(GetString360);
   public static string GetString361() => nameof(GetString361);

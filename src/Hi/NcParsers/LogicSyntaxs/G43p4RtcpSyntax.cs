@@ -38,7 +38,7 @@ namespace Hi.NcParsers.LogicSyntaxs
         static bool ToolHeightCancels(JsonObject json, LazyLinkedListNode<SyntaxPiece> node)
         {
             static string Term(JsonObject j) => j?[nameof(SituFlag.ToolHeightCompensation)]?[nameof(t.toolOrientation_)]?.GetValue<string>();
-            return Term(json) == nameof(SituFlag.IO_) && Term(node.Previous?.Value.JsonObject) is string prev && prev != nameof(SituFlag.IO_);
+            return Term(json) == SituFlag.IO_ && Term(node.Previous?.Value.JsonObject) is string prev && prev != SituFlag.IO_;
         }
 
         public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly) => new(XName);

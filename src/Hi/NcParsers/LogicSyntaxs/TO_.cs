@@ -1,8 +1,8 @@
 namespace Hi.NcParsers.LogicSyntaxs
 {
-    /// <summary>Key and token names; each value is a placeholder naming its member.</summary>
+    /// <summary>Dd_: the H word of G43/G44, as the word syntaxes record it.</summary>
     public static class TO_
     {
-        public const string Dd_ = nameof(Dd_);
+        public static string Dd_ => App.Localization.StringTable.CachedText319();
     }
 }

@@ -29,9 +29,9 @@ namespace Hi.NcParsers.LogicSyntaxs;
 public class ToolHeightOffsetSyntax : ISituNcSyntax {
   public const string ToolOrientationKey = "ToolOrientation";
   public const string TransformSource = "ToolHeightCompensation";
-  private static readonly string[] _orientationKeys = [nameof(SituFlag.TO_), nameof(SituFlag.bO_), nameof(SituFlag.IO_)];
-  private static readonly string[] _toolIdKeys = [nameof(SituFlag.TO_), nameof(SituFlag.bO_), StringTable.CachedText318()];
-  private static readonly string[] _preferredKeys = [nameof(SituFlag.TO_), nameof(SituFlag.bO_)];
+  private static readonly string[] _orientationKeys = [SituFlag.TO_, SituFlag.bO_, SituFlag.IO_];
+  private static readonly string[] _toolIdKeys = [SituFlag.TO_, SituFlag.bO_, StringTable.CachedText318()];
+  private static readonly string[] _preferredKeys = [SituFlag.TO_, SituFlag.bO_];
 
   public static void Reg(XFactory? factory = null) {
     factory ??= XFactory.Default;
@@ -54,7 +54,7 @@ public class ToolHeightOffsetSyntax : ISituNcSyntax {
 
   public void Build(LazyLinkedListNode<SyntaxPiece> syntaxPieceNode, List<INcDependency> ncDependencyList, NcDiagnosticProgress ncDiagnosticProgress) {
     JsonObject jo = syntaxPieceNode.Value.JsonObject;
-    var situ = jo[nameof(nc.situ)]?.AsObject();
+    var situ = FlagTakeUtil.Parsing(jo);
     string? explicitTickOriginalKey = FindPreferredToolOrientationKey(situ);
     int? explicitArrayIndex = FindPreferredToolOrientationValue(situ);
     if (explicitTickOriginalKey != null || explicitArrayIndex.HasValue) {
@@ -74,18 +74,18 @@ public class ToolHeightOffsetSyntax : ISituNcSyntax {
         }
 
         if (isResetEdge) {
-          toolOrientation = nameof(SituFlag.IO_);
+          toolOrientation = SituFlag.IO_;
         } else {
           toolOrientation = previousState.Value.OrientationKey;
           explicitArrayToolOrientation ??= previousState.Value.ToolId;
         }
       }
-    } else if (explicitArrayToolOrientation == null && toolOrientation != nameof(SituFlag.IO_)) {
+    } else if (explicitArrayToolOrientation == null && toolOrientation != SituFlag.IO_) {
       explicitArrayToolOrientation = previousToolId;
     }
 
-    if (toolOrientation == null || toolOrientation == nameof(SituFlag.IO_)) {
-      WriteToolHeightCompensation(jo, toolOrientation ?? nameof(SituFlag.IO_), 0, 0.0, previousToolId);
+    if (toolOrientation == null || toolOrientation == SituFlag.IO_) {
+      WriteToolHeightCompensation(jo, toolOrientation ?? SituFlag.IO_, 0, 0.0, previousToolId);
       ApplyHeightCompensation(jo, 0.0);
       return;
     }
@@ -100,8 +100,8 @@ public class ToolHeightOffsetSyntax : ISituNcSyntax {
       syntaxPieceNode.Value,
       useLongView ? ncDiagnosticProgress : null
     );
-    double value = toolOrientation == nameof(SituFlag.TO_) ? updateMillimeter
-                 : toolOrientation == nameof(SituFlag.bO_) ? -updateMillimeter
+    double value = toolOrientation == SituFlag.TO_ ? updateMillimeter
+                 : toolOrientation == SituFlag.bO_ ? -updateMillimeter
                  : 0.0;
     WriteToolHeightCompensation(jo, toolOrientation, toolId, value);
     ApplyHeightCompensation(jo, value);
@@ -223,8 +223,8 @@ public class ToolHeightOffsetSyntax : ISituNcSyntax {
       }
     }
 
-    if (SoftNcUtil.HasFlagInArray(obj, nameof(SituFlag.IO_))) {
-      return nameof(SituFlag.IO_);
+    if (SoftNcUtil.HasFlagInArray(obj, SituFlag.IO_)) {
+      return SituFlag.IO_;
     }
 
     return null;
@@ -233,13 +233,13 @@ public class ToolHeightOffsetSyntax : ISituNcSyntax {
   private static int? FindPreferredToolOrientationValue(JsonObject? obj) {
     if (obj is null) return null;
     foreach (var key in _preferredKeys) {
-      if (obj[key] is JsonObject triggerObj && triggerObj[nameof(TO_.Dd_)] is not null) {
-        return GetUnitInt(triggerObj[nameof(TO_.Dd_)]);
+      if (obj[key] is JsonObject triggerObj && triggerObj[TO_.Dd_] is not null) {
+        return GetUnitInt(triggerObj[TO_.Dd_]);
       }
     }
 
-    if (obj[nameof(TO_.Dd_)] is not null) {
-      return GetUnitInt(obj[nameof(TO_.Dd_)]);
+    if (obj[TO_.Dd_] is not null) {
+      return GetUnitInt(obj[TO_.Dd_]);
     }
 
     return null;
@@ -255,8 +255,8 @@ public class ToolHeightOffsetSyntax : ISituNcSyntax {
       SoftNcUtil.RemoveFlagFromArray(obj, key);
     }
 
-    _ = obj.Remove(nameof(TO_.Dd_));
-    SoftNcUtil.RemoveFlagFromArray(obj, nameof(SituFlag.IO_));
+    _ = obj.Remove(TO_.Dd_);
+    SoftNcUtil.RemoveFlagFromArray(obj, SituFlag.IO_);
   }
 
   private static void WriteToolHeightCompensation(JsonObject situ, string toolOrientation, int toolId, double hMillimeter, int changeFromToolId = 0) {
@@ -286,7 +286,7 @@ public class ToolHeightOffsetSyntax : ISituNcSyntax {
       return 0;
     }
 
-    if (orientationKey == nameof(SituFlag.IO_)) {
+    if (orientationKey == SituFlag.IO_) {
       return compensation?[nameof(t.changeFromToolId_)]?.GetValue<int>() ?? 0;
     }
 
