@@ -12,13 +12,16 @@ namespace Hi.Tests;
 public partial class NcSyntaxTests
 {
     /// <summary>Runs G55 (offset 100, 200, 300), a rapid to X5 Y6 Z7, then <paramref name="lines"/>; gives the last machine target.</summary>
-    static vec3d_t LastMcInG55(params string[] lines)
+    static vec3d_t LastMcInG55(params string[] lines) => LastMcIn(IsoKeywords.G55, [G("55")], lines);
+
+    /// <summary>As <see cref="LastMcInG55"/>, the offset set for <paramref name="coord"/> and <paramref name="head"/> run before the rapid.</summary>
+    static vec3d_t LastMcIn(string coord, string[] head, string[] lines)
     {
         var runner = ControllerPresetWriter.CreateBrandPreset("Fanuc");
         var table = new IsoCoordinateTable();
-        table.SetCoordinateOffset(IsoKeywords.G55, new vec3d_t(100, 200, 300));
+        table.SetCoordinateOffset(coord, new vec3d_t(100, 200, 300));
         runner.PipelineNcDependencyList.Insert(0, table);
-        var (acts, diagnostics) = Run(runner, [G("55"), $"{G("00")} {G("90")} {X("5.")} {Y("6.")} {Z("7.")}", .. lines]);
+        var (acts, diagnostics) = Run(runner, [.. head, $"{G("00")} {G("90")} {X("5.")} {Y("6.")} {Z("7.")}", .. lines]);
         Assert.DoesNotContain(diagnostics, d => d.GetSeverity() >= Severity.Warning);
         return acts.OfType<ActMcXyzLinearContour>().Last().McSeq.cur;
     }
@@ -26,6 +29,10 @@ public partial class NcSyntaxTests
     [Fact]
     public void FanucWorkOffsetShiftsTheFollowingMoves()
         => Assert.Equal(new vec3d_t(105, 206, 307), LastMcInG55());
+
+    [Fact]
+    public void FanucStartsInTheDefaultWorkOffset()
+        => Assert.Equal(new vec3d_t(105, 206, 307), LastMcIn(IsoKeywords.G54, [], []));
 
     [Fact]
     public void FanucIncrementalReferenceReturnGoesHomeInZ()

@@ -680,7 +680,7 @@ internal partial class StringTable
   public static string FQ() => nameof(FQ);
   public static string FV() => GetString562();
   public static string FW() => GetString564();
-  public static string FX() => nameof(FX);
+  public static string FX() => GetString566();
   public static string FY() => nameof(FY);
   public static string FZ() => nameof(FZ);
   public static string FastFeed() => nameof(FastFeed);
@@ -699,7 +699,7 @@ internal partial class StringTable
   public static string FramesKey() => nameof(FramesKey);
   public static string Fv() => GetString563();
   public static string Fw() => nameof(Fw);
-  public static string Fx() => nameof(Fx);
+  public static string Fx() => GetString567();
   public static string Fy() => nameof(Fy);
   public static string GB() => CachedText315() + "08";
   public static string GI() => nameof(GI);

@@ -12,6 +12,7 @@ using System.Xml.Linq;
 using App.Localization;
 using Hi.Common.XmlUtils;
 using Hi.NcParsers.Dependencys;
+using Hi.NcParsers.Keywords.Generic;
 
 
 namespace Hi.NcParsers.Initializers;
@@ -142,7 +143,7 @@ public class StaticInitializer : INcInitializer, IMakeXmlSource
             {
                 [StringTable.GetString566()] = new JsonObject
                 {
-                    [StringTable.GetString567()] = StringTable.CachedText317()
+                    [StringTable.GetString567()] = IsoKeywords.G54
                 },
                 [StringTable.GetString509()] = new JsonObject
                 {
