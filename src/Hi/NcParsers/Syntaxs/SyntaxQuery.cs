@@ -19,13 +19,13 @@ public static class SyntaxQuery
     public static class CircularMotionSyntaxQuery
     {
         public static readonly string[] KeysFlat = [StringTable.CachedText295(), StringTable.FeedKey(),
-            nameof(CircularMotionSyntaxQuery) + 2, nameof(CircularMotionSyntaxQuery) + 3, nameof(CircularMotionSyntaxQuery) + 4];
+            StringTable.GetString449(), StringTable.GetString443(), StringTable.GetString444()];
     }
 
     /// <summary>Interpolation kind key, point interpolation, spiral interpolation.</summary>
     public static class TargetCoordinateSyntaxQuery
     {
         public static readonly string[] KeysFlat = [StringTable.CachedText295(), StringTable.PointInterpolationName(),
-            nameof(TargetCoordinateSyntaxQuery) + 2];
+            StringTable.GetString441()];
     }
 }
