@@ -24,16 +24,17 @@ public partial class NcSyntaxTests
     }
 
     [Fact]
-    public void FanucG41ArcIsOffsetTowardsItsCentreByTheDRadius()
+    public void FanucG41ArcIsOffsetTowardsItsCentreByTheDRadiusAndMeetsTheNextLineAtTheCorner()
     {
         var runner = SoftNcRunner.FanucNcRunner;
         var table = new ToolOffsetTable();
         table.SetToolOffset(1, 0, 0, 4, 1);
         runner.PipelineNcDependencyList.Insert(0, table);
         var (acts, diagnostics) = Run(runner, [$"{G("17")} {G("40")} {G("90")}", $"{G("00")} {X("0.")} {Y("0.")} {Z("0.")}",
-            $"{G("41")} {G("01")} {X("10.")} {StringTable.CachedText327()}1 {F("100.")}", $"{G("03")} {X("0.")} {Y("10.")} {I("-10.")} {J("0.")}", $"{G("40")} {G("01")} {X("-10.")}"]);
+            $"{G("41")} {G("01")} {X("10.")} {StringTable.CachedText327()}1 {F("100.")}", $"{G("03")} {X("0.")} {Y("10.")} {I("-10.")} {J("0.")}", $"{G("01")} {Y("20.")}", $"{G("40")} {X("-10.")}"]);
         Assert.DoesNotContain(diagnostics, d => d.GetSeverity() >= Severity.Warning);
         var arc = acts.OfType<ActMcXyzSpiralContour>().Single();
         Assert.Equal((new vec3d_t(5, 0, 0), new vec3d_t(0, 5, 0), new vec3d_t(0, 0, 0)), (arc.ProgramPosBegin, arc.ProgramPosEnd, arc.ProgramPosCenterOnBeginPlane));
+        Assert.Contains(acts.OfType<ActMcXyzLinearContour>(), m => m.McSeq.pre == new vec3d_t(0, 5, 0) && m.McSeq.cur == new vec3d_t(-5, 5, 0));
     }
 }

@@ -210,7 +210,7 @@ namespace App.Motion
             var normal = ProgramXyzUtil.ReadMcXyzabc(jo) is { } mc ? mc.Normal : vec3d_t.NaN;
             var hasNormal = !double.IsNaN(normal.X) || !double.IsNaN(normal.Y) || !double.IsNaN(normal.Z);
 
-            var target = RapidMotionMath.FillNaNComponents(current, new dvec3d_t(centerPoint, hasNormal ? normal : vec3d_t.NaN));
+            var target = RapidMotionMath.FillNaNComponents(current, new dvec3d_t(endPoint.Value, hasNormal ? normal : vec3d_t.NaN));
 
             var act = RapidMotionMath.CreateSpiralContour(
                 jo, startPoint.Value, endPoint.Value, feedrate, syntaxPieceNode, machineAxisConfig,
