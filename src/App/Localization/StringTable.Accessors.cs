@@ -608,8 +608,8 @@ internal partial class StringTable
   public static string CornerToleranceKey() => nameof(CornerToleranceKey);
   public static string CounterClockwiseCode() => CachedText314() + "03";
   public static string CounterClockwiseKey() => ER();
-  public static string CutterCompLeftKey() => nameof(CutterCompLeftKey);
-  public static string CutterCompRightKey() => nameof(CutterCompRightKey);
+  public static string CutterCompLeftKey() => GetString355();
+  public static string CutterCompRightKey() => GetString356();
   public static string CuttingToolMaterialCemented_carbide() => nameof(CuttingToolMaterialCemented_carbide);
   public static string CuttingToolMaterialWC_Co6_800nm() => nameof(CuttingToolMaterialWC_Co6_800nm);
   public static string CycleKey() => nameof(CycleKey);
@@ -1177,9 +1177,9 @@ internal partial class StringTable
   public static string Pz() => nameof(Pz);
   public static string QParameterUnsupportedWarningFormat() => nameof(QParameterUnsupportedWarningFormat);
   public static string QParameterUnsupportedWarningId() => nameof(QParameterUnsupportedWarningId);
-  public static string RadiusCompLeftKey() => nameof(RadiusCompLeftKey);
-  public static string RadiusCompOffKey() => nameof(RadiusCompOffKey);
-  public static string RadiusCompRightKey() => nameof(RadiusCompRightKey);
+  public static string RadiusCompLeftKey() => CachedString3256();
+  public static string RadiusCompOffKey() => CachedString2887();
+  public static string RadiusCompRightKey() => CachedString3257();
   public static string RapidFeedrateElement() => nameof(RapidFeedrateElement);
   public static string RapidFlag() => nameof(RapidFlag);
   public static string RapidFlagKey() => nameof(RapidFlagKey);
