@@ -41,4 +41,17 @@ public partial class NcSyntaxTests
     [Fact]
     public void FanucMachineCoordinateMoveIgnoresTheWorkOffset()
         => Assert.Equal(new vec3d_t(7, 206, 307), LastMcInG55($"{G("53")} {X("7.")}"));
+
+    [Fact]
+    public void FanucLocalCoordinateShiftsUntilG52X0()
+    {
+        string[] shift = [$"{G("52")} {X("10.")}", $"{G("00")} {X("0")}"];
+        Assert.Equal(new vec3d_t(110, 206, 307), LastMcInG55(shift));
+        Assert.Equal(new vec3d_t(100, 206, 307), LastMcInG55([.. shift, $"{G("52")} {X("0")}", $"{G("00")} {X("0")}"]));
+    }
+
+    /// <summary>G68 turns X15 by 90 degrees about X5 Y6 to X5 Y16; after G69, X20 is no longer turned.</summary>
+    [Fact]
+    public void FanucCoordinateRotationTurnsMovesUntilG69()
+        => Assert.Equal(new vec3d_t(120, 216, 307), LastMcInG55($"{G("68")} {X("5.")} {Y("6.")} {R("90.")}", $"{G("00")} {X("15.")}", G("69"), $"{G("00")} {X("20.")}"));
 }

@@ -744,8 +744,8 @@ internal partial class StringTable
   public static string GetString356() => CachedText314() + "42";
   public static string GetString357() => CachedText314() + "43";
   public static string GetString358() => CachedText314() + "44";
-  public static string GetString359() => nameof(GetString359);
-  public static string GetString360() => nameof(GetString360);
+  public static string GetString359() => CachedText314() + "52";
+  public static string GetString360() => CachedText314() + "68";
   public static string GetString361() => nameof(GetString361);
   public static string GetString362() => nameof(GetString362);
   public static string GetString365() => nameof(GetString365);

@@ -6,21 +6,21 @@ namespace Hi.NcParsers
         public const string A = nameof(A);
         public const string B = nameof(B);
         public const string C = nameof(C);
-        public const string DegR = nameof(DegR);
+        public static string DegR => App.Localization.StringTable.CachedText333();
         public const string FanucBlockEndXyz = nameof(FanucBlockEndXyz);
         public const string FanucMachineCoordXyz = nameof(FanucMachineCoordXyz);
-        public const string I = nameof(I);
+        public static string I => App.Localization.StringTable.CachedText329();
         public const string IsoG68p2Tilt = nameof(IsoG68p2Tilt);
         public const string IsoG68p2TiltSyntax = nameof(IsoG68p2TiltSyntax);
-        public const string IsoG68Rotation = nameof(IsoG68Rotation);
+        public static string IsoG68Rotation => App.Localization.StringTable.CachedText360();
         public const string IsoG68RotationSyntax = nameof(IsoG68RotationSyntax);
-        public const string J = nameof(J);
-        public const string K = nameof(K);
+        public static string J => App.Localization.StringTable.CachedText330();
+        public static string K => App.Localization.StringTable.CachedText331();
         public static string LocalVariablesKey => App.Localization.StringTable.CachedString3123();
         public const string ProgramOptimResultKey = nameof(ProgramOptimResultKey);
         public static string ProgramResultKey => App.Localization.StringTable.CachedText293();
         public const string RuntimeVariableLookupsKey = nameof(RuntimeVariableLookupsKey);
-        public const string Table = nameof(Table);
+        public static string Table => ProgramResultKey;
         public const string UnableOrientationParallelityOfMachineMotion = nameof(UnableOrientationParallelityOfMachineMotion);
         public const string UnableOrientationParallelityOfMachineMotionMsg = nameof(UnableOrientationParallelityOfMachineMotionMsg);
         public const string UnableTableScheduleFromCommandGetG68p2 = nameof(UnableTableScheduleFromCommandGetG68p2);
@@ -31,8 +31,8 @@ namespace Hi.NcParsers
         public const string VariableEvaluatorSyntax = nameof(VariableEvaluatorSyntax);
         public const string VolatileKey = nameof(VolatileKey);
         public const string VolatileVariableReadingSyntax = nameof(VolatileVariableReadingSyntax);
-        public const string X = nameof(X);
-        public const string Y = nameof(Y);
-        public const string Z = nameof(Z);
+        public static string X => App.Localization.StringTable.CachedText152();
+        public static string Y => App.Localization.StringTable.CachedText153();
+        public static string Z => App.Localization.StringTable.CachedText154();
     }
 }

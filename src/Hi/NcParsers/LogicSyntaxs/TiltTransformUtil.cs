@@ -115,11 +115,11 @@ namespace Hi.NcParsers.LogicSyntaxs
             {
                 return false;
             }
-            if (!SoftNcUtil.HasFlagInArray(parsing, GCode.G69))
+            if (!SoftNcUtil.HasFlagInArray(parsing, FlagTakeUtil.G("69")))
             {
                 return false;
             }
-            SoftNcUtil.RemoveFlagFromArray(parsing, GCode.G69);
+            SoftNcUtil.RemoveFlagFromArray(parsing, FlagTakeUtil.G("69"));
             SoftNcUtil.PruneEmptyEntries(json);
             WriteSection(json, GCode.G69, null);
             ComposeRotation(json, Geom.mat4d_t.Idt);
