@@ -124,6 +124,18 @@ public partial class NcSyntaxTests
     }
 
     [Fact]
+    public void FanucG65CallsTheMacroWithItsArgumentAsLocalVariableAndReturns()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllLines(Path.Combine(dir, string.Format(MacroFileResolver.FilenamePatterns[0], 9010)), [$"{G("01")} {Z("[#1*10.]")} {F("100.")}", M("99")]);
+        var runner = SoftNcRunner.FanucNcRunner;
+        runner.PipelineNcDependencyList.OfType<SubProgramFolderConfig>().Single().InternalFolder = dir;
+        var (acts, diagnostics) = Run(runner, [IsoProgram[3], "G65 P9010 A1.", Z("9.")]);
+        Assert.DoesNotContain(diagnostics, d => d.GetSeverity() >= Severity.Warning);
+        Assert.Equal([new(0, 0, 50), new(0, 0, 10), new vec3d_t(0, 0, 9)], acts.OfType<ActMcXyzLinearContour>().Select(m => m.McSeq.cur));
+    }
+
+    [Fact]
     public void SessionRunConfiguresTheRunnerByTheMachineSoRotaryWordsMove()
     {
         using var host = new PlayNcHost(Path.GetTempPath(), collisionDetection: false);

@@ -64,6 +64,10 @@ public class LocalVariableLookup : IRuntimeVariableLookup
             }
         }
 
+        // マクロ本体の先頭ピース：呼び出しの引数束縛（r1..r33）を参照。
+        if (node?.Value.JsonObject[NcKeywords.CallStk]?[Hi.NcParsers.Dependencys.SystemWired.BgCtrl.LocalScopePatch]?["r" + idx] is JsonNode bound)
+            return JsonUtil.GetDouble(bound);
+
         return null;
     }
 }
