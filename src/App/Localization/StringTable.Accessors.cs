@@ -1160,7 +1160,7 @@ internal partial class StringTable
   public static string PosLimit() => nameof(PosLimit);
   public static string PositionCountPrefix() => nameof(PositionCountPrefix);
   public static string PositionCountSuffix() => nameof(PositionCountSuffix);
-  public static string PositioningKey() => nameof(PositioningKey);
+  public static string PositioningKey() => Hi.NcParsers.ParsingSyntaxs.Heidenhain.HeidenhainPlaneSyntax.PositioningKey;
   public static string PositioningMotionText() => nameof(PositioningMotionText);
   public static string PositioningStayText() => nameof(PositioningStayText);
   public static string PositiveSignText() => nameof(PositiveSignText);
@@ -1217,7 +1217,7 @@ internal partial class StringTable
   public static string RotaryRapidRateElement() => nameof(RotaryRapidRateElement);
   public static string RotaryStrokeElement() => nameof(RotaryStrokeElement);
   public static string RotationIndexKey() => Er();
-  public static string RotationKindKey() => nameof(RotationKindKey);
+  public static string RotationKindKey() => Hi.NcParsers.ParsingSyntaxs.Heidenhain.HeidenhainPlaneSyntax.RotKey;
   public static string RotationMismatchDiagId() => nameof(RotationMismatchDiagId);
   public static string RotationMismatchText1() => nameof(RotationMismatchText1);
   public static string RotationMismatchText2() => nameof(RotationMismatchText2);
@@ -1236,7 +1236,7 @@ internal partial class StringTable
   public static string SecondsPrefixesTag() => nameof(SecondsPrefixesTag);
   public static string SectionKeysTag() => nameof(SectionKeysTag);
   public static string SegmenterDependencyName() => nameof(SegmenterDependencyName);
-  public static string SequenceKey() => nameof(SequenceKey);
+  public static string SequenceKey() => Hi.NcParsers.ParsingSyntaxs.Heidenhain.HeidenhainPlaneSyntax.SeqKey;
   public static string SequenceNegativeText() => nameof(SequenceNegativeText);
   public static string SequencePositiveText() => nameof(SequencePositiveText);
   public static string SequenceSignMismatchCode() => nameof(SequenceSignMismatchCode);
@@ -1257,9 +1257,9 @@ internal partial class StringTable
   public static string SourceName() => nameof(SourceName);
   public static string SourcePathUnresolvedCode() => nameof(SourcePathUnresolvedCode);
   public static string SourcePathUnresolvedFormat() => nameof(SourcePathUnresolvedFormat);
-  public static string SpatialAKey() => nameof(SpatialAKey);
-  public static string SpatialBKey() => nameof(SpatialBKey);
-  public static string SpatialCKey() => nameof(SpatialCKey);
+  public static string SpatialAKey() => Hi.NcParsers.ParsingSyntaxs.Heidenhain.HeidenhainPlaneSyntax.SpatialTagList[0];
+  public static string SpatialBKey() => Hi.NcParsers.ParsingSyntaxs.Heidenhain.HeidenhainPlaneSyntax.SpatialTagList[1];
+  public static string SpatialCKey() => Hi.NcParsers.ParsingSyntaxs.Heidenhain.HeidenhainPlaneSyntax.SpatialTagList[2];
   public static string SpeedGroupKey() => nameof(SpeedGroupKey);
   public static string SpeedValueKey() => nameof(SpeedValueKey);
   public static string SpindleDirectionKey() => nameof(SpindleDirectionKey);
@@ -1342,7 +1342,7 @@ internal partial class StringTable
   public static string Th() => nameof(Th);
   public static string ThermalSettingsName() => nameof(ThermalSettingsName);
   public static string Ti() => nameof(Ti);
-  public static string TiltModeKey() => nameof(TiltModeKey);
+  public static string TiltModeKey() => Hi.NcParsers.ParsingSyntaxs.Heidenhain.HeidenhainPlaneSyntax.KeyConst;
   public static string TiltModeOffText() => nameof(TiltModeOffText);
   public static string TiltModeResetText() => nameof(TiltModeResetText);
   public static string TiltModeSpatialText() => nameof(TiltModeSpatialText);

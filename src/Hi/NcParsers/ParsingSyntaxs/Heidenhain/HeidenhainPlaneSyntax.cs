@@ -29,7 +29,7 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
         /// under this same path.
         /// </summary>
         public const string KeyConst = "PLANE";
-        public const string ModeKey = "Mode";
+        public static string ModeKey => App.Localization.StringTable.CachedString842();
         public const string SeqKey = "SEQ";
         public const string RotKey = "Rot";
         public const string PositioningKey = "Positioning";
@@ -82,7 +82,7 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
             if (SoftNcUtil.GrabFlag(ref unparsedText, "RESET"))
             {
                 var resetData = MakePlaneObject(pieceData);
-                resetData[ModeKey] = "RESET";
+                resetData[ModeKey] = App.Localization.StringTable.TiltModeResetText();
                 AppendSeqRotPosArgs(ref unparsedText, resetData);
                 AppendMoveTo(ref unparsedText, pieceData);
             }
@@ -90,7 +90,7 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
             else if (SoftNcUtil.GrabFlag(ref unparsedText, "SPATIAL"))
             {
                 var spatialData = MakePlaneObject(pieceData);
-                spatialData[ModeKey] = "SPATIAL";
+                spatialData[ModeKey] = App.Localization.StringTable.TiltModeSpatialText();
                 // The tag values are written through the same nested object and PLANE path that
                 // MakePlaneObject uses, so they land beside Mode.
                 NcSyntaxUtil.SetGrabbedTagValues(SoftNcUtil.GetOrCreateNestedObject(pieceData), [KeyConst], ref unparsedText, SpatialTagList, XmlInstruction.Degree, FloatTagValueSyntax.ToFloat, false);
