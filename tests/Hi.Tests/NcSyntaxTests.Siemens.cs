@@ -2,6 +2,7 @@ using DrameLio;
 using DrameLio.Acts;
 using Hi.Geom;
 using Hi.NcParsers;
+using Hi.NcParsers.Dependencys.Siemens;
 using Hi.NcParsers.Dependencys.SystemWired;
 using Hi.NcParsers.EvaluationSyntaxs.Siemens;
 using Xunit;
@@ -42,5 +43,19 @@ public partial class NcSyntaxTests
         string[] lines = [$"{G("00")} {Z("20.")} {F("300.")}", "MCALL CYCLE81(2,0,2,-5)", $"{X("10.")} {Y("10.")}", X("20."), "MCALL", X("30.")];
         Assert.Equal([new vec3d_t(0, 0, 20), new(10, 10, 20), new(10, 10, 2), new(10, 10, -5), new(10, 10, 2), new(20, 10, 2), new(20, 10, -5), new(20, 10, 2), new(30, 10, 2)],
             Run(ControllerPresetWriter.CreateBrandPreset("Siemens"), lines).Acts.OfType<ActMcXyzLinearContour>().Select(m => m.McSeq.cur));
+    }
+
+    /// <summary>G54 takes frame 1 of the SiemensFrameTable (X100); TRANS sets, ATRANS adds, a bare TRANS resets; ROT RPL=90 turns, AROT adds a turn.</summary>
+    [Fact]
+    public void SiemensFramesShiftAndTurnTheFollowingMoves()
+    {
+        var runner = ControllerPresetWriter.CreateBrandPreset("Siemens");
+        var frames = new SiemensFrameTable();
+        frames.SetValue(1, "X", SiemensFrameTable.Translation, 100);
+        runner.PipelineNcDependencyList.Insert(0, frames);
+        string x0 = $"{G("00")} {X("0")} {Y("0")}", x10 = $"{G("00")} {X("10.")} {Y("0")}";
+        string[] lines = [G("54"), $"TRANS {X("10.")}", x0, $"ATRANS {X("5.")}", x0, "TRANS", x0, "ROT RPL=90", x10, "AROT RPL=90", x10];
+        Assert.Equal([(110d, 0d), (115, 0), (100, 0), (100, 10), (90, 0)],
+            Run(runner, lines).Acts.OfType<ActMcXyzLinearContour>().Select(m => (Math.Round(m.McSeq.cur.X, 6), Math.Round(m.McSeq.cur.Y, 6))));
     }
 }

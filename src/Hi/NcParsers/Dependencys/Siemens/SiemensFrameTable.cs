@@ -50,13 +50,14 @@ public class SiemensFrameTable : IIsoCoordinateConfig, IMakeXmlSource
     /// <summary>G54-G57 → 1-4，G505-G599 → 5-99，其他为 null。</summary>
     public static int? FrameOf(string coordId)
     {
-        if (coordId is null || coordId.Length < 3 || coordId[0] != 'G' || !int.TryParse(coordId.AsSpan(1), out int g)) return null;
+        var gWord = StringTable.CachedText314();
+        if (coordId is null || !coordId.StartsWith(gWord, StringComparison.Ordinal) || !int.TryParse(coordId.AsSpan(gWord.Length), out int g)) return null;
         if (g >= 54 && g <= 57) return g - 53;
         if (g >= 505 && g <= 599) return g - 500;
         return null;
     }
 
-    static string CoordIdOf(int frame) => frame <= 4 ? $"G{frame + 53}" : $"G{frame + 500}";
+    static string CoordIdOf(int frame) => StringTable.CachedText314() + (frame <= 4 ? frame + 53 : frame + 500);
 
     public IEnumerable<string> CoordinateIds
         => Values.Keys.Select(k => k.Frame).Where(f => f >= 1 && f <= 99).Distinct().OrderBy(f => f).Select(CoordIdOf);
