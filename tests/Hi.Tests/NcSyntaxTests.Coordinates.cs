@@ -54,4 +54,19 @@ public partial class NcSyntaxTests
     [Fact]
     public void FanucCoordinateRotationTurnsMovesUntilG69()
         => Assert.Equal(new vec3d_t(120, 216, 307), LastMcInG55($"{G("68")} {X("5.")} {Y("6.")} {R("90.")}", $"{G("00")} {X("15.")}", G("69"), $"{G("00")} {X("20.")}"));
+
+    /// <summary>G68.2 J90. tilts the plane about X; after G53.1 turns the tool to it, X10 Z5 of the plane lands at X10 Y-5 Z0 of the work.</summary>
+    [Fact]
+    public void FanucTiltedWorkPlaneTurnsTheMoveAfterG53p1()
+    {
+        using var host = new PlayNc.PlayNcHost(Path.GetTempPath(), collisionDetection: false);
+        var runner = (SoftNcRunner)host.ActiveNcRunner;
+        runner.ConfigureByMachiningChain(host.MachiningEquipment.GetMachiningChain());
+        var solver = new DrameLio.Xyzabc.XyzabcSolver((Hi.NcMech.Xyzabc.IXyzabcMachineTool)host.MachiningEquipment.MachiningChain);
+        runner.PipelineNcDependencyList.OfType<Hi.NcParsers.Dependencys.SystemWired.NcKinematicsDependency>().Single().KinematicsProvider = () => solver;
+        string[] lines = [$"{G("00")} {G("90")} {Z("50.")}", $"{G("68.2")} {X("0")} {Y("0")} {Z("0")} {I("0")} {J("90.")}", G("53.1"), $"{G("00")} {X("10.")} {Y("0")} {Z("5.")}"];
+        var acts = runner.RunNcLines("brand.nc", lines, host.MachiningSession, host.StepDiagnosticProgress, host.NcDiagnosticProgress, CancellationToken.None).Select(e => e.Act).ToList();
+        Assert.DoesNotContain(host.NcDiagnosticProgress.Diagnostics, d => d.GetSeverity() >= Severity.Warning);
+        Assert.True((acts.OfType<ActClLinearMcXyzabcContour>().Single().ControllerClPointSeq.cur - new vec3d_t(10, -5, 0)).Length < 1e-9);
+    }
 }

@@ -437,7 +437,7 @@ internal partial class StringTable
   public static string CachedString832() => nameof(CachedString832);
   public static string CachedString836() => nameof(CachedString836);
   public static string CachedString837() => nameof(CachedString837);
-  public static string CachedString840() => nameof(CachedString840);
+  public static string CachedString840() => CachedText314() + "53.1";
   public static string CachedString841() => nameof(CachedString841);
   public static string CachedString842() => nameof(CachedString842);
   public static string CachedString843() => nameof(CachedString843);
@@ -746,7 +746,7 @@ internal partial class StringTable
   public static string GetString358() => CachedText314() + "44";
   public static string GetString359() => CachedText314() + "52";
   public static string GetString360() => CachedText314() + "68";
-  public static string GetString361() => nameof(GetString361);
+  public static string GetString361() => CachedText314() + "68.2";
   public static string GetString362() => nameof(GetString362);
   public static string GetString365() => nameof(GetString365);
   public static string GetString375() => CachedText314() + "53";

@@ -10,7 +10,7 @@ namespace Hi.NcParsers
         public const string FanucBlockEndXyz = nameof(FanucBlockEndXyz);
         public const string FanucMachineCoordXyz = nameof(FanucMachineCoordXyz);
         public static string I => App.Localization.StringTable.CachedText329();
-        public const string IsoG68p2Tilt = nameof(IsoG68p2Tilt);
+        public static string IsoG68p2Tilt => App.Localization.StringTable.CachedText361();
         public const string IsoG68p2TiltSyntax = nameof(IsoG68p2TiltSyntax);
         public static string IsoG68Rotation => App.Localization.StringTable.CachedText360();
         public const string IsoG68RotationSyntax = nameof(IsoG68RotationSyntax);

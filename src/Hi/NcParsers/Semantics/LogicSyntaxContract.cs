@@ -1,9 +1,9 @@
 namespace Hi.NcParsers.Semantics
 {
-    /// <summary>Key and token names; each value is a placeholder naming its member.</summary>
+    /// <summary>Key and token names; each value is a placeholder naming its member, or refers to the key under which the value is also written.</summary>
     public static class LogicSyntaxContract
     {
-        public const string TransformSemantic = nameof(TransformSemantic);
-        public const string Type = nameof(Type);
+        public static string TransformSemantic => App.Localization.StringTable.CachedText294();
+        public static string Type => App.Localization.StringTable.CachedText295();
     }
 }
