@@ -26,7 +26,10 @@ if (program == null)
 }
 
 string path = Path.GetFullPath(program);
-using var host = new PlayNcHost(Path.GetDirectoryName(path)!, brand, setup, collision, NcKindUtil.DetectByPath(path) == NcKind.Cl);
+PlayNcHost host;
+try { host = new PlayNcHost(Path.GetDirectoryName(path)!, brand, setup, collision, NcKindUtil.DetectByPath(path) == NcKind.Cl); }
+catch (Exception e) when (e is ArgumentException or IOException or System.Xml.XmlException) { Console.WriteLine(e.Message); return 1; }
+using var _ = host;
 var session = host.MachiningSession;
 bool played = session.PlayNcFile(host.BaseDirectory, Path.GetFileName(path), NcKind.Auto, session.ShellProgress);
 host.MachiningActRunner.WaitAll();

@@ -132,4 +132,22 @@ public class SessionTests
         session.ResetNcPipeline();
         Assert.False(session.NcRunnerSessionState.IsInitialized);
     }
+
+    [Fact]
+    public void StartAnswersABadBrandOrSetupWithItsMessage()
+    {
+        var main = typeof(PlayNcHost).Assembly.EntryPoint!;
+        var program = Path.Combine(Path.GetTempPath(), "start-args.nc");
+        File.WriteAllText(program, "");
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            Assert.Equal(1, main.Invoke(null, [new[] { "--brand", "NoSuchBrand", program }]));
+            Assert.Equal(1, main.Invoke(null, [new[] { "--setup", "no-such-setup.xml", program }]));
+        }
+        finally { Console.SetOut(console); }
+        Assert.Equal(2, output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Length);
+    }
 }
