@@ -14,7 +14,7 @@ namespace Hi.Tests;
 /// <summary>
 /// Writeback and optimisation of a played Fanuc program; the NC words the code hides are spelt as their placeholders.
 /// </summary>
-public class WritebackTests
+public partial class WritebackTests
 {
     static string G(string n) => StringTable.CachedText314() + n;
     static string M(string n) => StringTable.CachedText315() + n;

@@ -35,7 +35,7 @@ namespace Hi.NcParsers.LogicSyntaxs
         {
             var json = syntaxPieceNode.Value.JsonObject;
             if (json[ProgramEndSyntax.ProgramEndKey] is not JsonObject) return;
-            json.CallJsonObjectByPath([ClearedKeys[0]])[SyntaxNode.SpindleDir] = nameof(DrameLio.SpindleDirection.Stopped);
+            json.CallJsonObjectByPath([ClearedKeys[0]])[SyntaxNode.SpindleDir] = StringTable.CachedString370();
             json[ClearedKeys[1]] = new JsonObject { [StringTable.VP()] = false, [StringTable.CachedString842()] = StringTable.CachedString759() };
         }
 
