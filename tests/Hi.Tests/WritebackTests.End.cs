@@ -15,4 +15,12 @@ public partial class WritebackTests
         Assert.DoesNotContain(afterStop, l => l.Contains("M03") || l.Contains("M04"));
         Assert.Contains(lines, l => l.Contains(S + "8000. M04"));
     }
+
+    [Fact]
+    public void DefaultTemplateWritesTheFileUnderTheProgramName()
+    {
+        using var host = PlayFanuc();
+        Assert.Equal(["Output/part.nc"], host.MachiningSession.ConvertClToNcFiles(host.BaseDirectory));
+        Assert.True(File.Exists(Path.Combine(host.BaseDirectory, "Output", "part.nc")));
+    }
 }

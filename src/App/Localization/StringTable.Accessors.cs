@@ -471,7 +471,7 @@ internal partial class StringTable
   public static string CachedString878() => nameof(CachedString878);
   public static string CachedString879() => nameof(CachedString879);
   public static string CachedString880() => nameof(CachedString880);
-  public static string CachedString899() => nameof(CachedString899);
+  public static string CachedString899() => Hi.NcParsers.NcWriteback.NcWritebackSessionUtil.NcNameTemplateReplacingKeyword;
   public static string CachedString900() => nameof(CachedString900);
   public static string CachedString925() => nameof(CachedString925);
   public static string CachedString926() => nameof(CachedString926);
