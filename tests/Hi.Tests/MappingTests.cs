@@ -133,7 +133,7 @@ public class MappingTests
     }
 
     /// <summary>The recompute's readers over the luggage the played steps hold (the host stores none).</summary>
-    static StepPhysicsRecomputeOptions Options(List<MachiningStep> steps, IProgress<Hi.Common.Messages.IMessage> progress = null) => new()
+    internal static StepPhysicsRecomputeOptions Options(List<MachiningStep> steps, IProgress<Hi.Common.Messages.IMessage> progress = null) => new()
     {
         LuggageReader = (b, e) => [],
         BriefReader = (b, e) => [],

@@ -219,6 +219,9 @@ public partial class MachiningParallelProc : IDisposable
 
         runner.GetStepWriter().Enqueue(consignment);
         runner.PublishStepValues(step.StepIndex, consignment);
+        runner.StepPhysicsChannels.Write(step.StepIndex, step.SubstractionBrief, forceBrief, state, tool);
+        runner.ObserveOverloadStep(step);
+        runner.ObserveToolStress(step);
         ObserveMonitors(step, tool, forceBrief, stepDiagnosticProgress);
         runner.RaiseStepBuilt(previous?.GetStepResultTask()?.Result?.GetStep()!, step);
         scopedProgress?.FlushTo(stepDiagnosticProgress);
