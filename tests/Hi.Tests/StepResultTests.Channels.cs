@@ -34,4 +34,16 @@ public partial class StepResultTests
         Assert.Equal(3, host.MachiningSession.CreateStepPhysicsRecomputeJob(MappingTests.Options(steps)).RunLicensed().ForceStepCount);
         Assert.Equal(played, (reader.StressRatio(steps[2]), reader.MaxForce_N(steps[2], 1)));
     }
+
+    [Fact]
+    public void CatalogueReadsThePhysicsChannelsOfAPlayedStep()
+    {
+        using var host = MappingTests.NewHost();
+        var steps = PlayHardCut(host);
+        var reader = host.MachiningActRunner.StepPhysicsChannelReader;
+        var access = StepPresentCatalog.BuildNativeAccessDictionary();
+        Assert.Equal(reader.StressRatio(steps[2]), access[nameof(MachiningStep.UsedStressRatio)].QuantityFunc(steps[2]));
+        Assert.Equal(reader.StressRatio(steps[2]), access[nameof(MachiningStep.UsedStressRatio)].ResidentQuantityFunc(steps[2]));
+        Assert.Equal(100, access[nameof(MachiningStep.BreakageProbability_percent)].QuantityFunc(steps[2]));
+    }
 }

@@ -93,6 +93,55 @@ public class MachiningStep : IMotionStepIndex, DrameLio.IFlexDictionaryHost<obje
 
     private double ForceSpeedRatio => TryGetSeqPhysicsState(out var state) && state!.SpindleForceSpeedRatio > 0 ? state.SpindleForceSpeedRatio : 1d;
 
+    // The physics results held in the runner's channels, each read by the resident read of its name (StepPhysicsChannelReader.ResidentReads).
+    [Present("Used Stress Ratio", "Stress", PhysicsUnit.ratio, "F3")]
+    public double UsedStressRatio => ReadResident(nameof(UsedStressRatio));
+
+    [Present("Breakage Probability", "Breakage", PhysicsUnit.percent, "F2")]
+    public double BreakageProbability_percent => ReadResident(nameof(BreakageProbability_percent));
+
+    [Present("Loss Of Usability Reference Progress", "LossRef", PhysicsUnit.mm, "F3")]
+    public double LossOfUsabilityReferenceProgress_mm => ReadResident(nameof(LossOfUsabilityReferenceProgress_mm));
+
+    [Present("Loss Of Usability Failure Probability", "LossProb", PhysicsUnit.None, "G")]
+    public double LossOfUsabilityFailureProbability => ReadResident(nameof(LossOfUsabilityFailureProbability));
+
+    [Present("Usability Limit Reference Progress", "LimitRef", PhysicsUnit.mm, "F3")]
+    public double UsabilityLimitReferenceProgress_mm => ReadResident(nameof(UsabilityLimitReferenceProgress_mm));
+
+    [Present("Usability Limit Failure Probability", "LimitProb", PhysicsUnit.None, "G")]
+    public double UsabilityLimitFailureProbability => ReadResident(nameof(UsabilityLimitFailureProbability));
+
+    [Present("Max Spindle Torque Ratio", "MaxTorque", PhysicsUnit.ratio, "F3")]
+    public double MaxSpindleTorqueRatio => ReadResident(nameof(MaxSpindleTorqueRatio));
+
+    [Present("Continue Spindle Torque Ratio", "ContTorque", PhysicsUnit.ratio, "F3")]
+    public double ContinueSpindleTorqueRatio => ReadResident(nameof(ContinueSpindleTorqueRatio));
+
+    [Present("Max Spindle Power Ratio", "MaxPower", PhysicsUnit.ratio, "F3")]
+    public double MaxSpindlePowerRatio => ReadResident(nameof(MaxSpindlePowerRatio));
+
+    [Present("Continue Spindle Power Ratio", "ContPower", PhysicsUnit.ratio, "F3")]
+    public double ContinueSpindlePowerRatio => ReadResident(nameof(ContinueSpindlePowerRatio));
+
+    [Present("Spindle Working Temperature Ratio", "SpindleTemp", PhysicsUnit.ratio, "F3")]
+    public double SpindleWorkingTemperatureRatio => ReadResident(nameof(SpindleWorkingTemperatureRatio));
+
+    [Present("Thermal Stress Ratio", "Thermal", PhysicsUnit.ratio, "F3")]
+    public double ThermalStressRatio => ReadResident(nameof(ThermalStressRatio));
+
+    [Present("Spindle Speed Deviation", "SpeedDev", PhysicsUnit.percent, "F2")]
+    public double SpindleSpeedDeviation_percent => ReadResident(nameof(SpindleSpeedDeviation_percent));
+
+    [Present("Spindle Speed Under Load", "SpeedLoad", PhysicsUnit.rpm, "F0")]
+    public double SpindleSpeedUnderLoad_rpm => ReadResident(nameof(SpindleSpeedUnderLoad_rpm));
+
+    [Present("Spindle Slowdown Endpoint Ratio", "Slowdown", PhysicsUnit.ratio, "F3")]
+    public double SpindleSlowdownEndpointRatio => ReadResident(nameof(SpindleSlowdownEndpointRatio));
+
+    private double ReadResident(string key) => Host?.MachiningActRunner?.StepPhysicsChannelReader is { } reader
+        ? Hi.MachiningProcs.StepPhysicsChannelReader.ResidentReads[key](reader, this) : double.NaN;
+
     public StepActualTime? ActualTime { get; set; }
 
     public TimeSpan? ActualTimecode => ActualTime?.Timecode;
