@@ -259,9 +259,9 @@ internal partial class StringTable
   public static string CachedString2841() => nameof(CachedString2841);
   public static string CachedString2842() => nameof(CachedString2842);
   public static string CachedString2843() => nameof(CachedString2843);
-  public static string CachedString2844() => nameof(CachedString2844);
+  public static string CachedString2844() => Hi.NcParsers.ParsingSyntaxs.SentenceJsonElements.ScriptCode;
   public static string CachedString2845() => nameof(CachedString2845);
-  public static string CachedString2846() => nameof(CachedString2846);
+  public static string CachedString2846() => Hi.NcParsers.ParsingSyntaxs.SentenceJsonElements.ScriptPart;
   public static string CachedString2847() => nameof(CachedString2847);
   public static string CachedString2848() => nameof(CachedString2848);
   public static string CachedString2849() => nameof(CachedString2849);

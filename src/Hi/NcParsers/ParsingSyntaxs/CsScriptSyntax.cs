@@ -1,5 +1,5 @@
 /*
- * Pulls an inspection script and an exhibition comment out of a sentence's nested unparsed text,
+ * Pulls an inspection script and an exhibition comment out of a sentence's unparsed text,
  * using a configurable pre-marker and post-marker, and stores them under the sentence's script
  * part. Every call first checks the raw block text for the legacy ";@" marker. It warns at most
  * once per file path per pass, using a lock-guarded set that is emptied whenever the root node is
@@ -93,18 +93,15 @@ public class CsScriptSyntax : ISituNcSyntax, IMakeXmlSource
 
         var ncJson = syntaxPieceNode.Value.JsonObject;
 
-        // The text is read from an UnparsedText node nested inside the sentence's UnparsedText
-        // entry, and nothing is parsed if either level is absent.
-        if (ncJson[nameof(SentenceJsonElements.UnparsedText)]?[nameof(SentenceJsonElements.UnparsedText)]
-            is not { } unparsedTextNode)
+        // The text is read from the sentence's unparsed text, and nothing is parsed if it is absent.
+        if (ncJson[SoftNcUtil.UnparsedTextPath] is not { } unparsedTextNode)
             return;
 
         var unparsedText = unparsedTextNode.GetValue<string>();
 
         if (TryExtract(unparsedText, out var trimmed, out var scriptCode, out var comment))
         {
-            ncJson[nameof(SentenceJsonElements.UnparsedText)]![nameof(SentenceJsonElements.UnparsedText)] =
-                trimmed;
+            SoftNcUtil.SetAndTrimUnparsedText(ncJson, trimmed);
 
             // An existing ScriptPart object is reused so that keys already written there stay, and
             // only the parts actually found are set.
