@@ -1,5 +1,7 @@
 using Hi.Common.Messages;
+using DrameLio.Acts;
 using Hi.NcOpt;
+using Hi.NcParsers;
 using Hi.NcParsers.ParsingSyntaxs;
 using PlayNc;
 using Xunit;
@@ -21,5 +23,13 @@ public partial class NcSyntaxTests
         runner.WaitAll();
         Assert.DoesNotContain(host.NcDiagnosticProgress.Diagnostics, d => d.GetSeverity() >= Severity.Warning);
         Assert.False(host.MachiningSession.NcOptOption.EnableOpt);
+    }
+
+    [Fact]
+    public void FanucRetainedCommonVariableSetInOneBlockIsReadInALaterOne()
+    {
+        var (acts, diagnostics) = Run(SoftNcRunner.FanucNcRunner, ["#500=4.", IsoProgram[3], $"{G("01")} {Y("[#500*2.]")} {F("300.")}"]);
+        Assert.DoesNotContain(diagnostics, d => d.GetSeverity() >= Severity.Warning);
+        Assert.Equal(8, acts.OfType<ActMcXyzLinearContour>().Last().McSeq.cur.Y, 9);
     }
 }

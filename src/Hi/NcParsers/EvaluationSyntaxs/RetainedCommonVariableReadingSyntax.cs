@@ -56,7 +56,7 @@ public class RetainedCommonVariableReadingSyntax : ISituNcSyntax
         NcDiagnosticProgress ncDiagnosticProgress)
     {
         var json = syntaxPieceNode.Value.JsonObject;
-        var retainedRoot = json[NcKeywords.CallStk]?.AsObject()?[BgCtrl.XName];
+        var retainedRoot = json[XmlNames.ProgramResultKey]?.AsObject()?[XmlNames.LocalVariablesKey];
         if (retainedRoot is not JsonObject retainedNode ||
             retainedNode.Count == 0)
         {
