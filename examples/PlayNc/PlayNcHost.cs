@@ -18,6 +18,7 @@ using Hi.NcMech.Workpieces;
 using Hi.NcMech.Xyzabc;
 using Hi.NcParsers;
 using Hi.NcParsers.Dependencys;
+using Hi.NcParsers.Dependencys.SystemWired;
 using Hi.SessionShellUtils;
 using Microsoft.CodeAnalysis.Scripting;
 using NormeTo;
@@ -43,6 +44,7 @@ public sealed class PlayNcHost : IMachiningService, ISessionShell, IDisposable
         MachiningEquipment = SetupEquipment.MaterialiseMachiningEquipment(baseDirectory, ShellMessages);
         WorkpieceService = MachiningEquipment.Workpiece is { } workpiece ? new WorkpieceService(workpiece) : null;
         MachiningToolHouse.CreateStickMillingTool();
+        ((SoftNcRunner)ClRunner).PipelineNcDependencyList.OfType<ToolHouseDependency>().First().ToolHouse = MachiningToolHouse;
         NcDiagnosticProgress = new NcDiagnosticProgress(ShellMessages);
         NcManipulationDiagnosticProgress = new NcDiagnosticProgress(ShellMessages);
         MachiningActRunner = new MachiningActRunner(

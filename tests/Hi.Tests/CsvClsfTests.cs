@@ -10,7 +10,7 @@ using Xunit;
 namespace Hi.Tests;
 
 /// <summary>CSV toolpaths and CLSF files through their runners' RunNcLines.</summary>
-public class CsvClsfTests
+public partial class CsvClsfTests
 {
     static List<IAct> Run(PlayNcHost host, INcRunner runner, string file, params string[] lines)
         => runner.RunNcLines(file, lines, host.MachiningSession, host.StepDiagnosticProgress, host.NcDiagnosticProgress, CancellationToken.None)

@@ -24,6 +24,8 @@ namespace DrameLio.ClsfParsers
         public static string Speed => App.Localization.StringTable.Eo();
         public static string Spindle => App.Localization.StringTable.CachedText218();
         public const string Star = nameof(Star);
+        public const string ToolData = nameof(ToolData);
+        public const string ToolLoad = nameof(ToolLoad);
         public const string ToolPath = nameof(ToolPath);
         public const string ValidationObjectKey = nameof(ValidationObjectKey);
         public const string X_mm = nameof(X_mm);

@@ -28,6 +28,7 @@ public static class NxClRunner
         ClsfRecordSyntax.Reg(factory);
         RecordToMsysSyntax.Reg(factory);
         RecordToToolingSyntax.Reg(factory);
+        RecordToToolLoadSyntax.Reg(factory);
         RecordToClMotionSyntax.Reg(factory);
         RecordToFeedrateSyntax.Reg(factory);
         RecordToCoolantSyntax.Reg(factory);
@@ -57,7 +58,7 @@ public static class NxClRunner
         ];
         runner.Segmenter = new ClsfSegmenter();
         runner.NcInitializationList = [];
-        // The MSYS matrix, the last CL point and the feedrate carry from record to record; the MSYS
+        // The MSYS matrix, the last CL point, the tool data and the feedrate carry from record to record; the MSYS
         // matrix is read by the motion syntax, so it is built first; the cleanup removes whatever
         // record no syntax took.
         runner.NcSyntaxList =
@@ -65,9 +66,10 @@ public static class NxClRunner
             new BundleSyntax(nameof(NxClRunner),
             [
                 new ClsfRecordSyntax(),
-                new ModalCarrySyntax { TrackedKeys = [StringTable.CachedText213(), StringTable.CachedText214(), StringTable.CachedText217()] },
+                new ModalCarrySyntax { TrackedKeys = [StringTable.CachedText213(), StringTable.CachedText214(), StringTable.CachedText215(), StringTable.CachedText217()] },
                 new RecordToMsysSyntax(),
                 new RecordToToolingSyntax(),
+                new RecordToToolLoadSyntax(),
                 new RecordToClMotionSyntax(),
                 new RecordToFeedrateSyntax(),
                 new RecordToCoolantSyntax(),
@@ -78,6 +80,7 @@ public static class NxClRunner
         runner.NcSemanticList =
         [
             new ClsfToolBuildSemantic(),
+            new ToolingTeleportSemantic(),
             new SpindleSpeedSemantic(),
             new CoolantSemantic(),
             new ClMotionValveSemantic()
