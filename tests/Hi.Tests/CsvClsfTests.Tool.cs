@@ -30,4 +30,12 @@ public partial class CsvClsfTests
         Assert.Equal(5, (poses[poses.Count / 2].ProgramCl.Point - new vec3d_t(10, 5, 5)).Length, 6);
         Assert.Contains(host.NcDiagnosticProgress.Diagnostics, d => d.GetId() == StringTable.CachedString2894());
     }
+
+    [Fact]
+    public void StraightClMoveStepsAreTimedByTheFeedrate()
+    {
+        using var host = new PlayNcHost(Path.GetTempPath(), clDevice: true);
+        var poses = PlayCl(host, "aCh/750", "aCA/0,0,5", "aCA/20,0,5");
+        Assert.Equal(1.6, poses.Sum(p => p.MachiningStep.MachineMotionStep.StepDuration.TotalSeconds), 6);
+    }
 }

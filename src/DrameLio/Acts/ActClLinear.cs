@@ -16,7 +16,7 @@ using System.Collections.Generic;
 
 namespace DrameLio.Acts
 {
-    public class ActClLinear : IActClMove, IClStepSource
+    public class ActClLinear : IActClMove, IActDuration, IClStepSource
     {
         private ClLinear aNw;
         private TimeSpan aNX;
