@@ -654,7 +654,7 @@ internal partial class StringTable
   public static string EQ() => nameof(EQ);
   public static string ER() => nameof(ER);
   public static string ES() => nameof(ES);
-  public static string ET() => nameof(ET);
+  public static string ET() => GetString454();
   public static string EU() => nameof(EU);
   public static string EV() => nameof(EV);
   public static string EW() => nameof(EW);
@@ -671,7 +671,7 @@ internal partial class StringTable
   public static string Eq() => nameof(Eq);
   public static string Er() => nameof(Er);
   public static string Es() => GetString453();
-  public static string Et() => nameof(Et);
+  public static string Et() => GetString455();
   public static string Eu() => nameof(Eu);
   public static string Ev() => nameof(Ev);
   public static string Ew() => nameof(Ew);
