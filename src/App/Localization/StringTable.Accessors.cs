@@ -862,6 +862,7 @@ internal partial class StringTable
   public static string Gx() => nameof(Gx);
   public static string Gy() => nameof(Gy);
   public static string HeaderActionKey() => nameof(HeaderActionKey);
+  public static string HeidenhainCircularMotionSyntaxName() => nameof(HeidenhainCircularMotionSyntaxName);
   public static string HeidenhainPathSmoothingSyntaxName() => nameof(HeidenhainPathSmoothingSyntaxName);
   public static string HeidenhainPivotTransformationSyntaxName() => nameof(HeidenhainPivotTransformationSyntaxName);
   public static string HeidenhainPlaneTiltSyntaxName() => nameof(HeidenhainPlaneTiltSyntaxName);

@@ -39,7 +39,7 @@ namespace Hi.NcParsers.LogicSyntaxs.Heidenhain
         /// <summary>
         /// XML名称。
         /// </summary>
-        public static string XName => StringTable.CircularMotionSyntaxName();
+        public static string XName => StringTable.HeidenhainCircularMotionSyntaxName();
 
         /// <summary>
         /// 构造函数。
