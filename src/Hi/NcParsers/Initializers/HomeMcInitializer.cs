@@ -1,5 +1,5 @@
 /*
- * Writes each axis's machine home position into the "_回零代码" object of the interpreter state. Axis
+ * Writes each axis's machine home position into the machine-coordinate object of the interpreter state. Axis
  * names come from the first IMachineAxisConfig in the dependency list, or else a built-in
  * three-name default. Positions come from the first IHomeMcConfig. The class holds no state, so
  * its XML is an empty element.
@@ -23,7 +23,7 @@ namespace Hi.NcParsers.Initializers;
 /// <list type="bullet">
 ///   <item>从 ncDependencyList 提取 IMachineAxisConfig 取轴清单；没有轴清单时使用缺省轴名</item>
 ///   <item>从 ncDependencyList 提取 IHomeMcConfig 取零点坐标；未知轴返回 0.0</item>
-///   <item>输出为 jsonObject["_回零代码"] = { 轴名: double, ... }</item>
+///   <item>输出为 jsonObject[机床坐标键] = { 轴名: double, ... }</item>
 /// </list>
 /// </remarks>
 public class HomeMcInitializer : INcInitializer, IMakeXmlSource
@@ -86,7 +86,7 @@ public class HomeMcInitializer : INcInitializer, IMakeXmlSource
         }
 
         // Any existing value under this key is replaced as a whole, not merged.
-        jsonObject["_回零代码"] = home;
+        jsonObject[StringTable.GetString442()] = home;
     }
 
     public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
