@@ -654,7 +654,7 @@ internal partial class StringTable
   public static string EQ() => nameof(EQ);
   public static string ER() => nameof(ER);
   public static string ES() => nameof(ES);
-  public static string ET() => nameof(ET);
+  public static string ET() => GetString454();
   public static string EU() => nameof(EU);
   public static string EV() => nameof(EV);
   public static string EW() => nameof(EW);
@@ -671,7 +671,7 @@ internal partial class StringTable
   public static string Eq() => nameof(Eq);
   public static string Er() => nameof(Er);
   public static string Es() => GetString453();
-  public static string Et() => nameof(Et);
+  public static string Et() => GetString455();
   public static string Eu() => nameof(Eu);
   public static string Ev() => nameof(Ev);
   public static string Ew() => nameof(Ew);
@@ -862,6 +862,7 @@ internal partial class StringTable
   public static string Gx() => nameof(Gx);
   public static string Gy() => nameof(Gy);
   public static string HeaderActionKey() => nameof(HeaderActionKey);
+  public static string HeidenhainCircularMotionSyntaxName() => nameof(HeidenhainCircularMotionSyntaxName);
   public static string HeidenhainPathSmoothingSyntaxName() => nameof(HeidenhainPathSmoothingSyntaxName);
   public static string HeidenhainPivotTransformationSyntaxName() => nameof(HeidenhainPivotTransformationSyntaxName);
   public static string HeidenhainPlaneTiltSyntaxName() => nameof(HeidenhainPlaneTiltSyntaxName);
