@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
+using Hi.Coloring;
+using Hi.Geom;
 using Hi.Geom.UnitUtils;
 using Hi.MillingForces;
 using Hi.NcParsers;
@@ -13,7 +15,7 @@ namespace Hi.MachiningSteps;
 /// A built machining step: its index on the strip, the kinematic step, the NC sentence it came from,
 /// the collision and material-removal results and, when computed, the physics results.
 /// </summary>
-public class MachiningStep : IMotionStepIndex, DrameLio.IFlexDictionaryHost<object>
+public class MachiningStep : IMotionStepIndex, DrameLio.IFlexDictionaryHost<object>, IGetRgbWithPriority
 {
     /// <summary>The separator of joined step texts (tags, names).</summary>
     public const string StringSplitter = ", ";
@@ -135,6 +137,14 @@ public class MachiningStep : IMotionStepIndex, DrameLio.IFlexDictionaryHost<obje
         else if (Host == null || !Host.TryGetSeqPhysicsState(StepIndex, out state))
             state = null;
         return state != null;
+    }
+
+    /// <summary>The step's colour on the strip by the host's colour guide.</summary>
+    public bool TryGetRgbWithPriority(out vec3d_t rgb, out double priority)
+    {
+        rgb = default;
+        priority = double.NaN;
+        return Host?.DictionaryColorGuide?.TryGetRgbWithPriority(this, out rgb, out priority) == true;
     }
 
     /// <summary>Makes the briefs readable on the step of <paramref name="stepIndex"/> until the pin is disposed.</summary>
