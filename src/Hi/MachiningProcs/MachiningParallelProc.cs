@@ -243,7 +243,9 @@ public partial class MachiningParallelProc : IDisposable
                 min = Math.Min(min, t);
                 max = Math.Max(max, t);
             }
-        double mrr_mm3ds = double.IsNaN(motion.ActualTipFeedrate_mmds) ? double.NaN : MillingRemovalUtil.GetMrr_mm3ds(contours, direction, motion.ActualTipFeedrate_mmds);
+        // The contours face the feed across the tool and have no floor face: a step moving down the tool takes its rate from the volume it removes.
+        double mrr_mm3ds = direction.z < 0 && motion.StepDuration > TimeSpan.Zero ? removed.RemovedVolume_mm3 / motion.StepDuration.TotalSeconds
+            : double.IsNaN(motion.ActualTipFeedrate_mmds) ? double.NaN : MillingRemovalUtil.GetMrr_mm3ds(contours, direction, motion.ActualTipFeedrate_mmds);
         return new SubstractionBrief(true, 0, SubstractionBrief.GetBoxHeight(bounds), max >= min ? max - min : 0, mrr_mm3ds);
     }
 
