@@ -38,4 +38,13 @@ public partial class StepResultTests
         Assert.Equal(Math.PI * 4 * 4 * 2, steps[1].Mrr_mm3ds * steps[1].StepDuration.TotalSeconds, 5.0);
         Assert.Contains(host.StepDiagnosticProgress.Messages.GetIndexBasedEnumerable(), d => d.StepIndex == 4 && d.GetId() == Hi.MachiningProcs.RapidCutMonitor.MessageId);
     }
+
+    [Fact]
+    public void CuttingWithTheSpindleStoppedIsWarned()
+    {
+        using var host = NewHost();
+        host.WorkpieceService.BuildMeshedGeom(1);
+        PlayLines(host, "m05.nc", ("G01 Z5.", Move(0, 35)), ("M05", [new ActSpindleDirection(SpindleDirection.Stopped)]), ("G01 Z-2.", Move(0, 28)));
+        Assert.Contains(host.StepDiagnosticProgress.Messages.GetIndexBasedEnumerable(), d => d.StepIndex == 1 && d.GetId() == StringTable.Machining_SpindleValidation());
+    }
 }

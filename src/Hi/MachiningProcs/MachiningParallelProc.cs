@@ -168,6 +168,8 @@ public partial class MachiningParallelProc : IDisposable
         {
             removed = snapshot.WorkpieceService!.Substract(geomBoolCache, motion, snapshot.MachiningTool?.Cutter as MillingCutter, snapshot.FluteZToDzList, runner.Config!.RotationDivisionNum, out engagement);
             step.SubstractionBrief = BriefOf(removed, motion);
+            if (step.IsTouched && !SeqPhysicsState.IsSpindleRotating(motion))
+                runner.WarnSpindleValidation(StepDiagnosticAnchorUtil.AnchoredToStep(stepDiagnosticProgress, step.StepIndex, carrier));
         }
 
         var config = runner.Config!;
