@@ -64,7 +64,7 @@ namespace App.Motion
 					ReadToInt(xe, XN.ChamferToothFormNum, out var chamferToothFormNum) &&
 					ReadToInt(xe, XN.CommonToothFormNum, out var commonToothFormNum))
 			{
-				if (chamferToothFormNum == 0 || commonToothFormNum == 0)
+				if (chamferToothFormNum == 1 && commonToothFormNum == 1)
 				{
 					return new RakeFaceCuttingPara3d(
 						ReadVector3d(xe, XN.ChamferToothFace),
