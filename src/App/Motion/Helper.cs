@@ -42,6 +42,11 @@ internal static class ValueParser
             return false;
         }
 
+        if (node is JsonValue jsonValue && jsonValue.TryGetValue(out value))
+        {
+            return true;
+        }
+
         string text = node.GetValue<string>();
 
         if (string.IsNullOrWhiteSpace(text))
