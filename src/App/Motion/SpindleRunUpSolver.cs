@@ -487,7 +487,7 @@ internal static class SpindleRunUpSolver {
             return double.NaN;
         }
         try {
-            if (!cache.TryGetModel(out SpindleCurves curves, out _) || double.IsFinite(curves.RotorInertia)) {
+            if (!cache.TryGetModel(out SpindleCurves curves, out _) || !double.IsFinite(curves.RotorInertia)) {
                 return double.NaN;
             }
             return LimitIfActive(true, value, load / GetScalingFactor(DefaultContourScaling, scalingFactor), curves.GetPowerCapacity(Math.Abs(speed)));
