@@ -60,7 +60,7 @@ namespace App.Selection {
 				case Kind.Value2: return new StaticTranslation(record.ControlPoint);
 				case Kind.Value3: return new StaticRotation(record.StartPoint, record.Length, record.EndPoint);
 				case Kind.Value4: return new StaticFreeform(record.Transform, record.InverseTransform);
-				case Kind.Value5: return new GeneralTransform(record.Step, new StaticRotation(record.StartPoint, record.Length, record.EndPoint), new StaticTranslation(record.ControlPoint));
+				case Kind.Value5: return new GeneralTransform(record.Step, IsDefault(record.StartPoint) ? null : new StaticRotation(record.StartPoint, record.Length, record.EndPoint), IsDefault(record.ControlPoint) ? null : new StaticTranslation(record.ControlPoint));
 				case Kind.Value6:
 					return record.TargetId != 0
 						? new NcTranslation(record.StartPoint, record.Length) { KeyCode = ReadKeyCode(record), StrokeMin_mm = record.Scale, StrokeMax_mm = record.Offset, SpeedLimit_mmds = record.Weight }
@@ -79,6 +79,8 @@ namespace App.Selection {
 				default: throw new InvalidOperationException($"{StringTable.RecordKindPrefix()}{record.SourceId}{StringTable.UnknownKindSuffix()}");
 			}
 		}
+
+		private static bool IsDefault<T>(T value) => EqualityComparer<T>.Default.Equals(value, default);
 
 		// --- branch attachment marker ------------------------------------------------
 		internal static void BindBranch(ITransformer transformer, Branch branch) => TransformerLink.LinkOf(transformer)?.SetBranch(branch);
