@@ -39,7 +39,8 @@ namespace DrameLio.Acts
             int stepNumOnLinear = (int)Math.Ceiling(curveLen / ncResolution.LinearResolution_mm);
             int stepNumOnRotary = (int)Math.Ceiling(angleOnProj / ncResolution.RotaryResolution_rad);
             int stepNum = Math.Max(stepNumOnLinear, stepNumOnRotary);
-            // Zero steps happens when either radius is degenerate and there is no axial length.
+            // Zero steps happens when there is no motion between begin and end, or when an end lies
+            // on the center and the radii differ by more than 0.016 (no defined path).
             if(stepNum == 0) yield break;
             TimeSpan durPerStep = ActDuration / stepNum;
             // This is the unit radial direction at the start, despite its name; Lerp scales and
@@ -47,7 +48,9 @@ namespace DrameLio.Acts
             Vec3d centerNormalNormalized = arrowBeginOnProj.GetNormalized();
             for(int i = 1; i <= stepNum; ++i)
             {
-                Vec3d progPos = Lerp(ProgramPosBegin, ProgramPosEnd, ProgramPosCenterOnBeginPlane, CenterNormal, centerNormalNormalized, r0, r1, axialMove, angleOnProj, (double)i/stepNum);
+                Vec3d progPos = (r0 < 1e-7 || r1 < 1e-7)
+                    ? ProgramPosBegin + (ProgramPosEnd - ProgramPosBegin) * ((double)i/stepNum)
+                    : Lerp(ProgramPosBegin, ProgramPosEnd, ProgramPosCenterOnBeginPlane, CenterNormal, centerNormalNormalized, r0, r1, axialMove, angleOnProj, (double)i/stepNum);
                 yield return new ActMcXyzabcStep(ProgramPosToMcFunc.Invoke(progPos), durPerStep);
             }
         }
@@ -79,12 +82,13 @@ namespace DrameLio.Acts
             r1 = arrowEndOnProj.Length;
             // The axial motion is the part of end - begin that lies along centerNormal.
             axialMove = centerNormal * centerNormal.Dot(end - begin);
-            // Near-zero radii leave no direction to measure an angle from, so the sweep and length
-            // are set to zero.
+            // Near-zero radii leave no direction to measure an angle from, so the sweep is set to
+            // zero and the length is the straight distance from begin to end, or zero when the
+            // radii differ by more than 0.016 (see ArcRadialClosure).
             if(r0 < 1e-7 || r1 < 1e-7) 
             {
                 angleOnProj = 0;
-                approxCurveLength = 0;
+                approxCurveLength = Math.Abs(r1 - r0) > 0.016 ? 0 : (end - begin).Length;
                 return;
             }
             // The sweep is kept in [0, 2π), and each additional circle adds a full 2π.
