@@ -86,15 +86,20 @@ namespace DrameLio.CsvParsers
             if (parsedDict.Remove(cfg.FeedrateTag_mmdmin, out var fNode) && AsDouble(fNode, out var fRate))
                 yield return new ActFeedrate(MathUtil.Convert_mmdmin_To_mmds(fRate));
 
+            bool hasDirection = false;
             if (parsedDict.Remove(cfg.SpindleDirectionTag, out var dNode))
             {
                 if (AsString(dNode) is string dStr && Enum.TryParse<SpindleDirection>(dStr, true, out var dir))
+                {
+                    hasDirection = true;
                     yield return new ActSpindleDirection { SpindleDirection = dir };
+                }
             }
 
             if (parsedDict.Remove(cfg.SpindleSpeedTag_rpm, out var sNode) && AsDouble(sNode, out var sVal))
             {
-                yield return new ActSpindleDirection { SpindleDirection = SpindleDirection.CCW };
+                if (!hasDirection)
+                    yield return new ActSpindleDirection { SpindleDirection = SpindleDirection.CCW };
                 yield return new ActSpindleSpeed { SpindleSpeed_rpm = sVal };
             }
 
