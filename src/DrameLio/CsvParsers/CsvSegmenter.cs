@@ -46,7 +46,7 @@ public class CsvSegmenter : Hi.NcParsers.Segmenters.ISegmenter, IToXElement
             {
                 // Splits on every comma, then strips quotes and spaces, so the header "ToolId",
                 // M_X gives ToolId and M_X; a null line yields one empty title.
-                TitleList = (indexedFileLine.Line ?? string.Empty).Split(',').Select(t => t.Trim('"').Trim()).ToList();
+                TitleList = (indexedFileLine.Line ?? string.Empty).Split(',').Select(t => t.Trim().Trim('"').Trim()).ToList();
                 // Runs before any sentence is yielded, so the columns are registered by the time a
                 // consumer sees the first data row.
                 DispatchNcDependencyList(ncDependencyList, ncDiagnosticProgress);
