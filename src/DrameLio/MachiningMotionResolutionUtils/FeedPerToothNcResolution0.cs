@@ -47,7 +47,7 @@ public class FeedPerToothNcResolution0 : IMachiningMotionResolution, IMakeXmlSou
 
     public void AdjustResolution(int fluteNum, double feedrate_mmds, double spindleSpeed_radds)
     {
-        if (spindleSpeed_radds > 0 && feedrate_mmds > 0 && fluteNum != -1)
+        if (spindleSpeed_radds > 0 && feedrate_mmds > 0 && fluteNum > 0)
         {
             LinearResolution_mm = feedrate_mmds * (Math.PI * 2) / (spindleSpeed_radds * fluteNum);
             RotaryResolution_rad = double.PositiveInfinity;
