@@ -45,6 +45,8 @@ public class FeatureXyzSemantic : INcSemantic, IToXElement
         JsonObject cSrc = piece.JsonObject;
         JsonNode jNode = AvailableJsonPathList.Select(x => cSrc[x])
             .FirstOrDefault(x => x != null);
+        if (jNode == null)
+            return;
         Vec3d cdnXyz = previousMcXyzClaim.McXyz * transformClaim.CdnTransformMat4d;
         Vec3d featureValue = new(
             jNode["DEF"]?.GetValue<double>() ?? cdnXyz.X,
