@@ -26,8 +26,9 @@ public class McAbcShortestPathSemantic : INcSemantic
         // This is the nearest earlier piece carrying a machine-coordinate claim. When none exists,
         // the angles are kept as given.
         var pre = claimPieceNode.Previous.EnumerateBack().SelectMany(b => b.Value.ClaimList.OfType<IMcXyzabcClaim>()).FirstOrDefault();
-        // This assumes the current piece holds such a claim.
-        var cur = claimPieceNode.Value.ClaimList.OfType<IMcXyzabcClaim>().FirstOrDefault()!;
+        // A piece without such a claim (a comment or non-motion line) is left as it is.
+        var cur = claimPieceNode.Value.ClaimList.OfType<IMcXyzabcClaim>().FirstOrDefault();
+        if (cur == null) return;
         var mc0 = cur.GetMcXyzabc();
         var mc1 = pre?.GetMcXyzabc();
         // Each rotary angle is moved into the range of one half-turn either side of the previous

@@ -27,6 +27,8 @@ namespace DrameLio.SoftParsers.Semantics
         {
             var lastMcXyzabc = claimPieceNode.Previous.EnumerateBack().SelectMany(i => i.Value.ClaimList.OfType<IMcXyzabcClaim>()).FirstOrDefault();
             var mcXyzabc = claimPieceNode.Value.ClaimList.OfType<IMcXyzabcClaim>().FirstOrDefault();
+            if (mcXyzabc == null)
+                return;
             var xyzabc = mcXyzabc.GetMcXyzabc();
             var lXyzabc = lastMcXyzabc?.GetMcXyzabc();
             if (lXyzabc != null)
