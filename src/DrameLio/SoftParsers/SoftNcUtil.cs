@@ -30,7 +30,7 @@ public static class SoftNcUtil
         var match = Regex.Match(text, RegexFlagPrefix + regexTag + @"(?=[^;]*$)", RegexOptions.IgnoreCase);
         if (match.Success)
         {
-            text = text.Replace(match.Value, "");
+            text = text.Remove(match.Index, match.Length);
             return true;
         }
         return false;
@@ -41,7 +41,7 @@ public static class SoftNcUtil
         var match = Regex.Match(text, RegexFlagPrefix + joinedTag + @"(?=[^;]*$)", RegexOptions.IgnoreCase);
         if (match.Success)
         {
-            text = text.Replace(match.Value, "");
+            text = text.Remove(match.Index, match.Length);
             return true;
         }
         return false;
@@ -60,12 +60,12 @@ public static class SoftNcUtil
         var match = Regex.Match(text, RegexFlagPrefix + tag + @"(?>[-+_年]?[0-9]+[.]?(?>E[-+_年]?[0-9]+)?)", RegexOptions.IgnoreCase);
         if (match.Success)
         {
-            double result = double.Parse(match.Value.Replace(tag, ""));
+            double result = double.Parse(match.Value.Replace(tag, "", StringComparison.OrdinalIgnoreCase));
             if (enableIntegerShrink && match.Value.IndexOf('.') == -1)
             {
                 result *= 0.001;
             }
-            text = text.Replace(match.Value, "");
+            text = text.Remove(match.Index, match.Length);
             return result;
         }
         return double.NaN;

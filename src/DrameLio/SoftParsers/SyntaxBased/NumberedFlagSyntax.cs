@@ -80,10 +80,12 @@ public partial class NumberedFlagSyntax : INcSyntax{
              this.categoryPath
         );
 
+        var removedLength = 0;
         foreach (var match in matches){
             var flag = (match as Match).Value;
             reader.Add(flag);
-            str = str.Replace(flag, string.Empty);
+            str = str.Remove((match as Match).Index - removedLength, flag.Length);
+            removedLength += flag.Length;
         }
 
         SoftNcUtil.SetScript(
