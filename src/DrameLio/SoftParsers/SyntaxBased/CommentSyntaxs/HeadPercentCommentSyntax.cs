@@ -38,7 +38,7 @@ public class HeadPercentCommentSyntax : INcSyntax
         {
             sentence = match.Value;
             text = text.Replace(sentence, string.Empty);
-            commentValue = sentence.Substring(1);
+            commentValue = sentence.Substring(sentence.IndexOf('%') + 1);
             return true;
         }
 
