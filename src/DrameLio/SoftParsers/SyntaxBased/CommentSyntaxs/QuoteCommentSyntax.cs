@@ -41,7 +41,10 @@ public class QuoteCommentSyntax : INcSyntax
         {
             sentence = match.Value;
             text = text.Replace(sentence, string.Empty);
-            commentValue = sentence.Substring(1, sentence.Count() - 2);
+            string trimmed = sentence.TrimStart();
+            commentValue = trimmed.Length > 1 && trimmed[^1] == trimmed[0]
+                ? trimmed.Substring(1, trimmed.Count() - 2)
+                : trimmed.Substring(1);
             return true;
         }
 
