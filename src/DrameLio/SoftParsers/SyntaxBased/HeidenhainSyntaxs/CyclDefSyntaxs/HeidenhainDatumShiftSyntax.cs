@@ -42,7 +42,7 @@ public class HeidenhainDatumShiftSyntax : INcSyntax
         }
 
         JsonObject dst = src.DeepClone() as JsonObject;
-        Match match = Regex.Match(text, SoftNcUtil.RegexFlagPrefix + @"DATUM");
+        Match match = Regex.Match(text, SoftNcUtil.RegexFlagPrefix + @"DATUM\s*#?\s*(\d+)");
         if (match.Success)
         {
             dst["ShiftRefNo"] = int.Parse(match.Groups[1].Value);
