@@ -33,9 +33,9 @@ public class HeidenhainCyclDefInitSyntax : INcSyntax
                                         RegexOptions.IgnoreCase);
 
         var json = (src.DeepClone() as JsonObject)!;
-        // Only the exact-case mark is removed here, although the match ignored case; int.Parse
+        // The mark is removed in any case, as the match ignored case; int.Parse
         // throws when what remains is not an integer.
-        var num = matched.Replace(CyclDefMark, My.Resources.SkippedIndexNoSymbol);
+        var num = matched.Replace(CyclDefMark, My.Resources.SkippedIndexNoSymbol, StringComparison.OrdinalIgnoreCase);
         json[My.Resources.AttrHeidenhain][My.Resources.AttrHeidenhainCyclDef] = int.Parse(num);
 
         List<string> lines = [.. text.Split(Environment.NewLine)];
