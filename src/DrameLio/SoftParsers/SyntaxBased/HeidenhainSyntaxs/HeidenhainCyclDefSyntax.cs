@@ -47,7 +47,7 @@ public partial class HeidenhainCyclDefSyntax : INcSyntax{
         var obj = src.DeepClone() as JsonObject;
 
         // Extract cycle number
-        var cycleNumberStr = cyclDefWithNumber.Replace(HeidenhainCyclDefSyntax.CyclDefConst, string.Empty);
+        var cycleNumberStr = cyclDefWithNumber.Replace(HeidenhainCyclDefSyntax.CyclDefConst, string.Empty, StringComparison.OrdinalIgnoreCase);
         obj[HeidenhainCyclDefSyntax.CyclDefConst] = int.Parse(cycleNumberStr);
 
         // The first remaining line holds the parameters
