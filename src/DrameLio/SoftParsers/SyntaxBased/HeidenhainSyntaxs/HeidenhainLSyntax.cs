@@ -27,14 +27,14 @@ public class HeidenhainLSyntax : INcSyntax
             return src;
         }
 
-        Match match = Regex.Match(text, @"^\s*L");
+        Match match = Regex.Match(text, @"^\s*L(?![A-Za-z])");
         if (!match.Success)
         {
             return src;
         }
 
         JsonObject dst = src.DeepClone() as JsonObject;
-        text = text.Replace(match.Value, string.Empty);
+        text = text.Remove(match.Index, match.Length);
         NcSyntaxUtil.AddFloatTagValue(dst, new[] { "McXyz" }, ref text, TagList);
         SoftNcUtil.UpdateSentence(dst, text);
         return dst;
