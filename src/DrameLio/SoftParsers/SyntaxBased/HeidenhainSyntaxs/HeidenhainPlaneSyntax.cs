@@ -56,20 +56,20 @@ public class HeidenhainPlaneSyntax : INcSyntax
     private static void ReadWhiteSpaceSeqLink(ref string text, JsonObject planeProps)
     {
         ReadProxyType(ref text, planeProps);
-        if (SoftNcUtil.GrabFlag(ref text, @"^\s*MSP\s+"))
+        if (SoftNcUtil.GrabFlag(ref text, "MSP"))
         {
             planeProps["SequenceType"] = "MSP";
         }
-        else if (SoftNcUtil.GrabFlag(ref text, @"^\s*FSP\s+"))
+        else if (SoftNcUtil.GrabFlag(ref text, "FSP"))
         {
             planeProps["SequenceType"] = "FSP";
         }
 
-        if (SoftNcUtil.GrabFlag(ref text, "SYM (+)"))
+        if (SoftNcUtil.GrabFlag(ref text, Regex.Escape("SYM (+)")))
         {
             planeProps["Mirror"] = "SYM (+)";
         }
-        else if (SoftNcUtil.GrabFlag(ref text, "SYM (-)"))
+        else if (SoftNcUtil.GrabFlag(ref text, Regex.Escape("SYM (-)")))
         {
             planeProps["Mirror"] = "SYM (-)";
         }
