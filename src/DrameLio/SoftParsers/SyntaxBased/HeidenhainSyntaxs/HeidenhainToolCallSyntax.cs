@@ -18,7 +18,7 @@ public class HeidenhainToolCallSyntax : INcSyntax
             return src;
         }
 
-        if (!SoftNcUtil.GrabFlag(ref text, @"^\s*TOOL\s+CALL\s+"))
+        if (!SoftNcUtil.GrabFlag(ref text, "TOOL"))
         {
             return src;
         }
