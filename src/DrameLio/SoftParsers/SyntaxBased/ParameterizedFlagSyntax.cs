@@ -162,6 +162,8 @@ public partial class ParameterizedFlagSyntax : INcSyntax{
                 str = str.Substring(0, match.Index) + moveText + terminator;
             }
             else{
+                reader[tag] = new JsonObject();
+
                 str = str.Substring(0, match.Index) + moveText + terminator;
             }
 
