@@ -77,7 +77,7 @@ public partial class TagSetupSyntax : INcSyntax{
 
         NcSyntaxUtil.AssembleTagValuesToJsonObject(
              obj,
-             Array.Empty<string>(),
+             this.categoryPath.ToArray(),
              tagSetups
         );
 
