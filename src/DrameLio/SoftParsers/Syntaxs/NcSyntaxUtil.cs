@@ -118,11 +118,13 @@ namespace DrameLio.SoftParsers.Syntaxs
 
             MatchCollection matches = Regex.Matches(unManagedText, SoftNcUtil.RegexFlagPrefix + tagsRegexes + tagSetupRegex, RegexOptions.IgnoreCase);
             List<TagSetup> rt = new ();
+            int removedLength = 0;
 
             foreach (Match match in matches)
             {
                 string address = match.Value;
-                unManagedText = unManagedText.Replace(address, string.Empty);
+                unManagedText = unManagedText.Remove(match.Index - removedLength, match.Length);
+                removedLength += match.Length;
                 rt.Add(new (match.Groups[1].Value, match.Groups[2].Value, address));
             }
 
@@ -187,6 +189,7 @@ namespace DrameLio.SoftParsers.Syntaxs
             }
 
             List<TagSetup> rt = new ();
+            int removedLength = 0;
 
             foreach (Match match in matches)
             {
@@ -207,7 +210,8 @@ namespace DrameLio.SoftParsers.Syntaxs
                 setupStr = setupStr.Trim();
                 
                 string removeStr = neighbor.Length > 0 ? address[..^neighbor.Length] : address;
-                unManagedText = unManagedText.Replace(removeStr, string.Empty);
+                unManagedText = unManagedText.Remove(match.Index - removedLength, removeStr.Length);
+                removedLength += removeStr.Length;
                 rt.Add(new (match.Groups[1].Value, setupStr, removeStr)); 
             }
 
