@@ -9,7 +9,7 @@ using static Hi.Tests.MappingTests;
 namespace Hi.Tests;
 
 /// <summary>Step selection over a strip played with source lines (see <see cref="MappingTests.PlayLines"/>).</summary>
-public class SelectionTests
+public partial class SelectionTests
 {
     /// <summary>
     /// Steps 0 to 5 on lines 1 to 6; steps 1 to 3 cut 2 mm into the block, step 4 retracts by 7 mm. Machine Z is the spindle

@@ -38,7 +38,7 @@ public class BoundSelectorStepSectionBundle : IMakeXmlSource
     {
         return new( XName,
             BoundSelectorPair?.MakeXmlSource( baseDirectory, null, exhibitionOnly ),
-            new XElement( XmlNos.Xn + "StepSection",
+            GetStepSection() is null ? null : new XElement( XmlNos.Xn + "StepSection",
                 new XElement( XmlNos.Xn + nameof( Range<int>.Min ), GetStepSection()!.Min ),
                 new XElement( XmlNos.Xn + nameof( Range<int>.Max ), GetStepSection()!.Max ) ) );
     }
