@@ -248,6 +248,12 @@ namespace DrameLio.Xyzabc
 
             // 遍历分支，按名称找出各轴的变换
             var branches = GeneralMechanism.Asmb.InnerBranches();
+            TransformerX = null;
+            TransformerY = null;
+            TransformerZ = null;
+            TransformerA = null;
+            TransformerB = null;
+            TransformerC = null;
 
             // Names are checked independently, so if two branches share an axis name the later one
             // wins. The as casts leave an axis null when its branch carries a transformer of
