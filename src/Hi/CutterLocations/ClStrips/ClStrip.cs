@@ -274,7 +274,7 @@ public partial class ClStrip :
 		if (ReferenceEquals(_enteredPos, value)) return;
 
 		// 以前の参照を解除
-		if (value is null)
+		if (_enteredPos is not null)
 		{
 			if (_enteredPos?.HasNextPos() == true)
 				_enteredPos?.Highlight(false);
