@@ -1348,7 +1348,7 @@ public partial class MachiningActRunner : IDisposable
         {
             return;
         }
-        if (StateActRunner.IsRapid)
+        if (!StateActRunner.IsRapid)
         {
             return;
         }
