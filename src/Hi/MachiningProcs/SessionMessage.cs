@@ -76,7 +76,7 @@ namespace Hi.MachiningProcs
                     return MultiTagMessage.Tags;
                 var r = new HashSet<string>(1);
                 if (Exception is not null)
-                    r.Add(Exception.ToString());
+                    r.Add("Exception");
                 else if (DirectInstantSourceCommand is not null)
                     r.Add("Command");
                 else if (MachiningStep is not null)
