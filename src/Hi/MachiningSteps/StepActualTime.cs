@@ -65,7 +65,7 @@ namespace Hi.MachiningSteps
             byte kindByte = reader.ReadByte();
             if (hasInstant)
             {
-                if (kindByte > (byte)DateTimeKind.Utc)
+                if (kindByte > (byte)DateTimeKind.Local)
                 {
                     throw new InvalidDataException(
                         $"Invalid {nameof(DateTimeKind)} value: {kindByte}.");
