@@ -93,7 +93,8 @@ namespace Hi.MachiningSteps
                             presentValueDic.TryAdd(pInfo.Name + suffix, new PropertyAccess<MachiningStep>(componentPsa, func));
                         }
                     }
-                    else if (pInfo.Name == MachineCoordinateKeyPrefix)
+                    else if (pInfo.PropertyType == typeof(Hi.Geom.dvec3d_t)
+                        || System.Nullable.GetUnderlyingType(pInfo.PropertyType) == typeof(Hi.Geom.dvec3d_t))
                     {
                         for (int xi = 0; xi < 3; xi++)
                         {
