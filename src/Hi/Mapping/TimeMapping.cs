@@ -189,12 +189,16 @@ namespace Hi.Mapping
         /// </summary>
         public TimeSpan ToTimecode(DateTime instant)
         {
-            if (this.MappingAnchorDateTime == null)
+            DateTime date;
+            lock (lockLock)
             {
-                var date0 = instant.Date;
-                this.MappingAnchorDateTime = date0;
+                if (this.MappingAnchorDateTime == null)
+                {
+                    var date0 = instant.Date;
+                    this.MappingAnchorDateTime = date0;
+                }
+                date = (DateTime)this.MappingAnchorDateTime;
             }
-            var date = (DateTime)this.MappingAnchorDateTime;
             var diff = instant - date;
             return diff;
         }
