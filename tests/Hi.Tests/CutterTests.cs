@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Hi.Tests;
 
-public class CutterTests
+public partial class CutterTests
 {
     static MillingCutter Cutter(double d, double rc, double fluteHeight) => new()
     {

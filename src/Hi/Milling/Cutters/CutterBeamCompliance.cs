@@ -94,7 +94,8 @@ namespace Hi.Milling.Cutters
             if (!Prepare(loadHeight_mm, out double aFloor, out double loadZ, out int s, out double early)) return early;
             double es1 = secondMomentSum[s] + (MathUtil.Pow3(sliceHigh[s]) - MathUtil.Pow3(loadZ)) / (3 * bendingStiffness[s]);
             double c1  = firstMomentSum[s] + (MathUtil.Square(sliceHigh[s]) - MathUtil.Square(loadZ)) / (2 * bendingStiffness[s]);
-            return es1 - aFloor * c1;
+            double c0  = zeroMomentSum[s] + (sliceHigh[s] - loadZ) / bendingStiffness[s];
+            return es1 - 2 * aFloor * c1 + aFloor * aFloor * c0;
         }
 
         /// <summary>
