@@ -51,7 +51,7 @@ public class UniformFluting : IFluting, IMakeXmlSource, IExpandToBox3d, IUpdateB
     public IFluting Duplicate(IGetZrList zrListHost) {
         var fluting = new UniformFluting {
             TrackNum = TrackNum,
-            BaselineOneContour = BaselineOneContour!.Duplicate(zrListHost)
+            BaselineOneContour = BaselineOneContour?.Duplicate(zrListHost)
         };
 
         return fluting;
