@@ -72,10 +72,10 @@ public static class CuttingParaPhysicsModel
         if (version < CurrentVersion)
             progress?.ConfigurationWarningFmt(
                 KnowledgeBaseMessage_ja_jp.WarnReadOldVersion_label,
-                $"{label} (v{version} &lt; v{CurrentVersion})");
+                $"{label} (v{version} < v{CurrentVersion})");
         else
             progress?.ConfigurationWarningFmt(
                 KnowledgeBaseMessage_ja_jp.WarnReadNewerVersion_label,
-                $"{label} (v{version} &gt; v{CurrentVersion})");
+                $"{label} (v{version} > v{CurrentVersion})");
     }
 }
