@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Hi.Tests;
 
-public class ForceTests
+public partial class ForceTests
 {
     const int DivisionNum = 72;
     static readonly RakeFaceCuttingPara2d Para = new()

@@ -152,7 +152,7 @@ namespace Hi.MillingForces.ProfileMillingParas
             }
             else
             {
-                this.BottomShearParas[0] = new vec3d_t(bottomPara.Kpr, bottomPara.Kpt, bottomPara.Kpa);
+                this.BottomShearParas[0] = new vec3d_t(bottomPara.Ksr, bottomPara.Kst, bottomPara.Ksa);
             }
             UpdateRadValues();
         }
