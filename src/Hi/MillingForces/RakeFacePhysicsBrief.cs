@@ -86,8 +86,9 @@ namespace Hi.MillingForces {
 						maxCuttingForceNorm2 = ccni;
 						maxCuttingForce = ccvi;
 					}
-					if(MaxAxialTorqueOnToolRunningCoordinateZero_Nm < ccts_Moment[i].z) {
-						MaxAxialTorqueOnToolRunningCoordinateZero_Nm = ccts_Moment[i].z;
+					var directedAxialTorque = isClockwise ? ccts_Moment[i].z : -ccts_Moment[i].z;
+					if(MaxAxialTorqueOnToolRunningCoordinateZero_Nm < directedAxialTorque) {
+						MaxAxialTorqueOnToolRunningCoordinateZero_Nm = directedAxialTorque;
 					}
 					axialTorqueSum += ccts_Moment[i].Z;
 					// 变化趋势
@@ -294,7 +295,8 @@ namespace Hi.MillingForces {
 		}
 
 		public Mat4d GetDeflectionTransformOnWorkpieceGeomCoordinate(IMachiningTool millingTool, WorkpieceMaterial workpieceMaterial, MachineMotionStep machineStep, Func<MillingForceLuggage?> luggageFunc) {
-			var deflectMat = GetMaxDeflectionTransformOnToolRunningCoordinate(millingTool, workpieceMaterial, machineStep, luggageFunc);
+			var deflectMat = GetMaxDeflectionTransformOnToolRunningCoordinate(millingTool, workpieceMaterial, machineStep, luggageFunc)
+				?? Mat4d.Idt;
 			return machineStep.CdnTransformWorkpieceGeomToToolRunning * deflectMat
 				* machineStep.CdnTransformToolRunningToWorkpieceGeom;
 		}
