@@ -28,8 +28,9 @@ public class CodeXyzabcMachineToolUri : IGetCodeXyzabcMachineTool, IMakeXmlSourc
     public CodeXyzabcMachineTool? MachineTool { get => machineTool; private set => machineTool = value; }
 
     public void SaveToUri( string baseDirectory ) {
+        string path = Path.Combine(baseDirectory ?? "", this.Uri);
         if ( IsEncrypted ) {
-            using ( FileStream fs = new FileStream(this.Uri, FileMode.Create) ) {
+            using ( FileStream fs = new FileStream(path, FileMode.Create) ) {
                 using ( Aes aesAlg = Aes.Create() ) {
                     aesAlg.Key = this.GetKey();
                     fs.Write(aesAlg.IV);
@@ -47,13 +48,14 @@ public class CodeXyzabcMachineToolUri : IGetCodeXyzabcMachineTool, IMakeXmlSourc
             var src = this.MachineTool?.MakeXmlSource(baseDirectory, null, false);
             if ( src == null )
                 return;
-            src.Save(this.Uri);
+            src.Save(path);
         }
     }
 
     public void LoadFromUri( string baseDirectory, IProgress<IMessage> progress, object[] res ) {
+        string path = Path.Combine(baseDirectory ?? "", this.Uri);
         if ( IsEncrypted ) {
-            using ( FileStream fs = new FileStream(this.Uri, FileMode.Open) ) {
+            using ( FileStream fs = new FileStream(path, FileMode.Open) ) {
                 using ( Aes aesAlg = Aes.Create() ) {
                     aesAlg.Key = this.GetKey();
                     byte[] iv = new byte[aesAlg.IV.Length];
@@ -69,7 +71,7 @@ public class CodeXyzabcMachineToolUri : IGetCodeXyzabcMachineTool, IMakeXmlSourc
                 }
             }
         } else {
-            var xyzabc = XElement.Load(this.Uri);
+            var xyzabc = XElement.Load(path);
             this.MachineTool = XFactory.Gen<CodeXyzabcMachineTool>(xyzabc, baseDirectory, progress, true, res);
         }
     }
