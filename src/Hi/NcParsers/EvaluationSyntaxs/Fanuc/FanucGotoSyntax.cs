@@ -97,13 +97,13 @@ namespace Hi.NcParsers.EvaluationSyntaxs.Fanuc
             d[NcSyntaxNames.Goto] = resultJo;
 
             // A condition that cannot be evaluated stops the jump; a false condition skips it silently
-            if (conditionText != null)
+            if (conditionNode != null)
             {
                 if (!conditionTruthy.HasValue)
                 {
                     ncDiagnosticProgress?.UnsupportedWarningFmt(piece,
                         DiagnosticIndexes.GotoConditionUnevaluable,
-                        $"The condition \"{conditionText}\" of the goto to {jumpTargetQ} cannot be evaluated; the jump is not followed.",
+                        $"The condition \"{conditionText ?? conditionNode.ToJsonString()}\" of the goto to {jumpTargetQ} cannot be evaluated; the jump is not followed.",
                         null);
                     return;
                 }
