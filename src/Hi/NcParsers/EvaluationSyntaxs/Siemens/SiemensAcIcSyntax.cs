@@ -99,7 +99,7 @@ public class SiemensAcIcSyntax : ISituNcSyntax
   /// 座標值的比對式：第 1 群組為座標模式關鍵字，第 2 群組為座標值。
   /// </summary>
   private static readonly Regex NcAxisTokenRegex = new(
-    $@"^\s*\-\s*{NcStdNameKeyWords.NcEmbeddedAxisNamePattern}\s*$",
+    $@"^\s*{NcStdNameKeyWords.NcEmbeddedAxisNamePattern}\s*$",
     RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
   public void Build(
