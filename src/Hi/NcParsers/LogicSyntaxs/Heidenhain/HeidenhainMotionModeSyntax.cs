@@ -48,7 +48,7 @@ public class HeidenhainMotionModeSyntax : ISituNcSyntax
         if (hasFmax)
             jo.Remove(NcSaxNames.Fmax);
 
-        var flag = NcSaxNames.HeidenhainMotionModeSyntax_FAUTO;
+        var flag = hasFmax ? NcSaxNames.HeidenhainMotionModeSyntax_FMAX : NcSaxNames.HeidenhainMotionModeSyntax_FAUTO;
         if (SoftNcUtil.HasFlagInArray(jo, NcSaxNames.HeidenhainMotionModeSyntax_FMAX))
         {
             flag = NcSaxNames.HeidenhainMotionModeSyntax_FMAX;
