@@ -44,7 +44,7 @@ namespace Hi.NcParsers.LogicSyntaxs
             var topo = jo[SoftNcUtil.fv]?.AsObject();
 
             // 第一行：若尚无平滑化设定，则默认为关闭。
-            if (syntaxPieceNode.Previous == null)
+            if (syntaxPieceNode.Previous == null && ReadHeadSmoothing(topo) == null)
             {
                 if (jo[SoftNcUtil.T] == null)
                     SetSmoothing(jo, false);
