@@ -602,11 +602,11 @@ public abstract class WordAddressNcSentenceComposer : INcSentenceComposer {
     /// <summary>Commands that follow a change of the tilt transform: a cancel for identity, otherwise the tilt commands.</summary>
     IEnumerable<string> ComposeTiltCommands(JsonObject obj, SyntaxPiece? reporter, NcDiagnosticProgress? conversionProgress) {
         mat4d_t tilt = GetTiltTransform(obj);
-        if(IsNearlyEqual(tilt, this._lastTilt, 1e-9)) {
+        if(IsNearlyEqual(tilt, this._lastTilt, this.TiltRotationTolerance)) {
             yield break;
         }
 
-        bool isIdentity = IsNearlyIdentity(tilt, 1e-12);
+        bool isIdentity = IsNearlyIdentity(tilt, this.TiltRotationTolerance);
         IReadOnlyList<string>? tiltLines = null;
         bool isComposed = isIdentity || this.TryComposeTiltLines(tilt, out tiltLines);
         if(isIdentity) {
