@@ -40,7 +40,7 @@ namespace Hi.NcParsers.ParsingSyntaxs.CommentSyntaxs {
 
     public void Build(LazyLinkedListNode<SyntaxPiece> syntaxPieceNode, List<INcDependency> ncDependencyList, NcDiagnosticProgress ncDiagnosticProgress) {
       var jsonObject = syntaxPieceNode.Value.JsonObject;
-      var unparsedLineText = jsonObject["UnparsedLineText"]?.GetValue<string>();
+      var unparsedLineText = jsonObject[SoftNcUtil.UnparsedTextPath]?.GetValue<string>();
       if (unparsedLineText == null || string.IsNullOrEmpty(this.HeadSymbol) || unparsedLineText.IndexOf('\n') >= 0) {
         return;
       }

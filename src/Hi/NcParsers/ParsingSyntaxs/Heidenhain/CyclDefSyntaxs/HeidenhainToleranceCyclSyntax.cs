@@ -39,7 +39,7 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain.CyclDefSyntaxs {
       }
 
       // CYCL DEF の Title が TOLERANCE で始まらない場合、その Title を未解析テキストの先頭へ併合する。
-      var title = jsonObject["UnparsedLineText"]?.GetValue<string>() ?? "";
+      var title = jsonObject[SoftNcUtil.UnparsedTextPath]?.GetValue<string>() ?? "";
       var subject = cycl["Title"]?.GetValue<string>();
       if (subject != null && !subject.StartsWith(TitleConst, StringComparison.OrdinalIgnoreCase)) {
         title = subject + " " + title;
