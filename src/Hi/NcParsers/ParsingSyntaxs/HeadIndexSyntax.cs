@@ -58,6 +58,9 @@ public class HeadIndexSyntax : ISituNcSyntax, IMakeXmlSource
         if (ncJson[SoftNcUtil.UnparsedTextPath]?.GetValue<string>() is not { } unparsedText)
             return;
 
+        if (HeadSymbol is null)
+            return;
+
         // Escaping makes the symbol literal: with "N" the pattern is ^N(\d+), and it is matched
         // case-sensitively.
         var regexStr = $"^{Regex.Escape(HeadSymbol!)}" + @"(\d+)";
