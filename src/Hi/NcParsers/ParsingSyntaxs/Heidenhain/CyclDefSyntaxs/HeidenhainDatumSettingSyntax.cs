@@ -108,14 +108,14 @@ public class HeidenhainDatumSettingSyntax
       restored = false;
     }
 
-    // A plain number is taken as the datum index and stored as trimmed text under VIndex. Replace
-    // then removes every occurrence of the matched text. When no number is found, tagged float
+    // A plain number is taken as the datum index and stored as trimmed text under VIndex. Only the
+    // matched occurrence is then removed. When no number is found, tagged float
     // values go under the Datum key instead.
     var mDatum = StringUtil.RexNumber.Match(unparsedText);
     if (mDatum.Success)
     {
       d[NcWordSyntax.VIndex] = mDatum.Groups[1].Value.Trim();
-      unparsedText = unparsedText.Replace(mDatum.Value, string.Empty);
+      unparsedText = unparsedText.Remove(mDatum.Index, mDatum.Length);
       unparsedText = StringUtil.RemoveWhiteSpaceLines(unparsedText);
     }
     else
