@@ -142,12 +142,13 @@ public class HeidenhainApprDepSyntax : ISituNcSyntax
         if (rowText == null)
             return;
 
-        var match = Regex.Match(rowText, @"(APPR|DEP)(LTSeq|LT|LN|CTSeq|CT|LCT|PLC)");
+        var match = Regex.Match(rowText, @"(APPR|DEP)\s*(LTSeq|LT|LN|CTSeq|CT|LCT|PLC)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         if (!match.Success)
             return;
 
-        var mtt = match.Groups[1].Value; // APPR or DEP
-        var fKey = match.Groups[2].Value;
+        var mtt = match.Groups[1].Value.ToUpperInvariant(); // APPR or DEP
+        var fKey = new[] { "LTSeq", FormLt, FormLn, "CTSeq", FormCt, FormLct, "PLC" }
+            .First(f => string.Equals(f, match.Groups[2].Value, StringComparison.OrdinalIgnoreCase));
 
         var isApprOrDepFormZ = mtt == ApprKey;
 
@@ -168,7 +169,8 @@ public class HeidenhainApprDepSyntax : ISituNcSyntax
             var match2 = Regex.Match(rowText, SoftNcUtil.RegexFlagPrefix + key + valueTag, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             if (match2.Success)
             {
-                rowText = rowText.Remove(match2.Index, match2.Length);
+                NcSyntaxUtil.SetGrabbedTagValues(pJson, new SequenceWrappers.SingleEnumerable<string>(mtt), ref rowText,
+                    new[] { key }, valueTag, FloatTagValueSyntax.ToFloat, false);
                 pJson[key] = true;
             }
         }
