@@ -334,7 +334,7 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
             // The leading group consumes one whitespace or dot before M128 and the trailing group
             // one whitespace, dot or sign after the argument, so both delimiters are cut with the
             // word; for "L X0 M128 Q5 F500" the match is " M128 Q5 ".
-            var match = Regex.Match(UnparsedText, @"(?:^|[\s.])M128\s*(X|Q[0-9]+)\s*(?:$|[\s.+-])",
+            var match = Regex.Match(UnparsedText, @"(?:^|[\s.])M128\s*(X|(?<Q>Q[0-9]+))\s*(?:$|[\s.+-])",
                 RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             if (!match.Success) return;
 
