@@ -50,7 +50,7 @@ namespace Hi.NcParsers.ParsingSyntaxs.Heidenhain
             if (inputText is null) return;
 
             // BEGIN PGM program unit MM / INCH
-            var beginMatch = Regex.Match(inputText, "^BEGIN\\s+PGM\\s+(.+?)\\s+((?:UNIT\\s+)?(?:MM|INCH))\\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            var beginMatch = Regex.Match(inputText, "^BEGIN\\s+PGM\\s+(.+?)\\s+((?:UNIT\\s+)?(MM|INCH))\\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             if (!beginMatch.Success) return;
 
             var programData = JsonUtil.CallJsonObjectByPath(SoftNcUtil.GetOrCreateNestedObject(pieceData), [SyntaxInstruction.Data]);
