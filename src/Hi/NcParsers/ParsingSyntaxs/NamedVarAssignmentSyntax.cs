@@ -195,7 +195,7 @@ namespace Hi.NcParsers.ParsingSyntaxs
                     var m = terminateRegex.Match( value );
                     if ( m.Success )
                     {
-                        exSuffix = m.Groups[1].Value;
+                        exSuffix = value.Substring( m.Index );
                         value = value.Substring( 0, m.Index );
                     }
                 }
