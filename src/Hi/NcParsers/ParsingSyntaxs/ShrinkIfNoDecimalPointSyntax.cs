@@ -70,8 +70,8 @@ namespace Hi.NcParsers.ParsingSyntaxs
                 return; // 値がなければ何もしない
             }
 
-            // 小数点分の倍率を計算（例：3桁なら 10^-3 = 0.001）
-            double factor = Math.Pow(10, -ImpliedDecimalPlaces);
+            // 小数点分の除数を計算（例：3桁なら 10^3 = 1000）
+            double factor = Math.Pow(10, ImpliedDecimalPlaces);
 
             // 動的な正規表現を作成
             // (タグ)(数字列)
@@ -84,7 +84,7 @@ namespace Hi.NcParsers.ParsingSyntaxs
                 var prefix = m.Groups[1].Value; // タグ
                 if (int.TryParse(m.Groups[2].Value, out int valInt))
                 {
-                    double valDouble = valInt * factor;
+                    double valDouble = valInt / factor;
                     return prefix + valDouble.ToString(CultureInfo.InvariantCulture);
                 }
                 return m.Value; // 変換不可なら維持
