@@ -623,8 +623,8 @@ public class RadiusCompensationSyntax : Syntaxs.ISituNcSyntax {
         if (arcEndXyz.HasValue)
             entries.Add(CreateLineEntry(compXyz, transform, feedrate));
         string modeName = jsonObj[StringTable.GetString520()]?.AsObject()?[StringTable.GetString447()]?.GetValue<string>();
-        // Once the motion object is removed, FindPreviousCompensatedXyz finds no compensated point
-        // on this piece, while IsCompensationStart still sees the transient key.
+        // Once the motion object is removed, FindPreviousCompensatedXyz reads the compensated
+        // point of the last transient entry, and IsCompensationStart sees the transient key.
         jsonObj.Remove(StringTable.CachedText294());
         JsonObject transientObj = new JsonObject {
             [StringTable.GetString447()] = modeName,
@@ -759,13 +759,17 @@ public class RadiusCompensationSyntax : Syntaxs.ISituNcSyntax {
         var previousNode = syntaxPieceNode.Previous;
         if (previousNode == null)
             return null;
-        // Stops at the first piece that has a state but no compensated motion point. Every piece
-        // Build has processed carries a state, so in practice only the nearest built piece is
-        // examined.
+        // Stops at the first piece that has a state but no compensated motion or transient point.
+        // Every piece Build has processed carries a state, so in practice only the nearest built
+        // piece is examined.
         foreach (var node in previousNode.EnumerateBack()) {
             JsonObject motionObj = node.Value.JsonObject[StringTable.CachedText294()]?.AsObject();
             if (motionObj != null && SoftNcUtil.GetMachineStateVec3d(motionObj, StringTable.GetString444()) is vec3d_t compXyz)
                 return compXyz;
+            JsonArray transientEntries = (node.Value.JsonObject[StringTable.GetString453()] as JsonObject)?[StringTable.GetString552()] as JsonArray;
+            if (transientEntries?.LastOrDefault() is JsonObject lastEntry
+                && SoftNcUtil.GetMachineStateVec3d(lastEntry, StringTable.GetString444()) is vec3d_t transientXyz)
+                return transientXyz;
             JsonObject stateObj = node.Value.JsonObject[StringTable.GetString562()]?.AsObject();
             if (stateObj != null)
                 return null;
