@@ -54,7 +54,7 @@ public class ClLinearMcMotionSemantic : INcSemantic, IMakeXmlSource
     /// </summary>
     public string DisplayName => XName;
 
-    static readonly string[] SX = [TransformationExpressionContract.McX, TransformationExpressionContract.McY, TransformationExpressionContract.McZ];
+    static readonly string[] SX = App.Motion.RapidMotionMath.RotaryAxisNames;
 
     static double GetToolHeightOffset(JsonObject d) =>
         d[TransformationExpressionContract.ToolHeightCompensation]?.AsObject()?[TransformationExpressionContract.Height]?.GetValue<double>() ?? 0;

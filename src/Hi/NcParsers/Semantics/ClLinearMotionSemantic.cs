@@ -194,7 +194,7 @@ public class ClLinearMotionSemantic : INcSemantic
                 machineKinematics);
     }
 
-    private static readonly string[] axisFlags = [nameof(Vec3d.X), nameof(Vec3d.Y), nameof(Vec3d.Z)];
+    private static readonly string[] axisFlags = App.Motion.RapidMotionMath.RotaryAxisNames;
 
     private static double ValueOfR(JsonObject jsonObject)
     {
