@@ -22,6 +22,9 @@ namespace Hi.NcParsers.Semantics {
         public void Build(LazyLinkedListNode<SemanticPiece> semanticPieceNode) {
             var frontClaim = semanticPieceNode.Previous.EnumerateBack().SelectMany(n => n.Value.ClaimList.OfType<IMcXyzabcClaim>()).FirstOrDefault();
             var selfClaim = semanticPieceNode.Value.ClaimList.OfType<IMcXyzabcClaim>().FirstOrDefault();
+            if(selfClaim == null) {
+                return;
+            }
             DVec3d selfMcXyzabc = selfClaim.GetMcXyzabc();
             DVec3d frontMcXyzabc = frontClaim != null ? frontClaim.GetMcXyzabc() : null;
             if(frontMcXyzabc != null) {
