@@ -93,9 +93,9 @@ namespace Hi.NcParsers.Semantics
             var chdnMcXyzAct = mcXyzAct * chdnTransformMat;
             var programXyz =
                 new Vec3d(
-                    jsonNode[X]?.GetValue<double>() ?? chdnMcXyzAct.X,
-                    jsonNode[Y]?.GetValue<double>() ?? chdnMcXyzAct.Y,
-                    jsonNode[Z]?.GetValue<double>() ?? chdnMcXyzAct.Z);
+                    jsonNode?[X]?.GetValue<double>() ?? chdnMcXyzAct.X,
+                    jsonNode?[Y]?.GetValue<double>() ?? chdnMcXyzAct.Y,
+                    jsonNode?[Z]?.GetValue<double>() ?? chdnMcXyzAct.Z);
             var post = programXyz;
             var postTransformMat = chdnTransformClaim?.PosTransformMat4d ?? Mat4d.Idt;
             var postMcXyzNode = post * postTransformMat;
