@@ -47,9 +47,12 @@ bool exhibitionOnly ) {
         var tn_node = jo_Tool[ NcAddress.E.Tool.ToString() ];
         if ( tn_node is null )
             yield break;
+        if ( tn_node is not System.Text.Json.Nodes.JsonValue tn_value
+            || !tn_value.TryGetValue<int>( out var toolNumber ) )
+            yield break;
 
         yield return new Numerical.Acts.ActToolingTeleport(
-            tn_node.GetValue<int>() );
+            toolNumber );
 
     }
 }
