@@ -37,7 +37,7 @@ public static class SoftNcUtil
     }
     public static bool GrabFlags(ref string text, IEnumerable<string> tags)
     {
-        string joinedTag = string.Join("|", tags.Select(Regex.Escape));
+        string joinedTag = "(?:" + string.Join("|", tags.Select(Regex.Escape)) + ")";
         var match = Regex.Match(text, RegexFlagPrefix + joinedTag + @"(?=[^;]*$)", RegexOptions.IgnoreCase);
         if (match.Success)
         {
@@ -50,7 +50,7 @@ public static class SoftNcUtil
         => HasAnyFlag(text, [flag]);
     public static bool HasAnyFlag(string text, IEnumerable<string> flags)
     {
-        string joinedTag = string.Join("|", flags.Select(Regex.Escape));
+        string joinedTag = "(?:" + string.Join("|", flags.Select(Regex.Escape)) + ")";
         var match = Regex.Match(text, RegexFlagPrefix + joinedTag + @"(?=[^;]*$)", RegexOptions.IgnoreCase);
         return match.Success;
     }

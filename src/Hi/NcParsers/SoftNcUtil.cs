@@ -226,7 +226,7 @@ public static class SoftNcUtil {
 	/// If found, removes the match and returns true; otherwise returns false with no modification.
 	/// </summary>
 	public static bool GrabFlags(ref string text, IEnumerable<string> tags) {
-		var all = String.Join("|", tags.Select(Regex.Escape));
+		var all = "(?:" + String.Join("|", tags.Select(Regex.Escape)) + ")";
 		var match = Regex.Match(text, RegexFlagPrefix + all + "(?=(\\s|$))", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 		if(match.Success) {
 			text = text.Remove(match.Index, match.Length);
@@ -248,7 +248,7 @@ public static class SoftNcUtil {
 	/// Checks if the given text contains any of the specified flags as a whole whitespace-delimited word (ignoring case).
 	/// </summary>
 	public static bool HasAnyFlag(string text, IEnumerable<string> flags) {
-		var all = String.Join("|", flags.Select(Regex.Escape));
+		var all = "(?:" + String.Join("|", flags.Select(Regex.Escape)) + ")";
 		var match = Regex.Match(text, RegexFlagPrefix + all + "(?=(\\s|$))", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 		return match.Success;
 	}

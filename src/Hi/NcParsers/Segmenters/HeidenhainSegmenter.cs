@@ -130,7 +130,7 @@ namespace Hi.NcParsers.Segmenters
                     var keyWords = string.Join("|", Keywords.Select(Regex.Escape));
                     var match = Regex.Match(
                         current.Value.Line,
-                        $@"{SoftNcUtil.RegexFlagPrefix}{keyWords}.*",
+                        $@"{SoftNcUtil.RegexFlagPrefix}(?:{keyWords}).*",
                         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
                     if (match.Success)
                     {
