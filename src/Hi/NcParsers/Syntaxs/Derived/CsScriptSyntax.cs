@@ -9,8 +9,8 @@ public class CsScriptSyntax : INcSyntax
 {
     #region Static Members
 
-    private static Regex RegexCs { get; } = new Regex(Regex.Escape(";[cs]") + ".+(?=)");
-    private static Regex RegexCsCS { get; } = new Regex(Regex.Escape(";[csCS]") + ".+(?=)");
+    private static Regex RegexCs { get; } = new Regex(Regex.Escape(";[cs]") + "(?:(?!" + Regex.Escape(";[csCS]") + ").)+");
+    private static Regex RegexCsCS { get; } = new Regex(Regex.Escape(";[csCS]") + "(?:(?!" + Regex.Escape(";[cs]") + ").)+");
 
     private static bool GrabCsScript(ref string? statementString, out string? myScript, out string? customScript)
     {
