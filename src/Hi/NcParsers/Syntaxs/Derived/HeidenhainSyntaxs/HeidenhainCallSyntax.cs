@@ -19,7 +19,7 @@ public class HeidenhainCallSyntax : INcSyntax
 
         var foundMatch = Regex.Match(
                                      statementString
-                                   , @"(?:^|\n)\s*(CALL [^ ]*) *(?:\([0-9]*\))?  *(SEARCH)?" 
+                                   , @"(?:^|\n)\s*(CALL [^ ]*) *(?:\([0-9]*\))? *(SEARCH)?" 
                                    , RegexOptions.IgnoreCase
         );
 
