@@ -21,10 +21,10 @@ namespace Hi.NcParsers.Syntaxs.Derived.HeidenhainSyntaxs {
                 return;
             }
             string cyclStr = match.Value;
-            source = Regex.Replace(source, SoftNcUtil.RegexFlagPrefix + Regex.Escape(cyclStr) + @"END\s+PGM\s.+?MM", string.Empty, RegexOptions.IgnoreCase); // プログラムの末尾からサイクルの文字列を削除
+            source = source.Replace(cyclStr, match.Groups[1].Value); // プログラムの末尾からサイクルの文字列を削除
 
             // サイクル番号の取得
-            string cyclNumberStr = cyclStr.Replace(CyclDefConst, string.Empty);
+            string cyclNumberStr = Regex.Match(match.Groups[1].Value, @"\d+").Value;
             rootJsonObject[CyclDefConst] = int.Parse(cyclNumberStr);
 
             // サイクル名の取得
