@@ -22,8 +22,11 @@ namespace Hi.NcParsers.Syntaxs.Derived.HeidenhainSyntaxs {
 
             const string functionPattern = @"Fn\s.+?=";
             Match functionMatch2 = Regex.Match(sourceText, SoftNcUtil.RegexFlagPrefix + functionPattern, RegexOptions.IgnoreCase);
+            if(!functionMatch2.Success) {
+                return;
+            }
+            string function = Regex.Match(functionMatch2.Value, @"(?<=Fn).+(?==)", RegexOptions.IgnoreCase).Value;
             sourceText = sourceText.Replace(functionMatch2.Value, string.Empty);
-            string function = Regex.Match(sourceText, @"(?<=Fn).+").Value;
 
             string valueStr = sourceText.Replace(function, string.Empty).Replace(@"=", string.Empty);
 
