@@ -19,11 +19,11 @@ namespace Hi.NcParsers.Syntaxs.Derived.HeidenhainSyntaxs {
                 return;
             }
 
-            Match match = Regex.Match(source, @"L\s");
+            Match match = Regex.Match(source, @"\bL\s");
             if(!match.Success) {
                 return;
             }
-            source = source.Replace(match.Value, string.Empty);
+            source = source.Remove(match.Index, match.Length);
 
             NcSyntaxUtil.SetupParamJsonObject(rootJsonObject, new[] { "L" }, ref source, _TagList, SoftNcCons.OptionalSetupType, FloatTagSetupSyntax.ToFloat);
 
