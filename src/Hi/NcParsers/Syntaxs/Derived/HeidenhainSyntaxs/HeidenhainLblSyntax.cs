@@ -14,7 +14,7 @@ namespace Hi.NcParsers.Syntaxs.Derived.HeidenhainSyntaxs {
                 return;
             }
 
-            Match match = Regex.Match(source, @"Lbl\s+(\d+|" + SoftNcUtil.QuotedStringPattern + @")", RegexOptions.IgnoreCase);
+            Match match = Regex.Match(source, @"(?<!CALL\s+)Lbl\s+(\d+|" + SoftNcUtil.QuotedStringPattern + @")", RegexOptions.IgnoreCase);
             if(!match.Success) {
                 return;
             }
