@@ -43,7 +43,7 @@ namespace Hi.NcParsers.Syntaxs.Derived.HeidenhainSyntaxs {
 
         private static void SetupParam(ref string source, string flagStr, System.Text.Json.Nodes.JsonObject json) {
             {
-                Match match = Regex.Match(source, SoftNcUtil.RegexFlagPrefix + flagStr + @"=(Q?\d+)", RegexOptions.IgnoreCase);
+                Match match = Regex.Match(source, SoftNcUtil.RegexFlagPrefix + flagStr + @"=?(Q?\d+)", RegexOptions.IgnoreCase);
                 if(!match.Success) {
                     return;
                 }
@@ -61,7 +61,7 @@ namespace Hi.NcParsers.Syntaxs.Derived.HeidenhainSyntaxs {
                 source = source.Remove(match.Index, match.Length);
                 return;
             }
-            const string pattern2 = @"TOOL\s+CALL\s*(Q?\d+)";
+            const string pattern2 = @"^\s*(Q?\d+)";
             Match match2 = Regex.Match(source, pattern2);
             if(match2.Success) {
                 json[NcCons.NumberTag] = match2.Groups[1].Value;
