@@ -33,7 +33,7 @@ public class HeadIndexSyntax : INcSyntax
         var myFoundObject = JsonUtil.CallJsonObjectByPath(jsonObject , [Constants.str_head]);
         myFoundObject[Constants.str_sequence] = HeadSymbol;
         myFoundObject[Constants.str_index]    = int.Parse(match.Value.Substring(HeadSymbol.Length));
-        statementString                       = statementString.Substring(match.Value.Length);
+        statementString                       = statementString.Substring(match.Index + match.Length);
 
         SoftNcUtil.SetJsonObject(jsonObject, statementString);
     }
