@@ -49,12 +49,14 @@ public class FlagSyntax : INcSyntax
         
         if (!matches.Any()) return;
         var myFoundArray = JsonUtil.CallJsonArrayByPath(jsonObject, CategoryPath);
+        int removedLength = 0;
 
         foreach (var match in matches)
         {
             var foundFlag = ((Match)match).Value;
             myFoundArray.Add(foundFlag);
-            statementString = statementString.Replace(foundFlag, "");
+            statementString = statementString.Remove(((Match)match).Index - removedLength, foundFlag.Length);
+            removedLength += foundFlag.Length;
         }
         
         SoftNcUtil.SetJsonObject(jsonObject,statementString);
