@@ -43,7 +43,7 @@ public class FlagSyntax : INcSyntax
 
         var prefix = string.Join("|", FlagList
                                   .Select(Regex.Escape));
-        var regex = $"[{prefix}]";
+        var regex = $"(?:{prefix})";
         var matches
             = Regex.Matches(statementString, SoftNcUtil.RegexFlagPrefix + regex + @"([a-zA-Z0-9-\.]+)", RegexOptions.IgnoreCase);
         

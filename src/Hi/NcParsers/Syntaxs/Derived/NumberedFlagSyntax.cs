@@ -49,7 +49,7 @@ public class NumberedFlagSyntax : INcSyntax
 
         var prefix = string.Join("|", CodePrefixes
                                   .Select(Regex.Escape));
-        var regex  = $"[{prefix}]";
+        var regex  = $"(?:{prefix})";
 
         var intOrDecimal = AllowDecimal ? @"([0-9]+(\.[0-9]+)?)" : "([0-9]+)";
         var pattern      = SoftNcUtil.RegexFlagPrefix + regex + intOrDecimal + @"(?=[^0-9]|$)";

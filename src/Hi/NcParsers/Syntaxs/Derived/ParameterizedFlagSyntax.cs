@@ -57,7 +57,7 @@ public class ParameterizedFlagSyntax : INcSyntax
         // 依長度降順排列，確保 M25 優先於 M2
         var    sorted   = CodePrefixes.OrderByDescending(d => d.Length);
         string prefix   = string.Join("|", sorted.Select(Regex.Escape));
-        string regex    = $"[{prefix}]";
+        string regex    = $"({prefix})";
         string fullPart = SoftNcUtil.RegexFlagPrefix + regex;
         var    foundMatch = Regex.Match(statementString, fullPart, RegexOptions.IgnoreCase);
         if (!foundMatch.Success)
@@ -68,7 +68,7 @@ public class ParameterizedFlagSyntax : INcSyntax
         if (TerminateWords.Count > 0)
         {
             var terminatePart = string.Join("|", TerminateWords.Select(Regex.Escape));
-            terminateRegex = new Regex(@$"[{terminatePart}|{Regex.Escape(VarPrefix)}]",
+            terminateRegex = new Regex(@$"(?:{terminatePart}|{Regex.Escape(VarPrefix)})",
                                       RegexOptions.IgnoreCase);
         }
 
