@@ -254,6 +254,7 @@ namespace Hi.Physics
 
             AccumulatedCraterWear_um = 0;
             AccumulatedFlankWearDepth_um = 0;
+            AccumulatedFlankWearWidth_um = 0;
         }
 
         /// <summary>
@@ -400,8 +401,8 @@ namespace Hi.Physics
             double curSum = 0;
             double temp_mm_K = 0;
             // Each fully passed layer contributes its length times the mean of its boundary
-            // temperatures, by the trapezoid rule. The partial layer contributes the interpolated
-            // end temperature over the remaining depth. Dividing by depth gives a length-weighted
+            // temperatures, by the trapezoid rule. The partial layer contributes the mean of its top
+            // and interpolated end temperatures over the remaining depth. Dividing by depth gives a length-weighted
             // average. For example, one 1 mm layer at 400→300 K and depth 2 mm give (1·350 +
             // 1·body)/2.
             for (int i = 0; i < thermalLayerList.Count; i++)
@@ -412,7 +413,7 @@ namespace Hi.Physics
                 {
                     double ratio = MathUtil.GetInterpolationRatio(preSum, curSum, depth);
                     var curTemperature = MathUtil.Interpolate(CutterFluteTemperatureList[i], CutterFluteTemperatureList[i + 1], ratio);
-                    temp_mm_K += curTemperature * (depth - preSum);
+                    temp_mm_K += (CutterFluteTemperatureList[i] + curTemperature) / 2 * (depth - preSum);
                     return temp_mm_K / depth;
                 }
                 else

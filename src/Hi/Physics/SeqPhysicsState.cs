@@ -687,7 +687,7 @@ internal const byte MinFormatVersion = 2;
                 {
                     double fraction = MathUtil.GetInterpolationRatio(left_mm, right_mm, depth);
                     double theTemperature_K = MathUtil.Interpolate(CutterFluteTemperatureList[i], CutterFluteTemperatureList[i + 1], fraction);
-                    sum_mm_K += theTemperature_K * (depth - left_mm);
+                    sum_mm_K += (CutterFluteTemperatureList[i] + theTemperature_K) / 2 * (depth - left_mm);
                     return sum_mm_K / depth;
                 }
                 else
