@@ -100,6 +100,8 @@ internal const byte MinFormatVersion = 2;
             SpindleSpeedRatioUnderLoad = src.SpindleSpeedRatioUnderLoad;
             SpindleToolAngleUnderLoad_rad = src.SpindleToolAngleUnderLoad_rad;
             SpindleSpeedMeanRatioUnderLoad = src.SpindleSpeedMeanRatioUnderLoad;
+            SpindleForceSpeedRatio = src.SpindleForceSpeedRatio;
+            IsSpindleSlowdownFedBack = src.IsSpindleSlowdownFedBack;
         }
 
         public SeqPhysicsState(BinaryReader reader)
