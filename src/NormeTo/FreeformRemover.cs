@@ -145,6 +145,9 @@ public class FreeformRemover : ICutter, ITopo, IGetFletchMount, IMakeXmlSource
     {
         FreeformRemover cutter = new()
         {
+            Name = Name,
+            IsSpinningCutter = IsSpinningCutter,
+            KeepHolderMountOnTop = KeepHolderMountOnTop,
             StrutGeom = StrutGeom?.TryDuplicate(res),
             ShaperGeom = ShaperGeom?.TryDuplicate(res),
         };

@@ -20,7 +20,7 @@ using Xunit;
 
 namespace Hi.Tests;
 
-public class EquipmentTests
+public partial class EquipmentTests
 {
     static string Rail(params string[] names) => string.Concat(names.Select(n => $"[{n}]"));
     static string X => StringTable.CachedText152();
