@@ -197,7 +197,7 @@ namespace NormeTo.MachiningEquipmentUtils
                 MachiningTool?.MakeXmlSource(dir, null, exhibitionOnly),
                 new XElement(StringTable.FixtureName(), Fixture?.MakeXmlSource(dir, null, exhibitionOnly)),
                 new XElement(StringTable.WorkpieceName(), Workpiece?.MakeXmlSource(dir, null, exhibitionOnly)),
-                new XElement(StringTable.TableToCompName(), TableToComp.MakeXmlSource(dir, null, exhibitionOnly)),
+                new XElement(StringTable.TableToCompName(), TableToComp?.MakeXmlSource(dir, null, exhibitionOnly)),
                 new XElement(StringTable.AmbientTemperatureCelsiusName(), AmbientTemperature_C),
                 string.IsNullOrWhiteSpace(CoolantHeatConditionFile)
                     ? CoolantHeatCondition?.MakeXmlSource(dir, null, exhibitionOnly)
