@@ -121,6 +121,6 @@ public static class MotionUtil
         var m01a = new Mat4d(aa);
         m01a.Trans = t * alpha;
 
-        return m0 * m01a;
+        return m01a * m0;
     }
 }
