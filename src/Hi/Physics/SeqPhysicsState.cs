@@ -100,6 +100,8 @@ internal const byte MinFormatVersion = 2;
             SpindleSpeedRatioUnderLoad = src.SpindleSpeedRatioUnderLoad;
             SpindleToolAngleUnderLoad_rad = src.SpindleToolAngleUnderLoad_rad;
             SpindleSpeedMeanRatioUnderLoad = src.SpindleSpeedMeanRatioUnderLoad;
+            SpindleForceSpeedRatio = src.SpindleForceSpeedRatio;
+            IsSpindleSlowdownFedBack = src.IsSpindleSlowdownFedBack;
         }
 
         public SeqPhysicsState(BinaryReader reader)
@@ -687,7 +689,7 @@ internal const byte MinFormatVersion = 2;
                 {
                     double fraction = MathUtil.GetInterpolationRatio(left_mm, right_mm, depth);
                     double theTemperature_K = MathUtil.Interpolate(CutterFluteTemperatureList[i], CutterFluteTemperatureList[i + 1], fraction);
-                    sum_mm_K += theTemperature_K * (depth - left_mm);
+                    sum_mm_K += (CutterFluteTemperatureList[i] + theTemperature_K) / 2 * (depth - left_mm);
                     return sum_mm_K / depth;
                 }
                 else

@@ -43,18 +43,20 @@ public class FlagSyntax : INcSyntax
 
         var prefix = string.Join("|", FlagList
                                   .Select(Regex.Escape));
-        var regex = $"[{prefix}]";
+        var regex = $"(?:{prefix})";
         var matches
             = Regex.Matches(statementString, SoftNcUtil.RegexFlagPrefix + regex + @"([a-zA-Z0-9-\.]+)", RegexOptions.IgnoreCase);
         
         if (!matches.Any()) return;
         var myFoundArray = JsonUtil.CallJsonArrayByPath(jsonObject, CategoryPath);
+        int removedLength = 0;
 
         foreach (var match in matches)
         {
             var foundFlag = ((Match)match).Value;
             myFoundArray.Add(foundFlag);
-            statementString = statementString.Replace(foundFlag, "");
+            statementString = statementString.Remove(((Match)match).Index - removedLength, foundFlag.Length);
+            removedLength += foundFlag.Length;
         }
         
         SoftNcUtil.SetJsonObject(jsonObject,statementString);

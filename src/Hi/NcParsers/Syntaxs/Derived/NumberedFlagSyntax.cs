@@ -49,19 +49,21 @@ public class NumberedFlagSyntax : INcSyntax
 
         var prefix = string.Join("|", CodePrefixes
                                   .Select(Regex.Escape));
-        var regex  = $"[{prefix}]";
+        var regex  = $"(?:{prefix})";
 
         var intOrDecimal = AllowDecimal ? @"([0-9]+(\.[0-9]+)?)" : "([0-9]+)";
         var pattern      = SoftNcUtil.RegexFlagPrefix + regex + intOrDecimal + @"(?=[^0-9]|$)";
         var matches      = Regex.Matches(statementString, pattern, RegexOptions.IgnoreCase);
         if (!matches.Any()) return;
         var myFoundArray = JsonUtil.CallJsonArrayByPath(jsonObject, CategoryPath);
+        int removedLength = 0;
 
         foreach (var match in matches)
         {
             var foundFlag = ((Match)match).Value;
             myFoundArray.Add(foundFlag);
-            statementString = statementString.Replace(foundFlag, "");
+            statementString = statementString.Remove(((Match)match).Index - removedLength, foundFlag.Length);
+            removedLength += foundFlag.Length;
         }
 
         SoftNcUtil.SetJsonObject(jsonObject, statementString);
