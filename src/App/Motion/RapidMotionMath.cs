@@ -299,20 +299,20 @@ internal static class RapidMotionMath
         bool isCounterClockWise = jsonObject[StringTable.ER()]?.GetValue<bool>() ?? false;
         int helicalOrder = jsonObject[StringTable.Er()]?.GetValue<int>() ?? 0;
         var planeNormalLocal = new vec3d_t(planeDir, isCounterClockWise ? 1 : -1, 0, 0);
-        ActMcXyzSpiralContour.GetDerivative(startMc, endMc_eq, center, planeNormalLocal, helicalOrder, out _, out double radiusMin, out double radiusMax, out _, out _, out double rotatedAngleRad);
+        ActMcXyzSpiralContour.GetDerivative(startMc, endMc_eq, center, planeNormalLocal, helicalOrder, out _, out double radiusMin, out double radiusMax, out _, out _, out double approxCurveLength_mm);
 
         // 径向闭合校验：不成立时发出校验警告。
         vec3d_t lineDir_mm = endMc_eq - startMc;
-        if (ArcRadialClosure.TryDescribe(radiusMin, radiusMax, rotatedAngleRad, lineDir_mm.Length, out string radialClosureKey, out Dictionary<string, object?>? radialClosurePH))
+        if (ArcRadialClosure.TryDescribe(radiusMin, radiusMax, approxCurveLength_mm, lineDir_mm.Length, out string radialClosureKey, out Dictionary<string, object?>? radialClosurePH))
         {
             dp?.ValidationWarning(sc, StringTable.ES(), radialClosureKey, radialClosurePH);
         }
 
-        if (feedrate_mmds <= 0 || rotatedAngleRad <= 0)
+        if (feedrate_mmds <= 0 || approxCurveLength_mm <= 0)
         {
             return null;
         }
-        double tTimeSec = rotatedAngleRad / feedrate_mmds;
+        double tTimeSec = approxCurveLength_mm / feedrate_mmds;
         if (!double.IsFinite(tTimeSec) || tTimeSec <= 0)
         {
             return null;

@@ -220,7 +220,7 @@ namespace NormeTo.MachiningEquipmentUtils
 
             var asmbTp = equipment.GetAsmbTp();
             var host = asmbTp.HostAsmbTwins.B;
-            if (!host.TryGetMat4d(asmbTp.AnchorMap[mc.GetAnchor()], asmbTp.AnchorMap[tableMount], out var toolPoseInMt))
+            if (!host.TryGetMat4d(asmbTp.AnchorMap[mc.GetAnchor()], asmbTp.AnchorMap[tableMount], out var tableMountPoseInMc))
                 return false;
             var mcTr = mc.McTransformers;
             var skillSeries = new double[] { g54seriesOffset.x, g54seriesOffset.y, g54seriesOffset.z };
@@ -235,7 +235,7 @@ namespace NormeTo.MachiningEquipmentUtils
 
             if (!host.TryGetMat4d(asmbTp.AnchorMap[tableMount], asmbTp.AnchorMap[toolMount], out var mcPose))
                 return false;
-            position = mcPose.Trans * toolPoseInMt;
+            position = mcPose.Trans * tableMountPoseInMc;
             return true;
         }
 

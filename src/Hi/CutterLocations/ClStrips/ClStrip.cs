@@ -276,12 +276,12 @@ public partial class ClStrip :
 		// 以前の参照を解除
 		if (_enteredPos is not null)
 		{
-			if (_enteredPos?.HasNextPos() == true)
+			if (_enteredPos?.IsInStrip() == true)
 				_enteredPos?.Highlight(false);
 		}
 		_enteredPos = value;
 		// 最新の参照を設定
-		if (_enteredPos?.HasNextPos() == true)
+		if (_enteredPos?.IsInStrip() == true)
 			_enteredPos?.Highlight(true);
 
 		// 変更通知
@@ -303,7 +303,7 @@ public partial class ClStrip :
 
 		_selectedPos = value;
 		// 変更通知
-		if (_selectedPos?.HasNextPos() == true)
+		if (_selectedPos?.IsInStrip() == true)
 		{
 			PosSelected?.Invoke(sender, _selectedPos);
 			InternalMachiningStepSelected?.Invoke(_selectedPos?.MachiningStep);

@@ -153,7 +153,7 @@ ___@___ "
         internal const int DefaultPriority = 1;
         int IMotionStepIndex.StepIndex => Index;
 
-        internal bool HasNextPos()
+        internal bool IsInStrip()
         {
             return GetStrip().StripPosesCount > Index;
         }

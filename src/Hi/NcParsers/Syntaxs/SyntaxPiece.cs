@@ -58,13 +58,13 @@ public partial class SyntaxPiece : ISentenceCarrier, IGetSentence, ISentenceInde
     /// The UTF-8 JSON byte string this token was <see cref="Freeze"/>d to, or a one-time
     /// serialisation of a live node (computed and returned without caching).
     /// </summary>
-    internal ReadOnlyMemory<byte> GetJsonBytes(out bool isFrozenSnapshot) {
+    internal ReadOnlyMemory<byte> GetJsonBytes(out bool hasJson) {
         if (Volatile.Read(in _obj) is not { } node) {
-            if (Volatile.Read(in _bytes) is { } b) { isFrozenSnapshot = true; return b; }
+            if (Volatile.Read(in _bytes) is { } b) { hasJson = true; return b; }
             node = Volatile.Read(in _obj);
         }
-        if (node is not null) { isFrozenSnapshot = true; return JsonSerializer.SerializeToUtf8Bytes(node, Hi.Common.JsonUtil.CompactNanOptions); }
-        isFrozenSnapshot = false; return ReadOnlyMemory<byte>.Empty;
+        if (node is not null) { hasJson = true; return JsonSerializer.SerializeToUtf8Bytes(node, Hi.Common.JsonUtil.CompactNanOptions); }
+        hasJson = false; return ReadOnlyMemory<byte>.Empty;
     }
 
     internal bool GetCarried() => _carried;
