@@ -158,7 +158,7 @@ public class McPolarArcMotionSemantic : INcSemantic, IMakeXmlSource
 
     private static ActMcPolarLinearContour? CreateLinearContour(
         dvec3d_t ijk0, vec3d_t ijk0Point, vec3d_t ijk1Point,
-        double feedrateInferred, double xyDelay_s,
+        double feedrateInferred, double normalDeviation,
         vec3d_t arcCenter, double rapidFeedrate_rad, PolarPairDef axis)
     {
         if ((ijk1Point - ijk0Point).Length <= 1e-9) return null;
@@ -167,7 +167,7 @@ public class McPolarArcMotionSemantic : INcSemantic, IMakeXmlSource
             rapidFeedrate_rad);
         if (time <= TimeSpan.Zero) return null;
         return new ActMcPolarLinearContour(ijk0,
-            new(ijk0Point, ijk1Point), time, xyDelay_s,
+            new(ijk0Point, ijk1Point), time, normalDeviation,
             axis.Mode);
     }
 
