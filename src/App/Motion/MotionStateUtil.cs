@@ -32,7 +32,7 @@ namespace App.Motion
         internal static double GetRapidFeedrateRad(List<INcDependency> dependencies, string axisName)
         {
             var rate = dependencies?.OfType<IRapidFeedrateConfig>().FirstOrDefault()?.GetRotaryAxisRapidRate_degdmin(axisName);
-            return ((rate ?? 36000.0) / 60.0).ToRad();
+            return ((rate ?? ControllerParameterTableBase.DefaultRotaryRapidRate_degdmin) / 60.0).ToRad();
         }
         internal static TimeSpan CalculateRapidMoveDuration(vec3d_t start, vec3d_t end, double rapidRate, double rotaryRate)
         {

@@ -36,7 +36,7 @@ internal static class RapidMotionMath
                 continue;
             }
             double rateMmDs = MathUtil.Convert_mmdmin_To_mmds(
-                feedrateConfig?.GetLinearAxisRapidRate_mmdmin(LinearAxisNames[i]) ?? 20000d);
+                feedrateConfig?.GetLinearAxisRapidRate_mmdmin(LinearAxisNames[i]) ?? ControllerParameterTableBase.DefaultLinearRapidRate_mmdmin);
             if (rateMmDs <= 0)
             {
                 continue;
@@ -65,7 +65,7 @@ internal static class RapidMotionMath
                 continue;
             }
             double rateMmDs = MathUtil.Convert_mmdmin_To_mmds(
-                feedrateConfig?.GetLinearAxisRapidRate_mmdmin(LinearAxisNames[i]) ?? 20000d);
+                feedrateConfig?.GetLinearAxisRapidRate_mmdmin(LinearAxisNames[i]) ?? ControllerParameterTableBase.DefaultLinearRapidRate_mmdmin);
             if (rateMmDs <= 0)
             {
                 continue;
@@ -84,7 +84,7 @@ internal static class RapidMotionMath
                 continue;
             }
             double deltaDeg = MathUtil.ToDeg(deltaRad);
-            double rateDegDs = (feedrateConfig?.GetRotaryAxisRapidRate_degdmin(RotaryAxisNames[i]) ?? 36000d) / 60.0;
+            double rateDegDs = (feedrateConfig?.GetRotaryAxisRapidRate_degdmin(RotaryAxisNames[i]) ?? ControllerParameterTableBase.DefaultRotaryRapidRate_degdmin) / 60.0;
             if (rateDegDs <= 0)
             {
                 continue;

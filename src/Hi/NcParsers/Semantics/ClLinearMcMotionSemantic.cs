@@ -66,7 +66,7 @@ public class ClLinearMcMotionSemantic : INcSemantic, IMakeXmlSource
 
         if (d1 > 0)
         {
-            var lrt_mms = MathUtil.Convert_mmdmin_To_mmds(rc?.GetLinearAxisRapidRate_mmdmin(TransformationExpressionContract.LinearAxis) ?? 20000);
+            var lrt_mms = MathUtil.Convert_mmdmin_To_mmds(rc?.GetLinearAxisRapidRate_mmdmin(TransformationExpressionContract.LinearAxis) ?? ControllerParameterTableBase.DefaultLinearRapidRate_mmdmin);
 
             // 防止配置中给定的移动速度为 0 导致除零；为 0 时跳过该项
             if (lrt_mms > 0)
@@ -90,7 +90,7 @@ public class ClLinearMcMotionSemantic : INcSemantic, IMakeXmlSource
             }
 
             var aAngle = MathUtil.ToDeg(sina);
-            var rrt = (rc?.GetRotaryAxisRapidRate_degdmin(SX[i]) ?? 36000) / 60.0;
+            var rrt = (rc?.GetRotaryAxisRapidRate_degdmin(SX[i]) ?? ControllerParameterTableBase.DefaultRotaryRapidRate_degdmin) / 60.0;
 
             if (rrt <= 0)
             {
@@ -129,7 +129,7 @@ public class ClLinearMcMotionSemantic : INcSemantic, IMakeXmlSource
             }
 
             var aAngle = MathUtil.ToDeg(sina);
-            var rrt = (rc?.GetRotaryAxisRapidRate_degdmin(SX[i]) ?? 36000) / 60.0;
+            var rrt = (rc?.GetRotaryAxisRapidRate_degdmin(SX[i]) ?? ControllerParameterTableBase.DefaultRotaryRapidRate_degdmin) / 60.0;
 
             if (rrt <= 0)
             {
