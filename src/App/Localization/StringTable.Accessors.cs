@@ -1,7 +1,7 @@
 // The accessors that the callers use and the table does not hold. An accessor called under
 // another prefix of a number the table has reads that number's slot, and one number missing under
-// several prefixes is one accessor; every other one returns a placeholder that names it
-// (shared/GUIDE.md, Hidden strings), or refers to the accessor under which the value it reads is
+// several prefixes is one accessor; every other one returns a placeholder that names it,
+// or refers to the accessor under which the value it reads is
 // written (G codes: the G word letter and the number, as the numbered-flag syntax records them).
 namespace App.Localization;
 

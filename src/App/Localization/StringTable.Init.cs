@@ -1,5 +1,5 @@
 // The table's initializer. The encoded table is not part of the project: every slot holds a
-// placeholder that names it, S<number>_ (shared/GUIDE.md, Hidden strings).
+// placeholder that names it, S<number>_.
 namespace App.Localization;
 
 internal partial class StringTable

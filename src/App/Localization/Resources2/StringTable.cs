@@ -1,5 +1,5 @@
 // The string table of the Heidenhain sub-program call: a missing resource class whose accessors
-// return placeholders naming themselves (shared/GUIDE.md, Hidden strings); the keys that other
+// return placeholders naming themselves; the keys that other
 // classes write or read refer to those classes' keys.
 namespace App.Localization.Resources2;
 
