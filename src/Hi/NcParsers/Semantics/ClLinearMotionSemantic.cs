@@ -212,55 +212,55 @@ public class ClLinearMotionSemantic : INcSemantic
     {
         var time = TimeSpan.Zero;
 
-        var dd = (pXyz - pXyz0).Length;
-        if (dd > 0)
+        var distance_mm = (pXyz - pXyz0).Length;
+        if (distance_mm > 0)
         {
-            var d1 = MathUtil.Convert_mmdmin_To_mmds(rapidFeedrateConfig?.GetLinearAxisRapidRate_mmdmin(nameof(Vec3d.X)) ?? 20000.0);
-            if (d1 > 0)
+            var rate = MathUtil.Convert_mmdmin_To_mmds(rapidFeedrateConfig?.GetLinearAxisRapidRate_mmdmin(nameof(Vec3d.X)) ?? 20000.0);
+            if (rate > 0)
             {
-                var hhh = TimeSpan.FromSeconds(dd / d1);
-                if (hhh > time)
+                var axisTime = TimeSpan.FromSeconds(distance_mm / rate);
+                if (axisTime > time)
                 {
-                    time = hhh;
+                    time = axisTime;
                 }
             }
         }
 
         for (var i = 0; i < 3; i++)
         {
-            var d = Math.Abs(mcXyzabc.At(i) - mcXyzabc0.At(i));
-            if (double.IsNaN(d) || d == 0)
+            var angle_rad = Math.Abs(mcXyzabc.At(i) - mcXyzabc0.At(i));
+            if (double.IsNaN(angle_rad) || angle_rad == 0)
             {
                 continue;
             }
 
-            var dd1 = MathUtil.ToDeg(d);
-            var d1 =  (rapidFeedrateConfig?.GetRotaryAxisRapidRate_degdmin(axisFlags[i]) ?? 36000.0) / 60.0;
-            if (d1 <= 0)
+            var angle_deg = MathUtil.ToDeg(angle_rad);
+            var rate =  (rapidFeedrateConfig?.GetRotaryAxisRapidRate_degdmin(axisFlags[i]) ?? 36000.0) / 60.0;
+            if (rate <= 0)
             {
                 continue;
             }
-            var hhh = TimeSpan.FromSeconds(dd1 / d1);
-            if (hhh > time)
+            var axisTime = TimeSpan.FromSeconds(angle_deg / rate);
+            if (axisTime > time)
             {
-                time = hhh;
+                time = axisTime;
             }
         }
         return time;
     }
     private static TimeSpan TimeSegment(
-        double dd,
+        double distance_mm,
         Vec3d mcXyzabc0, Vec3d mcXyzabc,
         double speedm,
         List<INcDependency> dependencyList)
     {
         var time = TimeSpan.Zero;
 
-        if (dd > 0)
+        if (distance_mm > 0)
         {
             if (speedm > 0)
             {
-                time = TimeSpan.FromSeconds(dd / speedm);
+                time = TimeSpan.FromSeconds(distance_mm / speedm);
             }
         }
         var rapidFeedrateConfig = dependencyList
@@ -268,25 +268,25 @@ public class ClLinearMotionSemantic : INcSemantic
             .FirstOrDefault();
         for (var i = 0; i < 3; i++)
         {
-            var d = Math.Abs(mcXyzabc.At(i) - mcXyzabc0.At(i));
-            if (double.IsNaN(d) || d == 0)
+            var angle_rad = Math.Abs(mcXyzabc.At(i) - mcXyzabc0.At(i));
+            if (double.IsNaN(angle_rad) || angle_rad == 0)
             {
                 continue;
             }
 
-            var dd1 = MathUtil.ToDeg(d);
-            var d1 = (rapidFeedrateConfig?.GetRotaryAxisRapidRate_degdmin(axisFlags[i]) ?? 36000.0) / 60.0;
-            if (d1 <= 0)
+            var angle_deg = MathUtil.ToDeg(angle_rad);
+            var rate = (rapidFeedrateConfig?.GetRotaryAxisRapidRate_degdmin(axisFlags[i]) ?? 36000.0) / 60.0;
+            if (rate <= 0)
             {
                 continue;
             }
 
             // 按转动。
-            var hhh1 = TimeSpan.FromSeconds(dd1 / d1);
+            var axisTime = TimeSpan.FromSeconds(angle_deg / rate);
             // 两方案取大。
-            if (hhh1 > time)
+            if (axisTime > time)
             {
-                time = hhh1;
+                time = axisTime;
             }
         }
         return time;
