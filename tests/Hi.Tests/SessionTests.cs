@@ -17,7 +17,7 @@ namespace Hi.Tests;
 /// The session through PlayNc's host. The licence stand-in refuses every step, so the step tests
 /// start behind the check, at <see cref="MachiningActRunner.ProcLicensedAct"/>. NC words the code hides are spelt as their placeholders.
 /// </summary>
-public class SessionTests
+public partial class SessionTests
 {
     static PlayNcHost NewHost(bool collisionDetection = false) => new(Path.GetTempPath(), collisionDetection: collisionDetection);
 

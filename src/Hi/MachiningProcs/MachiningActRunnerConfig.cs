@@ -254,6 +254,9 @@ public class MachiningActRunnerConfig : IMakeXmlSource
         if (src.Element(StringTable.pO()) is XElement rapidCutVolumeThreshold_mm3
         )
         { InvokeUtil.SelfInvoke(rapidCutVolumeThreshold_mm3, ParseRapidCutVolumeThreshold_mm3); }
+        if (src.Element(StringTable.po()) is XElement rotationDivisionNum
+        )
+        { InvokeUtil.SelfInvoke(rotationDivisionNum, ParseRotationDivisionNum); }
     }
     /// <summary>
     /// この<see cref="MachiningActRunnerConfig"/>クラスのインスタンスを XML ソース
@@ -282,6 +285,7 @@ public class MachiningActRunnerConfig : IMakeXmlSource
                 new XElement(name: StringTable.pm(), content: this.GetMotionResolution()?.MakeXmlSource(baseDirectory, null, exhibitionOnly)),
                 new XElement(name: StringTable.pn(), content: this.InitSpindleTemperature_C),
                 new XElement(name: StringTable.pO(), content: this.RapidCutVolumeThreshold_mm3),
+                new XElement(name: StringTable.po(), content: this.RotationDivisionNum),
                 new XElement(name: StringTable.pI(), content: this.IsIdealOffsetDependentOnToolHouse),
                 new XElement(name: StringTable.pi(), content: this.RadiusOffsetBasis.ToString()),
             ]
@@ -367,4 +371,10 @@ public class MachiningActRunnerConfig : IMakeXmlSource
     /// <param name="c"></param>
     /// <returns></returns>
     private double ParseRapidCutVolumeThreshold_mm3(XElement c) => this.RapidCutVolumeThreshold_mm3 = XmlConvert.ToDouble(c.Value);
+    /// <summary>
+    /// XML 要素の値を<see cref="RotationDivisionNum"/> に設定します
+    /// </summary>
+    /// <param name="c"></param>
+    /// <returns></returns>
+    private int ParseRotationDivisionNum(XElement c) => this.RotationDivisionNum = XmlConvert.ToInt32(c.Value);
 }
