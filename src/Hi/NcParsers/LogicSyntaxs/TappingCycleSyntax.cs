@@ -87,7 +87,7 @@ namespace Hi.NcParsers.LogicSyntaxs
             vec3d_t start = ProgramXyzUtil.GetLastProgramXyz(syntaxPieceNode);
             double initialZ = start.Z;
             // 사이클 모드에 따라 R 점 또는 초기점 높이로 복귀
-            double returnZ = CycleFeedProcessor.GetCycleModeOrDefault(jsonObject) == General.IncrementalCode ? r : initialZ;
+            double returnZ = CycleFeedProcessor.GetCycleModeOrDefault(jsonObject) == Keywords_G.G99 ? r : initialZ;
             bool clockwise = code == General.TapCode76;
             SpindleDirection cw = clockwise ? SpindleDirection.CW : SpindleDirection.CCW;
             SpindleDirection ccw = clockwise ? SpindleDirection.CCW : SpindleDirection.CW;
