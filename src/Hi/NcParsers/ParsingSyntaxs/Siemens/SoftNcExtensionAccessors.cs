@@ -1,10 +1,10 @@
 namespace Hi.NcParsers.ParsingSyntaxs.Siemens
 {
-    /// <summary>Key and token names; each value is a placeholder naming its member.</summary>
+    /// <summary>Key and token names; each value is a placeholder naming its member, or refers to the key under which the value is also written or read.</summary>
     public static class SoftNcExtensionAccessors
     {
         public const string Count = nameof(Count);
-        public const string ExternalText = nameof(ExternalText);
+        public static string ExternalText => SoftNcUtil.UnparsedTextPath;
         public const string Interval = nameof(Interval);
         public const string Key = nameof(Key);
         public const string MessageMsg = nameof(MessageMsg);
