@@ -164,7 +164,7 @@ public partial class SoftNcRunner : INcRunner, IMakeXmlSource
 				walkNode = walkNode.Previous;
 			}
 
-			if (walkNode != null)
+			if (walkNode != null && walkNode.Value == resumeFrom.StoppedPiece)
 			{
 				targetNode = walkNode;
 			}
